@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Peldera.SourceResolver.Infrastructure.CommandLine;
+using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
+using Peldera.SourceResolver.Infrastructure.Utils;
+
+namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
+{
+    /// <summary>
+    /// Context for running as the service's own account. Processes keep the current environment,
+    /// and only variables are overlaid on it.
+    /// </summary>
+    public sealed class DefaultUserContext : IUserContext, ICommandExecutionInterceptor, IUserFileSystem
+    {
+        private readonly IScanArguments _scanArguments;
+
+        public string Username { get; } = "root";
+
+        public DefaultUserContext(IScanArguments scanArguments)
+        {
+            _scanArguments = scanArguments;
+        }
+
+        /// <summary>
+        /// Never assigned, so it is always 0.
+        /// </summary>
+        public ushort UserId { get; }
+
+        public string GetTempFilePath()
+        {
+            return Path.GetTempFileName();
+        }
+
+        public string GetUserFilePath()
+        {
+            if (OperatingSystem.IsWindows())
+            {
+                return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            }
+            else
+            {
+                // A fixed path built from Username, so off Windows it is always /home/root, not
+                // the account's real home.
+                return "/home/" + Username;
+            }
+        }
+
+        /// <summary>
+        /// Takes a snapshot of the whole current process environment as a string dictionary.
+        /// </summary>
+        private static IDictionary<string, string> GetDefaultEnvironmentVariables()
+        {
+            var dictionary = Environment.GetEnvironmentVariables()
+                                        .Cast<System.Collections.DictionaryEntry>()
+                                        .ToDictionary(entry => (string) entry.Key,
+                                                      entry => (string) entry.Value);
+            return dictionary;
+        }
+
+        /// <summary>
+        /// Precedence from low to high: process environment, then scan-argument variables, then
+        /// per-call variables.
+        /// </summary>
+        public AdaptedProcessInfo AdaptExecutionParams(string processName, string processArgs, IDictionary<string, string> environmentVariables)
+            => new AdaptedProcessInfo(processName, processArgs, GetDefaultEnvironmentVariables().OverrideWithValuesFrom(_scanArguments.EnvironmentVariables).OverrideWithValuesFrom(environmentVariables));
+    }
+}

@@ -1,0 +1,12 @@
+namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
+{
+    /// <summary>
+    /// Holds the user context for the current run.
+    /// </summary>
+    public interface IUserContextProvider
+    {
+        void SetUserContext(IUserContext userContext);
+
+        IUserContext GetUserContext();
+    }
+}

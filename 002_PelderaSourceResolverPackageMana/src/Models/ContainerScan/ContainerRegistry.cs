@@ -1,0 +1,12 @@
+namespace Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan
+{
+    public enum ContainerRegistry
+    {
+        /// <summary>
+        /// Unknown is the default value for an unset registry.
+        /// </summary>
+        Unknown,
+        DockerHub,
+        AwsEcr
+    }
+}

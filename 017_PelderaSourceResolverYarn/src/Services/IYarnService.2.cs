@@ -1,0 +1,14 @@
+using Peldera.SourceResolver.PackageManagersDomain.Services;
+using System.Threading.Tasks;
+
+namespace Peldera.SourceResolver.Yarn.Services
+{
+    public interface IYarnService : IDependencyService
+    {
+        /// <summary>
+        /// ignoreDevDependencies defaults to false, so dev dependencies are built unless they are
+        /// excluded.
+        /// </summary>
+        Task RunBuildCommand(string dirPath, bool ignoreDevDependencies = false);
+    }
+}

@@ -1,0 +1,24 @@
+using Peldera.SourceResolver.PackageManagersDomain;
+using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
+using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
+using System;
+
+namespace Peldera.SourceResolver.Bower
+{
+    public static class ResolvedDependencyCreatorV2
+    {
+        public static ResolvedDependencyV2 CreateBower(Guid nodeId, string name, string version, bool isDirect)
+        {
+            return new ResolvedDependencyV2(
+                nodeId,
+                name: name,
+                version: version,
+                isDirect: isDirect,
+                isDevelopment: false,
+                resolvingType: ResolvingModuleType.JavaScript,
+                isManuallyInstalled: false,
+                archived: false,
+                additionalData: null);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Peldera.SourceResolver.Carthage.DTO.Enum
+{
+    public enum ManifestOrigin
+    {
+        FileSystem, Git, Github
+    }
+}

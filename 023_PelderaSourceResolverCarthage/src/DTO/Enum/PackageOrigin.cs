@@ -1,0 +1,10 @@
+namespace Peldera.SourceResolver.Carthage.DTO.Enum
+{
+    public enum PackageOrigin
+    {
+        Unknown,
+        Private,
+        Regular,
+        Resolved
+    }
+}

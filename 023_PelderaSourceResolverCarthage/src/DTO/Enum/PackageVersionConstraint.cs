@@ -1,0 +1,11 @@
+namespace Peldera.SourceResolver.Carthage.DTO.Enum
+{
+    public enum PackageVersionConstraint
+    {
+        Any,
+        CompatibleWith,
+        AtLeast,
+        Exactly,
+        GitReference,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Peldera.SourceResolver.Carthage.Services
+{
+    using PackageManagersDomain.NewTreeBuilder;
+
+    public interface ICarthageHierarchyBuilder
+    {
+        public void HierarchyBuilder(IDependencyResolutionService dependencyResolution, CarthageProjectFilesContent projectFilesContent);
+    }
+}

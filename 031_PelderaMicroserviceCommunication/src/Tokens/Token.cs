@@ -1,0 +1,6 @@
+namespace Peldera.MicroserviceCommunication.Mvc.Tokens;
+
+public abstract class Token
+{
+    public abstract string Value { get; protected init; }
+}
