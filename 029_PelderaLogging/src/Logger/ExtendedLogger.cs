@@ -2,6 +2,7 @@ using System;
 using Serilog;
 using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
+using Peldera.Logging.Metrics;
 using Microsoft.Extensions.Logging;
 
 namespace Peldera.Logging.Logger;
@@ -93,6 +94,28 @@ public sealed class ExtendedLogger : IExtendedLogger, Microsoft.Extensions.Loggi
         // Logged at Information because a requested cancel is expected, not a failure.
         Info($"{methodName} was canceled on request");
     }
+
+    public void StartMessage(string action, string method, string details = null, object additionalInfo = null) =>
+        Info(StageMessage("Started", action, method, details), additionalInfo);
+
+    public void FinishMessage(string action, string method, string details = null, object additionalInfo = null) =>
+        Info(StageMessage("Finished", action, method, details), additionalInfo);
+
+    public void FailMessage(string manifestFile, Exception exception) => Error($"Failed {manifestFile}", exception);
+
+    /// <summary>
+    /// A metric is an Information event whose text starts with [METRIC] and whose properties are
+    /// Name, Value, Type and Dimensions, the form the metric formatters read.
+    /// </summary>
+    public void WriteMetric(ExtendedMetric metric)
+    {
+        Ensure.NotNull(nameof(metric), metric);
+        _logger.Information("[METRIC] {Name} {Value} {Type} {@Dimensions}", metric.Name, metric.Value,
+            metric.Type.ToString().ToLowerInvariant(), metric.Dimensions);
+    }
+
+    private static string StageMessage(string stage, string action, string method, string details) =>
+        details == null ? $"{stage} {action} [{method}]" : $"{stage} {action} [{method}] {details}";
 
     // Implementing ILogger interface methods
     public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)

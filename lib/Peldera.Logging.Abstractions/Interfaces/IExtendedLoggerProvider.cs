@@ -1,0 +1,5 @@
+namespace Peldera.Logging.Abstractions.Interfaces;
+
+public interface IExtendedLoggerProvider : Microsoft.Extensions.Logging.ILoggerProvider
+{
+}

@@ -1,0 +1,10 @@
+namespace Peldera.Logging.Metrics;
+
+public enum MetricType
+{
+    Count,
+    Gauge,
+    Histogram,
+    Milliseconds,
+    Bytes
+}
