@@ -1,0 +1,6 @@
+namespace Peldera.MicroserviceCommunication;
+
+public interface IRequestContextAccessor
+{
+    RequestContext RequestContext { get; set; }
+}
