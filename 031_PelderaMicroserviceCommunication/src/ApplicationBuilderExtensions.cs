@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using Peldera.MicroserviceCommunication.Mvc.Auth;
 using Peldera.MicroserviceCommunication.Mvc.Configuration;
 using Peldera.MicroserviceCommunication.Mvc.ErrorHandling;
+using Peldera.MicroserviceCommunication.Mvc.RequestContext;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Diagnostics.HealthChecks;
 using Microsoft.AspNetCore.Http;

@@ -26,8 +26,12 @@ public class ConfigurationProvider
         return instance;
     }
 
+    /// <summary>
+    /// A property that the interface redeclares (with its own options) hides the inherited one of
+    /// the same name.
+    /// </summary>
     private static IEnumerable<PropertyInfo> GetProperties(Type type) =>
-        new[] { type }.Concat(type.GetInterfaces()).SelectMany(t => t.GetProperties());
+        new[] { type }.Concat(type.GetInterfaces()).SelectMany(t => t.GetProperties()).DistinctBy(p => p.Name);
 
     private static object ReadValue(PropertyInfo property)
     {

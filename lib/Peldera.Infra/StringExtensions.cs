@@ -8,4 +8,7 @@ public static class StringExtensions
 
     public static bool EqualsIgnoreCase(this string value, string other) =>
         string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
+
+    public static bool ContainsIgnoreCase(this string value, string part) =>
+        value.Contains(part, StringComparison.OrdinalIgnoreCase);
 }

@@ -19,6 +19,7 @@ public record RequestContext
     public string Platform { get; set; }
     public string AstDomain { get; set; }
     public string LicenseExpirationDate { get; set; }
+    public string Issuer { get; set; }
     public IReadOnlyCollection<string> Permissions { get; set; }
     public IReadOnlyCollection<string> Teams { get; set; }
     public IReadOnlyCollection<string> AllowedEngines { get; set; }

@@ -40,7 +40,7 @@ internal class RedisDistributedPublisher : IDistributedPublisher
         _redisMessageCreator = redisMessageCreator;
         _retryPolicy = CreateRetryPolicy();
         // Probes by reflection so the span wrapper is used only when that assembly is loaded.
-        _isApmExtensionsAvailable = Type.GetType("Peldera.Logging.Apm.Extensions.ApmExtensions, Peldera.Logging.Apm") != null;
+        _isApmExtensionsAvailable = Type.GetType("Peldera.Logging.Apm.Extensions.ApmExtensions, Peldera.Logging.Abstractions") != null;
     }
 
     public async Task Publish<TMessage>(TMessage message, DistributedPublisherSettings? settings = null)

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.WebUtilities;
 using System.Security.Authentication;
+using Peldera.MicroserviceCommunication.Mvc.RequestContext;
 
 namespace Peldera.MicroserviceCommunication.Mvc.ErrorHandling;
 

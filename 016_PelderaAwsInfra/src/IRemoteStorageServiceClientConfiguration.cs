@@ -1,0 +1,9 @@
+namespace Peldera.AwsInfra;
+
+/// <summary>
+/// Where a storage client keeps its objects.
+/// </summary>
+public interface IRemoteStorageServiceClientConfiguration
+{
+    string BucketName { get; }
+}

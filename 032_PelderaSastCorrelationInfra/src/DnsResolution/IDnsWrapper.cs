@@ -1,0 +1,10 @@
+using System.Net;
+using System.Threading.Tasks;
+
+namespace Peldera.SastCorrelationInfra.DnsResolution
+{
+    public interface IDnsWrapper
+    {
+        Task<IPHostEntry> GetHostEntryAsync(string hostNameOrAddress);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Peldera.Distributed.Queue;
+
+public interface IDistributedPublisher
+{
+    Task Publish<TMessage>(TMessage message, DistributedPublisherSettings settings = null);
+}
