@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Peldera.SourceResolver.Infrastructure.ProjectContextConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
+using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 
 namespace Peldera.SourceResolver.Infrastructure
@@ -10,8 +11,12 @@ namespace Peldera.SourceResolver.Infrastructure
     /// </summary>
     public interface ISourceResolverContextProvider
     {
-        IUserContext GetUserContext(ScanArguments scanArguments);
+        IUserContext GetUserContext(IScanArguments scanArguments);
 
-        Task<IProjectContext> CreateProjectContext(string projectRootPath, ScanArguments scanArguments);
+        /// <summary>
+        /// The temporary files path is the folder the scan keeps its temporary files in.
+        /// </summary>
+        Task<IProjectContext> CreateProjectContext(string projectRootPath, string temporaryFilesPath, ScanArguments scanArguments,
+            IPrivateDependencyInfo privateDependencyInfo);
     }
 }

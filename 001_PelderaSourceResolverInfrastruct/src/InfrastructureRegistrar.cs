@@ -1,4 +1,8 @@
 using Autofac;
+using Peldera.SourceResolver.Infrastructure.DeltaScanContextConfiguration;
+using Peldera.SourceResolver.Infrastructure.FeatureFlags;
+using Peldera.SourceResolver.Infrastructure.Json;
+using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
 using Peldera.SourceResolver.Infrastructure.FileSystem;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
 using Peldera.SourceResolver.Infrastructure.ProjectContextConfiguration;
@@ -18,13 +22,19 @@ namespace Peldera.SourceResolver.Infrastructure
             // These three give every resolving component its own instance, so none of them is
             // shared between consumers.
             builder.RegisterType<ClientProxyService>().As<IClientProxyService>().InstancePerDependency();
-            builder.RegisterType<FileSystem>().As<IFileSystem>().InstancePerDependency();
+            builder.RegisterType<FileSystem.FileSystem>().As<IFileSystem>().InstancePerDependency();
             builder.RegisterType<RestClient>().As<IRestClient>().InstancePerDependency();
             // Singletons are fine for the three providers because each keeps its value in an
             // AsyncLocal, so one instance still hands each async flow its own context.
             builder.RegisterType<UserContextProvider>().As<IUserContextProvider>().SingleInstance();
             builder.RegisterType<ScanArgumentsProvider>().As<IScanArgumentsProvider>().SingleInstance();
             builder.RegisterType<ProjectContextProvider>().As<IProjectContextProvider>().SingleInstance();
+            builder.RegisterType<DeltaScanContextProvider>().As<IDeltaScanContextProvider>().SingleInstance();
+            builder.RegisterType<FeatureFlagsProvider>().As<IFeatureFlagsProvider>().SingleInstance();
+            builder.RegisterType<CustomFeatureFlagsEvaluator>().As<ICustomFeatureFlagsEvaluator>().InstancePerDependency();
+            builder.RegisterType<ExecutionTimeCollector>().As<IExecutionTimeCollector>().InstancePerDependency();
+            builder.RegisterType<ResultsDataCollector>().As<IResultsDataCollector>().InstancePerDependency();
+            builder.RegisterType<CustomConverter>().As<ICustomConverter>().InstancePerDependency();
         }
     }
 }

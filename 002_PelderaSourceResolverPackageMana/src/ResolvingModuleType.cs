@@ -23,5 +23,20 @@ namespace Peldera.SourceResolver.PackageManagersDomain
         Carthage,
         SwiftPm,
         GoModules,
+
+        // The module names the resolvers report, appended so the values above keep their numbers.
+        Core,
+        Default,
+        JavaScript,
+        Library,
+        MavenCommandLine,
+        None,
+        NugetService,
+        PackageManager,
+        PoetryDependencyResolver,
+        package_1_0_0,
+
+        // Another name of Maven.
+        MAVEN = Maven,
     }
 }

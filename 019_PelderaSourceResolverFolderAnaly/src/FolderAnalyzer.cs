@@ -41,6 +41,19 @@ namespace Peldera.SourceResolver.FolderAnalysis
             return await _logger.CaptureSpanAsync(nameof(FolderAnalyzer), () => AnalyzeFolderAsync(parameters));
         }
 
+        public async Task<IReadOnlyCollection<FileMetadata>> CollectFileMetadata(FolderAnalyzerParameters parameters) =>
+            (await AnalyzeFolder(parameters)).ToImmutableList();
+
+        public Task<IEnumerable<string>> CollectFilesList(FolderAnalyzerParameters parameters)
+        {
+            string projectPath = _context.ProjectPath;
+            Ensure.DirectoryExists(projectPath);
+
+            return Task.FromResult(Directory.GetFiles(projectPath, "*.*", SearchOption.AllDirectories)
+                                            .Where(s => ShouldAnalyzeFile(s, parameters))
+                                            .Select(s => Path.GetRelativePath(projectPath, s)));
+        }
+
         private async Task<ICollection<FileMetadata>> AnalyzeFolderAsync(
             FolderAnalyzerParameters parameters)
         {
@@ -58,7 +71,7 @@ namespace Peldera.SourceResolver.FolderAnalysis
 
             // The block is built before extraction but only fed after it, so extracted contents
             // are part of the file listing below.
-            ActionBlock<string> fileAnalyzingBlock = CreateActionBlock(projectPath, analyzedFiles);
+            ActionBlock<string> fileAnalyzingBlock = CreateActionBlock(projectPath, analyzedFiles, parameters);
 
             // Extraction must finish before Directory.GetFiles runs; otherwise files unpacked from
             // archives would not be listed.
@@ -104,7 +117,7 @@ namespace Peldera.SourceResolver.FolderAnalysis
         /// under the archive's name without extension.
         /// </summary>
         private async Task AnalyzeFileAsync(string fullFilePath, string scanPath,
-                                            ConcurrentBag<FileMetadata> outputBag)
+                                            ConcurrentBag<FileMetadata> outputBag, FolderAnalyzerParameters parameters)
         {
             _logger.Debug("Analyzing file " + fullFilePath);
             string relativePath = Path.GetRelativePath(scanPath, fullFilePath);
@@ -115,7 +128,10 @@ namespace Peldera.SourceResolver.FolderAnalysis
             var fileMetadata = new FileMetadata(relativePath,
                                                 fileSize,
                                                 await _fingerprintService.CollectFingerprintsAsync(
-                                                 fullFilePath));
+                                                 fullFilePath))
+            {
+                IsFingerprint = !parameters.UserExcludePattern.IsMatchingAnyPattern(fullFilePath)
+            };
 
             outputBag.Add(fileMetadata);
         }
@@ -157,9 +173,10 @@ namespace Peldera.SourceResolver.FolderAnalysis
         /// At most 8 files are fingerprinted at once and at most 1000 paths wait in the queue; the
         /// bag is safe for concurrent adds from these workers.
         /// </summary>
-        private ActionBlock<string> CreateActionBlock(string scanPath, ConcurrentBag<FileMetadata> outputBag)
+        private ActionBlock<string> CreateActionBlock(string scanPath, ConcurrentBag<FileMetadata> outputBag,
+                                                      FolderAnalyzerParameters parameters)
         {
-            return new ActionBlock<string>(async path => await AnalyzeFileAsync(path, scanPath, outputBag),
+            return new ActionBlock<string>(async path => await AnalyzeFileAsync(path, scanPath, outputBag, parameters),
                                            new ExecutionDataflowBlockOptions
                                            {
                                                BoundedCapacity = 1000,

@@ -9,5 +9,16 @@ namespace Peldera.SourceResolver.FolderAnalysis
     public interface IFolderAnalyzer
     {
         Task<ICollection<FileMetadata>> AnalyzeFolder(FolderAnalyzerParameters parameters);
+
+        /// <summary>
+        /// The metadata of the project's files, as AnalyzeFolder collects it.
+        /// </summary>
+        Task<IReadOnlyCollection<FileMetadata>> CollectFileMetadata(FolderAnalyzerParameters parameters);
+
+        /// <summary>
+        /// The paths, relative to the project, of the files that the patterns let through, without
+        /// extracting archives or fingerprinting.
+        /// </summary>
+        Task<IEnumerable<string>> CollectFilesList(FolderAnalyzerParameters parameters);
     }
 }

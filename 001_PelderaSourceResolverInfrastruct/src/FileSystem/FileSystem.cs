@@ -69,6 +69,16 @@ namespace Peldera.SourceResolver.Infrastructure.FileSystem
             File.WriteAllText(filePath, fileContent);
         }
 
+        /// <inheritdoc />
+        public void WriteFile(string filePath, byte[] fileContent)
+        {
+            Ensure.NotNullOrEmpty(nameof(filePath), filePath);
+            Ensure.NotNull(nameof(fileContent), fileContent);
+
+            new FileInfo(filePath).Directory?.Create();
+            File.WriteAllBytes(filePath, fileContent);
+        }
+
         public async Task WriteFileAsync(string filePath, string content)
         {
             Ensure.NotNullOrEmpty(nameof(filePath), filePath);
@@ -245,6 +255,40 @@ namespace Peldera.SourceResolver.Infrastructure.FileSystem
             this._logger.Debug($"{relativeFilePath} was not found in {tarPath}.");
 
             return string.Empty;
+        }
+
+        /// <inheritdoc />
+        public byte[] GetBinaryFileFromTar(string tarPath, string relativeFilePath)
+        {
+            // Entries are matched as in GetFileFromTar, and a link is followed to its target.
+            if (!TarArchive.IsTarFile(tarPath))
+            {
+                this._logger.Warning($"{tarPath} is not a tar file.");
+                return null;
+            }
+
+            relativeFilePath = relativeFilePath.TrimStart('.', '/', '\\');
+
+            using var archive = TarArchive.Open(tarPath);
+            var entry = archive.Entries.FirstOrDefault(x => !x.IsDirectory && x.ToString().Equals(relativeFilePath));
+            if (entry == null)
+            {
+                this._logger.Debug($"{relativeFilePath} was not found in {tarPath}.");
+                return null;
+            }
+
+            if (!string.IsNullOrEmpty(entry.LinkTarget))
+            {
+                return this.GetBinaryFileFromTar(tarPath, entry.LinkTarget);
+            }
+
+            using var content = new MemoryStream();
+            using (var entryStream = entry.OpenEntryStream())
+            {
+                entryStream.CopyTo(content);
+            }
+
+            return content.ToArray();
         }
 
         /// <summary>

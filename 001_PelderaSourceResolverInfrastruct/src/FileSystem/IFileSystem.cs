@@ -13,6 +13,11 @@ namespace Peldera.SourceResolver.Infrastructure.FileSystem
 
         void WriteFile(string filePath, string fileContent);
 
+        /// <summary>
+        /// Writes the bytes to the file, creating its folder when absent.
+        /// </summary>
+        void WriteFile(string filePath, byte[] fileContent);
+
         bool DirectoryExists(string path);
 
         /// <summary>
@@ -46,6 +51,11 @@ namespace Peldera.SourceResolver.Infrastructure.FileSystem
         /// Reads one file from a tar archive, addressed by its path inside the archive.
         /// </summary>
         string GetFileFromTar(string tarPath, string relativeFilePath);
+
+        /// <summary>
+        /// The bytes of one file in a tar archive, or null when the archive does not hold it.
+        /// </summary>
+        byte[] GetBinaryFileFromTar(string tarPath, string relativeFilePath);
 
         Task<string> ReadFileAsync(string filePath);
         Task WriteFileAsync(string filePath, string content);

@@ -55,7 +55,7 @@ namespace Peldera.SourceResolver.Infrastructure.HttpRequests
             }
         }
 
-        private Proxy GetProxyVariables()
+        public Proxy GetProxyVariables()
         {
             // HTTPS takes priority when both entries exist; HTTP is used only when HTTPS is
             // absent.

@@ -11,6 +11,11 @@ namespace Peldera.SourceResolver.Infrastructure.HttpRequests
         /// Gets the client proxy configured by the user.
         /// </summary>
         WebProxy GetClientProxy();
+
+        /// <summary>
+        /// The scan's proxy settings: the HTTPS entry, or the HTTP one when there is none.
+        /// </summary>
+        Proxy GetProxyVariables();
     }
 
     /// <summary>
@@ -19,6 +24,20 @@ namespace Peldera.SourceResolver.Infrastructure.HttpRequests
     public enum ProxyType
     {
         HTTP,
-        HTTPS
+        HTTPS,
+
+        /// <summary>
+        /// A proxy for every protocol, used in preference to HTTP where a tool takes one proxy.
+        /// </summary>
+        All,
+
+        /// <summary>
+        /// The proxy for the sites the network does not reach directly.
+        /// </summary>
+        ForbiddenSites,
+
+        // The names the proxy builders use for the types above.
+        Http = HTTP,
+        Https = HTTPS
     }
 }

@@ -1,4 +1,5 @@
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
+using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 
 namespace Peldera.SourceResolver.Infrastructure.ProjectContextConfiguration
 {
@@ -8,6 +9,11 @@ namespace Peldera.SourceResolver.Infrastructure.ProjectContextConfiguration
         /// Arguments the scan of this project was started with.
         /// </summary>
         ScanArguments ScanArguments { get; }
+
+        /// <summary>
+        /// The private package the scan was started for; its values are null when there is none.
+        /// </summary>
+        IPrivateDependencyInfo PrivateDependencyInfo { get; }
 
         /// <summary>
         /// Enables tuple deconstruction into project path and arguments.

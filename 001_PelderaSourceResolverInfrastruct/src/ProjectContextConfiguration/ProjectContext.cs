@@ -28,10 +28,11 @@ namespace Peldera.SourceResolver.Infrastructure.ProjectContextConfiguration
         /// </summary>
         private int _isDisposedWhenNotZero;
 
-        public ProjectContext(string rootProjectPath, ScanArguments scanArguments)
+        public ProjectContext(string rootProjectPath, ScanArguments scanArguments, IPrivateDependencyInfo privateDependencyInfo = null)
         {
             ProjectPath = rootProjectPath;
             ScanArguments = scanArguments;
+            PrivateDependencyInfo = privateDependencyInfo ?? new PrivateDependencyInfo();
             ScanId = scanArguments.ScanId;
             // The root diagnostics scope is registered at construction, so GetRootDiagnosticsScope
             // and CreateNewNestedScope work on any ProjectContext without a separate setup call.
@@ -46,6 +47,9 @@ namespace Peldera.SourceResolver.Infrastructure.ProjectContextConfiguration
 
         /// <inheritdoc />
         public ScanArguments ScanArguments { get; }
+
+        /// <inheritdoc />
+        public IPrivateDependencyInfo PrivateDependencyInfo { get; }
 
         /// <inheritdoc />
         public T GetOrAddContextValue<T>(string key, Func<T> valueFactory) =>

@@ -74,5 +74,40 @@ namespace Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration
         /// Read by DistributedCacheProviderDecorator; when false the cache is bypassed.
         /// </summary>
         bool EnableCache { get; set; }
+
+        /// <summary>
+        /// How long the scan may take; 0 means no limit was given.
+        /// </summary>
+        int ScanTimeoutInSeconds { get; set; }
+
+        /// <summary>
+        /// The id of this run of the scan, which names its sandbox and containers.
+        /// </summary>
+        string InternalExecutionId { get; set; }
+
+        string TenantId { get; set; }
+
+        Guid ProjectId { get; set; }
+
+        ProjectSettings ProjectSettings { get; set; }
+
+        /// <summary>
+        /// Only the analyzers that need no package manager decide how manifests are resolved.
+        /// </summary>
+        bool UseQuickAnalysis { get; set; }
+
+        bool UsingDeprecatedConfigurationIni { get; set; }
+
+        bool IgnoreTestDependencies { get; set; }
+
+        /// <summary>
+        /// Replaces the default exclude patterns of the folder analysis.
+        /// </summary>
+        bool OverrideDefaultExcludePattern { get; set; }
+
+        /// <summary>
+        /// Container images to scan besides the project's files.
+        /// </summary>
+        ICollection<string> ImageScanList { get; set; }
     }
 }

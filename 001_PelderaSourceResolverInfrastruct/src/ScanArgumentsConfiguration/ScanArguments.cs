@@ -60,6 +60,8 @@ namespace Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration
 
         public bool EnableCache { get; set; } = true;
 
+        public int ScanTimeoutInSeconds { get; set; }
+
         public IReadOnlyDictionary<string, PythonVersion> ProjectRelativePathsToPythonVersionsMapping { get; set; } = new ReadOnlyDictionary<string, PythonVersion>(new Dictionary<string, PythonVersion>());
         
         /// <summary>
@@ -67,5 +69,23 @@ namespace Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration
         /// </summary>
         [JsonIgnore]
         public bool ShouldUseNewTreeStructure { get; set; }
+
+        public string InternalExecutionId { get; set; }
+
+        public string TenantId { get; set; }
+
+        public Guid ProjectId { get; set; }
+
+        public ProjectSettings ProjectSettings { get; set; } = new ProjectSettings();
+
+        public bool UseQuickAnalysis { get; set; }
+
+        public bool UsingDeprecatedConfigurationIni { get; set; }
+
+        public bool IgnoreTestDependencies { get; set; }
+
+        public bool OverrideDefaultExcludePattern { get; set; }
+
+        public ICollection<string> ImageScanList { get; set; }
     }
 }

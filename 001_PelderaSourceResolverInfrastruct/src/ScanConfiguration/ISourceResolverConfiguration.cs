@@ -24,5 +24,35 @@ namespace Peldera.SourceResolver.Infrastructure.ScanConfiguration
         /// </summary>
         [ConfigurationOptions(AllowDefault = true, DefaultValue = 10.0)]
         double Heartbeat { get; set; }
+
+        /// <summary>
+        /// The scan runs in the cloud service, where the system temp folder is used.
+        /// </summary>
+        [ConfigurationOptions(AllowDefault = true)]
+        bool IsCloud { get; }
+
+        [ConfigurationOptions(AllowDefault = true)]
+        bool IsCxOne { get; }
+
+        [ConfigurationOptions(AllowDefault = true, DefaultValue = true)]
+        bool IsDependencyResolutionEnabled { get; }
+
+        [ConfigurationOptions(AllowDefault = true)]
+        bool IsFedrampEnvironment { get; }
+
+        /// <summary>
+        /// Days a delta-scan reference is kept when the feature flag gives none.
+        /// </summary>
+        [ConfigurationOptions(AllowDefault = true)]
+        int DeltaScanTtlInDays { get; }
+
+        [ConfigurationOptions(AllowDefault = true)]
+        int SandboxShutdownDelayInSeconds { get; }
+
+        [ConfigurationOptions(AllowDefault = true)]
+        string CodeArtifactDomain { get; }
+
+        [ConfigurationOptions(AllowDefault = true)]
+        string CodeArtifactAccount { get; }
     }
 }

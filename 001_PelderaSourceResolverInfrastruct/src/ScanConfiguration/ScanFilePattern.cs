@@ -26,6 +26,14 @@ namespace Peldera.SourceResolver.Infrastructure.ScanConfiguration
             Patterns = ParseInputPatterns(filePatterns);
         }
 
+        /// <summary>
+        /// One pattern per argument, each of which may itself be a comma-separated list.
+        /// </summary>
+        public ScanFilePattern(params string[] filePatterns)
+            : this(string.Join(PatternSeparator, filePatterns))
+        {
+        }
+
         public List<Regex> Patterns { get; }
 
         public void AppendPatterns(ScanFilePattern scanFilePattern)

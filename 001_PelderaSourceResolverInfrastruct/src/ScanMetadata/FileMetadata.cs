@@ -22,10 +22,22 @@ namespace Peldera.SourceResolver.Infrastructure.ScanMetadata
             Size = size;
         }
 
+        public FileMetadata(string relativePath, long size, IReadOnlyCollection<Fingerprint> fingerprints, bool isFingerprint)
+            : this(relativePath, size, fingerprints)
+        {
+            IsFingerprint = isFingerprint;
+        }
+
         public string RelativePath { get; }
 
         public long Size { get; }
 
         public IReadOnlyCollection<Fingerprint> Fingerprints { get; }
+
+        /// <summary>
+        /// The file's fingerprints are reported with the results; false for a file that is only
+        /// analyzed because a resolver needs it although the user excluded it.
+        /// </summary>
+        public bool IsFingerprint { get; set; } = true;
     }
 }

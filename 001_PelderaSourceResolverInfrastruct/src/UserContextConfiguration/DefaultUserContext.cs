@@ -5,6 +5,7 @@ using System.Linq;
 using Peldera.SourceResolver.Infrastructure.CommandLine;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.Utils;
+using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 
 namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
 {
@@ -15,18 +16,25 @@ namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
     public sealed class DefaultUserContext : IUserContext, ICommandExecutionInterceptor, IUserFileSystem
     {
         private readonly IScanArguments _scanArguments;
+        private readonly IOperatingSystemProvider _operatingSystemProvider;
 
         public string Username { get; } = "root";
 
-        public DefaultUserContext(IScanArguments scanArguments)
+        public DefaultUserContext(IScanArguments scanArguments, IOperatingSystemProvider operatingSystemProvider)
         {
             _scanArguments = scanArguments;
+            _operatingSystemProvider = operatingSystemProvider;
         }
 
         /// <summary>
         /// Never assigned, so it is always 0.
         /// </summary>
         public ushort UserId { get; }
+
+        /// <summary>
+        /// Never assigned, so it is always 0, the group of the service's account.
+        /// </summary>
+        public ushort GroupId { get; }
 
         public string GetTempFilePath()
         {
@@ -35,7 +43,7 @@ namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
 
         public string GetUserFilePath()
         {
-            if (OperatingSystem.IsWindows())
+            if (_operatingSystemProvider.IsWindows())
             {
                 return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             }

@@ -12,6 +12,8 @@ namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
         /// </summary>
         ushort UserId { get; }
 
+        ushort GroupId { get; }
+
         string Username { get; }
 
         string GetUserFilePath();

@@ -8,5 +8,7 @@ namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
         void SetUserContext(IUserContext userContext);
 
         IUserContext GetUserContext();
+
+        void ResetUserContext();
     }
 }

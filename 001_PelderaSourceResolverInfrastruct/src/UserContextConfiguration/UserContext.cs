@@ -4,6 +4,7 @@ using System.IO;
 using Peldera.SourceResolver.Infrastructure.CommandLine;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.Utils;
+using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 
 namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
 {
@@ -14,10 +15,12 @@ namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
     public sealed class UserContext : IUserContext, ICommandExecutionInterceptor, IUserFileSystem
     {
         private readonly IScanArguments _scanArguments;
+        private readonly IOperatingSystemProvider _operatingSystemProvider;
 
-        public UserContext(ushort userId, ushort groupId, string username, IScanArguments scanArguments)
+        public UserContext(ushort userId, ushort groupId, string username, IScanArguments scanArguments, IOperatingSystemProvider operatingSystemProvider)
         {
             _scanArguments = scanArguments;
+            _operatingSystemProvider = operatingSystemProvider;
             UserId = userId;
             GroupId = groupId;
             Username = username;
@@ -31,7 +34,7 @@ namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
 
         public AdaptedProcessInfo AdaptExecutionParams(string processName, string args, IDictionary<string, string> environmentVariables)
         {
-            if (OperatingSystem.IsWindows())
+            if (_operatingSystemProvider.IsWindows())
             {
                 // On Windows there is no user switching. The command runs unchanged with a null
                 // environment, so per-call and scan variables are dropped.
@@ -56,7 +59,7 @@ namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
 
         public string GetTempFilePath()
         {
-            if (OperatingSystem.IsWindows())
+            if (_operatingSystemProvider.IsWindows())
             {
                 return Path.GetTempFileName();
             }
@@ -70,7 +73,7 @@ namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
 
         public string GetUserFilePath()
         {
-            if (OperatingSystem.IsWindows())
+            if (_operatingSystemProvider.IsWindows())
             {
                 return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             }

@@ -25,5 +25,10 @@ namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
             // Null until SetUserContext runs in this flow or one of its ancestors.
             return _userContext.Value;
         }
+
+        public void ResetUserContext()
+        {
+            _userContext.Value = null;
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Peldera.Logging.Abstractions.Interfaces;
+using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 
 namespace Peldera.SourceResolver.Infrastructure.Utils
 {
@@ -12,17 +13,26 @@ namespace Peldera.SourceResolver.Infrastructure.Utils
     {
         private readonly Disposable _folderCleaner;
         private readonly IExtendedLogger _logger;
+        private readonly IOperatingSystemProvider _operatingSystemProvider;
+        private readonly System.IO.Abstractions.IFileSystem _fileSystem;
 
-        public DisposableFolder(string path, IExtendedLogger logger)
+        /// <summary>
+        /// Without an operating system provider the platform is read from the runtime, and without
+        /// a file system the real one is used.
+        /// </summary>
+        public DisposableFolder(string path, IExtendedLogger logger, IOperatingSystemProvider operatingSystemProvider = null,
+            System.IO.Abstractions.IFileSystem fileSystem = null)
         {
             Path = path;
             _logger = logger;
+            _operatingSystemProvider = operatingSystemProvider;
+            _fileSystem = fileSystem ?? new System.IO.Abstractions.FileSystem();
             _folderCleaner = new Disposable(DisposeFolder, logger);
         }
 
         public DisposableFolder Create()
         {
-            Directory.CreateDirectory(Path);
+            _fileSystem.Directory.CreateDirectory(Path);
             return this;
         }
 
@@ -32,7 +42,7 @@ namespace Peldera.SourceResolver.Infrastructure.Utils
         {
             // Deletion is skipped while the folder does not exist. The inner Disposable then stays
             // unused, so a later Dispose can still delete a folder created afterwards.
-            if (Directory.Exists(Path))
+            if (_fileSystem.Directory.Exists(Path))
             {
                 _folderCleaner.Dispose();
             }
@@ -51,7 +61,7 @@ namespace Peldera.SourceResolver.Infrastructure.Utils
                 // On Windows, read-only files make a recursive delete fail. Attributes are reset
                 // and the delete is retried once, and if the retry throws, the Disposable wrapper
                 // logs it.
-                if (Directory.Exists(Path) && OperatingSystem.IsWindows())
+                if (Directory.Exists(Path) && (_operatingSystemProvider?.IsWindows() ?? OperatingSystem.IsWindows()))
                 {
                     ChangeFileAttributes(directoryInfo);
                     directoryInfo.Delete(true);

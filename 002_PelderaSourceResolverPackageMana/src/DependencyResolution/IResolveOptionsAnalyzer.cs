@@ -17,5 +17,11 @@ namespace Peldera.SourceResolver.PackageManagersDomain.DependencyResolution
             IEnumerable<string> relativeFilePaths,
             string baseDirectory,
             IScanArguments scanArguments);
+
+        /// <summary>
+        /// The analyzer decides without running a package manager, so it serves quick analysis;
+        /// the others serve full scans.
+        /// </summary>
+        bool IsQuickAnalyzer => false;
     }
 }

@@ -19,6 +19,11 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Exceptions
         {
         }
 
+        public PrivateArtifactoryInaccessibleException(string message, ResolvingModuleType resolvingModuleType)
+            : base(message, resolvingModuleType, null, null, null)
+        {
+        }
+
         public PrivateArtifactoryInaccessibleException(string message, ResolvingModuleType resolvingModuleType, string command, string error, string output) : base(message, resolvingModuleType, command, error, output)
         {
         }

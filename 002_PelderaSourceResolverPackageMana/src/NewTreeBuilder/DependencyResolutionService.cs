@@ -43,6 +43,14 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
 
     private ResolvedDependencyComparerWithoutNodeId? _dependenciesComparer;
 
+    /// <summary>
+    /// Without a feature-flags evaluator no potential private package is added.
+    /// </summary>
+    public DependencyResolutionService()
+        : this(null, null)
+    {
+    }
+
     public DependencyResolutionService(ICustomFeatureFlagsEvaluator featureFlagsEvaluator,
         IExtendedLogger logger)
     {
@@ -124,7 +132,7 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
 
     public void AddPotentialPrivatePackage(IEnumerable<Package>? potentialPrivateProd = null, IEnumerable<Package>? potentialPrivateDev = null)
     {
-        if (!_featureFlagsEvaluator.IsPotentialPrivatePackagesEnabled())
+        if (_featureFlagsEvaluator?.IsPotentialPrivatePackagesEnabled() != true)
         {
             return;
         }
@@ -271,7 +279,7 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
                 DependencyResolverStatus = _dependencyResolverStatus, Message = _message,
             };
         }
-        return new DependencyResolutionResultV1(null)
+        return new DependencyResolutionResultV1(resolvedDependencies: null)
         {
             PackageManagerFile = _packageManagerFile, ResolvingModuleType = _resolvingModuleType,
             DependencyResolverStatus = _dependencyResolverStatus, Message = _message,

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 using Newtonsoft.Json;
@@ -11,7 +12,10 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models
     {
         public bool HadNothingToDo { get; }
         
-        public DependencyResolutionResult DependencyResolutionResult { get; }
+        /// <summary>
+        /// A manifest can give several results, e.g. one per project of a workspace.
+        /// </summary>
+        public IReadOnlyCollection<DependencyResolutionResult> DependencyResolutionResult { get; }
         public ContainerResolutionResult ContainerResolutionResult { get; }
 
         public PackageManagerResolutionResults(
@@ -19,8 +23,14 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models
             ContainerResolutionResult containerResolutionResult = null,
             bool hadNothingToDo = false)
         {
-            DependencyResolutionResult = dependencyResolutionResult;
+            DependencyResolutionResult = dependencyResolutionResult == null ? null : new[] { dependencyResolutionResult };
             ContainerResolutionResult = containerResolutionResult;
+            HadNothingToDo = hadNothingToDo;
+        }
+
+        public PackageManagerResolutionResults(IReadOnlyCollection<DependencyResolutionResult> dependencyResolutionResults, bool hadNothingToDo)
+        {
+            DependencyResolutionResult = dependencyResolutionResults;
             HadNothingToDo = hadNothingToDo;
         }
     }

@@ -11,6 +11,12 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models
 
         public DependencyType DependencyType { get; set; }
 
+        /// <summary>
+        /// The file is resolved together with a manifest rather than as one of its own, so it is not
+        /// counted as a manifest of the scan.
+        /// </summary>
+        public bool IsAdditionalFile { get; set; }
+
         public ResolveOptions(DependencyType dependencyType, string dependencyResolver)
         {
             DependencyType = dependencyType;

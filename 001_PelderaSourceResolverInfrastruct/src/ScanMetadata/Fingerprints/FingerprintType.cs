@@ -4,6 +4,7 @@ namespace Peldera.SourceResolver.Infrastructure.ScanMetadata.Fingerprints
     public enum FingerprintType
     {
         Sha1,
-        JavascriptSha1
+        JavascriptSha1,
+        Unknown
     }
 }

@@ -7,6 +7,11 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan
         /// </summary>
         Unknown,
         DockerHub,
-        AwsEcr
+        AwsEcr,
+        MicrosoftContainerRegistry,
+
+        // The names the registry extractors use for the registries above.
+        DockerContainerRegistry = DockerHub,
+        EcrContainerRegistry = AwsEcr
     }
 }

@@ -49,6 +49,13 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan
         {}
 
         /// <summary>
+        /// Stage of an image whose registry is not known.
+        /// </summary>
+        public ContainerStage(string imageName, string imageTag, string name)
+            : this(ContainerRegistry.Unknown, string.Empty, imageName, imageTag, name)
+        {}
+
+        /// <summary>
         /// Stage without a name; GetKey then adds no suffix.
         /// </summary>
         public ContainerStage(

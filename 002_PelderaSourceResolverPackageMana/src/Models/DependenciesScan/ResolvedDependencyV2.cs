@@ -40,6 +40,9 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
         /// </summary>
         [JsonIgnore] public List<ChildDependencyId> Children { get; set; } = new List<ChildDependencyId>();
 
+        public override IEnumerable<ResolvedDependencyId> GetChildren() =>
+            Children.Select(child => new ResolvedDependencyId(Guid.Empty, child.Name, child.Version));
+
         public ResolvedDependencyV2(
             Guid nodeId,
             string name,
@@ -47,8 +50,8 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
             bool isDirect,
             bool isDevelopment,
             ResolvingModuleType resolvingModuleType,
-            bool isPluginDependency,
-            bool isTestDependency,
+            bool isPluginDependency = false,
+            bool isTestDependency = false,
             ResolvedDependencyAdditionalData additionalData = null,
             IEnumerable<ChildDependencyId> children = null,
             IEnumerable<string> targetFrameworks = null,

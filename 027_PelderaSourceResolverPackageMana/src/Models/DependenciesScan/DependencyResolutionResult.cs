@@ -2,6 +2,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
 {
@@ -9,8 +11,22 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
     /// Reading picks V1 or V2 from the JSON shape; writing goes through the default serializer.
     /// </summary>
     [JsonConverter(typeof(DependencyResolutionResultConverter))]
-    public abstract class DependencyResolutionResult
+    public class DependencyResolutionResult
     {
+        /// <summary>
+        /// A result with the given dependencies in the first tree form (none when null).
+        /// </summary>
+        public DependencyResolutionResult(IEnumerable<ResolvedDependencyV1> resolvedDependencies = null)
+        {
+            Dependencies = resolvedDependencies?.ToList() ?? Dependencies;
+        }
+
+        /// <summary>
+        /// The dependencies in the first tree form, each with its children's ids. A result in the
+        /// path form (V2) holds its own list; GetDependencies reads either.
+        /// </summary>
+        public List<ResolvedDependencyV1> Dependencies { get; protected set; } = new List<ResolvedDependencyV1>();
+
         public string PackageManagerFile { get; set; }
 
         [JsonConverter(typeof(StringEnumConverter))]
@@ -20,6 +36,34 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
         public DependencyResolverStatus DependencyResolverStatus { get; set; }
 
         public string Message { get; set; }
+
+        public virtual IReadOnlyList<ResolvedDependency> GetDependencies() => Dependencies;
+
+        public int GetDependenciesCount() => GetDependencies().Count;
+
+        /// <summary>
+        /// Removes the dependencies that match, or all of them when no condition is given.
+        /// </summary>
+        public virtual void RemoveAllDependencies(Predicate<ResolvedDependency> match = null) =>
+            Dependencies.RemoveAll(dependency => match == null || match(dependency));
+
+        /// <summary>
+        /// The dependencies as the scan-results service takes them.
+        /// </summary>
+        public IEnumerable<ScanResults.DependencyDto> Map() =>
+            GetDependencies().Select(dependency => new ScanResults.DependencyDto(
+                dependency.Id.Name, dependency.Id.Version, dependency.Id.NodeId, dependency.IsDirect, dependency.IsDevelopment,
+                ResolvingModuleType.ToString(), PackageManagerFile));
+    }
+
+    public static class DependencyResolutionResultExtensions
+    {
+        /// <summary>
+        /// The result as the only item of an array, for callers that hand on a collection of
+        /// results.
+        /// </summary>
+        public static DependencyResolutionResult[] ToArray(this DependencyResolutionResult dependencyResolutionResult) =>
+            new[] { dependencyResolutionResult };
     }
 
     public sealed class DependencyResolutionResultConverter : JsonConverter

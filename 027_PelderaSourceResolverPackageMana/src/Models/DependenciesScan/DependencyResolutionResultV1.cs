@@ -14,8 +14,6 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
     /// </summary>
     public sealed class DependencyResolutionResultV1 : DependencyResolutionResult
     {
-        public List<ResolvedDependencyV1> Dependencies { get; } = new List<ResolvedDependencyV1>();
-
         [JsonConstructor]
         public DependencyResolutionResultV1(IEnumerable<ResolvedDependencyV1> resolvedDependencies = null)
         {
@@ -27,8 +25,9 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
         /// <summary>
         /// Used by DependencyResolutionResultConverter. Keys are matched case-insensitively, and a
         /// missing key leaves the default value.
+        /// Internal, so that a caller's new(null) outside this assembly takes the list constructor.
         /// </summary>
-        public DependencyResolutionResultV1(JObject jObject)
+        internal DependencyResolutionResultV1(JObject jObject)
         {
             Ensure.NotNull(nameof(jObject), jObject);
             JToken token;

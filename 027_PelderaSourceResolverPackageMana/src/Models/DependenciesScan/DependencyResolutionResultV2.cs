@@ -20,6 +20,11 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
         /// </summary>
         public Dictionary<Guid, DependencyPath> DependenciesPath { get; } = new Dictionary<Guid, DependencyPath>();
 
+        public override IReadOnlyList<ResolvedDependency> GetDependencies() => Dependencies;
+
+        public override void RemoveAllDependencies(Predicate<ResolvedDependency> match = null) =>
+            Dependencies.RemoveAll(dependency => match == null || match(dependency));
+
         [JsonConstructor]
         public DependencyResolutionResultV2(IEnumerable<ResolvedDependencyV2> resolvedDependencies = null, Dictionary<Guid, DependencyPath> dependenciesPath = null)
         {
@@ -32,8 +37,9 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
         /// <summary>
         /// Used by DependencyResolutionResultConverter after the DependenciesPath key is found.
         /// Keys are matched case-insensitively, and a missing key leaves the default value.
+        /// Internal, so that a caller's new(null) outside this assembly takes the list constructor.
         /// </summary>
-        public DependencyResolutionResultV2(JObject jObject)
+        internal DependencyResolutionResultV2(JObject jObject)
         {
             Ensure.NotNull(nameof(jObject), jObject);
 

@@ -12,8 +12,9 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
     public abstract class ResolvedDependency
     {
         [JsonConstructor]
-        protected ResolvedDependency(ResolvedDependencyId id, bool isDirect, bool isDevelopment, ResolvingModuleType resolvingModuleType, bool isPluginDependency, bool isTestDependency, ResolvedDependencyAdditionalData additionalData = null, IEnumerable<string> targetFrameworks = null)
+        protected ResolvedDependency(ResolvedDependencyId id, bool isDirect, bool isDevelopment, ResolvingModuleType resolvingModuleType, bool isPluginDependency, bool isTestDependency, ResolvedDependencyAdditionalData additionalData = null, IEnumerable<string> targetFrameworks = null, bool potentialPrivate = false)
         {
+            PotentialPrivate = potentialPrivate;
             // Id is required because Equals, GetHashCode and ToString all use it.
             Ensure.NotNull(nameof(id), id);
             Id = id;
@@ -51,6 +52,17 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
         public ResolvedDependencyAdditionalData AdditionalData { get; set; } = new ResolvedDependencyAdditionalData();
 
         public HashSet<string> TargetFrameworks { get; set; } = new HashSet<string>();
+
+        /// <summary>
+        /// A package the manifest names that no registry could resolve, reported as possibly private.
+        /// </summary>
+        public bool PotentialPrivate { get; set; }
+
+        /// <summary>
+        /// The ids of the dependency's children; a child known only by name and version has an
+        /// empty node id.
+        /// </summary>
+        public virtual IEnumerable<ResolvedDependencyId> GetChildren() => new List<ResolvedDependencyId>();
 
         public override bool Equals(object obj)
         {

@@ -12,14 +12,14 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
     public sealed class ResolvedDependencyV1 : ResolvedDependency
     {
         [JsonConstructor]
-        public ResolvedDependencyV1(ResolvedDependencyId id, bool isDirect, bool isDevelopment, ResolvingModuleType resolvingModuleType, bool isPluginDependency, bool isTestDependency, ResolvedDependencyAdditionalData additionalData = null, IEnumerable<string> targetFrameworks = null) : base(id, isDirect, isDevelopment, resolvingModuleType, isPluginDependency, isTestDependency, additionalData, targetFrameworks)
+        public ResolvedDependencyV1(ResolvedDependencyId id, bool isDirect, bool isDevelopment, ResolvingModuleType resolvingModuleType, bool isPluginDependency, bool isTestDependency, ResolvedDependencyAdditionalData additionalData = null, IEnumerable<string> targetFrameworks = null, bool potentialPrivate = false) : base(id, isDirect, isDevelopment, resolvingModuleType, isPluginDependency, isTestDependency, additionalData, targetFrameworks, potentialPrivate)
         {
         }
 
         /// <summary>
         /// This form creates a new random NodeId for the entry.
         /// </summary>
-        public ResolvedDependencyV1(string name, string version, bool isDirect, bool isDevelopment, ResolvingModuleType resolvingModuleType, bool isPluginDependency, bool isTestDependency, ResolvedDependencyAdditionalData additionalData = null, IEnumerable<ResolvedDependencyId> children = null, IEnumerable<string> targetFrameworks = null) : this(new ResolvedDependencyId(name, version), isDirect, isDevelopment, resolvingModuleType, isPluginDependency, isTestDependency, additionalData, targetFrameworks)
+        public ResolvedDependencyV1(string name, string version, bool isDirect, bool isDevelopment, ResolvingModuleType resolvingModuleType, bool isPluginDependency = false, bool isTestDependency = false, ResolvedDependencyAdditionalData additionalData = null, IEnumerable<ResolvedDependencyId> children = null, IEnumerable<string> targetFrameworks = null) : this(new ResolvedDependencyId(name, version), isDirect, isDevelopment, resolvingModuleType, isPluginDependency, isTestDependency, additionalData, targetFrameworks)
         {
             if (children != null)
             {
@@ -44,6 +44,8 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
         /// Skips an id that is already present; Contains uses ResolvedDependencyId equality, so the
         /// name, version and node guid must all match.
         /// </summary>
+        public override IEnumerable<ResolvedDependencyId> GetChildren() => Children;
+
         public void AddChild(ResolvedDependencyId resolvedDependencyId)
         {
             if (!Children.Contains(resolvedDependencyId))

@@ -1,0 +1,7 @@
+namespace Peldera.SourceResolver.Infrastructure.FeatureFlags
+{
+    public interface ICustomFeatureFlagsEvaluator
+    {
+        bool IsPotentialPrivatePackagesEnabled();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Peldera.SourceResolver.PackageManagersDomain
+{
+    public enum PackageManagerName
+    {
+        Bower
+    }
+}

@@ -1,0 +1,7 @@
+namespace Peldera.FileHashing.Extensions;
+
+public enum HashType
+{
+    Sha1,
+    Sha256
+}

@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.CommandExecution.Abstractions;
+
+public interface ICancellationTokenProvider
+{
+    CancellationTokenContext GetScanCancellationToken();
+}
