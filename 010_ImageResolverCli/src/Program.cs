@@ -1,9 +1,7 @@
 using Autofac;
 using BusinessLogic;
-using BusinessLogic.AuthorizationToken.DockerHub;
 using BusinessLogic.BuiltImagesResolver;
 using BusinessLogic.BuiltImagesResolver.DockerCommandExecuter;
-using BusinessLogic.Cache;
 using BusinessLogic.Exceptions;
 using CommandLine;
 using ImageResolverCli;
@@ -55,7 +53,7 @@ try
     logger = initLogger;
     var container = ContainerInitializer.BuildContainer(initLogger);
    // configure enrichers
-    new ExtendedLoggerContextEnricher().Enrich(new { imageResolverConfiguration.ScanId });
+    new ExtendedLoggerContextEnricher().Enrich(new Dictionary<string, object> { [nameof(imageResolverConfiguration.ScanId)] = imageResolverConfiguration.ScanId });
     var imageResolver = container.Resolve<IImageResolver>();
     var builtImagesResolver = container.Resolve<IBuiltImagesResolver>();
     var dockerCommandExecutor = container.Resolve<IDockerCommandExecutor>();
@@ -113,6 +111,9 @@ catch (Exception e)
     logger?.Error(e.StackTrace);
     Environment.ExitCode = (int)ErrorCode.InternalError;
 }
+
+// The log sinks write in the background; flushing them keeps the last lines of the run.
+(LogManager.GetFactory() as IDisposable)?.Dispose();
 
 
 static void SaveToFile(string outputFilePath, object obj)

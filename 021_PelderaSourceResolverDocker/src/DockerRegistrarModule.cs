@@ -4,7 +4,7 @@ using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 
 namespace Peldera.SourceResolver.Docker
 {
-    public sealed class DockerRegistrarModule : Module
+    public sealed class DockerRegistrarModule : Autofac.Module
     {
         protected override void Load(ContainerBuilder builder)
         {

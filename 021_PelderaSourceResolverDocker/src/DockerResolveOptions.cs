@@ -11,9 +11,22 @@ namespace Peldera.SourceResolver.Docker
         /// </summary>
         public IEnumerable<string> ContainerFiles { get; }
 
-        public DockerResolveOptions(IEnumerable<string> containerFiles) : base(DependencyType.Container, nameof(DockerDependencyResolver))
+        /// <summary>
+        /// The folder that the container and settings files are relative to.
+        /// </summary>
+        public string BaseDirectory { get; }
+
+        /// <summary>
+        /// Files of build argument values (NAME=VALUE lines).
+        /// </summary>
+        public IEnumerable<string> SettingsFiles { get; }
+
+        public DockerResolveOptions(IEnumerable<string> containerFiles, string baseDirectory = null,
+            IEnumerable<string> settingsFiles = null) : base(DependencyType.Container, nameof(DockerDependencyResolver))
         {
             ContainerFiles = containerFiles;
+            BaseDirectory = baseDirectory;
+            SettingsFiles = settingsFiles ?? new List<string>();
         }
     }
 }

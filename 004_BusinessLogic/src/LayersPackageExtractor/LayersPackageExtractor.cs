@@ -1,9 +1,9 @@
-using BusinessLogic.Cache;
-using BusinessLogic.DistributionExtractor;
-using BusinessLogic.LayerDownloader;
-using BusinessLogic.PackageExtractor;
-using BusinessLogic.ResultBuilder;
-using Domain;
+using Peldera.SourceResolver.Docker.Cache;
+using Peldera.SourceResolver.Docker.DistributionExtractor;
+using Peldera.SourceResolver.Docker.LayerDownloader;
+using Peldera.SourceResolver.Docker.PackageExtractor;
+using Peldera.SourceResolver.Docker.ResultBuilder;
+using Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan;
 
 namespace BusinessLogic.LayersPackageExtractor
 {
@@ -32,7 +32,7 @@ namespace BusinessLogic.LayersPackageExtractor
         /// written back to the cache.
         /// </summary>
         public async Task<ContainerResolutionResult> GetPackagesByLayers(
-            IDictionary<string, ICollection<LayerNode>> downloadedLayers,
+            IDictionary<string, IEnumerable<LayerNode>> downloadedLayers,
             IDictionary<string, DockerCacheDto> dataFromCache,
             IList<ResolvedDockerImage> resolvedDockerImages)
         {

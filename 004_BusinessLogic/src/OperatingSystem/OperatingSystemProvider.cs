@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 
 namespace BusinessLogic.OperatingSystem;
 

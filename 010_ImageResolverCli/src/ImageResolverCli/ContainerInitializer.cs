@@ -1,10 +1,12 @@
 using System.Reflection;
 using Autofac;
 using BusinessLogic;
-using BusinessLogic.AuthorizationToken.DockerHub;
-using BusinessLogic.Cache;
+using Peldera.SourceResolver.Docker.Cache;
+using Peldera.SourceResolver.Docker.DockerHub;
 using CommandLine;
-using Domain.Proxy;
+using Peldera.SourceResolver.Infrastructure.CacheProvider;
+using Peldera.SourceResolver.Infrastructure.FileSystem;
+using Peldera.SourceResolver.Infrastructure.HttpRequests;
 using ImageResolverCli.Configuration;
 using Peldera.CommandLineExecution.Abstractions;
 using Peldera.CommandLineExecution.Implementations;
@@ -38,6 +40,13 @@ public class ContainerInitializer
         builder
             .RegisterAssemblyTypes(typeof(AssemblyAnchor).Assembly)
             .AsImplementedInterfaces().SingleInstance();
+
+        // The Docker part's steps that the jobs run through, and the file system and HTTP client they use.
+        builder
+            .RegisterAssemblyTypes(typeof(Peldera.SourceResolver.Docker.DockerResolveOptions).Assembly)
+            .AsImplementedInterfaces().SingleInstance();
+        builder.RegisterType<FileSystem>().As<IFileSystem>().SingleInstance();
+        builder.RegisterType<RestClient>().As<Peldera.SourceResolver.Infrastructure.HttpRequests.IRestClient>().SingleInstance();
 
 
         // Registered after the assembly scan so that, for a shared interface, this logger is the

@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using BusinessLogic;
-using BusinessLogic.AuthorizationToken.DockerHub;
+using Peldera.SourceResolver.Docker.DockerHub;
 using CommandLine;
 using ImageResolverCli.Configuration;
 using Peldera.CommandLineExecution.Implementations;

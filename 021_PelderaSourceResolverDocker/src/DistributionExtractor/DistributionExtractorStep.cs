@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Annotations;
 using Peldera.Infra;
+using NotNullAttribute = JetBrains.Annotations.NotNullAttribute;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Apm.Extensions;
 

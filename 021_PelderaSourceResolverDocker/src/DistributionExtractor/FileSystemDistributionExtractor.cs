@@ -5,7 +5,6 @@ using System.Linq;
 using JetBrains.Annotations;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.PackageManagersDomain.Exceptions;
-using MoreLinq.Extensions;
 
 namespace Peldera.SourceResolver.Docker.DistributionExtractor
 {

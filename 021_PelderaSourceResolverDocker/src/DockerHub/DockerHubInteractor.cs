@@ -40,7 +40,7 @@ namespace Peldera.SourceResolver.Docker.DockerHub
             queryBuilder.Append($"service={service}");
             queryBuilder.Append($"&scope={HttpUtility.UrlEncode(scope)}");
 
-            var uri = new Uri($"https://auth.docker.io/token?{queryBuilder}");
+            var uri = new Uri($"{_dockerhubConfig.DockerhubAuthUrl}/token?{queryBuilder}");
             _logger.Info("Get access token for " + imageName);
 
             var request = new RestRequest(uri);
@@ -84,7 +84,7 @@ namespace Peldera.SourceResolver.Docker.DockerHub
             string imageTag,
             BearerTokenDto token)
         {
-            var uri = new Uri($"https://registry.hub.docker.com/v2/{imageName}/manifests/{imageTag}");
+            var uri = new Uri($"{_dockerhubConfig.DockerhubRegistryUrl}/v2/{imageName}/manifests/{imageTag}");
             _logger.Info($"Downloading manifest for {imageName}:{imageTag}");
             return (await GetManifest(imageName, imageTag, token, uri)).Content;
         }
@@ -94,7 +94,7 @@ namespace Peldera.SourceResolver.Docker.DockerHub
             BearerTokenDto token)
         {
             var queryBuilder = new StringBuilder();
-            queryBuilder.Append($"https://registry.hub.docker.com/v2/{imageName}/blobs/{layerDigest}");
+            queryBuilder.Append($"{_dockerhubConfig.DockerhubRegistryUrl}/v2/{imageName}/blobs/{layerDigest}");
 
             var uri = new Uri(queryBuilder.ToString());
             _logger.Info($"Downloading layer {layerDigest} for {imageName}");

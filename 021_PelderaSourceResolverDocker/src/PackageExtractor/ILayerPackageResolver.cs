@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using JetBrains.Annotations;
 using Newtonsoft.Json;
 using Peldera.Logging.Abstractions.Interfaces;
-using Peldera.SourceResolver.Infrastructure.ShellExecuter;
 using Peldera.SourceResolver.PackageManagersDomain.Exceptions;
 
 namespace Peldera.SourceResolver.Docker.PackageExtractor

@@ -13,7 +13,7 @@ namespace Peldera.Logging.Logger;
 /// <summary>
 /// Builds the process-wide Serilog pipeline from the settings and hands out loggers per class.
 /// </summary>
-public sealed class ExtendedLoggerFactory : ILoggerFactory
+public sealed class ExtendedLoggerFactory : ILoggerFactory, IDisposable
 {
     private const string SeqDefaultUrl = "http://localhost:5341";
     private ILogger _logger;
@@ -144,6 +144,11 @@ public sealed class ExtendedLoggerFactory : ILoggerFactory
 
         return new ExtendedLogger(logger);
     }
+
+    /// <summary>
+    /// Flushes and closes the sinks, which write in the background; a program calls it before it ends.
+    /// </summary>
+    public void Dispose() => (_logger as IDisposable)?.Dispose();
 
     public void AddEnricher(ILogEventEnricher enricher)
     {

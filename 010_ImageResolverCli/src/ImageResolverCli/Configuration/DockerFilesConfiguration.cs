@@ -1,5 +1,5 @@
 using CommandLine;
-using Domain.Proxy;
+using ProxySettings = Peldera.SourceResolver.Infrastructure.HttpRequests.Proxy;
 
 namespace ImageResolverCli.Configuration;
 
@@ -84,6 +84,14 @@ public class ImagesConfiguration : IImagesConfiguration, IBaseConfiguration
 
     public string? CacheDir { get; set; }
 
+    public string? ProxyHost { get; set; }
+
+    public string? ProxyPort { get; set; }
+
+    public string? ProxyUser { get; set; }
+
+    public string? ProxyPassword { get; set; }
+
     public string? ScanId { get; set; }
 
     public string? TenantId { get; set; }
@@ -147,4 +155,19 @@ public interface IImagesConfiguration
 
     [Option(longName: "cache-dir")]
     public string? CacheDir { get; set; }
+
+    /// <summary>
+    /// Taken because the host sends them to both verbs; saving local images needs no proxy.
+    /// </summary>
+    [Option(longName: "proxy-host", Required = false)]
+    public string? ProxyHost { get; set; }
+
+    [Option(longName: "proxy-port", Required = false)]
+    public string? ProxyPort { get; set; }
+
+    [Option(longName: "proxy-user", Required = false)]
+    public string? ProxyUser { get; set; }
+
+    [Option(longName: "proxy-password", Required = false)]
+    public string? ProxyPassword { get; set; }
 }

@@ -1,7 +1,7 @@
 using BusinessLogic.PackageExtractor.Strategies.Rpm.Berkeley;
 using BusinessLogic.PackageExtractor.Strategies.Rpm.RpmPackage;
 using BusinessLogic.PackageExtractor.Strategies.Rpm.SqLite;
-using Domain;
+using Peldera.SourceResolver.Docker.PackageExtractor;
 using Peldera.Logging.Abstractions.Interfaces;
 
 namespace BusinessLogic.PackageExtractor.Strategies.Rpm;
@@ -15,7 +15,7 @@ public class RpmDatabaseParser : ILayerPackageResolver
 {
     private readonly IExtendedLogger _logger;
     private readonly IBerkeleyDatabaseParser _berkeleyDatabaseParser;
-    private readonly BusinessLogic.FileSystem.IFileSystem _fileSystem;
+    private readonly Peldera.SourceResolver.Infrastructure.FileSystem.IFileSystem _fileSystem;
     private readonly ISqLiteDatabaseParser _sqLiteDatabaseParser;
 
     public const string RelativeBerkeleyPackagesFilePath = "var/lib/rpm/Packages";
@@ -24,7 +24,7 @@ public class RpmDatabaseParser : ILayerPackageResolver
     public RpmDatabaseParser(
         IExtendedLogger logger,
         IBerkeleyDatabaseParser berkeleyDatabaseParser,
-        BusinessLogic.FileSystem.IFileSystem fileSystem,
+        Peldera.SourceResolver.Infrastructure.FileSystem.IFileSystem fileSystem,
         ISqLiteDatabaseParser sqLiteDatabaseParser)
     {
         _logger = logger;
@@ -33,7 +33,7 @@ public class RpmDatabaseParser : ILayerPackageResolver
         _sqLiteDatabaseParser = sqLiteDatabaseParser;
     }
 
-    public IList<SystemPackageDto> ResolvePackages(string extractedLayerPath)
+    public IEnumerable<SystemPackageDto> ResolvePackages(string extractedLayerPath)
     {
         var newPackages = _fileSystem.GetBinaryFileFromTar(extractedLayerPath, RelativePackagesSqLiteFilePath);
         // Once the SQLite file is present, the Berkeley file is never consulted, even if reading
