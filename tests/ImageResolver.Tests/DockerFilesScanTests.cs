@@ -38,6 +38,10 @@ public class DockerFilesScanTests : IDisposable
         Assert.Equal(new[] { "app/Dockerfile", "app/Dockerfile", "web/Dockerfile" },
             result.ImagePaths.SelectMany(image => image.Stages.Select(_ => image.Path)));
         Assert.Contains("curl 7.88.1-10+deb12u5", PackagesOf(result, stages[0]));
+        // The stage points at its top layer, which the manifest lists first, chained to the base layer.
+        var debianTop = result.Layers[stages[0].LayerId];
+        Assert.Contains(debianTop.Packages, package => package.Name == "curl");
+        Assert.Equal("", result.Layers[debianTop.ParentLayerId].ParentLayerId);
         Assert.Contains("libc6 2.36-9+deb12u4", PackagesOf(result, stages[0]));
         Assert.Equal(new[] { "busybox 1.36.1-r5", "musl 1.2.4-r2", "zlib 1.2.13-r1" }, PackagesOf(result, stages[1]));
         Assert.Equal(new[] { "openssl-libs 1:3.0.7-16.el9", "tzdata 2023c-1.el9", "zlib 1.2.11-40.el9" },

@@ -65,9 +65,9 @@ namespace Peldera.SourceResolver.Docker.LayerDownloader
 
                 var manifestImage = JsonConvert.DeserializeObject<ManifestDto>(manifest) ??
                                     new ManifestDto();
-                // Duplicate blob sums are dropped so each layer is added once; the manifest is
-                // used in the order it lists its layers.
-                var allLayers = manifestImage.Layers!.Distinct().ToList();
+                // Duplicate blob sums are dropped so each layer is added once; a schema 1 manifest
+                // lists the newest layer first, so the list is reversed to start from the base layer.
+                var allLayers = manifestImage.Layers!.Reverse().Distinct().ToList();
 
                 for (var layerIndex = 0; layerIndex < allLayers.Count; layerIndex++)
                 {
