@@ -7,9 +7,9 @@ namespace Peldera.SourceResolver.SwiftPm
     public static class ResolvedDependencyCreatorV2
     {
         /// <summary>
-        /// Builds a SwiftPm node that is never a handler and never in exclusion-file scope. The
-        /// order differs from the constructor: isDevelopment comes before isDirect here and is
-        /// swapped when passed on.
+        /// Builds a SwiftPm node that is neither a plugin nor a test dependency. The order differs
+        /// from the constructor: isDevelopment comes before isDirect here and is swapped when
+        /// passed on.
         /// </summary>
         public static ResolvedDependencyV2 CreateSwiftPm(
             Guid nodeId,
@@ -25,8 +25,6 @@ namespace Peldera.SourceResolver.SwiftPm
                 isDirect,
                 isDevelopment,
                 ResolvingModuleType.SwiftPm,
-                handler: false,
-                inExclusionFilesScope: false,
                 additionalData: new ResolvedDependencyAdditionalData()
                 {
                     ResolvedUrl = resolvedUrl,

@@ -138,9 +138,7 @@ namespace Peldera.SourceResolver.GoModules.GraphParser
                 dependencyVersion, 
                 isDirect,
                 false,
-                ResolvingModuleType.GoModules,
-                Optional: false,
-                Dev: false);
+                ResolvingModuleType.GoModules);
 
             return resolvedDependency;
         }

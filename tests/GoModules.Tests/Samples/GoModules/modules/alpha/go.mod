@@ -1,0 +1,5 @@
+module example.com/alpha
+
+go 1.19
+
+require example.com/gamma v0.3.0
