@@ -14,6 +14,10 @@ namespace Peldera.SourceResolver.PackageManagersDomain
                 .As<IDependencyResolutionService>()
                 .UsingConstructor(typeof(Infrastructure.FeatureFlags.ICustomFeatureFlagsEvaluator), typeof(Peldera.Logging.Abstractions.Interfaces.IExtendedLogger))
                 .InstancePerDependency();
+            builder.RegisterType<Services.ConfigurationFileProvider>()
+                .As<Services.IConfigurationFileProvider>()
+                .InstancePerDependency();
+            builder.RegisterType<Services.JsonFileParser>().As<Services.IJsonFileParser>().SingleInstance();
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Peldera.Logging.Abstractions.Interfaces;
-using Peldera.Logging.Utils.ExtendedLogger;
 using Peldera.SourceResolver.Infrastructure.Diagnostics;
 using Peldera.SourceResolver.Infrastructure.Utils;
 using Peldera.SourceResolver.Nuget.Models;
@@ -75,7 +74,7 @@ namespace Peldera.SourceResolver.Nuget
                 dependencyResolutionResult.Message = $"NugetLegacyDependencyResolver failed - {e.Message}";
             }
 
-            return dependencyResolutionResult.ToTask();
+            return dependencyResolutionResult.ToTask<DependencyResolutionResult>();
         }
 
         /// <summary>

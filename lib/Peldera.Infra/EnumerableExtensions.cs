@@ -10,6 +10,11 @@ public static class EnumerableExtensions
 
     public static bool None<T>(this IEnumerable<T> source, Func<T, bool> predicate) => !source.Any(predicate);
 
+    /// <summary>
+    /// Waits for all the tasks and gives their results in order.
+    /// </summary>
+    public static Task<T[]> WhenAllAsync<T>(this IEnumerable<Task<T>> tasks) => Task.WhenAll(tasks);
+
     public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
     {
         foreach (var item in items)

@@ -6,7 +6,8 @@ namespace Peldera.SourceResolver.Nuget.NugetTargetFramework
     public static class NugetTargetFrameworkStandardizer
     {
         /// <summary>
-        /// Expects "Name,Version=vX.Y", e.g. ".NETCoreApp,Version=v3.1" gives "NetCoreApp31".
+        /// Expects "Name,Version=vX.Y", e.g. ".NETCoreApp,Version=v3.1" gives "NetCoreApp31", or the
+        /// short moniker that lock files use from .NET 5 on, e.g. "net6.0".
         /// </summary>
         public static string GetStandard(string targetFramework)
         {
@@ -17,7 +18,12 @@ namespace Peldera.SourceResolver.Nuget.NugetTargetFramework
 
             var targetFrameworkArray = targetFramework.Split(',');
 
-            // Any string without exactly one comma throws rather than returning Unknown.
+            if (targetFrameworkArray.Length == 1)
+            {
+                return GetLegacyStandard(targetFramework);
+            }
+
+            // A string with more than one comma throws rather than returning Unknown.
             if (targetFrameworkArray.IsNullOrEmpty() || targetFrameworkArray.Length != 2)
             {
                 throw new Exception("Unable to collect Nuget target framework");
