@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Peldera.Infra;
 using Peldera.Logging.Abstractions;
-using Peldera.Logging.Abstractions.Extensions;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Apm.Extensions;
 using Peldera.SourceResolver.Infrastructure;

@@ -4,6 +4,7 @@ using System.Reflection;
 using Peldera.SourceResolver.Ivy.CommandExecutor;
 using Peldera.SourceResolver.Ivy.Proxy;
 using Peldera.SourceResolver.Ivy.Parser;
+using Module = Autofac.Module;
 
 namespace Peldera.SourceResolver.Ivy
 {

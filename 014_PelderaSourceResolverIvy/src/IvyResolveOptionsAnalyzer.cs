@@ -194,7 +194,7 @@ namespace Peldera.SourceResolver.Ivy
         /// </summary>
         private static string ResolveDirFromBuildFile(string buildFileParentDir, string dirAtt)
         {
-            var path = buildFileParentDir.Split(Path.DirectorySeparatorChar).ToList();
+            var path = buildFileParentDir.Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries).ToList();
             // Splits on the platform separator, so '/' in the attribute is not split on Windows.
             foreach(var att in dirAtt.Split(Path.DirectorySeparatorChar).ToList())
             {

@@ -1,4 +1,5 @@
 using Peldera.SourceResolver.Infrastructure;
+using ScanArgumentsConfiguration = Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.Diagnostics;
 using Peldera.SourceResolver.Infrastructure.Utils;
 using Peldera.SourceResolver.Maven.MavenApi;

@@ -44,7 +44,7 @@ public static class MavenResolution
     /// </summary>
     public static DependencyResolutionResult ConvertMavenResultsToDependencyResolutionResult(MavenDependencyServiceResolutionResult results, DependencyResolutionResult resolutionResult)
     {
-        var (dependencies, success) = results;
+        var (dependencies, isPartialResult) = results;
         if (resolutionResult is DependencyResolutionResultV2)
         {
             resolutionResult = results.DependencyResolutionService.EndDependencyResolution();
@@ -59,8 +59,8 @@ public static class MavenResolution
                 .Select(o => (ResolvedDependencyV1)o));
             resolutionResult = resolutionResultV1;
         }
-        // Any unsuccessful resolution is reported as a build error, whatever the cause.
-        resolutionResult.DependencyResolverStatus = success ? DependencyResolverStatus.Success : DependencyResolverStatus.BuildError;
+        // A partial resolution is reported as a build error, whatever the cause.
+        resolutionResult.DependencyResolverStatus = isPartialResult ? DependencyResolverStatus.BuildError : DependencyResolverStatus.Success;
         return resolutionResult;
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Peldera.Infra;
 using Peldera.SourceResolver.Infrastructure;
+using ScanArgumentsConfiguration = Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
 using Peldera.SourceResolver.Infrastructure.Utils;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;

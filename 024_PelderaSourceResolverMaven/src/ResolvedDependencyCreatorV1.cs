@@ -1,3 +1,4 @@
+using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 
 namespace Peldera.SourceResolver.Maven

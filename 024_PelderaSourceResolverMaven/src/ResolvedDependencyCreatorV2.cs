@@ -1,4 +1,5 @@
 using System;
+using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 
 namespace Peldera.SourceResolver.Maven

@@ -1,6 +1,5 @@
 using Peldera.Logging.Abstractions;
 using Peldera.Logging.Abstractions.Interfaces;
-using Peldera.SourceResolver.Infrastructure.Exceptions;
 using Peldera.SourceResolver.Infrastructure.FileSystem;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
@@ -11,6 +10,14 @@ using System.Xml.Serialization;
 
 namespace Peldera.SourceResolver.Ivy.Parser
 {
+    /// <summary>
+    /// Reads the XML reports that ivy:report wrote into a folder into the dependency tree.
+    /// </summary>
+    public interface IIvyReportFileParser
+    {
+        void ResolveReportFileNewTree(IDependencyResolutionService dependencyResolutionService, string reportFilesDir);
+    }
+
     /// <summary>
     /// XmlSerializer mapping for the ivy-report XML that Ivy writes; element and attribute names
     /// must match the report exactly.
@@ -39,6 +46,12 @@ namespace Peldera.SourceResolver.Ivy.Parser
         
         [XmlAttribute("revision")]
         public string Revision { get; set; }
+
+        /// <summary>
+        /// The configuration this report file was written for.
+        /// </summary>
+        [XmlAttribute("conf")]
+        public string Conf { get; set; }
     }
 
     public sealed class DependenciesIvyReport
@@ -63,5 +76,44 @@ namespace Peldera.SourceResolver.Ivy.Parser
         /// </summary>
         [XmlElement("revision")]
         public RevisionIvyReport[] Revisions { get; set; }
+    }
+
+    /// <summary>
+    /// One revision of a module; an evicted revision names the revisions that evicted it.
+    /// </summary>
+    public sealed class RevisionIvyReport
+    {
+        [XmlAttribute("name")]
+        public string Name { get; set; }
+
+        [XmlAttribute("evicted")]
+        public string Evicted { get; set; }
+
+        [XmlElement("evicted-by")]
+        public EvictedByIvyReport[] EvictedBy { get; set; }
+
+        [XmlElement("caller")]
+        public CallerIvyReport[] Callers { get; set; }
+    }
+
+    public sealed class EvictedByIvyReport
+    {
+        [XmlAttribute("rev")]
+        public string Revision { get; set; }
+    }
+
+    /// <summary>
+    /// A module that asked for the revision; callerrev is the caller's own resolved revision.
+    /// </summary>
+    public sealed class CallerIvyReport
+    {
+        [XmlAttribute("organisation")]
+        public string Organisation { get; set; }
+
+        [XmlAttribute("name")]
+        public string Name { get; set; }
+
+        [XmlAttribute("callerrev")]
+        public string CallerRevision { get; set; }
     }
 }
