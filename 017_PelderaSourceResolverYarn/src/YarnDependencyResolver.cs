@@ -252,13 +252,13 @@ namespace Peldera.SourceResolver.Yarn
         }
 
         /// <summary>
-        /// Applied to the manifest's own package.json only (recursive: false). The lock file is
-        /// then parsed in the same way as on the normal path.
+        /// Applied to the manifest's package.json and its workspaces, dev dependencies included. The
+        /// lock file is then parsed in the same way as on the normal path.
         /// </summary>
         private async Task<IEnumerable<ResolvedDependencyV1>> UseFallbackSystem(string workingDirectory)
         {
             Logger.Info($"{nameof(YarnDependencyResolver)} could not resolve {workingDirectory} in standard way, working with fallback logic");
-            await _yarnFallbackService.ApplyFallbackSystem(Path.Combine(workingDirectory, "package.json"), recursive: false);
+            await _yarnFallbackService.ApplyFallbackSystem(Path.Combine(workingDirectory, "package.json"), ignoreDevDependencies: false);
             return _yarnDependenciesProvider.ParseYarnLockFile(workingDirectory).ToList();
         }
 

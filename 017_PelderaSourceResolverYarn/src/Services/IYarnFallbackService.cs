@@ -4,6 +4,10 @@ namespace Peldera.SourceResolver.Yarn.Services
 {
     public interface IYarnFallbackService
     {
-        Task ApplyFallbackSystem(string packageJsonFilePath, bool ignoreDevDependencies = false);
+        /// <summary>
+        /// ignoreDevDependencies defaults to false, so dev dependencies are included unless the
+        /// caller asks otherwise.
+        /// </summary>
+        public Task ApplyFallbackSystem(string packageJsonFilePath, bool ignoreDevDependencies = false);
     }
 }

@@ -6,6 +6,10 @@ namespace Peldera.SourceResolver.Yarn.Services
 {
     public interface IYarnService : IDependencyService
     {
+        /// <summary>
+        /// ignoreDevDependencies defaults to false, so dev dependencies are built unless they are
+        /// excluded.
+        /// </summary>
         Task RunBuildCommand(string dirPath, bool ignoreDevDependencies = false);
     }
 }
