@@ -150,9 +150,10 @@ namespace Peldera.SourceResolver.Carthage
 
                 _carthageHierarchyBuilder.HierarchyBuilder(_dependencyResolutionService, projectFilesContent);
 
-                // Success is set after building, so it overwrites any Incomplete status the
-                // builder recorded for individual packages.
-                _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Success);
+                // Success is set after building unless the builder recorded Incomplete for a
+                // package it could not follow.
+                if (_dependencyResolutionService.GetDependencyResolverStatus() != DependencyResolverStatus.Incomplete)
+                    _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Success);
             }
             catch (Exception ex)
             {

@@ -2,7 +2,6 @@ using Autofac;
 using Peldera.SourceResolver.GitHubClientBalancer.Autofac;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 
-using System.Reflection;
 using Peldera.SourceResolver.Carthage.Services;
 
 namespace Peldera.SourceResolver.Carthage

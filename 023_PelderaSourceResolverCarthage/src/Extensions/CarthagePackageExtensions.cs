@@ -31,9 +31,9 @@ namespace Peldera.SourceResolver.Carthage.Extensions
                 yield return reader.ReadLine();
         }
 
-        public static CarthageManifestFile ToCarthagePackageManifestFile(this string content, PackageOrigin packageOrigin, ManifestOrigin manifestOrigin, string path)
+        public static CarthageManifestFile ToCarthagePackageManifestFile(this string content, PackageOrigin origin, ManifestOrigin manifestOrigin, string filename)
         {
-            return new CarthageManifestFile(packageOrigin, manifestOrigin, path, content.GetLines());
+            return new CarthageManifestFile(origin, manifestOrigin, filename, content.GetLines());
         }
 
         /// <summary>

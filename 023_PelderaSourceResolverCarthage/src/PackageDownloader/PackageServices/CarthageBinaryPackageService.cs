@@ -38,7 +38,7 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices
             try
             {
                 var versionDict =
-                    JsonSerializer.Deserialize<Dictionary<string, string>>(requestResponse.Content, null);
+                    JsonSerializer.Deserialize<Dictionary<string, string>>(requestResponse.Content);
                 var versionString = version.Trim('\"');
                 // With no pinned version, the highest parseable version in the list is used; the
                 // list is fetched a second time for this.

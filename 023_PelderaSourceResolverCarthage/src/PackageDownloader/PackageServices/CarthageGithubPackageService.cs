@@ -72,15 +72,17 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices
         private CarthageManifestFile ToGithubManifestFile(RepositoryContent repositoryContent, IAsyncEnumerable<string> contentLines) =>
             new(repositoryContent.Name.ToCarthagePackageOrigin(), ManifestOrigin.Github, repositoryContent.Path, contentLines);
 
-        private long GetGithubRepositoryId(string owner, string name)
+        private long GetGithubRepositoryId(string owner, string name) => GetGithubRepository(owner, name).Id;
+
+        private Repository GetGithubRepository(string owner, string name)
         {
             // The key is "owner/name", e.g. "foo/bar"; lookups are case sensitive, so "Foo/bar" is
             // fetched again.
             var key = owner + "/" + name;
 
-            if (_repositoryIds.TryGetValue(key, out long repositoryId))
+            if (_repositoryIds.TryGetValue(key, out Repository cachedRepository))
             {
-                return repositoryId;
+                return cachedRepository;
             }
 
             var client = _clientBalancer.GetClient();
@@ -89,7 +91,7 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices
             // requests.
             _clientBalancer.UpdateClient(client.Id, DateTime.Now);
             // Blocking on Result rethrows a failed request wrapped in an AggregateException.
-            var result = repository.Result.Id;
+            var result = repository.Result;
             _repositoryIds.Set(key, result);
             return result;
         }
@@ -107,7 +109,7 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices
 
             var (user, repoName) = GetRepositoryNameParts(package.Url);
 
-            return new Repository(GetGithubRepositoryId(user, repoName));
+            return GetGithubRepository(user, repoName);
         }
 
         /// <summary>
@@ -283,7 +285,7 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices
             }
 
             // Prefix match, so "v1.2" also matches "v1.20".
-            var tag = allTags.FirstOrDefault(tag => tag.Name.StartsWith(commitHash) || tag.Name.StartsWith(originalCommitHash));
+            var tag = allTags.FirstOrDefault(tag => tag.Name.StartsWith(commitHash) || tag.Name.StartsWith(originalCommitHash.Trim('"')));
 
             // With no match: latest release, else the first tag by name, else the default branch,
             // else "master".
