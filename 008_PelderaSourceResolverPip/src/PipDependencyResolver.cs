@@ -99,15 +99,15 @@ namespace Peldera.SourceResolver.Pip
                 // current working directory.
                 var packageManagerResult = await pipService.ResolveDependencies(requirementPath, scope);
 
-                var (packages, completeResult) = packageManagerResult;
+                var (packages, isPartialResult) = packageManagerResult;
 
                 TextTreeDependencyResolverV2<PipTextTreeRow>.ResolveTreeDependencies(packages, _dependencyResolutionService);
 
                 // A partial tree is still kept and reported; only the status tells callers it is
                 // incomplete.
-                _dependencyResolutionService.SetDependencyResolverStatus(completeResult
-                    ? DependencyResolverStatus.Finished
-                    : DependencyResolverStatus.PartiallyResolved);
+                _dependencyResolutionService.SetDependencyResolverStatus(isPartialResult
+                    ? DependencyResolverStatus.PartiallyResolved
+                    : DependencyResolverStatus.Finished);
 
                 // Direct dependencies are those whose name appears in the file itself, so packages
                 // pulled in by "-r" references count as direct only in their own file's result.

@@ -40,17 +40,17 @@ public sealed class PoetryDependencyResolver : IDependencyResolver
         _logger = logger;
     }
 
-    public Task<IEnumerable<DependencyResolutionResult>> ResolveDependencies(string baseDirectory, string relativeFilePath,
+    public Task<DependencyResolutionResult> ResolveDependencies(string baseDirectory, string relativeFilePath,
         ResolveOptions resolveOptions, IScanMetadataCollectionScope scope) =>
         _logger.CaptureSpanAsync($"File: {relativeFilePath}", () => BuildDependencyResolutionResults(scope, resolveOptions, baseDirectory, relativeFilePath),
             "PoetryDependencyResolver: old tree");
     
-    public Task<IEnumerable<DependencyResolutionResult>> ResolveDependenciesNewTree(IScanMetadataCollectionScope scope, 
+    public Task<DependencyResolutionResult> ResolveDependenciesNewTree(IScanMetadataCollectionScope scope, 
         ResolveOptions resolveOptions, string baseDirectory, string relativeFilePath) => 
         _logger.CaptureSpanAsync($"File: {relativeFilePath}", () => BuildDependencyResolutionResults(scope, resolveOptions, baseDirectory, relativeFilePath),
             "PoetryDependencyResolver: new tree");
 
-    private async Task<IEnumerable<DependencyResolutionResult>> BuildDependencyResolutionResults(
+    private async Task<DependencyResolutionResult> BuildDependencyResolutionResults(
         IScanMetadataCollectionScope scope,
         ResolveOptions resolveOptions, 
         string baseDirectory, string relativeFilePath)
@@ -70,8 +70,8 @@ public sealed class PoetryDependencyResolver : IDependencyResolver
             // A wrong-type request returns an empty result without touching the resolution
             // service, so no status or file is recorded for it.
             return _scanArguments.ShouldUseNewTreeStructure
-                ? new DependencyResolutionResultV2(null, null).ToArray()
-                : new DependencyResolutionResultV1(null).ToArray();
+                ? new DependencyResolutionResultV2(null, null)
+                : new DependencyResolutionResultV1(null);
         }
 
         // Set when the analyzer matched the lock file itself; the manifest beside it does the real
@@ -79,7 +79,7 @@ public sealed class PoetryDependencyResolver : IDependencyResolver
         if (poetryResolveOptions.FileShouldNotBeResolved)
         {
             return GetDependencyResolutionResult(DependencyResolverStatus.SkippedDueToNotPrimaryFile,
-                relativeFilePath).ToArray();
+                relativeFilePath);
         }
 
         try
@@ -91,18 +91,18 @@ public sealed class PoetryDependencyResolver : IDependencyResolver
         {
             _logger.Error(ex.Message, ex);
             return GetDependencyResolutionResult(DependencyResolverStatus.MissingDependencies,
-                relativeFilePath, ex.Message).ToArray();
+                relativeFilePath, ex.Message);
         }
         catch (Exception ex)
         {
             _logger.Error(ex.Message, ex);
             return GetDependencyResolutionResult(DependencyResolverStatus.ErrorResolved,
-                relativeFilePath, ex.Message).ToArray();
+                relativeFilePath, ex.Message);
         }
 
         // Reached only when the service returned without throwing; the tree has already been
         // written into the resolution service.
-        return GetDependencyResolutionResult(DependencyResolverStatus.FullResolved, relativeFilePath).ToArray();
+        return GetDependencyResolutionResult(DependencyResolverStatus.FullResolved, relativeFilePath);
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using CleanArchitecture.Attributes;
 using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
 

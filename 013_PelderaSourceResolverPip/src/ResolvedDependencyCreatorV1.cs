@@ -4,8 +4,8 @@ using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 namespace Peldera.SourceResolver.Pip
 {
     /// <summary>
-    /// Builds a V1 pip dependency with the non-direct flags fixed: not dev, root or
-    /// transitive-locked, with no subtree, extra data or issues.
+    /// Builds a V1 pip dependency with the non-direct flags fixed: not dev, plugin or test, with
+    /// no children or extra data.
     /// </summary>
     public static class ResolvedDependencyCreatorV1
     {
@@ -17,12 +17,11 @@ namespace Peldera.SourceResolver.Pip
                 name: name,
                 version: version,
                 isDirect: isDirect,
-                isDev: false,
-                type: ResolvingModuleType.Pip,
-                isTransitiveLocked: false,
-                isRoot: false,
+                isDevelopment: false,
+                resolvingModuleType: ResolvingModuleType.Pip,
+                isPluginDependency: false,
+                isTestDependency: false,
                 additionalData: null,
-                subTree: null,
-                issuesDescriptions: null);
+                children: null);
     }
 }

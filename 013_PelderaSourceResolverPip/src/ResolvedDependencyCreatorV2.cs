@@ -5,8 +5,8 @@ using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 namespace Peldera.SourceResolver.Pip
 {
     /// <summary>
-    /// Builds a V2 pip dependency under the given node id, with dev, root and transitive-locked
-    /// flags false and no children, extra data or issues.
+    /// Builds a V2 pip dependency under the given node id, with dev, plugin and test flags false
+    /// and no children or extra data.
     /// </summary>
     public static class ResolvedDependencyCreatorV2
     {
@@ -20,12 +20,11 @@ namespace Peldera.SourceResolver.Pip
                 name: name,
                 version: version,
                 isDirect: isDirect,
-                isDev: false,
-                type: ResolvingModuleType.Pip,
-                isTransitiveLocked: false,
-                isRoot: false,
+                isDevelopment: false,
+                resolvingModuleType: ResolvingModuleType.Pip,
+                isPluginDependency: false,
+                isTestDependency: false,
                 additionalData: null,
-                children: null,
-                issuesDescriptions: null);
+                children: null);
     }
 }

@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using Peldera.SourceResolver.Infrastructure.Utils;
+using OperatingSystem = Peldera.SourceResolver.Infrastructure.Utils.OperatingSystem;
 
 namespace Peldera.SourceResolver.Pip.Services
 {

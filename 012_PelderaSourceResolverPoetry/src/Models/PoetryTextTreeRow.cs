@@ -17,6 +17,11 @@ public sealed class PoetryTextTreeRow : ITextTreeRow
     public string Version { get; set; }
     public bool Development { get; set; }
     
+    public ResolvedDependencyV1 ToResolvedDependency(bool isDirect)
+    {
+        return new ResolvedDependencyV1(Name, Version, isDirect, Development, ResolvingModuleType.PoetryDependencyResolver);
+    }
+
     public ResolvedDependencyV2 ToResolvedDependencyV2(bool isDirect)
     {
         return new ResolvedDependencyV2(Guid.NewGuid(), Name, Version, isDirect, Development, ResolvingModuleType.PoetryDependencyResolver);

@@ -1,4 +1,5 @@
 using Peldera.SourceResolver.Infrastructure.Utils;
+using OperatingSystem = Peldera.SourceResolver.Infrastructure.Utils.OperatingSystem;
 
 namespace Peldera.SourceResolver.Pip.Services
 {
