@@ -74,10 +74,11 @@ namespace Peldera.SourceResolver.Gradle
             {
                 var workingDirectory = Path.GetDirectoryName(fullFilePath);
                 var result = await TryResolveDependencies(relativeFilePath, useGradleWrapper, workingDirectory, ignoreFailedPackages, modules);
-                var resolutionFailed = result.DependencyResolverStatus == DependencyResolverStatus.ErrorWhileResolving;
+                var resolutionFailed = result.DependencyResolverStatus is DependencyResolverStatus.ErrorWhileResolving or DependencyResolverStatus.FailedToResolve;
                 // The fallback runs only when partial results are allowed and the first attempt
-                // ended in ErrorWhileResolving. A missing build tool returns
-                // ToDependencyResolverThirdPartyServiceFailed and so never triggers a retry.
+                // failed: ErrorWhileResolving, or FailedToResolve from a failed Gradle run. A
+                // missing build tool returns ToDependencyResolverThirdPartyServiceFailed and so
+                // never triggers a retry.
                 if (_scanArguments.ShouldResolvePartialResults && resolutionFailed)
                 {
                     _logger.Info("GradleDependencyResolver could not resolve in standard way, working with fallback logic");
@@ -155,19 +156,20 @@ namespace Peldera.SourceResolver.Gradle
 
             try
             {
-                var (rootPackageTree, allSucceeded) = await _gradleService.ResolveDependencies(workingDirectory, ignoreFailedPackages, useGradleWrapper);
+                var (rootPackageTree, isPartialResult) = await _gradleService.ResolveDependencies(workingDirectory, ignoreFailedPackages, useGradleWrapper);
+                var allSucceeded = !isPartialResult;
                 var gradleTextTreeRows = rootPackageTree.ToList();
 
                 // Module rows are appended after the root rows in module order, so the tree
                 // resolver sees one combined row list.
                 foreach (var module in modules)
                 {
-                    var (moduleRows, moduleSucceeded) = await _gradleService.ResolveModuleDependencies(workingDirectory, module, ignoreFailedPackages, useGradleWrapper);
+                    var (moduleRows, moduleIsPartial) = await _gradleService.ResolveModuleDependencies(workingDirectory, module, ignoreFailedPackages, useGradleWrapper);
                     if (moduleRows.IsNullOrEmpty())
                         _logger.Info($"Resolved 0 dependencies for module {module}");
                     gradleTextTreeRows.AddRange(moduleRows);
                     // The status stays successful if the root or any single module succeeded.
-                    allSucceeded |= moduleSucceeded;
+                    allSucceeded |= !moduleIsPartial;
                 }
 
                 // The tree resolver runs only when at least one row was produced. With no rows,
@@ -218,11 +220,11 @@ namespace Peldera.SourceResolver.Gradle
 
             try
             {
-                var (rootPackageTree, allSucceeded) = await GenerateDependencyTree(workingDirectory, ignoreFailedPackages, useGradleWrapper, modules, originalContentOfFiles);
+                var (rootPackageTree, isPartialResult) = await GenerateDependencyTree(workingDirectory, ignoreFailedPackages, useGradleWrapper, modules, originalContentOfFiles);
 
                 TextTreeDependencyResolverV2<IGradleTextTreeRow>.ResolveTreeDependencies(rootPackageTree, _dependencyResolutionService);
 
-                var resolutionStatus = allSucceeded ? DependencyResolverStatus.ResolvedSucceeded : DependencyResolverStatus.ResolvedWithWarnings;
+                var resolutionStatus = isPartialResult ? DependencyResolverStatus.ResolvedWithWarnings : DependencyResolverStatus.ResolvedSucceeded;
 
                 _dependencyResolutionService.SetDependencyResolverStatus(resolutionStatus);
             }
@@ -245,20 +247,31 @@ namespace Peldera.SourceResolver.Gradle
         private async Task<DependencyServiceResolutionResult<IGradleTextTreeRow>> GenerateDependencyTree(string workingDirectory, bool ignoreFailedPackages, bool useGradleWrapper, IEnumerable<string> modules, Dictionary<string, string> originalContentOfFiles, bool isFallback = false)
         {
             // Collects root and module rows without touching the result object, so the caller
-            // decides how the rows are turned into a tree.
-            var (rootPackageTree, allSucceeded) = await _gradleService.ResolveDependencies(workingDirectory, ignoreFailedPackages, useGradleWrapper);
-            var gradleTextTreeRows = rootPackageTree.ToList();
-
-            foreach (var module in modules)
+            // decides how the rows are turned into a tree. A failed first run, with partial
+            // results allowed, is retried once on the fallback project, as ResolveDependencies does.
+            try
             {
-                var (moduleRows, moduleSucceeded) = await _gradleService.ResolveModuleDependencies(workingDirectory, module, ignoreFailedPackages, useGradleWrapper);
-                if (moduleRows.IsNullOrEmpty())
-                    _logger.Info($"Resolved 0 dependencies for module {module}");
-                gradleTextTreeRows.AddRange(moduleRows);
-                allSucceeded |= moduleSucceeded;
-            }
+                var (rootPackageTree, isPartialResult) = await _gradleService.ResolveDependencies(workingDirectory, ignoreFailedPackages, useGradleWrapper);
+                var allSucceeded = !isPartialResult;
+                var gradleTextTreeRows = rootPackageTree.ToList();
 
-            return (gradleTextTreeRows, allSucceeded);
+                foreach (var module in modules)
+                {
+                    var (moduleRows, moduleIsPartial) = await _gradleService.ResolveModuleDependencies(workingDirectory, module, ignoreFailedPackages, useGradleWrapper);
+                    if (moduleRows.IsNullOrEmpty())
+                        _logger.Info($"Resolved 0 dependencies for module {module}");
+                    gradleTextTreeRows.AddRange(moduleRows);
+                    allSucceeded |= !moduleIsPartial;
+                }
+
+                return new DependencyServiceResolutionResult<IGradleTextTreeRow> { Dependencies = gradleTextTreeRows, IsPartialResult = !allSucceeded };
+            }
+            catch (Exception e) when (!isFallback && _scanArguments.ShouldResolvePartialResults
+                && (e is not PackageManagerException || e is PackageManagerException { Status: DependencyResolverStatus.FailedToResolve }))
+            {
+                _logger.Info("GradleDependencyResolver could not resolve in standard way, working with fallback logic");
+                return await TryToFallback(workingDirectory, ignoreFailedPackages, useGradleWrapper, modules, originalContentOfFiles);
+            }
         }
 
         private async Task<DependencyServiceResolutionResult<IGradleTextTreeRow>> TryToFallback(string workingDirectory, bool ignoreFailedPackages, bool useGradleWrapper, IEnumerable<string> modules, Dictionary<string, string> originalContentOfFiles)

@@ -97,16 +97,15 @@ public sealed class SbtDependencyResolver : IDependencyResolver
             Logger.Info(
                 "SbtDependencyResolver could not resolve in standard way, working with fallback logic"
             );
-            // The exception message carries the sbt output the fallback parses for failed modules.
-            return await TryToFallback(fullFilePath, ex.Message);
+            // The exception's output carries the sbt log the fallback parses for failed modules.
+            return await TryToFallback(fullFilePath, ex.Output);
         }
     }
 
     /// <summary>
-    /// Not async: the finally runs as soon as the task is returned, so stubs may be removed before
-    /// a still-running resolution finishes with them.
+    /// The stubs are removed once the retried resolution has finished with them.
     /// </summary>
-    private Task<IEnumerable<DependencyServiceResolutionResult<SbtTextTreeRow>>> TryToFallback(
+    private async Task<IEnumerable<DependencyServiceResolutionResult<SbtTextTreeRow>>> TryToFallback(
         string fullFilePath,
         string output
     )
@@ -116,7 +115,7 @@ public sealed class SbtDependencyResolver : IDependencyResolver
         try
         {
             // An exception from this retry propagates, and the stubs are still removed.
-            return _sbtService.ResolveDependencies(fullFilePath);
+            return await _sbtService.ResolveDependencies(fullFilePath);
         }
         finally
         {

@@ -20,7 +20,11 @@ namespace Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder
 
         public bool IsDirect { get; private set; }
 
-        public List<Guid> Children { get; } = new List<Guid>();
+        /// <summary>
+        /// A set: a text tree reports the same parent and child once per place it appears, and the
+        /// paths are built with each child once.
+        /// </summary>
+        public HashSet<Guid> Children { get; } = new HashSet<Guid>();
 
         public void SetAsDirect() => IsDirect = true;
     }
