@@ -1,5 +1,4 @@
 using Autofac;
-using System.Reflection;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 

@@ -14,9 +14,9 @@ namespace Peldera.SourceResolver.Bower
                 version: version,
                 isDirect: isDirect,
                 isDevelopment: false,
-                resolvingType: ResolvingModuleType.JavaScript,
-                isManuallyInstalled: false,
-                archived: false,
+                resolvingModuleType: ResolvingModuleType.JavaScript,
+                isPluginDependency: false,
+                isTestDependency: false,
                 additionalData: null);
         }
     }

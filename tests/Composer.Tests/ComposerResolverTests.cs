@@ -1,0 +1,247 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using Autofac;
+using MediatR;
+using Newtonsoft.Json.Linq;
+using Peldera.SourceResolver.CommandExecution;
+using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
+using Peldera.SourceResolver.Composer;
+using Peldera.SourceResolver.Infrastructure.OperatingSystem;
+using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
+using Peldera.SourceResolver.Infrastructure.ScanMetadata;
+using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
+using Peldera.SourceResolver.PackageManagersDomain;
+using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
+using Peldera.SourceResolver.PackageManagersDomain.Models;
+using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
+using SourceResolverFoundation.Tests;
+using Xunit;
+
+namespace Composer.Tests;
+
+/// <summary>
+/// Samples/Composer: app/composer.json requires acme/alpha (which requires acme/beta and php) and
+/// acme/delta (which requires acme/beta), and acme/gamma for development, from a path repository of
+/// the folders under packages/; its composer.lock was written by composer. The primary runs use
+/// Debian's composer; the fallback runs use /bin/cx-composer-cli, which .ci/run installs from
+/// stubs/cx-composer-cli.
+/// </summary>
+public sealed class ComposerResolverTests : IDisposable
+{
+    private const string Manifest = "app/composer.json";
+    private const string FallbackTool = "/bin/cx-composer-cli";
+    private static readonly string Samples = Path.Combine(FindRepositoryRoot(), "tests", "Composer.Tests", "Samples", "Composer");
+
+    private readonly string _project = Path.Combine(Path.GetTempPath(), "composer-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly IContainer _container = FoundationContainer.Build();
+    private readonly ILifetimeScope _scope;
+
+    public ComposerResolverTests()
+    {
+        _scope = _container.BeginLifetimeScope(builder => builder.RegisterModule<ComposerRegistrarModule>());
+        foreach (var file in Directory.EnumerateFiles(Samples, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(_project, Path.GetRelativePath(Samples, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+
+        StartScan(new ScanArguments());
+    }
+
+    public void Dispose()
+    {
+        _scope.Dispose();
+        _container.Dispose();
+        Directory.Delete(_project, true);
+    }
+
+    [Fact]
+    public async Task ResolvesDirectAndTransitivePackagesWithTheirDevFlags()
+    {
+        var result = await Resolve();
+
+        Assert.Equal(DependencyResolverStatus.Success, result.DependencyResolverStatus);
+        Assert.Equal(ResolvingModuleType.PackageManager, result.ResolvingModuleType);
+        Assert.Equal(Manifest, result.PackageManagerFile);
+        // acme/beta stands once under each of its parents.
+        Assert.Equal(2, result.Dependencies.Count(d => d.Id.Name == "acme/beta"));
+        var byName = result.Dependencies.GroupBy(d => d.Id.Name).ToDictionary(g => g.Key, g => g.First());
+        Assert.Equal(new[] { "acme/alpha", "acme/beta", "acme/delta", "acme/gamma" }, byName.Keys.OrderBy(n => n));
+        Assert.Equal(new[] { "1.2.0", "2.0.1", "0.4.0", "0.3.0" },
+            new[] { "acme/alpha", "acme/beta", "acme/delta", "acme/gamma" }.Select(n => byName[n].Id.Version));
+        Assert.Equal(new[] { "acme/alpha", "acme/delta", "acme/gamma" }, result.Dependencies.Where(d => d.IsDirect).Select(d => d.Id.Name).OrderBy(n => n));
+        Assert.Equal(new[] { "acme/gamma" }, result.Dependencies.Where(d => d.IsDevelopment).Select(d => d.Id.Name));
+        Assert.Equal(new[] { "acme/beta" }, byName["acme/alpha"].Children.Select(c => c.Name));
+        Assert.Equal(new[] { "acme/beta" }, byName["acme/delta"].Children.Select(c => c.Name));
+        Assert.Empty(byName["acme/gamma"].Children);
+    }
+
+    [Fact]
+    public async Task TheNewTreeHoldsTheSamePaths()
+    {
+        var result = (DependencyResolutionResultV2)await ResolveNewTree();
+
+        Assert.Equal(DependencyResolverStatus.Success, result.DependencyResolverStatus);
+        string Name(Guid id) => result.Dependencies.First(d => d.Id.NodeId == id).Id.Name;
+        Assert.Equal(new[] { "acme/alpha", "acme/delta", "acme/gamma" }, result.DependenciesPath.Keys.Select(Name).OrderBy(n => n));
+        var paths = result.DependenciesPath.ToDictionary(p => Name(p.Key), p => p.Value);
+        Assert.Equal(new[] { "acme/beta" }, paths["acme/alpha"].Children.Keys.Select(Name));
+        Assert.Equal(new[] { "acme/beta" }, paths["acme/delta"].Children.Keys.Select(Name));
+        Assert.Empty(paths["acme/gamma"].Children);
+        Assert.Equal(new[] { "acme/gamma" }, result.Dependencies.Where(d => d.IsDevelopment).Select(d => d.Id.Name).Distinct());
+    }
+
+    [Fact]
+    public async Task AFailedInstallFallsBackToThePackagesThatCanBeInstalled()
+    {
+        Assert.True(File.Exists(FallbackTool), $".ci/run installs stubs/cx-composer-cli as {FallbackTool}");
+        Directory.Delete(Path.Combine(_project, "packages", "delta"), true);
+
+        var fallback = await Resolve();
+
+        Assert.Equal(DependencyResolverStatus.Success, fallback.DependencyResolverStatus);
+        Assert.Equal(new[] { "acme/alpha", "acme/beta", "acme/gamma" }, fallback.Dependencies.Select(d => d.Id.Name).OrderBy(n => n));
+        Assert.Equal(new[] { "acme/gamma" }, fallback.Dependencies.Where(d => d.IsDevelopment).Select(d => d.Id.Name));
+
+        StartScan(new ScanArguments { ShouldResolvePartialResults = false });
+        var failed = await Resolve();
+
+        Assert.Equal(DependencyResolverStatus.FailedToResolve, failed.DependencyResolverStatus);
+        Assert.StartsWith("Composer package manager failed - Failed to install Composer dependencies", failed.Message);
+        Assert.Empty(failed.Dependencies);
+    }
+
+    [Fact]
+    public async Task TheFallbackUpdatesALockThatComposerJsonHasOutgrown()
+    {
+        Assert.True(File.Exists(FallbackTool), $".ci/run installs stubs/cx-composer-cli as {FallbackTool}");
+        EditJson(Manifest, manifest => manifest["require"]!["acme/epsilon"] = "^5.0");
+
+        var result = await Resolve();
+
+        Assert.Equal(DependencyResolverStatus.Success, result.DependencyResolverStatus);
+        var epsilon = Assert.Single(result.Dependencies, d => d.Id.Name == "acme/epsilon");
+        Assert.Equal("5.0.0", epsilon.Id.Version);
+        Assert.True(epsilon.IsDirect);
+        Assert.False(epsilon.IsDevelopment);
+        Assert.Equal(5, result.Dependencies.Select(d => d.Id.Name).Distinct().Count());
+    }
+
+    [Fact]
+    public async Task AnInstallCutShortByTheScanTimeoutGivesPartialSuccessThroughTheFallback()
+    {
+        Assert.True(File.Exists(FallbackTool), $".ci/run installs stubs/cx-composer-cli as {FallbackTool}");
+        // A server that takes connections and never answers: composer (with php-curl) waits on it
+        // until the scan's timeout ends the command.
+        using var silentServer = new TcpListener(IPAddress.Loopback, 0);
+        silentServer.Start();
+        var port = ((IPEndPoint)silentServer.LocalEndpoint).Port;
+        EditJson("app/composer.lock", lockFile =>
+        {
+            var delta = lockFile["packages"]!.Single(p => (string)p["name"] == "acme/delta");
+            delta["dist"] = new JObject { ["type"] = "zip", ["url"] = $"http://127.0.0.1:{port}/delta.zip" };
+        });
+        EditJson(Manifest, manifest => manifest["config"] = new JObject { ["secure-http"] = false });
+        StartScan(new ScanArguments { ScanTimeoutInSeconds = 3 });
+
+        var result = (DependencyResolutionResultV2)await ResolveNewTree();
+
+        Assert.Equal(DependencyResolverStatus.PartialSuccess, result.DependencyResolverStatus);
+        Assert.Equal(new[] { "acme/alpha", "acme/beta", "acme/gamma" }, result.Dependencies.Select(d => d.Id.Name).Distinct().OrderBy(n => n));
+    }
+
+    [Fact]
+    public async Task TheLockFileAndAMissingComposerAreNotResolved()
+    {
+        var resolver = _scope.ResolveNamed<IDependencyResolver>(Options.DependencyResolver);
+
+        var lockFile = await resolver.ResolveDependencies(_project, "app/composer.lock", Options, new ScanMetadataCollectionScope());
+        StartScan(new ScanArguments(), "/nonexistent");
+        var withoutComposer = await Resolve();
+        var withoutComposerNewTree = await ResolveNewTree();
+
+        Assert.Equal(DependencyResolverStatus.UnsupportedFileExtension, lockFile.DependencyResolverStatus);
+        Assert.Equal(DependencyResolverStatus.Failed, withoutComposer.DependencyResolverStatus);
+        Assert.Equal(DependencyResolverStatus.Failed, withoutComposerNewTree.DependencyResolverStatus);
+        Assert.Empty(withoutComposer.Dependencies);
+    }
+
+    [Fact]
+    public async Task ExecutionEnvironmentInfoRunsComposerVersionInTheEnvironment()
+    {
+        var recorder = new RecordingCommandExecutor(_scope.Resolve<ICommandExecutor>());
+        await using var scope = _scope.BeginLifetimeScope(builder => builder.RegisterInstance(recorder).As<ICommandExecutor>());
+
+        await scope.Resolve<IRequestHandler<ComposerExecutionEnvironmentInfoRequest>>()
+            .Handle(new ComposerExecutionEnvironmentInfoRequest(ExecutionEnvironment.Composer), CancellationToken.None);
+
+        var (request, result) = Assert.Single(recorder.Runs);
+        Assert.Equal("composer --version", request.Command);
+        Assert.Same(ExecutionEnvironment.Composer, request.ExecutionEnvironment);
+        Assert.Equal(0, result.ExitCode);
+        Assert.Contains("Composer version", result.Output);
+    }
+
+    /// <summary>
+    /// The options that the resolution configuration names, as the scan gives a manifest that no
+    /// analyzer configures.
+    /// </summary>
+    private ResolveOptions Options
+    {
+        get
+        {
+            var configuration = _scope.Resolve<IEnumerable<IResolutionConfiguration>>().OfType<ComposerResolutionConfiguration>().Single();
+            Assert.True(configuration.SupportedFilePatterns.IsMatchingAnyPattern(Manifest));
+            return new ResolveOptions(configuration.DependencyType, configuration.DependencyResolver);
+        }
+    }
+
+    private async Task<DependencyResolutionResultV1> Resolve() =>
+        (DependencyResolutionResultV1)await _scope.ResolveNamed<IDependencyResolver>(Options.DependencyResolver)
+            .ResolveDependencies(_project, Manifest, Options, new ScanMetadataCollectionScope());
+
+    private Task<DependencyResolutionResult> ResolveNewTree() =>
+        _scope.ResolveNamed<IDependencyResolver>(Options.DependencyResolver)
+            .ResolveDependenciesNewTree(new ScanMetadataCollectionScope(), Options, _project, Manifest);
+
+    private void StartScan(ScanArguments scanArguments, string path = null)
+    {
+        scanArguments.EnvironmentVariables = new Dictionary<string, string> { ["PATH"] = path ?? Environment.GetEnvironmentVariable("PATH") };
+        FoundationContainer.StartScan(_container, _project, scanArguments);
+        _container.Resolve<IUserContextProvider>().SetUserContext(
+            new DefaultUserContext(scanArguments, _container.Resolve<IOperatingSystemProvider>()));
+    }
+
+    private void EditJson(string relativePath, Action<JObject> edit)
+    {
+        var path = Path.Combine(_project, relativePath);
+        var json = JObject.Parse(File.ReadAllText(path));
+        edit(json);
+        File.WriteAllText(path, json.ToString());
+    }
+
+    private static string FindRepositoryRoot([CallerFilePath] string sourceFile = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile)!, "..", ".."));
+
+    private sealed class RecordingCommandExecutor : ICommandExecutor
+    {
+        private readonly ICommandExecutor _inner;
+
+        public RecordingCommandExecutor(ICommandExecutor inner) => _inner = inner;
+
+        public List<(CommandRequest Request, CommandResult Result)> Runs { get; } = new();
+
+        public async Task<CommandResult> ExecuteCommand(CommandRequest commandRequest)
+        {
+            var result = await _inner.ExecuteCommand(commandRequest);
+            Runs.Add((commandRequest, result));
+            return result;
+        }
+
+        public Task<bool> IsCommandSuccessfullyExecuted(CommandRequest commandRequest) => _inner.IsCommandSuccessfullyExecuted(commandRequest);
+
+        public Task<CommandResult> ExecuteCommandAndReadOutputFile(CommandRequest commandRequest) => _inner.ExecuteCommandAndReadOutputFile(commandRequest);
+    }
+}
