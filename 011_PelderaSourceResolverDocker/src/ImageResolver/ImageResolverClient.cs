@@ -7,6 +7,8 @@ using Peldera.SourceResolver.Infrastructure.HttpRequests;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.Infrastructure.Utils;
+using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
+using Peldera.SourceResolver.PackageManagersDomain.Models;
 using Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan;
 using Newtonsoft.Json;
 using Peldera.SourceResolver.Docker.ImageResolver.LogHandler;
@@ -16,9 +18,10 @@ namespace Peldera.SourceResolver.Docker.ImageResolver;
 
 /// <summary>
 /// Runs the external resolver over the given Dockerfiles, then over any images listed in the scan
-/// arguments, and returns the parsed result of the last step that completed.
+/// arguments, and returns the parsed result of the last step that completed. It is the scan's
+/// container resolver (see DockerRegistrarModule).
 /// </summary>
-public sealed class ImageResolverClient : IImageResolverClient
+public sealed class ImageResolverClient : IImageResolverClient, IContainerResolver
 {
     private readonly IExtendedLogger _logger;
     private readonly IImageResolverCommandExecuter _imageResolverCommandExecuter;
@@ -42,6 +45,17 @@ public sealed class ImageResolverClient : IImageResolverClient
         _scanArguments = scanArgumentsProvider.GetScanArguments();
         _logHandler = logHandler;
         _userContext = userContextProvider.GetUserContext();
+    }
+
+    /// <summary>
+    /// The Dockerfiles and settings files of the scan's Docker options, for the scan and tenant of
+    /// the scan arguments.
+    /// </summary>
+    public Task<ContainerResolutionResult> ResolveContainers(string baseDirectory, ResolveOptions resolveOptions)
+    {
+        var dockerResolveOptions = (DockerResolveOptions)resolveOptions;
+        return ResolveDockerFiles(baseDirectory, _scanArguments.ScanId.ToString(), _scanArguments.TenantId,
+            dockerResolveOptions.ContainerFiles, dockerResolveOptions.SettingsFiles);
     }
 
     public async Task<ContainerResolutionResult> ResolveDockerFiles(string baseDirectory, string scanId,

@@ -91,10 +91,8 @@ public sealed class ImageResolverCommandGenerator : IImageResolverCommandGenerat
             // adds nothing.
             if (relativeSettingsFilePaths.Any())
             {
-                // The space-joined list is sanitized again as a whole, on top of each path being
-                // sanitized separately.
-                var sanitizedSettingsFile = PathUtil.SanitizeFilePath(_operatingSystemProvider,
-                    string.Join(" ", relativeSettingsFilePaths));
+                // Joined with spaces like the Dockerfile paths: each path is one quoted argument.
+                var sanitizedSettingsFile = string.Join(" ", relativeSettingsFilePaths);
                 baseCmd.Append($" --settings-file-paths={sanitizedSettingsFile}");
             }
         }
