@@ -6,6 +6,7 @@ using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
 using Peldera.SourceResolver.Infrastructure.FileSystem;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
 using Peldera.SourceResolver.Infrastructure.ProjectContextConfiguration;
+using Peldera.SourceResolver.Infrastructure.S3Storage;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using FileSystem = Peldera.SourceResolver.Infrastructure.FileSystem.FileSystem;
@@ -35,6 +36,8 @@ namespace Peldera.SourceResolver.Infrastructure
             builder.RegisterType<ExecutionTimeCollector>().As<IExecutionTimeCollector>().InstancePerDependency();
             builder.RegisterType<ResultsDataCollector>().As<IResultsDataCollector>().InstancePerDependency();
             builder.RegisterType<CustomConverter>().As<ICustomConverter>().InstancePerDependency();
+            // Used by the decorators that keep command output and tool logs in S3 when a bucket is set.
+            builder.RegisterType<S3StorageService>().As<IS3StorageService>().SingleInstance();
         }
     }
 }

@@ -18,6 +18,8 @@ namespace Peldera.SourceResolver.PackageManagersDomain
                 .As<Services.IConfigurationFileProvider>()
                 .InstancePerDependency();
             builder.RegisterType<Services.JsonFileParser>().As<Services.IJsonFileParser>().SingleInstance();
+            builder.RegisterType<StoreManifestFiles.StoreManifestFiles>().As<StoreManifestFiles.IStoreManifestFiles>()
+                .InstancePerDependency();
         }
     }
 }

@@ -9,4 +9,10 @@ public interface IStorageConfig
 {
     [ConfigurationOptions(DefaultValue = false, AllowDefault = true)]
     public bool EnableCommandOutputStorage { get; set; }
+
+    /// <summary>
+    /// How long a pre-signed URL of stored results stays valid.
+    /// </summary>
+    [ConfigurationOptions(DefaultValue = 60, AllowDefault = true)]
+    public int UrlValidityPeriodInMinutes { get; set; }
 }

@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO.Abstractions;
 using System.Threading.Tasks;
 using Peldera.SourceResolver.Infrastructure;
-using Peldera.SourceResolver.Infrastructure.Extensions;
 using Peldera.SourceResolver.Infrastructure.FeatureFlags;
 using Peldera.SourceResolver.Infrastructure.ProjectContextConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;

@@ -14,7 +14,7 @@ using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
 using Peldera.SourceResolver.SandboxManagement;
-using Peldera.SourceResolver.SandboxManagement.Exceptions;
+using Peldera.SourceResolver.SandboxManagement.Kubernetes.Exceptions;
 using Peldera.SourceResolver.ScaResolverResults;
 using Peldera.SourceResolver.ScanResults;
 using MediatR;

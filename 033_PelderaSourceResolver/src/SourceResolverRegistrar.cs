@@ -39,15 +39,13 @@ public sealed class SourceResolverRegistrar : Module
         // be cancelled through it.
         builder.Register(context => CancellationToken.None).As<CancellationToken>();
 
-        // The sandbox types are excluded here so that only the Kubernetes or the Docker pair is
-        // registered, by RegisterSandboxTemplate. CloudScanExecutor is excluded so it can be added
+        // The sandbox types are excluded here so that only the Kubernetes or the Docker template
+        // manager is registered, by RegisterSandboxTemplate. CloudScanExecutor is excluded so it can be added
         // only as a fallback.
-        builder.RegisterAssemblyTypes(typeof(IAssemblyAnchor).Assembly)
+        builder.RegisterAssemblyTypes(typeof(AssemblyAnchor).Assembly)
             .Except<CloudScanExecutor>()
-            .Except<SandboxManagement.Kubernetes.TemplateManager>()
-            .Except<SandboxManagement.Kubernetes.SandboxWaiter>()
-            .Except<SandboxManagement.Docker.TemplateManager>()
-            .Except<SandboxManagement.Docker.SandboxWaiter>()
+            .Except<SandboxManagement.Kubernetes.SecureTemplateManager>()
+            .Except<SandboxManagement.Docker.SecureTemplateManager>()
             .AsImplementedInterfaces()
             .InstancePerDependency();
 
@@ -91,6 +89,7 @@ public sealed class SourceResolverRegistrar : Module
         builder.RegisterModule<RubyGemsRegistrarModule>();
         builder.RegisterModule<PoetryRegistrarModule>();
         builder.RegisterModule<UnityRegistrarModule>();
+        builder.RegisterModule<Docker.DockerRegistrarModule>();
 
         builder.RegisterType<PackageManagersDomain.ConfigurationManager.Services.RegistriesConfiguration>()
             .As<PackageManagersDomain.IRegistriesConfiguration>();
@@ -110,8 +109,7 @@ public sealed class SourceResolverRegistrar : Module
     /// </summary>
     private static void RegisterCommandOutput(ContainerBuilder builder)
     {
-        var storageConfig =
-            ConfigurationProvider.LoadFromEnvironmentVariables<IStorageConfig>();
+        var storageConfig = builder.RegisterConfiguration<IStorageConfig>();
 
         if (!storageConfig.EnableCommandOutputStorage)
         {
@@ -146,11 +144,7 @@ public sealed class SourceResolverRegistrar : Module
         if (containerConfig.IsKubernetes)
         {
             builder
-                .RegisterType<SandboxManagement.Kubernetes.TemplateManager>()
-                .AsImplementedInterfaces()
-                .InstancePerDependency();
-            builder
-                .RegisterType<SandboxManagement.Kubernetes.SandboxWaiter>()
+                .RegisterType<SandboxManagement.Kubernetes.SecureTemplateManager>()
                 .AsImplementedInterfaces()
                 .InstancePerDependency();
             builder.RegisterConfiguration<SandboxManagement.Kubernetes.IEnvironmentConfiguration>();
@@ -160,11 +154,7 @@ public sealed class SourceResolverRegistrar : Module
         }
 
         builder
-            .RegisterType<SandboxManagement.Docker.TemplateManager>()
-            .AsImplementedInterfaces()
-            .InstancePerDependency();
-        builder
-            .RegisterType<SandboxManagement.Docker.SandboxWaiter>()
+            .RegisterType<SandboxManagement.Docker.SecureTemplateManager>()
             .AsImplementedInterfaces()
             .InstancePerDependency();
     }

@@ -28,7 +28,7 @@ namespace Peldera.SourceResolver.Infrastructure.ScanMetadata
             IsFingerprint = isFingerprint;
         }
 
-        public string RelativePath { get; }
+        public string RelativePath { get; set; }
 
         public long Size { get; }
 

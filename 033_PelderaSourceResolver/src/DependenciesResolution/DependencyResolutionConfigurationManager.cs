@@ -62,7 +62,7 @@ public sealed class DependencyResolutionConfigurationManager : IDependencyResolu
             try
             {
                 var resolveOptions =
-                    await resolverConfigAnalyzer.GenerateResolveOptions(relativeFilePaths, baseDirectory);
+                    await resolverConfigAnalyzer.GenerateResolveOptions(relativeFilePaths, baseDirectory, _scanArguments);
                 result = MergeDependencyResolutionConfiguration(result, resolveOptions);
             }
             catch (Exception e)

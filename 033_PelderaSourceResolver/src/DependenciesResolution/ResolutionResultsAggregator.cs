@@ -1,11 +1,11 @@
 using System.Collections.Immutable;
-using Peldera.SourceResolver.Infrastructure.Extensions;
 using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.Exceptions;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
+using Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
 using Peldera.Infra;
@@ -69,7 +69,10 @@ public sealed class ResolutionResultsAggregator : IResolutionResultsAggregator
                 DeltaScanReferenceScanId = deltaScanReferenceScanId
             },
             AnalyzedFiles = analyzedFiles.Where(f => f.IsFingerprint).ToImmutableList(),
-            DependencyResolutionResults = aggregatedDependenciesResults
+            DependencyResolutionResults = aggregatedDependenciesResults,
+            // The container part of the results: a later one replaces an earlier one.
+            ContainerResolutionResults = packageManagerResolutionResults.LastOrDefault(r => r.ContainerResolutionResult != null)
+                ?.ContainerResolutionResult ?? new ContainerResolutionResult(null, null)
         };
 
         // A sum of ints is never null, so taking Value below cannot throw.

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Peldera.Logging;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.CommandExecution;
+using Peldera.SourceResolver.CommandExecution.Abstractions;
 using Peldera.SourceResolver.CommandExecution.Local.Implementations;
 using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.FileSystem;
@@ -55,6 +56,25 @@ public sealed class PermissionsManager : IPermissionsManager
                 $"Failed to assign exclusive permissions on folder '{path}' to user '{userContext.Username}': ${chOwnResult.Error}");
         }
         _logger.Debug("Applying exclusive user permissions:"+Environment.NewLine+chOwnResult.Output);
+    }
+
+    /// <summary>
+    /// Lets the file be run (chmod +x); on Windows it returns without changing anything.
+    /// </summary>
+    public async Task MakeFileExecutable(string path, IUserContext userContext)
+    {
+        if (_operatingSystemProvider.IsWindows())
+        {
+            return;
+        }
+
+        var chmodResult = await _commandExecutor.ExecuteCommand(new CommandRequest("./",
+            $"chmod +x \"{EscapeForDoubleQuotes(path)}\"")).ConfigureAwait(false);
+        if (chmodResult.ExitCode != 0)
+        {
+            throw new UserManagementException(
+                $"Failed to make file '{path}' executable for user '{userContext.Username}': {chmodResult.Error}");
+        }
     }
 
     /// <summary>

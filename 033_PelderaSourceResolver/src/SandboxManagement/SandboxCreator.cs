@@ -1,4 +1,5 @@
 using System.IO.Abstractions;
+using IFileSystem = System.IO.Abstractions.IFileSystem;
 using System.Linq;
 using Peldera.SourceResolver.CommandExecution;
 using Peldera.SourceResolver.CommandExecution.Container;
@@ -13,7 +14,7 @@ using Peldera.SourceResolver.Infrastructure.ProjectContextConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
-using Peldera.SourceResolver.SandboxManagement.Exceptions;
+using Peldera.SourceResolver.SandboxManagement.Kubernetes.Exceptions;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Metrics.Extensions;
 
@@ -22,7 +23,6 @@ namespace Peldera.SourceResolver.SandboxManagement;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using global::CommandExecution.Abstractions;
 using Newtonsoft.Json;
 
 public class SandboxCreator : ISandboxCreator

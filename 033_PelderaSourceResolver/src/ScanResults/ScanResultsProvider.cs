@@ -1,5 +1,6 @@
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata.Fingerprints;
+using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
 using Peldera.SourceResolver.PackageManagersDomain.Models.ScanResults;
 using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;

@@ -1,5 +1,6 @@
 using System;
 using System.IO.Abstractions;
+using IFileSystem = System.IO.Abstractions.IFileSystem;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;

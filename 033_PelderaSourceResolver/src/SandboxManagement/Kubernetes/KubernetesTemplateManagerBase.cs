@@ -220,7 +220,7 @@ public abstract class KubernetesTemplateManagerBase : ITemplateManager
     {
         // Only Maven and Gradle images get JAVA_TOOL_OPTIONS; for all others, or when CertManager
         // is off, the placeholder becomes empty.
-        bool isSupportedExecutionEnvironment = executionEnvironment is Maven or GradleJdk8 or GradleJdk11 or GradleJdk17 or GradleJdk21 or GradleJdk25;
+        bool isSupportedExecutionEnvironment = executionEnvironment is CommandExecution.ExecutionEnvironments.Maven.Maven or GradleJdk8 or GradleJdk11 or GradleJdk17 or GradleJdk21 or GradleJdk25;
 
         if (!isSupportedExecutionEnvironment || !ContainerConfig.CertManagerEnabled)
         {
