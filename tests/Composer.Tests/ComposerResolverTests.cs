@@ -185,16 +185,16 @@ public sealed class ComposerResolverTests : IDisposable
     }
 
     /// <summary>
-    /// The options that the resolution configuration names, as the scan gives a manifest that no
-    /// analyzer configures.
+    /// The options the part's registered analyzer gives the manifest, as the scan asks for them.
     /// </summary>
     private ResolveOptions Options
     {
         get
         {
-            var configuration = _scope.Resolve<IEnumerable<IResolutionConfiguration>>().OfType<ComposerResolutionConfiguration>().Single();
-            Assert.True(configuration.SupportedFilePatterns.IsMatchingAnyPattern(Manifest));
-            return new ResolveOptions(configuration.DependencyType, configuration.DependencyResolver);
+            var analyzer = _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<ComposerResolveOptionsAnalyzer>().Single();
+            var configuration = analyzer.GenerateResolveOptions(new[] { Manifest, "app/composer.lock" }, _project, new ScanArguments()).Result;
+            Assert.Equal(new[] { Manifest }, configuration.FileResolveConfigurations.Keys);
+            return configuration.FileResolveConfigurations[Manifest];
         }
     }
 

@@ -225,9 +225,10 @@ public sealed class NugetResolverTests : IDisposable
     {
         StartScan(new ScanArguments(), "/nonexistent");
         File.Copy(Path.Combine(Samples, "Legacy", "packages.config"), Path.Combine(_project, "src", "packages.config"));
-        var configuration = _scope.Resolve<IEnumerable<IResolutionConfiguration>>().OfType<NugetLegacyResolutionConfiguration>().Single();
-        var resolver = _scope.ResolveNamed<IDependencyResolver>(configuration.DependencyResolver);
-        var options = new ResolveOptions(configuration.DependencyType, configuration.DependencyResolver);
+        var analyzer = _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<NugetLegacyResolveOptionsAnalyzer>().Single();
+        var options = (await analyzer.GenerateResolveOptions(new[] { "src/packages.config", App }, _project, new ScanArguments()))
+            .FileResolveConfigurations.Single(configuration => configuration.Key == "src/packages.config").Value;
+        var resolver = _scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver);
 
         var result = (DependencyResolutionResultV1)await resolver.ResolveDependencies(_project, "src/packages.config", options, new ScanMetadataCollectionScope());
         var newTree = (DependencyResolutionResultV2)await resolver.ResolveDependenciesNewTree(new ScanMetadataCollectionScope(), options, _project, "src/packages.config");
