@@ -44,6 +44,7 @@ public sealed class SourceResolverRegistrar : Module
         // only as a fallback.
         builder.RegisterAssemblyTypes(typeof(AssemblyAnchor).Assembly)
             .Except<CloudScanExecutor>()
+            .Except<ScanResultsObfuscator>()
             .Except<SandboxManagement.Kubernetes.SecureTemplateManager>()
             .Except<SandboxManagement.Docker.SecureTemplateManager>()
             .AsImplementedInterfaces()
@@ -101,6 +102,8 @@ public sealed class SourceResolverRegistrar : Module
     {
         builder.RegisterType<ScanResultsProvider>().As<IScanResultsProvider>();
         builder.RegisterType<ScanResultsClient>().As<IScanResultsClient>();
+        // The obfuscator stands around the provider it takes, so evidences pass through it first.
+        builder.RegisterDecorator<ScanResultsObfuscator, IScanResultsProvider>();
     }
 
     /// <summary>
