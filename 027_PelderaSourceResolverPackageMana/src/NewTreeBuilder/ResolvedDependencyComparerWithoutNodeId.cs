@@ -4,8 +4,6 @@ using System.Linq;
 using Peldera.Infra;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 
-// The comparer as it stands at the end of 027's DependencyResolutionService.cs: that file is not
-// built (002's DependencyResolutionService is), so its comparer is built from here.
 namespace Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder
 {
     /// <summary>
