@@ -1,14 +1,11 @@
-using System.Runtime.CompilerServices;
 using Autofac;
 using MediatR;
 using Newtonsoft.Json.Linq;
 using Peldera.SourceResolver.Bower;
 using Peldera.SourceResolver.CommandExecution;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
-using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
-using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
@@ -24,36 +21,17 @@ namespace Bower.Tests;
 /// app sends them to app/web_components. Each test copies the sample, installs it with the real
 /// bower and resolves it through the container with stubs/bower-dependency-tree on the scan's PATH.
 /// </summary>
-public sealed class BowerResolverTests : IDisposable
+public sealed class BowerResolverTests : ResolverTestBase<BowerRegistrarModule>
 {
-    private static readonly string RepositoryRoot = FindRepositoryRoot();
     private static readonly string StubPath = Path.Combine(RepositoryRoot, "stubs", "bower-dependency-tree") + ":" + Environment.GetEnvironmentVariable("PATH");
 
-    private readonly string _project = Path.Combine(Path.GetTempPath(), "bower-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly IContainer _container = FoundationContainer.Build();
-    private readonly ILifetimeScope _scope;
-
     public BowerResolverTests()
+        : base(Path.Combine(RepositoryRoot, "tests", "Bower.Tests", "Samples", "Bower"))
     {
-        _scope = _container.BeginLifetimeScope(builder => builder.RegisterModule<BowerRegistrarModule>());
-        foreach (var file in Directory.EnumerateFiles(Path.Combine(RepositoryRoot, "tests", "Bower.Tests", "Samples", "Bower"), "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(_project, Path.GetRelativePath(Path.Combine(RepositoryRoot, "tests", "Bower.Tests", "Samples", "Bower"), file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-
         StartScan(new ScanArguments());
         var install = _scope.Resolve<ICommandExecutor>()
             .ExecuteCommand(new CommandRequest(Path.Combine(_project, "app"), "bower install --offline --allow-root --silent")).Result;
         Assert.True(install.ExitCode == 0, install.Error);
-    }
-
-    public void Dispose()
-    {
-        _scope.Dispose();
-        _container.Dispose();
-        Directory.Delete(_project, true);
     }
 
     [Fact]
@@ -155,11 +133,8 @@ public sealed class BowerResolverTests : IDisposable
     [Fact]
     public async Task ExecutionEnvironmentInfoRunsBowerVersionInTheEnvironment()
     {
-        var recorder = new RecordingCommandExecutor(_scope.Resolve<ICommandExecutor>());
-        await using var scope = _scope.BeginLifetimeScope(builder => builder.RegisterInstance(recorder).As<ICommandExecutor>());
-
-        await scope.Resolve<IRequestHandler<BowerExecutionEnvironmentInfoRequest>>()
-            .Handle(new BowerExecutionEnvironmentInfoRequest(ExecutionEnvironment.Bower), CancellationToken.None);
+        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<BowerExecutionEnvironmentInfoRequest>>()
+            .Handle(new BowerExecutionEnvironmentInfoRequest(ExecutionEnvironment.Bower), CancellationToken.None));
 
         var (request, result) = Assert.Single(recorder.Runs);
         Assert.Equal("bower --version", request.Command);
@@ -171,47 +146,21 @@ public sealed class BowerResolverTests : IDisposable
     private void StartScan(ScanArguments scanArguments, string path = null)
     {
         scanArguments.EnvironmentVariables = new Dictionary<string, string> { ["PATH"] = path ?? StubPath };
-        FoundationContainer.StartScan(_container, _project, scanArguments);
-        _container.Resolve<IUserContextProvider>().SetUserContext(
-            new DefaultUserContext(scanArguments, _container.Resolve<IOperatingSystemProvider>()));
+        FoundationContainer.StartScanWithUser(_container, _project, scanArguments);
     }
 
     private async Task<(IDependencyResolver resolver, ResolveOptions options)> ResolverAndOptions()
     {
-        var scanArguments = _scope.Resolve<IScanArgumentsProvider>().GetScanArguments();
-        var configuration = await _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<BowerResolveOptionsAnalyzer>().Single()
-            .GenerateResolveOptions(new[] { "app/bower.json", "app/readme.md" }, _project, scanArguments);
+        var configuration = await Analyzer<BowerResolveOptionsAnalyzer>()
+            .GenerateResolveOptions(new[] { "app/bower.json", "app/readme.md" }, _project, CurrentScanArguments);
         var options = (BowerResolveOptions)Assert.Single(configuration.FileResolveConfigurations).Value;
         Assert.Equal(Path.Combine(_project, ".bowerrc"), options.ConfigFilePath);
-        return (_scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver), options);
+        return (ResolverFor(options), options);
     }
 
     private async Task<DependencyResolutionResultV1> Resolve()
     {
         var (resolver, options) = await ResolverAndOptions();
         return (DependencyResolutionResultV1)await resolver.ResolveDependencies(_project, "app/bower.json", options, new ScanMetadataCollectionScope());
-    }
-
-    private static string FindRepositoryRoot([CallerFilePath] string sourceFile = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile)!, "..", ".."));
-
-    private sealed class RecordingCommandExecutor : ICommandExecutor
-    {
-        private readonly ICommandExecutor _inner;
-
-        public RecordingCommandExecutor(ICommandExecutor inner) => _inner = inner;
-
-        public List<(CommandRequest Request, CommandResult Result)> Runs { get; } = new();
-
-        public async Task<CommandResult> ExecuteCommand(CommandRequest commandRequest)
-        {
-            var result = await _inner.ExecuteCommand(commandRequest);
-            Runs.Add((commandRequest, result));
-            return result;
-        }
-
-        public Task<bool> IsCommandSuccessfullyExecuted(CommandRequest commandRequest) => _inner.IsCommandSuccessfullyExecuted(commandRequest);
-
-        public Task<CommandResult> ExecuteCommandAndReadOutputFile(CommandRequest commandRequest) => _inner.ExecuteCommandAndReadOutputFile(commandRequest);
     }
 }

@@ -27,20 +27,16 @@ namespace Carthage.Tests;
 /// acme/Json (tags 1.0.0, 1.0.1, 1.1.0), acme/Logger (release 1.2.0, needs acme/Json), acme/Testing
 /// (main, needs acme/Json) and acme/Cache (release v0.9.0, which needs acme/Logger).
 /// </summary>
-public sealed class CarthageResolverTests : IClassFixture<GithubFixture>, IDisposable
+public sealed class CarthageResolverTests : ResolverTestBase<CarthageRegistrarModule>, IClassFixture<GithubFixture>
 {
     private const string Logger = "https://github.com/acme/Logger.git";
 
     private readonly GithubFixture _github;
-    private readonly string _project = Path.Combine(Path.GetTempPath(), "carthage-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly IContainer _container;
-    private readonly ILifetimeScope _scope;
 
     public CarthageResolverTests(GithubFixture github)
+        : base(null)
     {
         _github = github;
-        _container = FoundationContainer.Build();
-        _scope = _container.BeginLifetimeScope(builder => builder.RegisterModule<CarthageRegistrarModule>());
         var app = Path.Combine(GithubFixture.Samples, "App");
         foreach (var file in Directory.EnumerateFiles(app, "*", SearchOption.AllDirectories))
         {
@@ -48,13 +44,6 @@ public sealed class CarthageResolverTests : IClassFixture<GithubFixture>, IDispo
         }
 
         FoundationContainer.StartScan(_container, _project, new ScanArguments());
-    }
-
-    public void Dispose()
-    {
-        _scope.Dispose();
-        _container.Dispose();
-        Directory.Delete(_project, true);
     }
 
     [Fact]
@@ -232,11 +221,10 @@ public sealed class CarthageResolverTests : IClassFixture<GithubFixture>, IDispo
 
     private async Task<(IDependencyResolver resolver, ResolveOptions options)> ResolverAndOptions()
     {
-        var scanArguments = _scope.Resolve<IScanArgumentsProvider>().GetScanArguments();
-        var configuration = await _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<CarthageResolveOptionsAnalyzer>().Single()
-            .GenerateResolveOptions(new[] { "ios/Cartfile", "ios/Cartfile.resolved", "ios/Cartfile.private", "ios/Carthage/Checkouts/Cache/Cartfile.resolved" }, _project, scanArguments);
+        var configuration = await Analyzer<CarthageResolveOptionsAnalyzer>()
+            .GenerateResolveOptions(new[] { "ios/Cartfile", "ios/Cartfile.resolved", "ios/Cartfile.private", "ios/Carthage/Checkouts/Cache/Cartfile.resolved" }, _project, CurrentScanArguments);
         var options = Assert.IsType<CarthageResolveOptions>(Assert.Single(configuration.FileResolveConfigurations).Value);
-        return (_scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver), options);
+        return (ResolverFor(options), options);
     }
 
     private async Task<DependencyResolutionResultV1> Resolve()

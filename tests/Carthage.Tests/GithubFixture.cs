@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Text;
+using SourceResolverFoundation.Tests;
 
 namespace Carthage.Tests;
 
@@ -15,8 +15,7 @@ namespace Carthage.Tests;
 /// </summary>
 public sealed class GithubFixture : IDisposable
 {
-    public static readonly string RepositoryRoot = FindRepositoryRoot();
-    public static readonly string Samples = Path.Combine(RepositoryRoot, "tests", "Carthage.Tests", "Samples");
+    public static readonly string Samples = Path.Combine(TestFolders.RepositoryRoot, "tests", "Carthage.Tests", "Samples");
 
     private readonly string _repositories = Path.Combine(Path.GetTempPath(), "carthage-repositories-" + Guid.NewGuid().ToString("N"));
     private readonly Process _server;
@@ -32,7 +31,7 @@ public sealed class GithubFixture : IDisposable
 
         _server = Process.Start(new ProcessStartInfo("python3")
         {
-            ArgumentList = { Path.Combine(RepositoryRoot, "stubs", "github-api", "github_api.py"), "--root", _repositories },
+            ArgumentList = { Path.Combine(TestFolders.RepositoryRoot, "stubs", "github-api", "github_api.py"), "--root", _repositories },
             RedirectStandardOutput = true,
             UseShellExecute = false,
         })!;
@@ -126,7 +125,4 @@ public sealed class GithubFixture : IDisposable
         });
         return $"http://127.0.0.1:{port}/Lottie.json";
     }
-
-    private static string FindRepositoryRoot([CallerFilePath] string sourceFile = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile)!, "..", ".."));
 }

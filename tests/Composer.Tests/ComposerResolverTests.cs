@@ -1,16 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using Autofac;
 using MediatR;
 using Newtonsoft.Json.Linq;
-using Peldera.SourceResolver.CommandExecution;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Composer;
-using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
-using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
@@ -27,34 +23,15 @@ namespace Composer.Tests;
 /// Debian's composer; the fallback runs use /bin/cx-composer-cli, which .ci/run installs from
 /// stubs/cx-composer-cli.
 /// </summary>
-public sealed class ComposerResolverTests : IDisposable
+public sealed class ComposerResolverTests : ResolverTestBase<ComposerRegistrarModule>
 {
     private const string Manifest = "app/composer.json";
     private const string FallbackTool = "/bin/cx-composer-cli";
-    private static readonly string Samples = Path.Combine(FindRepositoryRoot(), "tests", "Composer.Tests", "Samples", "Composer");
-
-    private readonly string _project = Path.Combine(Path.GetTempPath(), "composer-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly IContainer _container = FoundationContainer.Build();
-    private readonly ILifetimeScope _scope;
 
     public ComposerResolverTests()
+        : base(Path.Combine(RepositoryRoot, "tests", "Composer.Tests", "Samples", "Composer"))
     {
-        _scope = _container.BeginLifetimeScope(builder => builder.RegisterModule<ComposerRegistrarModule>());
-        foreach (var file in Directory.EnumerateFiles(Samples, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(_project, Path.GetRelativePath(Samples, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-
         StartScan(new ScanArguments());
-    }
-
-    public void Dispose()
-    {
-        _scope.Dispose();
-        _container.Dispose();
-        Directory.Delete(_project, true);
     }
 
     [Fact]
@@ -155,7 +132,7 @@ public sealed class ComposerResolverTests : IDisposable
     [Fact]
     public async Task TheLockFileAndAMissingComposerAreNotResolved()
     {
-        var resolver = _scope.ResolveNamed<IDependencyResolver>(Options.DependencyResolver);
+        var resolver = ResolverFor(Options);
 
         var lockFile = await resolver.ResolveDependencies(_project, "app/composer.lock", Options, new ScanMetadataCollectionScope());
         StartScan(new ScanArguments(), "/nonexistent");
@@ -171,11 +148,8 @@ public sealed class ComposerResolverTests : IDisposable
     [Fact]
     public async Task ExecutionEnvironmentInfoRunsComposerVersionInTheEnvironment()
     {
-        var recorder = new RecordingCommandExecutor(_scope.Resolve<ICommandExecutor>());
-        await using var scope = _scope.BeginLifetimeScope(builder => builder.RegisterInstance(recorder).As<ICommandExecutor>());
-
-        await scope.Resolve<IRequestHandler<ComposerExecutionEnvironmentInfoRequest>>()
-            .Handle(new ComposerExecutionEnvironmentInfoRequest(ExecutionEnvironment.Composer), CancellationToken.None);
+        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<ComposerExecutionEnvironmentInfoRequest>>()
+            .Handle(new ComposerExecutionEnvironmentInfoRequest(ExecutionEnvironment.Composer), CancellationToken.None));
 
         var (request, result) = Assert.Single(recorder.Runs);
         Assert.Equal("composer --version", request.Command);
@@ -191,7 +165,7 @@ public sealed class ComposerResolverTests : IDisposable
     {
         get
         {
-            var analyzer = _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<ComposerResolveOptionsAnalyzer>().Single();
+            var analyzer = Analyzer<ComposerResolveOptionsAnalyzer>();
             var configuration = analyzer.GenerateResolveOptions(new[] { Manifest, "app/composer.lock" }, _project, new ScanArguments()).Result;
             Assert.Equal(new[] { Manifest }, configuration.FileResolveConfigurations.Keys);
             return configuration.FileResolveConfigurations[Manifest];
@@ -199,19 +173,17 @@ public sealed class ComposerResolverTests : IDisposable
     }
 
     private async Task<DependencyResolutionResultV1> Resolve() =>
-        (DependencyResolutionResultV1)await _scope.ResolveNamed<IDependencyResolver>(Options.DependencyResolver)
+        (DependencyResolutionResultV1)await ResolverFor(Options)
             .ResolveDependencies(_project, Manifest, Options, new ScanMetadataCollectionScope());
 
     private Task<DependencyResolutionResult> ResolveNewTree() =>
-        _scope.ResolveNamed<IDependencyResolver>(Options.DependencyResolver)
+        ResolverFor(Options)
             .ResolveDependenciesNewTree(new ScanMetadataCollectionScope(), Options, _project, Manifest);
 
     private void StartScan(ScanArguments scanArguments, string path = null)
     {
         scanArguments.EnvironmentVariables = new Dictionary<string, string> { ["PATH"] = path ?? Environment.GetEnvironmentVariable("PATH") };
-        FoundationContainer.StartScan(_container, _project, scanArguments);
-        _container.Resolve<IUserContextProvider>().SetUserContext(
-            new DefaultUserContext(scanArguments, _container.Resolve<IOperatingSystemProvider>()));
+        FoundationContainer.StartScanWithUser(_container, _project, scanArguments);
     }
 
     private void EditJson(string relativePath, Action<JObject> edit)
@@ -220,28 +192,5 @@ public sealed class ComposerResolverTests : IDisposable
         var json = JObject.Parse(File.ReadAllText(path));
         edit(json);
         File.WriteAllText(path, json.ToString());
-    }
-
-    private static string FindRepositoryRoot([CallerFilePath] string sourceFile = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile)!, "..", ".."));
-
-    private sealed class RecordingCommandExecutor : ICommandExecutor
-    {
-        private readonly ICommandExecutor _inner;
-
-        public RecordingCommandExecutor(ICommandExecutor inner) => _inner = inner;
-
-        public List<(CommandRequest Request, CommandResult Result)> Runs { get; } = new();
-
-        public async Task<CommandResult> ExecuteCommand(CommandRequest commandRequest)
-        {
-            var result = await _inner.ExecuteCommand(commandRequest);
-            Runs.Add((commandRequest, result));
-            return result;
-        }
-
-        public Task<bool> IsCommandSuccessfullyExecuted(CommandRequest commandRequest) => _inner.IsCommandSuccessfullyExecuted(commandRequest);
-
-        public Task<CommandResult> ExecuteCommandAndReadOutputFile(CommandRequest commandRequest) => _inner.ExecuteCommandAndReadOutputFile(commandRequest);
     }
 }

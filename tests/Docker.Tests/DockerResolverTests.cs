@@ -1,12 +1,9 @@
-using System.Runtime.CompilerServices;
 using Autofac;
 using ImageResolver.Tests;
 using Peldera.SourceResolver.Docker;
 using Peldera.SourceResolver.Docker.ImageResolver;
 using Peldera.SourceResolver.Docker.ImageResolver.LogHandler;
-using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
-using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan;
 using SourceResolverFoundation.Tests;
@@ -21,27 +18,19 @@ namespace Docker.Tests;
 /// host), which fetches the layers from the registry replacement of stubs/registry serving the test
 /// images of tests/ImageResolver.Tests.
 /// </summary>
-public sealed class DockerResolverTests : IDisposable
+public sealed class DockerResolverTests : ResolverTestBase<DockerRegistrarModule>
 {
-    private static readonly string Sample = Path.Combine(FindRepositoryRoot(), "tests", "Docker.Tests", "Samples", "Dockerfiles");
-
-    private readonly string _project = TestEnvironment.NewTempFolder();
-    private readonly IContainer _container = FoundationContainer.Build();
-    private readonly ILifetimeScope _scope;
     private readonly RegistryReplacement _registry = new(TestEnvironment.Images);
 
     public DockerResolverTests()
+        : base(Path.Combine(RepositoryRoot, "tests", "Docker.Tests", "Samples", "Dockerfiles"))
     {
-        _scope = _container.BeginLifetimeScope(builder => builder.RegisterModule<DockerRegistrarModule>());
-        TestEnvironment.CopyFolder(Sample, _project);
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         _registry.Dispose();
-        _scope.Dispose();
-        _container.Dispose();
-        Directory.Delete(_project, true);
+        base.Dispose();
     }
 
     [Fact]
@@ -93,7 +82,7 @@ public sealed class DockerResolverTests : IDisposable
     [Fact]
     public async Task OnlyAContainerScanPicksTheDockerfiles()
     {
-        var analyzer = _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<DockerResolveOptionsAnalyzer>().Single();
+        var analyzer = Analyzer<DockerResolveOptionsAnalyzer>();
         var files = new[] { "web/index.html", "web/Dockerfile", "app/Dockerfile.dev" };
 
         var configuration = await analyzer.GenerateResolveOptions(files, _project, new ScanArguments());
@@ -140,9 +129,7 @@ public sealed class DockerResolverTests : IDisposable
             scanArguments.EnvironmentVariables[name] = value;
         }
 
-        FoundationContainer.StartScan(_container, _project, scanArguments);
-        _container.Resolve<IUserContextProvider>().SetUserContext(
-            new DefaultUserContext(scanArguments, _container.Resolve<IOperatingSystemProvider>()));
+        FoundationContainer.StartScanWithUser(_container, _project, scanArguments);
     }
 
     /// <summary>
@@ -153,8 +140,8 @@ public sealed class DockerResolverTests : IDisposable
     {
         var files = Directory.EnumerateFiles(_project, "*", SearchOption.AllDirectories)
             .Select(file => Path.GetRelativePath(_project, file)).Order().ToList();
-        var configuration = await _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<DockerResolveOptionsAnalyzer>().Single()
-            .GenerateResolveOptions(files, _project, _scope.Resolve<IScanArgumentsProvider>().GetScanArguments());
+        var configuration = await Analyzer<DockerResolveOptionsAnalyzer>()
+            .GenerateResolveOptions(files, _project, CurrentScanArguments);
         var options = Assert.Single(configuration.FileResolveConfigurations).Value;
 
         return await _scope.ResolveNamed<IContainerResolver>(options.DependencyResolver).ResolveContainers(_project, options);
@@ -162,7 +149,4 @@ public sealed class DockerResolverTests : IDisposable
 
     private static IEnumerable<string> Packages(ContainerLayer layer) =>
         layer.Packages.Select(package => $"{package.Name} {package.Version}").Order().ToList();
-
-    private static string FindRepositoryRoot([CallerFilePath] string sourceFile = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile)!, "..", ".."));
 }

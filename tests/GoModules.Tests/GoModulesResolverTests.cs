@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Autofac;
 using MediatR;
 using Peldera.SourceResolver.CommandExecution;
@@ -6,10 +5,8 @@ using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.GoModules;
 using Peldera.SourceResolver.GoModules.GraphParser;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
-using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
-using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
@@ -27,32 +24,12 @@ namespace GoModules.Tests;
 /// the network off (GOPROXY=off, GOFLAGS=-mod=mod in the scan's environment variables). Each test
 /// copies the sample and resolves it through the container with the real go.
 /// </summary>
-public sealed class GoModulesResolverTests : IDisposable
+public sealed class GoModulesResolverTests : ResolverTestBase<GoModulesRegistrarModule>
 {
-    private static readonly string Sample = Path.Combine(FindRepositoryRoot(), "tests", "GoModules.Tests", "Samples", "GoModules");
-
-    private readonly string _project = Path.Combine(Path.GetTempPath(), "gomodules-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly IContainer _container = FoundationContainer.Build();
-    private readonly ILifetimeScope _scope;
-
     public GoModulesResolverTests()
+        : base(Path.Combine(RepositoryRoot, "tests", "GoModules.Tests", "Samples", "GoModules"))
     {
-        _scope = _container.BeginLifetimeScope(builder => builder.RegisterModule<GoModulesRegistrarModule>());
-        foreach (var file in Directory.EnumerateFiles(Sample, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(_project, Path.GetRelativePath(Sample, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-
         StartScan(new ScanArguments());
-    }
-
-    public void Dispose()
-    {
-        _scope.Dispose();
-        _container.Dispose();
-        Directory.Delete(_project, true);
     }
 
     [Fact]
@@ -114,7 +91,7 @@ public sealed class GoModulesResolverTests : IDisposable
     [Fact]
     public async Task AGoSumBesideAGoModIsNotResolvedAgain()
     {
-        var configuration = await _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<GoModulesResolveOptionsAnalyzer>().Single()
+        var configuration = await Analyzer<GoModulesResolveOptionsAnalyzer>()
             .GenerateResolveOptions(new[] { "app/go.mod", "app/go.sum", "app/main.go" }, _project, new ScanArguments());
         var manifestOptions = (GoModulesResolveOptions)configuration.FileResolveConfigurations["app/go.mod"];
         var lockOptions = (GoModulesResolveOptions)configuration.FileResolveConfigurations["app/go.sum"];
@@ -186,11 +163,8 @@ public sealed class GoModulesResolverTests : IDisposable
     [Fact]
     public async Task ExecutionEnvironmentInfoRunsGoVersionInTheEnvironment()
     {
-        var recorder = new RecordingCommandExecutor(_scope.Resolve<ICommandExecutor>());
-        await using var scope = _scope.BeginLifetimeScope(builder => builder.RegisterInstance(recorder).As<ICommandExecutor>());
-
-        await scope.Resolve<IRequestHandler<GoModulesExecutionEnvironmentInfoRequest>>()
-            .Handle(new GoModulesExecutionEnvironmentInfoRequest(ExecutionEnvironment.GoModules), CancellationToken.None);
+        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<GoModulesExecutionEnvironmentInfoRequest>>()
+            .Handle(new GoModulesExecutionEnvironmentInfoRequest(ExecutionEnvironment.GoModules), CancellationToken.None));
 
         var (request, result) = Assert.Single(recorder.Runs);
         Assert.Equal("go version", request.Command);
@@ -205,46 +179,20 @@ public sealed class GoModulesResolverTests : IDisposable
         {
             ["PATH"] = path ?? Environment.GetEnvironmentVariable("PATH"), ["GOPROXY"] = "off", ["GOFLAGS"] = "-mod=mod",
         };
-        FoundationContainer.StartScan(_container, _project, scanArguments);
-        _container.Resolve<IUserContextProvider>().SetUserContext(
-            new DefaultUserContext(scanArguments, _container.Resolve<IOperatingSystemProvider>()));
+        FoundationContainer.StartScanWithUser(_container, _project, scanArguments);
     }
 
     private async Task<(IDependencyResolver resolver, ResolveOptions options)> ResolverAndOptions(string manifest)
     {
-        var scanArguments = _scope.Resolve<IScanArgumentsProvider>().GetScanArguments();
-        var configuration = await _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<GoModulesResolveOptionsAnalyzer>().Single()
-            .GenerateResolveOptions(new[] { manifest }, _project, scanArguments);
+        var configuration = await Analyzer<GoModulesResolveOptionsAnalyzer>()
+            .GenerateResolveOptions(new[] { manifest }, _project, CurrentScanArguments);
         var options = Assert.Single(configuration.FileResolveConfigurations).Value;
-        return (_scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver), options);
+        return (ResolverFor(options), options);
     }
 
     private async Task<DependencyResolutionResultV1> Resolve(string manifest)
     {
         var (resolver, options) = await ResolverAndOptions(manifest);
         return (DependencyResolutionResultV1)await resolver.ResolveDependencies(_project, manifest, options, new ScanMetadataCollectionScope());
-    }
-
-    private static string FindRepositoryRoot([CallerFilePath] string sourceFile = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile)!, "..", ".."));
-
-    private sealed class RecordingCommandExecutor : ICommandExecutor
-    {
-        private readonly ICommandExecutor _inner;
-
-        public RecordingCommandExecutor(ICommandExecutor inner) => _inner = inner;
-
-        public List<(CommandRequest Request, CommandResult Result)> Runs { get; } = new();
-
-        public async Task<CommandResult> ExecuteCommand(CommandRequest commandRequest)
-        {
-            var result = await _inner.ExecuteCommand(commandRequest);
-            Runs.Add((commandRequest, result));
-            return result;
-        }
-
-        public Task<bool> IsCommandSuccessfullyExecuted(CommandRequest commandRequest) => _inner.IsCommandSuccessfullyExecuted(commandRequest);
-
-        public Task<CommandResult> ExecuteCommandAndReadOutputFile(CommandRequest commandRequest) => _inner.ExecuteCommandAndReadOutputFile(commandRequest);
     }
 }

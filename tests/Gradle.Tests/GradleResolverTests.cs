@@ -1,14 +1,10 @@
-using System.Runtime.CompilerServices;
 using Autofac;
 using MediatR;
-using Peldera.SourceResolver.CommandExecution;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments.Gradle;
 using Peldera.SourceResolver.Gradle;
-using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.PermissionsManagement;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
-using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
@@ -27,9 +23,8 @@ namespace Gradle.Tests;
 /// </summary>
 public sealed class GradleResolverTests : IDisposable
 {
-    private static readonly string RepositoryRoot = FindRepositoryRoot();
-    private static readonly string Samples = Path.Combine(RepositoryRoot, "tests", "Gradle.Tests", "Samples", "Gradle");
-    private static readonly string StubPath = Path.Combine(RepositoryRoot, "stubs", "gradle") + ":" + Environment.GetEnvironmentVariable("PATH");
+    private static readonly string Samples = Path.Combine(TestFolders.RepositoryRoot, "tests", "Gradle.Tests", "Samples", "Gradle");
+    private static readonly string StubPath = Path.Combine(TestFolders.RepositoryRoot, "stubs", "gradle") + ":" + Environment.GetEnvironmentVariable("PATH");
 
     private readonly string _root = Path.Combine(Path.GetTempPath(), "gradle-tests-" + Guid.NewGuid().ToString("N"));
     private readonly string _project;
@@ -47,7 +42,7 @@ public sealed class GradleResolverTests : IDisposable
             // The host's permissions manager (033's) makes the wrapper script executable for the scan's user.
             builder.RegisterType<EmptyPermissionsManager>().As<IPermissionsManager>();
         });
-        Copy(Samples, _root);
+        TestFolders.Copy(Samples, _root);
         Directory.CreateDirectory(_home);
         Directory.Move(Path.Combine(_root, "m2"), Path.Combine(_home, ".m2"));
         StartScan(new ScanArguments());
@@ -220,11 +215,8 @@ public sealed class GradleResolverTests : IDisposable
     [Fact]
     public async Task ExecutionEnvironmentInfoRunsGradleVersionInTheEnvironment()
     {
-        var recorder = new RecordingCommandExecutor(_scope.Resolve<ICommandExecutor>());
-        await using var scope = _scope.BeginLifetimeScope(builder => builder.RegisterInstance(recorder).As<ICommandExecutor>());
-
-        await scope.Resolve<IRequestHandler<GradleExecutionEnvironmentInfoRequest>>()
-            .Handle(new GradleExecutionEnvironmentInfoRequest(GradleJdk17.Instance), CancellationToken.None);
+        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<GradleExecutionEnvironmentInfoRequest>>()
+            .Handle(new GradleExecutionEnvironmentInfoRequest(GradleJdk17.Instance), CancellationToken.None));
 
         var (request, result) = Assert.Single(recorder.Runs);
         Assert.Equal("gradle --version", request.Command);
@@ -236,9 +228,7 @@ public sealed class GradleResolverTests : IDisposable
     private void StartScan(ScanArguments scanArguments, string path = null)
     {
         scanArguments.EnvironmentVariables = new Dictionary<string, string> { ["PATH"] = path ?? StubPath, ["HOME"] = _home };
-        FoundationContainer.StartScan(_container, _project, scanArguments);
-        _container.Resolve<IUserContextProvider>().SetUserContext(
-            new DefaultUserContext(scanArguments, _container.Resolve<IOperatingSystemProvider>()));
+        FoundationContainer.StartScanWithUser(_container, _project, scanArguments);
     }
 
     private async Task<(IDependencyResolver resolver, ResolveOptions options)> ResolverAndOptions()
@@ -255,38 +245,5 @@ public sealed class GradleResolverTests : IDisposable
     {
         var (resolver, options) = await ResolverAndOptions();
         return (DependencyResolutionResultV1)await resolver.ResolveDependencies(_project, "build.gradle", options, new ScanMetadataCollectionScope());
-    }
-
-    private static void Copy(string from, string to)
-    {
-        foreach (var file in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(to, Path.GetRelativePath(from, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-    }
-
-    private static string FindRepositoryRoot([CallerFilePath] string sourceFile = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile)!, "..", ".."));
-
-    private sealed class RecordingCommandExecutor : ICommandExecutor
-    {
-        private readonly ICommandExecutor _inner;
-
-        public RecordingCommandExecutor(ICommandExecutor inner) => _inner = inner;
-
-        public List<(CommandRequest Request, CommandResult Result)> Runs { get; } = new();
-
-        public async Task<CommandResult> ExecuteCommand(CommandRequest commandRequest)
-        {
-            var result = await _inner.ExecuteCommand(commandRequest);
-            Runs.Add((commandRequest, result));
-            return result;
-        }
-
-        public Task<bool> IsCommandSuccessfullyExecuted(CommandRequest commandRequest) => _inner.IsCommandSuccessfullyExecuted(commandRequest);
-
-        public Task<CommandResult> ExecuteCommandAndReadOutputFile(CommandRequest commandRequest) => _inner.ExecuteCommandAndReadOutputFile(commandRequest);
     }
 }

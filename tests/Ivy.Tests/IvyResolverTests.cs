@@ -1,13 +1,10 @@
 using Autofac;
-using Maven.Tests;
 using MediatR;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
-using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.PermissionsManagement;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
-using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.Ivy;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
@@ -167,11 +164,9 @@ public sealed class IvyResolverTests : IDisposable
     private string StartScan(string sample, ScanArguments scanArguments)
     {
         var project = Path.Combine(_workDirectory, "project");
-        CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Samples", sample), project);
+        TestFolders.Copy(Path.Combine(AppContext.BaseDirectory, "Samples", sample), project);
         _scanArguments = scanArguments;
-        FoundationContainer.StartScan(_container, project, scanArguments);
-        _container.Resolve<IUserContextProvider>().SetUserContext(
-            new DefaultUserContext(scanArguments, _container.Resolve<IOperatingSystemProvider>()));
+        FoundationContainer.StartScanWithUser(_container, project, scanArguments);
         _scope = _container.BeginLifetimeScope(builder =>
         {
             builder.RegisterModule<IvyRegistrarModule>();
@@ -220,19 +215,5 @@ public sealed class IvyResolverTests : IDisposable
         return newTree
             ? await resolver.ResolveDependenciesNewTree(scanScope, options, project, manifest)
             : await resolver.ResolveDependencies(project, manifest, options, scanScope);
-    }
-
-    private static void CopyDirectory(string source, string target)
-    {
-        foreach (var directory in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
-        {
-            Directory.CreateDirectory(directory.Replace(source, target));
-        }
-
-        Directory.CreateDirectory(target);
-        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-        {
-            File.Copy(file, file.Replace(source, target));
-        }
     }
 }

@@ -4,10 +4,8 @@ using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
-using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
-using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.Maven;
 using Peldera.SourceResolver.Maven.Models;
 using Proxy = Peldera.SourceResolver.Infrastructure.HttpRequests.Proxy;
@@ -205,11 +203,9 @@ public sealed class MavenResolverTests : IDisposable
     private string StartScan(string sample, ScanArguments scanArguments)
     {
         var project = Path.Combine(_workDirectory, sample);
-        CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Samples", sample), project);
+        TestFolders.Copy(Path.Combine(AppContext.BaseDirectory, "Samples", sample), project);
         _scanArguments = scanArguments;
-        FoundationContainer.StartScan(_container, project, scanArguments);
-        _container.Resolve<IUserContextProvider>().SetUserContext(
-            new DefaultUserContext(scanArguments, _container.Resolve<IOperatingSystemProvider>()));
+        FoundationContainer.StartScanWithUser(_container, project, scanArguments);
         _scope = _container.BeginLifetimeScope(builder => builder.RegisterModule<MavenRegistrarModule>());
         return project;
     }
@@ -228,19 +224,5 @@ public sealed class MavenResolverTests : IDisposable
         return newTree
             ? await resolver.ResolveDependenciesNewTree(scanScope, options, project, "pom.xml")
             : await resolver.ResolveDependencies(project, "pom.xml", options, scanScope);
-    }
-
-    private static void CopyDirectory(string source, string target)
-    {
-        foreach (var directory in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
-        {
-            Directory.CreateDirectory(directory.Replace(source, target));
-        }
-
-        Directory.CreateDirectory(target);
-        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-        {
-            File.Copy(file, file.Replace(source, target));
-        }
     }
 }

@@ -1,8 +1,6 @@
 using Autofac;
-using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
-using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.Npm;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
@@ -25,7 +23,7 @@ internal sealed class ResolverHost : IDisposable
     public ResolverHost(string sample, ScanArguments scanArguments = null, Action<ContainerBuilder> register = null)
     {
         ProjectPath = Path.Combine(_root, "project");
-        CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Samples", sample), ProjectPath);
+        TestFolders.Copy(Path.Combine(AppContext.BaseDirectory, "Samples", sample), ProjectPath);
 
         ScanArguments = scanArguments ?? new ScanArguments();
         ScanArguments.EnvironmentVariables["YARN_CACHE_FOLDER"] = Path.Combine(_root, "yarn-cache");
@@ -35,9 +33,7 @@ internal sealed class ResolverHost : IDisposable
             builder.RegisterModule<YarnRegistrarModule>();
             register?.Invoke(builder);
         });
-        FoundationContainer.StartScan(_container, ProjectPath, ScanArguments);
-        Scope.Resolve<IUserContextProvider>().SetUserContext(
-            new DefaultUserContext(ScanArguments, Scope.Resolve<IOperatingSystemProvider>()));
+        FoundationContainer.StartScanWithUser(_container, ProjectPath, ScanArguments);
     }
 
     public string ProjectPath { get; }
@@ -76,15 +72,5 @@ internal sealed class ResolverHost : IDisposable
         Scope.Dispose();
         _container.Dispose();
         Directory.Delete(_root, true);
-    }
-
-    private static void CopyDirectory(string source, string destination)
-    {
-        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(destination, Path.GetRelativePath(source, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
     }
 }

@@ -1,16 +1,12 @@
-using System.Runtime.CompilerServices;
 using Autofac;
 using MediatR;
 using Newtonsoft.Json;
 using Peldera.Infra;
-using Peldera.SourceResolver.CommandExecution;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Infrastructure.Diagnostics;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
-using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
-using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.Nuget;
 using Peldera.SourceResolver.Nuget.Models;
 using Peldera.SourceResolver.Nuget.Proxy;
@@ -31,33 +27,15 @@ namespace Nuget.Tests;
 /// test copies the sample and resolves it through the container with the real dotnet, in a packages
 /// folder of its own; the NuGet CLI retry runs stubs/nuget.
 /// </summary>
-public sealed class NugetResolverTests : IDisposable
+public sealed class NugetResolverTests : ResolverTestBase<NugetRegistrarModule>
 {
     private const string App = "src/App/App.csproj";
-    private static readonly string RepositoryRoot = FindRepositoryRoot();
     private static readonly string Samples = Path.Combine(RepositoryRoot, "tests", "Nuget.Tests", "Samples");
     private static readonly string SystemPath = Environment.GetEnvironmentVariable("PATH");
 
-    private readonly string _project = Path.Combine(Path.GetTempPath(), "nuget-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly IContainer _container = FoundationContainer.Build();
-    private readonly ILifetimeScope _scope;
-
     public NugetResolverTests()
+        : base(Path.Combine(Samples, "Nuget"))
     {
-        _scope = _container.BeginLifetimeScope(builder => builder.RegisterModule<NugetRegistrarModule>());
-        foreach (var file in Directory.EnumerateFiles(Path.Combine(Samples, "Nuget"), "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(_project, Path.GetRelativePath(Path.Combine(Samples, "Nuget"), file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-    }
-
-    public void Dispose()
-    {
-        _scope.Dispose();
-        _container.Dispose();
-        Directory.Delete(_project, true);
     }
 
     [Fact]
@@ -187,8 +165,8 @@ public sealed class NugetResolverTests : IDisposable
     public async Task EachProjectTakesTheNearestConfigurationAndElseTheRegistriesOne()
     {
         StartScan(new ScanArguments());
-        var analyzer = _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<NugetResolveOptionsAnalyzer>().Single();
-        var scanArguments = _scope.Resolve<IScanArgumentsProvider>().GetScanArguments();
+        var analyzer = Analyzer<NugetResolveOptionsAnalyzer>();
+        var scanArguments = CurrentScanArguments;
 
         var scanned = await analyzer.GenerateResolveOptions(
             new[] { "nuget.config", "src/NuGet.Config", App, "other/Other.csproj", "src/readme.md" }, _project, scanArguments);
@@ -225,10 +203,10 @@ public sealed class NugetResolverTests : IDisposable
     {
         StartScan(new ScanArguments(), "/nonexistent");
         File.Copy(Path.Combine(Samples, "Legacy", "packages.config"), Path.Combine(_project, "src", "packages.config"));
-        var analyzer = _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<NugetLegacyResolveOptionsAnalyzer>().Single();
+        var analyzer = Analyzer<NugetLegacyResolveOptionsAnalyzer>();
         var options = (await analyzer.GenerateResolveOptions(new[] { "src/packages.config", App }, _project, new ScanArguments()))
             .FileResolveConfigurations.Single(configuration => configuration.Key == "src/packages.config").Value;
-        var resolver = _scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver);
+        var resolver = ResolverFor(options);
 
         var result = (DependencyResolutionResultV1)await resolver.ResolveDependencies(_project, "src/packages.config", options, new ScanMetadataCollectionScope());
         var newTree = (DependencyResolutionResultV2)await resolver.ResolveDependenciesNewTree(new ScanMetadataCollectionScope(), options, _project, "src/packages.config");
@@ -266,11 +244,8 @@ public sealed class NugetResolverTests : IDisposable
     public async Task ExecutionEnvironmentInfoRunsDotnetVersionInTheEnvironment()
     {
         StartScan(new ScanArguments());
-        var recorder = new RecordingCommandExecutor(_scope.Resolve<ICommandExecutor>());
-        await using var scope = _scope.BeginLifetimeScope(builder => builder.RegisterInstance(recorder).As<ICommandExecutor>());
-
-        await scope.Resolve<IRequestHandler<NugetExecutionEnvironmentInfoRequest>>()
-            .Handle(new NugetExecutionEnvironmentInfoRequest(ExecutionEnvironment.Nuget), CancellationToken.None);
+        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<NugetExecutionEnvironmentInfoRequest>>()
+            .Handle(new NugetExecutionEnvironmentInfoRequest(ExecutionEnvironment.Nuget), CancellationToken.None));
 
         var (request, result) = Assert.Single(recorder.Runs);
         Assert.Equal("dotnet --version", request.Command);
@@ -306,9 +281,7 @@ public sealed class NugetResolverTests : IDisposable
             ["PATH"] = path ?? SystemPath,
             ["NUGET_PACKAGES"] = Path.Combine(_project, ".packages"),
         };
-        FoundationContainer.StartScan(_container, _project, scanArguments);
-        _container.Resolve<IUserContextProvider>().SetUserContext(
-            new DefaultUserContext(scanArguments, _container.Resolve<IOperatingSystemProvider>()));
+        FoundationContainer.StartScanWithUser(_container, _project, scanArguments);
     }
 
     /// <summary>
@@ -317,20 +290,16 @@ public sealed class NugetResolverTests : IDisposable
     /// </summary>
     private async Task<(IDependencyResolver resolver, ResolveOptions options)> ResolverAndOptions(params string[] relativePaths)
     {
-        var scanArguments = _scope.Resolve<IScanArgumentsProvider>().GetScanArguments();
-        var configuration = await _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<NugetResolveOptionsAnalyzer>().Single()
-            .GenerateResolveOptions(relativePaths, _project, scanArguments);
+        var configuration = await Analyzer<NugetResolveOptionsAnalyzer>()
+            .GenerateResolveOptions(relativePaths, _project, CurrentScanArguments);
         var defaults = _scope.Resolve<IEnumerable<IResolutionConfiguration>>().OfType<NugetResolutionConfiguration>().Single();
         var options = configuration.FileResolveConfigurations.GetValueOrDefault(App)
                       ?? new ResolveOptions(defaults.DependencyType, defaults.DependencyResolver);
-        return (_scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver), options);
+        return (ResolverFor(options), options);
     }
 
     private static string ConfigurationOf(DependencyResolutionConfiguration configuration, string manifest) =>
         ((NugetResolveOptions)configuration.FileResolveConfigurations[manifest]).NugetConfigFullPath.Value;
-
-    private static string FindRepositoryRoot([CallerFilePath] string sourceFile = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile)!, "..", ".."));
 
     /// <summary>
     /// Hands the resolver a lock file as the restore would have written it.
@@ -349,25 +318,5 @@ public sealed class NugetResolverTests : IDisposable
         public Peldera.SourceResolver.Infrastructure.DependencyType DependencyType => Peldera.SourceResolver.Infrastructure.DependencyType.Nuget;
 
         public Task<bool> IsInstalled() => Task.FromResult(true);
-    }
-
-    private sealed class RecordingCommandExecutor : ICommandExecutor
-    {
-        private readonly ICommandExecutor _inner;
-
-        public RecordingCommandExecutor(ICommandExecutor inner) => _inner = inner;
-
-        public List<(CommandRequest Request, CommandResult Result)> Runs { get; } = new();
-
-        public async Task<CommandResult> ExecuteCommand(CommandRequest commandRequest)
-        {
-            var result = await _inner.ExecuteCommand(commandRequest);
-            Runs.Add((commandRequest, result));
-            return result;
-        }
-
-        public Task<bool> IsCommandSuccessfullyExecuted(CommandRequest commandRequest) => _inner.IsCommandSuccessfullyExecuted(commandRequest);
-
-        public Task<CommandResult> ExecuteCommandAndReadOutputFile(CommandRequest commandRequest) => _inner.ExecuteCommandAndReadOutputFile(commandRequest);
     }
 }

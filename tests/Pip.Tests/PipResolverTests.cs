@@ -1,14 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using Autofac;
 using MediatR;
-using Peldera.SourceResolver.CommandExecution;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
-using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
-using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
@@ -30,8 +26,7 @@ namespace Pip.Tests;
 /// </summary>
 public sealed class PipResolverTests : IClassFixture<PipResolverTests.Wheelhouse>, IDisposable
 {
-    private static readonly string RepositoryRoot = FindRepositoryRoot();
-    private static readonly string Samples = Path.Combine(RepositoryRoot, "tests", "Pip.Tests", "Samples");
+    private static readonly string Samples = Path.Combine(TestFolders.RepositoryRoot, "tests", "Pip.Tests", "Samples");
     private static readonly string DebianPath = "/usr/bin:" + Environment.GetEnvironmentVariable("PATH");
 
     private readonly string _temp = Path.Combine(Path.GetTempPath(), "pip-tests-" + Guid.NewGuid().ToString("N"));
@@ -201,11 +196,8 @@ public sealed class PipResolverTests : IClassFixture<PipResolverTests.Wheelhouse
     [Fact]
     public async Task ExecutionEnvironmentInfoRunsPipVersionInTheEnvironment()
     {
-        var recorder = new RecordingCommandExecutor(_scope.Resolve<ICommandExecutor>());
-        await using var scope = _scope.BeginLifetimeScope(builder => builder.RegisterInstance(recorder).As<ICommandExecutor>());
-
-        await scope.Resolve<IRequestHandler<PipExecutionEnvironmentInfoRequest>>()
-            .Handle(new PipExecutionEnvironmentInfoRequest(ExecutionEnvironment.Python), CancellationToken.None);
+        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<PipExecutionEnvironmentInfoRequest>>()
+            .Handle(new PipExecutionEnvironmentInfoRequest(ExecutionEnvironment.Python), CancellationToken.None));
 
         var (request, result) = Assert.Single(recorder.Runs);
         Assert.Equal("pip3 -V", request.Command);
@@ -227,9 +219,7 @@ public sealed class PipResolverTests : IClassFixture<PipResolverTests.Wheelhouse
             scanArguments.EnvironmentVariables[name] = value;
         }
 
-        FoundationContainer.StartScan(_container, Samples, scanArguments);
-        _container.Resolve<IUserContextProvider>().SetUserContext(
-            new DefaultUserContext(scanArguments, _container.Resolve<IOperatingSystemProvider>()));
+        FoundationContainer.StartScanWithUser(_container, Samples, scanArguments);
     }
 
     private PipResolveOptionsAnalyzer Analyzer() =>
@@ -253,9 +243,6 @@ public sealed class PipResolverTests : IClassFixture<PipResolverTests.Wheelhouse
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
-    private static string FindRepositoryRoot([CallerFilePath] string sourceFile = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile)!, "..", ".."));
-
     /// <summary>
     /// The wheels of the sample packages and of Debian's pipdeptree, made once for the tests.
     /// </summary>
@@ -266,7 +253,7 @@ public sealed class PipResolverTests : IClassFixture<PipResolverTests.Wheelhouse
         public Wheelhouse()
         {
             var startInfo = new System.Diagnostics.ProcessStartInfo("/usr/bin/python3") { RedirectStandardError = true, RedirectStandardOutput = true };
-            startInfo.ArgumentList.Add(Path.Combine(RepositoryRoot, "stubs", "pypi", "wheelhouse"));
+            startInfo.ArgumentList.Add(Path.Combine(TestFolders.RepositoryRoot, "stubs", "pypi", "wheelhouse"));
             startInfo.ArgumentList.Add(Folder);
             startInfo.ArgumentList.Add("--installed");
             startInfo.ArgumentList.Add("pipdeptree");
@@ -283,25 +270,5 @@ public sealed class PipResolverTests : IClassFixture<PipResolverTests.Wheelhouse
         }
 
         public void Dispose() => Directory.Delete(Folder, true);
-    }
-
-    private sealed class RecordingCommandExecutor : ICommandExecutor
-    {
-        private readonly ICommandExecutor _inner;
-
-        public RecordingCommandExecutor(ICommandExecutor inner) => _inner = inner;
-
-        public List<(CommandRequest Request, CommandResult Result)> Runs { get; } = new();
-
-        public async Task<CommandResult> ExecuteCommand(CommandRequest commandRequest)
-        {
-            var result = await _inner.ExecuteCommand(commandRequest);
-            Runs.Add((commandRequest, result));
-            return result;
-        }
-
-        public Task<bool> IsCommandSuccessfullyExecuted(CommandRequest commandRequest) => _inner.IsCommandSuccessfullyExecuted(commandRequest);
-
-        public Task<CommandResult> ExecuteCommandAndReadOutputFile(CommandRequest commandRequest) => _inner.ExecuteCommandAndReadOutputFile(commandRequest);
     }
 }

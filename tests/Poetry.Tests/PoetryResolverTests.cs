@@ -1,12 +1,8 @@
-using System.Runtime.CompilerServices;
 using Autofac;
 using MediatR;
-using Peldera.SourceResolver.CommandExecution;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
-using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
-using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
@@ -26,33 +22,14 @@ namespace Poetry.Tests;
 /// environments and cache in the copy, and gives Poetry a non-UTF-8 output (PYTHONIOENCODING), on
 /// which it prints its tree with the ASCII branches that the tree parser reads.
 /// </summary>
-public sealed class PoetryResolverTests : IDisposable
+public sealed class PoetryResolverTests : ResolverTestBase<PoetryRegistrarModule>
 {
-    private static readonly string Samples = Path.Combine(FindRepositoryRoot(), "tests", "Poetry.Tests", "Samples");
     private static readonly string DebianPath = "/usr/bin:" + Environment.GetEnvironmentVariable("PATH");
 
-    private readonly string _project = Path.Combine(Path.GetTempPath(), "poetry-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly IContainer _container = FoundationContainer.Build();
-    private readonly ILifetimeScope _scope;
-
     public PoetryResolverTests()
+        : base(Path.Combine(RepositoryRoot, "tests", "Poetry.Tests", "Samples"))
     {
-        _scope = _container.BeginLifetimeScope(builder => builder.RegisterModule<PoetryRegistrarModule>());
-        foreach (var file in Directory.EnumerateFiles(Samples, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(_project, Path.GetRelativePath(Samples, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-
         StartScan(new ScanArguments());
-    }
-
-    public void Dispose()
-    {
-        _scope.Dispose();
-        _container.Dispose();
-        Directory.Delete(_project, true);
     }
 
     [Fact]
@@ -129,11 +106,8 @@ public sealed class PoetryResolverTests : IDisposable
     [Fact]
     public async Task ExecutionEnvironmentInfoRunsPoetryVersionInTheEnvironment()
     {
-        var recorder = new RecordingCommandExecutor(_scope.Resolve<ICommandExecutor>());
-        await using var scope = _scope.BeginLifetimeScope(builder => builder.RegisterInstance(recorder).As<ICommandExecutor>());
-
-        await scope.Resolve<IRequestHandler<PoetryExecutionEnvironmentInfoRequest>>()
-            .Handle(new PoetryExecutionEnvironmentInfoRequest(ExecutionEnvironment.Poetry), CancellationToken.None);
+        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<PoetryExecutionEnvironmentInfoRequest>>()
+            .Handle(new PoetryExecutionEnvironmentInfoRequest(ExecutionEnvironment.Poetry), CancellationToken.None));
 
         var (request, result) = Assert.Single(recorder.Runs);
         Assert.Equal("poetry --version", request.Command);
@@ -151,41 +125,15 @@ public sealed class PoetryResolverTests : IDisposable
             ["POETRY_VIRTUALENVS_PATH"] = Path.Combine(_project, ".virtualenvs"),
             ["POETRY_CACHE_DIR"] = Path.Combine(_project, ".cache")
         };
-        FoundationContainer.StartScan(_container, _project, scanArguments);
-        _container.Resolve<IUserContextProvider>().SetUserContext(
-            new DefaultUserContext(scanArguments, _container.Resolve<IOperatingSystemProvider>()));
+        FoundationContainer.StartScanWithUser(_container, _project, scanArguments);
     }
 
     private async Task<DependencyResolutionResult> Resolve(string file)
     {
-        var scanArguments = _scope.Resolve<IScanArgumentsProvider>().GetScanArguments();
-        var configuration = await _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<PoetryResolveOptionsAnalyzer>().Single()
-            .GenerateResolveOptions(new[] { file }, _project, scanArguments);
+        var configuration = await Analyzer<PoetryResolveOptionsAnalyzer>()
+            .GenerateResolveOptions(new[] { file }, _project, CurrentScanArguments);
         var options = configuration.FileResolveConfigurations[file];
-        return await _scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver)
+        return await ResolverFor(options)
             .ResolveDependencies(_project, file, options, new ScanMetadataCollectionScope());
-    }
-
-    private static string FindRepositoryRoot([CallerFilePath] string sourceFile = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile)!, "..", ".."));
-
-    private sealed class RecordingCommandExecutor : ICommandExecutor
-    {
-        private readonly ICommandExecutor _inner;
-
-        public RecordingCommandExecutor(ICommandExecutor inner) => _inner = inner;
-
-        public List<(CommandRequest Request, CommandResult Result)> Runs { get; } = new();
-
-        public async Task<CommandResult> ExecuteCommand(CommandRequest commandRequest)
-        {
-            var result = await _inner.ExecuteCommand(commandRequest);
-            Runs.Add((commandRequest, result));
-            return result;
-        }
-
-        public Task<bool> IsCommandSuccessfullyExecuted(CommandRequest commandRequest) => _inner.IsCommandSuccessfullyExecuted(commandRequest);
-
-        public Task<CommandResult> ExecuteCommandAndReadOutputFile(CommandRequest commandRequest) => _inner.ExecuteCommandAndReadOutputFile(commandRequest);
     }
 }

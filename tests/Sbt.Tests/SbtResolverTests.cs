@@ -1,8 +1,6 @@
 using System.IO.Compression;
-using System.Runtime.CompilerServices;
 using Autofac;
 using MediatR;
-using Peldera.SourceResolver.CommandExecution;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
@@ -26,35 +24,16 @@ namespace Sbt.Tests;
 /// copies the sample and resolves it through the container with stubs/sbt on the scan's PATH and
 /// the scan user's home (where the fallback writes its Ivy modules) as HOME.
 /// </summary>
-public sealed class SbtResolverTests : IDisposable
+public sealed class SbtResolverTests : ResolverTestBase<SbtRegistrarModule>
 {
-    private static readonly string RepositoryRoot = FindRepositoryRoot();
     private static readonly string StubPath = Path.Combine(RepositoryRoot, "stubs", "sbt") + ":" + Environment.GetEnvironmentVariable("PATH");
 
-    private readonly string _project = Path.Combine(Path.GetTempPath(), "sbt-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly IContainer _container = FoundationContainer.Build();
-    private readonly ILifetimeScope _scope;
     private string _userHome;
 
     public SbtResolverTests()
+        : base(Path.Combine(RepositoryRoot, "tests", "Sbt.Tests", "Samples", "Sbt"))
     {
-        _scope = _container.BeginLifetimeScope(builder => builder.RegisterModule<SbtRegistrarModule>());
-        var sample = Path.Combine(RepositoryRoot, "tests", "Sbt.Tests", "Samples", "Sbt");
-        foreach (var file in Directory.EnumerateFiles(sample, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(_project, Path.GetRelativePath(sample, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-
         StartScan(new ScanArguments());
-    }
-
-    public void Dispose()
-    {
-        _scope.Dispose();
-        _container.Dispose();
-        Directory.Delete(_project, true);
     }
 
     [Fact]
@@ -198,11 +177,8 @@ public sealed class SbtResolverTests : IDisposable
     [Fact]
     public async Task ExecutionEnvironmentInfoRunsSbtScriptVersionInTheEnvironment()
     {
-        var recorder = new RecordingCommandExecutor(_scope.Resolve<ICommandExecutor>());
-        await using var scope = _scope.BeginLifetimeScope(builder => builder.RegisterInstance(recorder).As<ICommandExecutor>());
-
-        await scope.Resolve<IRequestHandler<SbtExecutionEnvironmentInfoRequest>>()
-            .Handle(new SbtExecutionEnvironmentInfoRequest(ExecutionEnvironment.Sbt), CancellationToken.None);
+        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<SbtExecutionEnvironmentInfoRequest>>()
+            .Handle(new SbtExecutionEnvironmentInfoRequest(ExecutionEnvironment.Sbt), CancellationToken.None));
 
         var (request, result) = Assert.Single(recorder.Runs);
         Assert.Equal("sbt --script-version", request.Command);
@@ -227,41 +203,17 @@ public sealed class SbtResolverTests : IDisposable
 
     private async Task<(IDependencyResolver resolver, ResolveOptions options)> ResolverAndOptions()
     {
-        var scanArguments = _scope.Resolve<IScanArgumentsProvider>().GetScanArguments();
         var files = Directory.EnumerateFiles(_project, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(_project, f));
-        var configuration = await _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<SbtResolveOptionsAnalyzer>().Single()
-            .GenerateResolveOptions(files, _project, scanArguments);
+        var configuration = await Analyzer<SbtResolveOptionsAnalyzer>()
+            .GenerateResolveOptions(files, _project, CurrentScanArguments);
         var (manifest, options) = Assert.Single(configuration.FileResolveConfigurations);
         Assert.Equal("build.sbt", manifest);
-        return (_scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver), options);
+        return (ResolverFor(options), options);
     }
 
     private async Task<DependencyResolutionResultV1> Resolve()
     {
         var (resolver, options) = await ResolverAndOptions();
         return (DependencyResolutionResultV1)await resolver.ResolveDependencies(_project, "build.sbt", options, new ScanMetadataCollectionScope());
-    }
-
-    private static string FindRepositoryRoot([CallerFilePath] string sourceFile = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile)!, "..", ".."));
-
-    private sealed class RecordingCommandExecutor : ICommandExecutor
-    {
-        private readonly ICommandExecutor _inner;
-
-        public RecordingCommandExecutor(ICommandExecutor inner) => _inner = inner;
-
-        public List<(CommandRequest Request, CommandResult Result)> Runs { get; } = new();
-
-        public async Task<CommandResult> ExecuteCommand(CommandRequest commandRequest)
-        {
-            var result = await _inner.ExecuteCommand(commandRequest);
-            Runs.Add((commandRequest, result));
-            return result;
-        }
-
-        public Task<bool> IsCommandSuccessfullyExecuted(CommandRequest commandRequest) => _inner.IsCommandSuccessfullyExecuted(commandRequest);
-
-        public Task<CommandResult> ExecuteCommandAndReadOutputFile(CommandRequest commandRequest) => _inner.ExecuteCommandAndReadOutputFile(commandRequest);
     }
 }

@@ -1,8 +1,6 @@
 using Autofac;
 using Peldera.SourceResolver.CommandExecution;
-using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
-using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Xunit;
 
 namespace SourceResolverFoundation.Tests;
@@ -22,9 +20,7 @@ public sealed class CommandExecutionTests : IDisposable
         {
             EnvironmentVariables = new Dictionary<string, string> { ["SCAN_VARIABLE"] = "from-scan", ["SHARED"] = "scan" }
         };
-        FoundationContainer.StartScan(_container, _project, scanArguments);
-        _container.Resolve<IUserContextProvider>().SetUserContext(
-            new DefaultUserContext(scanArguments, _container.Resolve<IOperatingSystemProvider>()));
+        FoundationContainer.StartScanWithUser(_container, _project, scanArguments);
     }
 
     public void Dispose()

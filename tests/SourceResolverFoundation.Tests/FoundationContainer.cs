@@ -10,6 +10,7 @@ using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.ProjectContextConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
+using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain;
 
 namespace SourceResolverFoundation.Tests;
@@ -46,6 +47,16 @@ internal static class FoundationContainer
     {
         container.Resolve<IScanArgumentsProvider>().SetScanArguments(scanArguments);
         container.Resolve<IProjectContextProvider>().SetProjectContext(new ProjectContext(projectPath, scanArguments));
+    }
+
+    /// <summary>
+    /// StartScan, and the scan's user made from the same arguments, whose environment the commands run in.
+    /// </summary>
+    public static void StartScanWithUser(IContainer container, string projectPath, ScanArguments scanArguments)
+    {
+        StartScan(container, projectPath, scanArguments);
+        container.Resolve<IUserContextProvider>().SetUserContext(
+            new DefaultUserContext(scanArguments, container.Resolve<IOperatingSystemProvider>()));
     }
 
     private sealed class RuntimeOperatingSystem : IOperatingSystemProvider

@@ -1,12 +1,8 @@
-using System.Runtime.CompilerServices;
 using Autofac;
 using MediatR;
-using Peldera.SourceResolver.CommandExecution;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
-using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
-using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
@@ -25,34 +21,14 @@ namespace SwiftPm.Tests;
 /// the sample and resolves it through the container with the swift stand-in of stubs/swift on the
 /// scan's PATH.
 /// </summary>
-public sealed class SwiftPmResolverTests : IDisposable
+public sealed class SwiftPmResolverTests : ResolverTestBase<SwiftPmRegistrarModule>
 {
-    private static readonly string RepositoryRoot = FindRepositoryRoot();
-    private static readonly string Sample = Path.Combine(RepositoryRoot, "tests", "SwiftPm.Tests", "Samples", "SwiftPm");
     private static readonly string StubPath = Path.Combine(RepositoryRoot, "stubs", "swift") + ":" + Environment.GetEnvironmentVariable("PATH");
 
-    private readonly string _project = Path.Combine(Path.GetTempPath(), "swiftpm-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly IContainer _container = FoundationContainer.Build();
-    private readonly ILifetimeScope _scope;
-
     public SwiftPmResolverTests()
+        : base(Path.Combine(RepositoryRoot, "tests", "SwiftPm.Tests", "Samples", "SwiftPm"))
     {
-        _scope = _container.BeginLifetimeScope(builder => builder.RegisterModule<SwiftPmRegistrarModule>());
-        foreach (var file in Directory.EnumerateFiles(Sample, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(_project, Path.GetRelativePath(Sample, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-
         StartScan(new ScanArguments());
-    }
-
-    public void Dispose()
-    {
-        _scope.Dispose();
-        _container.Dispose();
-        Directory.Delete(_project, true);
     }
 
     [Fact]
@@ -123,7 +99,7 @@ public sealed class SwiftPmResolverTests : IDisposable
     [Fact]
     public async Task APackageResolvedBesideItsManifestIsNotResolvedAgain()
     {
-        var configuration = await _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<SwiftPmResolveOptionsAnalyzer>().Single()
+        var configuration = await Analyzer<SwiftPmResolveOptionsAnalyzer>()
             .GenerateResolveOptions(new[] { "App/Package.swift", "App/Package.resolved", "App/README.md" }, _project, new ScanArguments());
         var manifestOptions = (SwiftPmResolveOptions)configuration.FileResolveConfigurations["App/Package.swift"];
         var lockOptions = (SwiftPmResolveOptions)configuration.FileResolveConfigurations["App/Package.resolved"];
@@ -153,11 +129,8 @@ public sealed class SwiftPmResolverTests : IDisposable
     [Fact]
     public async Task ExecutionEnvironmentInfoRunsSwiftPackageVersionInTheEnvironment()
     {
-        var recorder = new RecordingCommandExecutor(_scope.Resolve<ICommandExecutor>());
-        await using var scope = _scope.BeginLifetimeScope(builder => builder.RegisterInstance(recorder).As<ICommandExecutor>());
-
-        await scope.Resolve<IRequestHandler<SwiftPmExecutionEnvironmentInfoRequest>>()
-            .Handle(new SwiftPmExecutionEnvironmentInfoRequest(ExecutionEnvironment.SwiftPm), CancellationToken.None);
+        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<SwiftPmExecutionEnvironmentInfoRequest>>()
+            .Handle(new SwiftPmExecutionEnvironmentInfoRequest(ExecutionEnvironment.SwiftPm), CancellationToken.None));
 
         var (request, result) = Assert.Single(recorder.Runs);
         Assert.Equal("swift package --version", request.Command);
@@ -169,46 +142,20 @@ public sealed class SwiftPmResolverTests : IDisposable
     private void StartScan(ScanArguments scanArguments, string path = null)
     {
         scanArguments.EnvironmentVariables = new Dictionary<string, string> { ["PATH"] = path ?? StubPath };
-        FoundationContainer.StartScan(_container, _project, scanArguments);
-        _container.Resolve<IUserContextProvider>().SetUserContext(
-            new DefaultUserContext(scanArguments, _container.Resolve<IOperatingSystemProvider>()));
+        FoundationContainer.StartScanWithUser(_container, _project, scanArguments);
     }
 
     private async Task<(IDependencyResolver resolver, ResolveOptions options)> ResolverAndOptions(string manifest)
     {
-        var scanArguments = _scope.Resolve<IScanArgumentsProvider>().GetScanArguments();
-        var configuration = await _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<SwiftPmResolveOptionsAnalyzer>().Single()
-            .GenerateResolveOptions(new[] { manifest }, _project, scanArguments);
+        var configuration = await Analyzer<SwiftPmResolveOptionsAnalyzer>()
+            .GenerateResolveOptions(new[] { manifest }, _project, CurrentScanArguments);
         var options = Assert.Single(configuration.FileResolveConfigurations).Value;
-        return (_scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver), options);
+        return (ResolverFor(options), options);
     }
 
     private async Task<DependencyResolutionResultV1> Resolve(string manifest)
     {
         var (resolver, options) = await ResolverAndOptions(manifest);
         return (DependencyResolutionResultV1)await resolver.ResolveDependencies(_project, manifest, options, new ScanMetadataCollectionScope());
-    }
-
-    private static string FindRepositoryRoot([CallerFilePath] string sourceFile = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile)!, "..", ".."));
-
-    private sealed class RecordingCommandExecutor : ICommandExecutor
-    {
-        private readonly ICommandExecutor _inner;
-
-        public RecordingCommandExecutor(ICommandExecutor inner) => _inner = inner;
-
-        public List<(CommandRequest Request, CommandResult Result)> Runs { get; } = new();
-
-        public async Task<CommandResult> ExecuteCommand(CommandRequest commandRequest)
-        {
-            var result = await _inner.ExecuteCommand(commandRequest);
-            Runs.Add((commandRequest, result));
-            return result;
-        }
-
-        public Task<bool> IsCommandSuccessfullyExecuted(CommandRequest commandRequest) => _inner.IsCommandSuccessfullyExecuted(commandRequest);
-
-        public Task<CommandResult> ExecuteCommandAndReadOutputFile(CommandRequest commandRequest) => _inner.ExecuteCommandAndReadOutputFile(commandRequest);
     }
 }
