@@ -61,21 +61,5 @@ public sealed class ImageResolver : IImageResolver, IDockerResolveOptionsProvide
     /// </summary>
     public Proxy GetProxyVariables() => _proxySettings;
 
-    public WebProxy GetClientProxy()
-    {
-        var proxy = GetProxyVariables();
-        if (proxy is null)
-        {
-            return null;
-        }
-
-        var host = proxy.Host!.StartsWith("http") ? proxy.Host : $"http://{proxy.Host}";
-        var webProxy = new WebProxy(new Uri($"{host}:{proxy.Port}"));
-        if (!string.IsNullOrEmpty(proxy.User) && !string.IsNullOrEmpty(proxy.Password))
-        {
-            webProxy.Credentials = new NetworkCredential(proxy.User, proxy.Password);
-        }
-
-        return webProxy;
-    }
+    public WebProxy GetClientProxy() => GetProxyVariables()?.ToWebProxy();
 }

@@ -31,21 +31,7 @@ namespace Peldera.SourceResolver.Infrastructure.HttpRequests
 
             try
             {
-                Proxy proxyVariables = this.GetProxyVariables();
-
-                var webProxy = new System.Net.WebProxy(
-                    new Uri(
-                        (proxyVariables.Host.StartsWith("http") ? proxyVariables.Host : $"http://{proxyVariables.Host}") +
-                        ":" + proxyVariables.Port));
-
-                // Credentials are attached only when both user and password are non-empty;
-                // otherwise the proxy is used without authentication.
-                if (!string.IsNullOrEmpty(proxyVariables.User) &&
-                    !string.IsNullOrEmpty(proxyVariables.Password))
-                    webProxy.Credentials =
-                        new System.Net.NetworkCredential(proxyVariables.User, proxyVariables.Password);
-
-                return webProxy;
+                return this.GetProxyVariables().ToWebProxy();
             } catch (Exception ex)
             {
                 this._logger.Error($"An error occurred while configuring the proxy!", ex);
