@@ -39,7 +39,7 @@ namespace Peldera.SourceResolver.Docker
                 {
                     // One options object covers all container files, keyed under the first match
                     // only, so the resolver runs once per repository.
-                    var resolveOptions = new DockerResolveOptions(manifestFilePaths, baseDirectory);
+                    var resolveOptions = new DockerResolveOptions(manifestFilePaths);
                     dependencyResolutionConfiguration.FileResolveConfigurations
                         .Add(manifestFilePaths.First(), resolveOptions);
                 }
