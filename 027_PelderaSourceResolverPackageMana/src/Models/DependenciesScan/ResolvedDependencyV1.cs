@@ -40,12 +40,12 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
 
         public List<ResolvedDependencyId> Children { get; set; } = new List<ResolvedDependencyId>();
 
+        public override IEnumerable<ResolvedDependencyId> GetChildren() => Children;
+
         /// <summary>
         /// Skips an id that is already present; Contains uses ResolvedDependencyId equality, so the
         /// name, version and node guid must all match.
         /// </summary>
-        public override IEnumerable<ResolvedDependencyId> GetChildren() => Children;
-
         public void AddChild(ResolvedDependencyId resolvedDependencyId)
         {
             if (!Children.Contains(resolvedDependencyId))
