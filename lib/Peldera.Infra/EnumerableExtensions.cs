@@ -8,8 +8,6 @@ public static class EnumerableExtensions
 
     public static bool None<T>(this IEnumerable<T> source) => !source.Any();
 
-    public static bool None<T>(this IEnumerable<T> source, Func<T, bool> predicate) => !source.Any(predicate);
-
     /// <summary>
     /// Waits for all the tasks and gives their results in order.
     /// </summary>
