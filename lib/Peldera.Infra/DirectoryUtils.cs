@@ -2,11 +2,8 @@ namespace Peldera.Infra;
 
 public static class DirectoryUtils
 {
-    public static void CreateIfNotExists(string path)
-    {
-        if (!Directory.Exists(path))
-        {
-            Directory.CreateDirectory(path);
-        }
-    }
+    /// <summary>
+    /// CreateDirectory does nothing for a folder that already exists.
+    /// </summary>
+    public static void CreateIfNotExists(string path) => Directory.CreateDirectory(path);
 }
