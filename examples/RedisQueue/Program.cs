@@ -4,8 +4,10 @@
 // an S3 server (moto_server) on 127.0.0.1:5000.
 using Amazon.S3;
 using Microsoft.Extensions.DependencyInjection;
+using Peldera.AwsInfra;
 using Peldera.Distributed.Queue;
 using Peldera.Distributed.Redis;
+using Peldera.Distributed.Redis.Storage;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Logger;
 using Peldera.MicroserviceCommunication;
@@ -25,7 +27,7 @@ await using var services = new ServiceCollection()
     .AddSingleton<PrintingConsumer>()
     .BuildServiceProvider();
 
-await CreateBucketIfMissing(Environment.GetEnvironmentVariable("RedisSharedS3Bucket"));
+await CreateBucketIfMissing(services.GetRequiredService<IS3DistributedConfigProxy>());
 
 // Messages carry the context of the request that publishes them.
 services.GetRequiredService<IRequestContextAccessor>().RequestContext = new RequestContext { RequestId = Guid.NewGuid().ToString() };
@@ -48,15 +50,13 @@ return consumer.AllConsumed.Task.IsCompleted ? 0 : 1;
 static void SetIfUnset(string name, string value) =>
     Environment.SetEnvironmentVariable(name, Environment.GetEnvironmentVariable(name) ?? value);
 
-static async Task CreateBucketIfMissing(string bucket)
+// The bucket and S3 server that the library's deferred payloads use.
+static async Task CreateBucketIfMissing(IS3DistributedConfigProxy storage)
 {
-    using var s3 = new AmazonS3Client(new AmazonS3Config
-    {
-        ServiceURL = Environment.GetEnvironmentVariable("MinioServiceUrl"), ForcePathStyle = true
-    });
+    using var s3 = AwsClientFactory.AmazonS3Client(storage);
     try
     {
-        await s3.PutBucketAsync(bucket);
+        await s3.PutBucketAsync(storage.BucketName);
     }
     catch (AmazonS3Exception e) when (e.ErrorCode == "BucketAlreadyOwnedByYou")
     {
