@@ -1,28 +1,15 @@
-using MediatR;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.CommandExecution;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 
 namespace Peldera.SourceResolver.Poetry;
 
-public sealed record PoetryExecutionEnvironmentInfoRequest(ExecutionEnvironment ExecutionEnvironment) : IRequest;
+public sealed record PoetryExecutionEnvironmentInfoRequest(ExecutionEnvironment ExecutionEnvironment) : IExecutionEnvironmentInfoRequest;
 
-public sealed class PoetryExecutionEnvironmentInfoRequestHandler : IRequestHandler<PoetryExecutionEnvironmentInfoRequest>
+public sealed class PoetryExecutionEnvironmentInfoRequestHandler : ExecutionEnvironmentInfoRequestHandler<PoetryExecutionEnvironmentInfoRequest>
 {
-    private readonly ICommandExecutor _commandExecutor;
-    private readonly IExtendedLogger _logger;
-
     public PoetryExecutionEnvironmentInfoRequestHandler(ICommandExecutor commandExecutor, IExtendedLogger logger)
+        : base(commandExecutor, logger, "poetry", "poetry --version")
     {
-        _commandExecutor = commandExecutor;
-        _logger = logger;
-    }
-
-    public async Task Handle(PoetryExecutionEnvironmentInfoRequest request, CancellationToken cancellationToken)
-    {
-        var result = await _commandExecutor.ExecuteCommand(
-            new CommandRequest(null, "poetry --version", request.ExecutionEnvironment));
-        _logger.Info($"poetry version in execution environment {request.ExecutionEnvironment.Key}: {result.Output.Trim()}",
-            new { request.ExecutionEnvironment.Env, result.ExitCode });
     }
 }

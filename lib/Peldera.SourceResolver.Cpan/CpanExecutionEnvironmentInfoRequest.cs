@@ -1,33 +1,18 @@
-using MediatR;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.CommandExecution;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 
 namespace Peldera.SourceResolver.Cpan;
 
-public sealed record CpanExecutionEnvironmentInfoRequest(ExecutionEnvironment ExecutionEnvironment) : IRequest;
+public sealed record CpanExecutionEnvironmentInfoRequest(ExecutionEnvironment ExecutionEnvironment) : IExecutionEnvironmentInfoRequest;
 
 /// <summary>
 /// Logs the cpan version of an execution environment.
 /// </summary>
-public sealed class CpanExecutionEnvironmentInfoRequestHandler : IRequestHandler<CpanExecutionEnvironmentInfoRequest>
+public sealed class CpanExecutionEnvironmentInfoRequestHandler : ExecutionEnvironmentInfoRequestHandler<CpanExecutionEnvironmentInfoRequest>
 {
-    public const string VersionCommand = "cpan -v";
-
-    private readonly ICommandExecutor _commandExecutor;
-    private readonly IExtendedLogger _logger;
-
     public CpanExecutionEnvironmentInfoRequestHandler(ICommandExecutor commandExecutor, IExtendedLogger logger)
+        : base(commandExecutor, logger, "cpan", "cpan -v")
     {
-        _commandExecutor = commandExecutor;
-        _logger = logger;
-    }
-
-    public async Task Handle(CpanExecutionEnvironmentInfoRequest request, CancellationToken cancellationToken)
-    {
-        var result = await _commandExecutor.ExecuteCommand(
-            new CommandRequest(null, VersionCommand, request.ExecutionEnvironment));
-        _logger.Info($"cpan version in execution environment {request.ExecutionEnvironment.Key}: {result.Output.Trim()}",
-            new { request.ExecutionEnvironment.Env, result.ExitCode });
     }
 }
