@@ -5,13 +5,20 @@ using Peldera.Logging.Metrics;
 namespace SourceResolver.Tests;
 
 /// <summary>
-/// Keeps the Info and Warning messages.
+/// Keeps the metrics and the Info and Warning messages.
 /// </summary>
-internal sealed class RecordingLogger : IExtendedLogger
+public sealed class RecordingLogger : IExtendedLogger
 {
+    public List<ExtendedMetric> Metrics { get; } = new();
+
     public List<string> InfoMessages { get; } = new();
 
     public List<string> WarningMessages { get; } = new();
+
+    public void WriteMetric(ExtendedMetric metric)
+    {
+        lock (Metrics) Metrics.Add(metric);
+    }
 
     public void Info(string message, object additionalInfo = null)
     {
@@ -36,8 +43,6 @@ internal sealed class RecordingLogger : IExtendedLogger
     public void FinishMessage(string action, string method, string details = null, object additionalInfo = null) { }
 
     public void FailMessage(string manifestFile, Exception exception) { }
-
-    public void WriteMetric(ExtendedMetric metric) { }
 
     public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception,
         Func<TState, Exception, string> formatter) { }
