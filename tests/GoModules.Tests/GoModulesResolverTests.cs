@@ -1,6 +1,5 @@
 using Autofac;
 using MediatR;
-using Peldera.SourceResolver.CommandExecution;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.GoModules;
 using Peldera.SourceResolver.GoModules.GraphParser;
@@ -122,16 +121,14 @@ public sealed class GoModulesResolverTests : ResolverTestBase<GoModulesRegistrar
     [Fact]
     public async Task TheScanProxyReachesGoAsHttpsProxy()
     {
-        var recorder = new RecordingCommandExecutor(_scope.Resolve<ICommandExecutor>());
-        await using var scope = _scope.BeginLifetimeScope(builder => builder.RegisterInstance(recorder).As<ICommandExecutor>());
         StartScan(new ScanArguments
         {
             Proxies = new Dictionary<ProxyType, Proxy> { [ProxyType.Http] = new() { Host = "127.0.0.1", Port = "3128", User = "scan", Password = "secret" } }
         });
         var (_, options) = await ResolverAndOptions("app/go.mod");
 
-        await scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver)
-            .ResolveDependencies(_project, "app/go.mod", options, new ScanMetadataCollectionScope());
+        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver)
+            .ResolveDependencies(_project, "app/go.mod", options, new ScanMetadataCollectionScope()));
 
         var graph = Assert.Single(recorder.Runs, run => run.Request.Command == "go mod graph");
         Assert.Equal(Path.Combine(_project, "app"), graph.Request.WorkingDirectory);
