@@ -1,12 +1,5 @@
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
-using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
-using Peldera.SourceResolver.Infrastructure.Utils;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
-using Peldera.SourceResolver.PackageManagersDomain.Models;
-using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
 
 namespace Peldera.SourceResolver.Composer
 {
@@ -14,20 +7,12 @@ namespace Peldera.SourceResolver.Composer
     /// Hands each composer.json to ComposerDependencyResolver with the options its resolution
     /// configuration names; the lock file beside it is read by the resolver, not resolved on its own.
     /// </summary>
-    public sealed class ComposerResolveOptionsAnalyzer : IResolveOptionsAnalyzer
+    public sealed class ComposerResolveOptionsAnalyzer : ResolutionConfigurationOptionsAnalyzer
     {
-        public Task<DependencyResolutionConfiguration> GenerateResolveOptions(IEnumerable<string> relativeFilePaths,
-            string baseDirectory, IScanArguments scanArguments)
+        public ComposerResolveOptionsAnalyzer() : base(new ComposerResolutionConfiguration())
         {
-            var configuration = new DependencyResolutionConfiguration();
-            var resolutionConfiguration = new ComposerResolutionConfiguration();
-            foreach (var filePath in relativeFilePaths.Where(path => Path.GetFileName(path) == Constants.ManifestFileName).Distinct())
-            {
-                configuration.FileResolveConfigurations.Add(filePath,
-                    new ResolveOptions(resolutionConfiguration.DependencyType, resolutionConfiguration.DependencyResolver));
-            }
-
-            return configuration.ToTask();
         }
+
+        protected override bool IsManifest(string relativeFilePath) => Path.GetFileName(relativeFilePath) == Constants.ManifestFileName;
     }
 }
