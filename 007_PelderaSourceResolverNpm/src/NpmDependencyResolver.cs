@@ -190,12 +190,19 @@ namespace Peldera.SourceResolver.Npm
 
         /// <summary>
         /// The lock file of the Lerna root above a package: a hoisted bootstrap installs the
-        /// packages' dependencies there. Null outside a Lerna project or without that lock file.
+        /// packages' dependencies there. In CI mode Lerna installs them with --no-save, and only
+        /// npm's hidden lock file in node_modules lists them. Null outside a Lerna project or
+        /// without either lock file.
         /// </summary>
         private async Task<Dictionary<string, PackageLockDependency>> ReadLernaRootTree(string baseDirectory, string workingDirectory)
         {
             var lernaRoot = NpmFiles.FindLernaRoot(_fileSystem, workingDirectory, baseDirectory);
             var rootLockFilePath = lernaRoot == null ? null : Path.Combine(lernaRoot, NpmFiles.LockFileName);
+            if (rootLockFilePath != null && !_fileSystem.FileExists(rootLockFilePath))
+            {
+                rootLockFilePath = Path.Combine(lernaRoot, NpmFiles.HiddenLockFileName);
+            }
+
             if (rootLockFilePath == null || !_fileSystem.FileExists(rootLockFilePath))
             {
                 return null;

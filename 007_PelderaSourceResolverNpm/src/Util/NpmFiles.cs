@@ -10,6 +10,7 @@ namespace Peldera.SourceResolver.Npm.Util
     {
         public const string ManifestFileName = "package.json";
         public const string LockFileName = "package-lock.json";
+        public const string HiddenLockFileName = "node_modules/.package-lock.json";
         public const string LernaConfigurationFileName = "lerna.json";
         public const string YarnLockFileName = "yarn.lock";
 
