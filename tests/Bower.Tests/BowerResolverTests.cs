@@ -151,11 +151,9 @@ public sealed class BowerResolverTests : ResolverTestBase<BowerRegistrarModule>
 
     private async Task<(IDependencyResolver resolver, ResolveOptions options)> ResolverAndOptions()
     {
-        var configuration = await Analyzer<BowerResolveOptionsAnalyzer>()
-            .GenerateResolveOptions(new[] { "app/bower.json", "app/readme.md" }, _project, CurrentScanArguments);
-        var options = (BowerResolveOptions)Assert.Single(configuration.FileResolveConfigurations).Value;
-        Assert.Equal(Path.Combine(_project, ".bowerrc"), options.ConfigFilePath);
-        return (ResolverFor(options), options);
+        var (resolver, options) = await ResolverAndOptions<BowerResolveOptionsAnalyzer>("app/bower.json", "app/readme.md");
+        Assert.Equal(Path.Combine(_project, ".bowerrc"), ((BowerResolveOptions)options).ConfigFilePath);
+        return (resolver, options);
     }
 
     private async Task<DependencyResolutionResultV1> Resolve()

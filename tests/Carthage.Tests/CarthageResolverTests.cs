@@ -221,10 +221,10 @@ public sealed class CarthageResolverTests : ResolverTestBase<CarthageRegistrarMo
 
     private async Task<(IDependencyResolver resolver, ResolveOptions options)> ResolverAndOptions()
     {
-        var configuration = await Analyzer<CarthageResolveOptionsAnalyzer>()
-            .GenerateResolveOptions(new[] { "ios/Cartfile", "ios/Cartfile.resolved", "ios/Cartfile.private", "ios/Carthage/Checkouts/Cache/Cartfile.resolved" }, _project, CurrentScanArguments);
-        var options = Assert.IsType<CarthageResolveOptions>(Assert.Single(configuration.FileResolveConfigurations).Value);
-        return (ResolverFor(options), options);
+        var (resolver, options) = await ResolverAndOptions<CarthageResolveOptionsAnalyzer>(
+            "ios/Cartfile", "ios/Cartfile.resolved", "ios/Cartfile.private", "ios/Carthage/Checkouts/Cache/Cartfile.resolved");
+        Assert.IsType<CarthageResolveOptions>(options);
+        return (resolver, options);
     }
 
     private async Task<DependencyResolutionResultV1> Resolve()

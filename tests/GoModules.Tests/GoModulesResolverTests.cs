@@ -35,7 +35,7 @@ public sealed class GoModulesResolverTests : ResolverTestBase<GoModulesRegistrar
     public async Task ResolvesTheRequiredModulesWithTheirRequirements()
     {
         StartScan(new ScanArguments { ShouldUseNewTreeStructure = true });
-        var (resolver, options) = await ResolverAndOptions("app/go.mod");
+        var (resolver, options) = await ResolverAndOptions<GoModulesResolveOptionsAnalyzer>("app/go.mod");
 
         var result = (DependencyResolutionResultV2)await resolver.ResolveDependenciesNewTree(new ScanMetadataCollectionScope(), options, _project, "app/go.mod");
 
@@ -125,7 +125,7 @@ public sealed class GoModulesResolverTests : ResolverTestBase<GoModulesRegistrar
         {
             Proxies = new Dictionary<ProxyType, Proxy> { [ProxyType.Http] = new() { Host = "127.0.0.1", Port = "3128", User = "scan", Password = "secret" } }
         });
-        var (_, options) = await ResolverAndOptions("app/go.mod");
+        var (_, options) = await ResolverAndOptions<GoModulesResolveOptionsAnalyzer>("app/go.mod");
 
         var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver)
             .ResolveDependencies(_project, "app/go.mod", options, new ScanMetadataCollectionScope()));
@@ -179,17 +179,5 @@ public sealed class GoModulesResolverTests : ResolverTestBase<GoModulesRegistrar
         FoundationContainer.StartScanWithUser(_container, _project, scanArguments);
     }
 
-    private async Task<(IDependencyResolver resolver, ResolveOptions options)> ResolverAndOptions(string manifest)
-    {
-        var configuration = await Analyzer<GoModulesResolveOptionsAnalyzer>()
-            .GenerateResolveOptions(new[] { manifest }, _project, CurrentScanArguments);
-        var options = Assert.Single(configuration.FileResolveConfigurations).Value;
-        return (ResolverFor(options), options);
-    }
-
-    private async Task<DependencyResolutionResultV1> Resolve(string manifest)
-    {
-        var (resolver, options) = await ResolverAndOptions(manifest);
-        return (DependencyResolutionResultV1)await resolver.ResolveDependencies(_project, manifest, options, new ScanMetadataCollectionScope());
-    }
+    private Task<DependencyResolutionResultV1> Resolve(string manifest) => Resolve<GoModulesResolveOptionsAnalyzer>(manifest);
 }

@@ -2,8 +2,11 @@ using System.Runtime.CompilerServices;
 using Autofac;
 using Autofac.Core;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
+using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
+using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
+using Xunit;
 
 namespace SourceResolverFoundation.Tests;
 
@@ -46,6 +49,27 @@ public abstract class ResolverTestBase<TRegistrarModule> : IDisposable
     /// The resolver registered under the name that the options carry.
     /// </summary>
     protected IDependencyResolver ResolverFor(ResolveOptions options) => _scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver);
+
+    /// <summary>
+    /// The options that the part's analyzer gives the one file it takes among those listed, and
+    /// the resolver they name.
+    /// </summary>
+    protected async Task<(IDependencyResolver resolver, ResolveOptions options)> ResolverAndOptions<TAnalyzer>(params string[] files)
+        where TAnalyzer : IResolveOptionsAnalyzer
+    {
+        var configuration = await Analyzer<TAnalyzer>().GenerateResolveOptions(files, _project, CurrentScanArguments);
+        var options = Assert.Single(configuration.FileResolveConfigurations).Value;
+        return (ResolverFor(options), options);
+    }
+
+    /// <summary>
+    /// The old-tree result of the one manifest, resolved with the options the part's analyzer gives it.
+    /// </summary>
+    protected async Task<DependencyResolutionResultV1> Resolve<TAnalyzer>(string manifest) where TAnalyzer : IResolveOptionsAnalyzer
+    {
+        var (resolver, options) = await ResolverAndOptions<TAnalyzer>(manifest);
+        return (DependencyResolutionResultV1)await resolver.ResolveDependencies(_project, manifest, options, new ScanMetadataCollectionScope());
+    }
 
     public virtual void Dispose()
     {

@@ -35,7 +35,7 @@ public sealed class SwiftPmResolverTests : ResolverTestBase<SwiftPmRegistrarModu
     public async Task ResolvesThePackagesThatShowDependenciesPrints()
     {
         StartScan(new ScanArguments { ShouldUseNewTreeStructure = true });
-        var (resolver, options) = await ResolverAndOptions("App/Package.swift");
+        var (resolver, options) = await ResolverAndOptions<SwiftPmResolveOptionsAnalyzer>("App/Package.swift");
 
         var result = (DependencyResolutionResultV2)await resolver.ResolveDependenciesNewTree(new ScanMetadataCollectionScope(), options, _project, "App/Package.swift");
 
@@ -145,17 +145,5 @@ public sealed class SwiftPmResolverTests : ResolverTestBase<SwiftPmRegistrarModu
         FoundationContainer.StartScanWithUser(_container, _project, scanArguments);
     }
 
-    private async Task<(IDependencyResolver resolver, ResolveOptions options)> ResolverAndOptions(string manifest)
-    {
-        var configuration = await Analyzer<SwiftPmResolveOptionsAnalyzer>()
-            .GenerateResolveOptions(new[] { manifest }, _project, CurrentScanArguments);
-        var options = Assert.Single(configuration.FileResolveConfigurations).Value;
-        return (ResolverFor(options), options);
-    }
-
-    private async Task<DependencyResolutionResultV1> Resolve(string manifest)
-    {
-        var (resolver, options) = await ResolverAndOptions(manifest);
-        return (DependencyResolutionResultV1)await resolver.ResolveDependencies(_project, manifest, options, new ScanMetadataCollectionScope());
-    }
+    private Task<DependencyResolutionResultV1> Resolve(string manifest) => Resolve<SwiftPmResolveOptionsAnalyzer>(manifest);
 }
