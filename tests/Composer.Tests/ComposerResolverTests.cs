@@ -132,9 +132,9 @@ public sealed class ComposerResolverTests : ResolverTestBase<ComposerRegistrarMo
     [Fact]
     public async Task TheLockFileAndAMissingComposerAreNotResolved()
     {
-        var resolver = ResolverFor(Options);
+        var options = await Options();
 
-        var lockFile = await resolver.ResolveDependencies(_project, "app/composer.lock", Options, new ScanMetadataCollectionScope());
+        var lockFile = await ResolverFor(options).ResolveDependencies(_project, "app/composer.lock", options, new ScanMetadataCollectionScope());
         StartScan(new ScanArguments(), "/nonexistent");
         var withoutComposer = await Resolve();
         var withoutComposerNewTree = await ResolveNewTree();
@@ -161,24 +161,25 @@ public sealed class ComposerResolverTests : ResolverTestBase<ComposerRegistrarMo
     /// <summary>
     /// The options the part's registered analyzer gives the manifest, as the scan asks for them.
     /// </summary>
-    private ResolveOptions Options
+    private async Task<ResolveOptions> Options()
     {
-        get
-        {
-            var analyzer = Analyzer<ComposerResolveOptionsAnalyzer>();
-            var configuration = analyzer.GenerateResolveOptions(new[] { Manifest, "app/composer.lock" }, _project, new ScanArguments()).Result;
-            Assert.Equal(new[] { Manifest }, configuration.FileResolveConfigurations.Keys);
-            return configuration.FileResolveConfigurations[Manifest];
-        }
+        var configuration = await Analyzer<ComposerResolveOptionsAnalyzer>()
+            .GenerateResolveOptions(new[] { Manifest, "app/composer.lock" }, _project, new ScanArguments());
+        Assert.Equal(new[] { Manifest }, configuration.FileResolveConfigurations.Keys);
+        return configuration.FileResolveConfigurations[Manifest];
     }
 
-    private async Task<DependencyResolutionResultV1> Resolve() =>
-        (DependencyResolutionResultV1)await ResolverFor(Options)
-            .ResolveDependencies(_project, Manifest, Options, new ScanMetadataCollectionScope());
+    private async Task<DependencyResolutionResultV1> Resolve()
+    {
+        var options = await Options();
+        return (DependencyResolutionResultV1)await ResolverFor(options).ResolveDependencies(_project, Manifest, options, new ScanMetadataCollectionScope());
+    }
 
-    private Task<DependencyResolutionResult> ResolveNewTree() =>
-        ResolverFor(Options)
-            .ResolveDependenciesNewTree(new ScanMetadataCollectionScope(), Options, _project, Manifest);
+    private async Task<DependencyResolutionResult> ResolveNewTree()
+    {
+        var options = await Options();
+        return await ResolverFor(options).ResolveDependenciesNewTree(new ScanMetadataCollectionScope(), options, _project, Manifest);
+    }
 
     private void StartScan(ScanArguments scanArguments, string path = null)
     {
