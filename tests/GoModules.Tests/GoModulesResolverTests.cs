@@ -100,7 +100,7 @@ public sealed class GoModulesResolverTests : ResolverTestBase<GoModulesRegistrar
         Assert.False(manifestOptions.FileShouldNotBeResolved);
         Assert.True(lockOptions.FileShouldNotBeResolved);
 
-        var result = await _scope.ResolveNamed<IDependencyResolver>(lockOptions.DependencyResolver)
+        var result = await ResolverFor(lockOptions)
             .ResolveDependencies(_project, "app/go.sum", lockOptions, new ScanMetadataCollectionScope());
 
         Assert.Equal(DependencyResolverStatus.ResolvedWithNoDependencies, result.DependencyResolverStatus);

@@ -21,38 +21,24 @@ namespace Gradle.Tests;
 /// that the builds' mavenLocal() reads (the scan's HOME points at a copy). Each test copies them
 /// and resolves through the container with stubs/gradle on the scan's PATH.
 /// </summary>
-public sealed class GradleResolverTests : IDisposable
+public sealed class GradleResolverTests : ResolverTestBase<GradleRegistrarModule>
 {
-    private static readonly string Samples = Path.Combine(TestFolders.RepositoryRoot, "tests", "Gradle.Tests", "Samples", "Gradle");
-    private static readonly string StubPath = Path.Combine(TestFolders.RepositoryRoot, "stubs", "gradle") + ":" + Environment.GetEnvironmentVariable("PATH");
+    private static readonly string Samples = Path.Combine(RepositoryRoot, "tests", "Gradle.Tests", "Samples", "Gradle");
+    private static readonly string StubPath = Path.Combine(RepositoryRoot, "stubs", "gradle") + ":" + Environment.GetEnvironmentVariable("PATH");
 
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "gradle-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly string _project;
     private readonly string _home;
-    private readonly IContainer _container = FoundationContainer.Build();
-    private readonly ILifetimeScope _scope;
 
+    /// <summary>
+    /// The host's permissions manager (033's) makes the wrapper script executable for the scan's user.
+    /// </summary>
     public GradleResolverTests()
+        : base(null, builder => builder.RegisterType<EmptyPermissionsManager>().As<IPermissionsManager>())
     {
-        _project = Path.Combine(_root, "project");
         _home = Path.Combine(_root, "home");
-        _scope = _container.BeginLifetimeScope(builder =>
-        {
-            builder.RegisterModule<GradleRegistrarModule>();
-            // The host's permissions manager (033's) makes the wrapper script executable for the scan's user.
-            builder.RegisterType<EmptyPermissionsManager>().As<IPermissionsManager>();
-        });
         TestFolders.Copy(Samples, _root);
         Directory.CreateDirectory(_home);
         Directory.Move(Path.Combine(_root, "m2"), Path.Combine(_home, ".m2"));
         StartScan(new ScanArguments());
-    }
-
-    public void Dispose()
-    {
-        _scope.Dispose();
-        _container.Dispose();
-        Directory.Delete(_root, true);
     }
 
     [Fact]
@@ -102,7 +88,7 @@ public sealed class GradleResolverTests : IDisposable
     [Fact]
     public async Task OptionsAnalysisTakesTheTopBuildFileAndTheModulesItsSettingsInclude()
     {
-        var analyzer = _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<GradleResolveOptionsAnalyzer>().Single();
+        var analyzer = Analyzer<GradleResolveOptionsAnalyzer>();
         var files = Directory.EnumerateFiles(_project, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(_project, f)).ToList();
 
         var configuration = await analyzer.GenerateResolveOptions(files, _project, new ScanArguments());
@@ -164,7 +150,7 @@ public sealed class GradleResolverTests : IDisposable
     {
         var android = Path.Combine(_root, "android");
         var options = new GradleResolveOptions(false, null);
-        var resolver = _scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver);
+        var resolver = ResolverFor(options);
 
         var result = (DependencyResolutionResultV1)await resolver.ResolveDependencies(android, "build.gradle", options, new ScanMetadataCollectionScope());
 
@@ -233,12 +219,10 @@ public sealed class GradleResolverTests : IDisposable
 
     private async Task<(IDependencyResolver resolver, ResolveOptions options)> ResolverAndOptions()
     {
-        var scanArguments = _scope.Resolve<IScanArgumentsProvider>().GetScanArguments();
         var files = Directory.EnumerateFiles(_project, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(_project, f));
-        var configuration = await _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<GradleResolveOptionsAnalyzer>().Single()
-            .GenerateResolveOptions(files, _project, scanArguments);
+        var configuration = await Analyzer<GradleResolveOptionsAnalyzer>().GenerateResolveOptions(files, _project, CurrentScanArguments);
         var options = configuration.FileResolveConfigurations["build.gradle"];
-        return (_scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver), options);
+        return (ResolverFor(options), options);
     }
 
     private async Task<DependencyResolutionResultV1> Resolve()

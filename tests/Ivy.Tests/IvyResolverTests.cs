@@ -27,21 +27,14 @@ namespace Ivy.Tests;
 /// The project asks for core 1.0, util 2.0 (compile) and testkit 3.1 (test), so util 1.0 is
 /// evicted by util 2.0.
 /// </summary>
-public sealed class IvyResolverTests : IDisposable
+public sealed class IvyResolverTests : ResolverTestBase<IvyRegistrarModule>
 {
-    private readonly string _workDirectory = Path.Combine(Path.GetTempPath(), "ivy-tests-" + Guid.NewGuid());
-    private readonly IContainer _container = FoundationContainer.Build();
-    private ILifetimeScope _scope;
-    private ScanArguments _scanArguments;
-
-    public void Dispose()
+    /// <summary>
+    /// The host's permissions manager (033's) restricts the reports folder to the scan's user.
+    /// </summary>
+    public IvyResolverTests()
+        : base(null, builder => builder.RegisterType<EmptyPermissionsManager>().As<IPermissionsManager>())
     {
-        _scope?.Dispose();
-        _container.Dispose();
-        if (Directory.Exists(_workDirectory))
-        {
-            Directory.Delete(_workDirectory, true);
-        }
     }
 
     [Fact]
@@ -115,7 +108,7 @@ public sealed class IvyResolverTests : IDisposable
     public async Task WithoutIvyInAntTheResolutionIsRefused()
     {
         // A PATH that holds bash and no ant.
-        var path = Directory.CreateDirectory(Path.Combine(_workDirectory, "bin")).FullName;
+        var path = Directory.CreateDirectory(Path.Combine(_root, "bin")).FullName;
         File.CreateSymbolicLink(Path.Combine(path, "bash"), "/bin/bash");
         var project = StartScan("Project", new ScanArguments
         {
@@ -136,7 +129,7 @@ public sealed class IvyResolverTests : IDisposable
             "app/build.xml", "build/build.xml", "build.xml", "app/ivy.xml", "lib/ivy.xml", "web/ivy.xml", "orphan/ivy.xml"
         };
 
-        var configuration = await _scope.Resolve<IResolveOptionsAnalyzer>().GenerateResolveOptions(files, project, _scanArguments);
+        var configuration = await _scope.Resolve<IResolveOptionsAnalyzer>().GenerateResolveOptions(files, project, CurrentScanArguments);
 
         Assert.Equal(new[]
             {
@@ -163,17 +156,9 @@ public sealed class IvyResolverTests : IDisposable
 
     private string StartScan(string sample, ScanArguments scanArguments)
     {
-        var project = Path.Combine(_workDirectory, "project");
-        TestFolders.Copy(Path.Combine(AppContext.BaseDirectory, "Samples", sample), project);
-        _scanArguments = scanArguments;
-        FoundationContainer.StartScanWithUser(_container, project, scanArguments);
-        _scope = _container.BeginLifetimeScope(builder =>
-        {
-            builder.RegisterModule<IvyRegistrarModule>();
-            // The host's permissions manager (033's) restricts the reports folder to the scan's user.
-            builder.RegisterType<EmptyPermissionsManager>().As<IPermissionsManager>();
-        });
-        return project;
+        TestFolders.Copy(Path.Combine(AppContext.BaseDirectory, "Samples", sample), _project);
+        FoundationContainer.StartScanWithUser(_container, _project, scanArguments);
+        return _project;
     }
 
     /// <summary>
@@ -194,7 +179,7 @@ public sealed class IvyResolverTests : IDisposable
 
     private void Publish(string module, string revision, params (string Module, string Revision)[] dependencies)
     {
-        var folder = Directory.CreateDirectory(Path.Combine(_workDirectory, "repository", "org.acme", module, revision)).FullName;
+        var folder = Directory.CreateDirectory(Path.Combine(_root, "repository", "org.acme", module, revision)).FullName;
         var dependencyElements = string.Concat(dependencies.Select(d => $"<dependency org=\"org.acme\" name=\"{d.Module}\" rev=\"{d.Revision}\"/>"));
         File.WriteAllText(Path.Combine(folder, "ivy.xml"),
             $"<ivy-module version=\"2.0\"><info organisation=\"org.acme\" module=\"{module}\" revision=\"{revision}\"/>" +
@@ -208,9 +193,9 @@ public sealed class IvyResolverTests : IDisposable
     private async Task<DependencyResolutionResult> Resolve(string project, string manifest, bool newTree = false)
     {
         var configuration = await _scope.Resolve<IResolveOptionsAnalyzer>()
-            .GenerateResolveOptions(new[] { "build.xml", manifest }, project, _scanArguments);
+            .GenerateResolveOptions(new[] { "build.xml", manifest }, project, CurrentScanArguments);
         var options = configuration.FileResolveConfigurations[manifest];
-        var resolver = _scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver);
+        var resolver = ResolverFor(options);
         var scanScope = new ScanMetadataCollectionScope();
         return newTree
             ? await resolver.ResolveDependenciesNewTree(scanScope, options, project, manifest)

@@ -23,21 +23,11 @@ namespace Maven.Tests;
 /// with the real mvn resolving offline from Debian's Maven repository (the samples' settings.xml)
 /// and the maven-resolver stand-in (stubs/maven-resolver) as the fallback.
 /// </summary>
-public sealed class MavenResolverTests : IDisposable
+public sealed class MavenResolverTests : ResolverTestBase<MavenRegistrarModule>
 {
-    private readonly string _workDirectory = Path.Combine(Path.GetTempPath(), "maven-tests-" + Guid.NewGuid());
-    private readonly IContainer _container = FoundationContainer.Build();
-    private ILifetimeScope _scope;
-    private ScanArguments _scanArguments;
-
-    public void Dispose()
+    public MavenResolverTests()
+        : base(null)
     {
-        _scope?.Dispose();
-        _container.Dispose();
-        if (Directory.Exists(_workDirectory))
-        {
-            Directory.Delete(_workDirectory, true);
-        }
     }
 
     [Fact]
@@ -161,7 +151,7 @@ public sealed class MavenResolverTests : IDisposable
     public async Task WithoutMvnTheRunnerToolIsNotFound()
     {
         // A PATH that holds bash and no mvn.
-        var path = Directory.CreateDirectory(Path.Combine(_workDirectory, "bin")).FullName;
+        var path = Directory.CreateDirectory(Path.Combine(_root, "bin")).FullName;
         File.CreateSymbolicLink(Path.Combine(path, "bash"), "/bin/bash");
         var project = StartScan("Project", new ScanArguments
         {
@@ -202,24 +192,20 @@ public sealed class MavenResolverTests : IDisposable
 
     private string StartScan(string sample, ScanArguments scanArguments)
     {
-        var project = Path.Combine(_workDirectory, sample);
-        TestFolders.Copy(Path.Combine(AppContext.BaseDirectory, "Samples", sample), project);
-        _scanArguments = scanArguments;
-        FoundationContainer.StartScanWithUser(_container, project, scanArguments);
-        _scope = _container.BeginLifetimeScope(builder => builder.RegisterModule<MavenRegistrarModule>());
-        return project;
+        TestFolders.Copy(Path.Combine(AppContext.BaseDirectory, "Samples", sample), _project);
+        FoundationContainer.StartScanWithUser(_container, _project, scanArguments);
+        return _project;
     }
 
     /// <summary>
     /// Options from the part's analyzer (with the settings.xml of the project's configuration folder),
-    /// then the resolver
-    /// registered under the name the options carry.
+    /// then the resolver registered under the name the options carry.
     /// </summary>
     private async Task<DependencyResolutionResult> Resolve(string project, bool newTree = false)
     {
-        var configuration = await _scope.Resolve<IResolveOptionsAnalyzer>().GenerateResolveOptions(new[] { "pom.xml" }, project, _scanArguments);
+        var configuration = await _scope.Resolve<IResolveOptionsAnalyzer>().GenerateResolveOptions(new[] { "pom.xml" }, project, CurrentScanArguments);
         var options = configuration.FileResolveConfigurations["pom.xml"];
-        var resolver = _scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver);
+        var resolver = ResolverFor(options);
         var scanScope = new ScanMetadataCollectionScope();
         return newTree
             ? await resolver.ResolveDependenciesNewTree(scanScope, options, project, "pom.xml")

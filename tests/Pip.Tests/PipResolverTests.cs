@@ -24,31 +24,18 @@ namespace Pip.Tests;
 /// makes pip's only index (PIP_NO_INDEX, PIP_FIND_LINKS). The scan's PATH puts Debian's python3
 /// (with python3-virtualenv) first.
 /// </summary>
-public sealed class PipResolverTests : IClassFixture<PipResolverTests.Wheelhouse>, IDisposable
+public sealed class PipResolverTests : ResolverTestBase<PipRegistrarModule>, IClassFixture<PipResolverTests.Wheelhouse>
 {
-    private static readonly string Samples = Path.Combine(TestFolders.RepositoryRoot, "tests", "Pip.Tests", "Samples");
+    private static readonly string Samples = Path.Combine(RepositoryRoot, "tests", "Pip.Tests", "Samples");
     private static readonly string DebianPath = "/usr/bin:" + Environment.GetEnvironmentVariable("PATH");
 
-    private readonly string _temp = Path.Combine(Path.GetTempPath(), "pip-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly IContainer _container = FoundationContainer.Build();
-    private readonly ILifetimeScope _scope;
     private readonly Wheelhouse _wheelhouse;
 
     public PipResolverTests(Wheelhouse wheelhouse)
+        : base(Samples)
     {
         _wheelhouse = wheelhouse;
-        _scope = _container.BeginLifetimeScope(builder => builder.RegisterModule<PipRegistrarModule>());
         StartScan(new ScanArguments());
-    }
-
-    public void Dispose()
-    {
-        _scope.Dispose();
-        _container.Dispose();
-        if (Directory.Exists(_temp))
-        {
-            Directory.Delete(_temp, true);
-        }
     }
 
     [Fact]
@@ -78,7 +65,7 @@ public sealed class PipResolverTests : IClassFixture<PipResolverTests.Wheelhouse
     public async Task AFolderMappedToPython2ResolvesWithItsCommandsIntoTheNewTree()
     {
         // The Python 2 commands run "python": here Debian's python3 under that name.
-        var bin = Directory.CreateDirectory(Path.Combine(_temp, "bin")).FullName;
+        var bin = Directory.CreateDirectory(Path.Combine(_root, "bin")).FullName;
         File.CreateSymbolicLink(Path.Combine(bin, "python"), "/usr/bin/python3");
         StartScan(new ScanArguments
         {
@@ -144,8 +131,8 @@ public sealed class PipResolverTests : IClassFixture<PipResolverTests.Wheelhouse
             ProjectRelativePathsToPythonVersionsMapping = new Dictionary<string, PythonVersion> { ["app"] = PythonVersion.Version2 }
         };
 
-        var configuration = await Analyzer().GenerateResolveOptions(
-            new[] { "app/requirements.txt", "broken/requirements.txt", "packages/alpha/pyproject.toml" }, Samples, scanArguments);
+        var configuration = await Analyzer<PipResolveOptionsAnalyzer>().GenerateResolveOptions(
+            new[] { "app/requirements.txt", "broken/requirements.txt", "packages/alpha/pyproject.toml" }, _project, scanArguments);
 
         var versions = configuration.FileResolveConfigurations.ToDictionary(c => c.Key, c => ((PipResolveOptions)c.Value).VersionsByPriority.ToArray());
         Assert.Equal(new[] { "app/common.txt", "app/requirements.txt", "broken/requirements.txt" }, versions.Keys.OrderBy(k => k));
@@ -219,20 +206,15 @@ public sealed class PipResolverTests : IClassFixture<PipResolverTests.Wheelhouse
             scanArguments.EnvironmentVariables[name] = value;
         }
 
-        FoundationContainer.StartScanWithUser(_container, Samples, scanArguments);
+        FoundationContainer.StartScanWithUser(_container, _project, scanArguments);
     }
-
-    private PipResolveOptionsAnalyzer Analyzer() =>
-        _scope.Resolve<IEnumerable<IResolveOptionsAnalyzer>>().OfType<PipResolveOptionsAnalyzer>().Single();
 
     private async Task<(DependencyResolutionResult result, ScanMetadataCollectionScope scope)> Resolve(string requirementsFile)
     {
-        var scanArguments = _scope.Resolve<IScanArgumentsProvider>().GetScanArguments();
-        var configuration = await Analyzer().GenerateResolveOptions(new[] { requirementsFile }, Samples, scanArguments);
+        var configuration = await Analyzer<PipResolveOptionsAnalyzer>().GenerateResolveOptions(new[] { requirementsFile }, _project, CurrentScanArguments);
         var options = configuration.FileResolveConfigurations[requirementsFile];
         var scope = new ScanMetadataCollectionScope();
-        var result = await _scope.ResolveNamed<IDependencyResolver>(options.DependencyResolver)
-            .ResolveDependencies(Samples, requirementsFile, options, scope);
+        var result = await ResolverFor(options).ResolveDependencies(_project, requirementsFile, options, scope);
         return (result, scope);
     }
 

@@ -18,14 +18,24 @@ namespace SourceResolverFoundation.Tests;
 public abstract class ResolverTestBase<TRegistrarModule> : IDisposable
     where TRegistrarModule : IModule, new()
 {
-    protected readonly string _project = Path.Combine(Path.GetTempPath(), "resolver-tests-" + Guid.NewGuid().ToString("N"));
+    /// <summary>
+    /// The test's temporary folder: the project, and what a test puts beside it (a repository, a home, a bin folder).
+    /// </summary>
+    protected readonly string _root = Path.Combine(Path.GetTempPath(), "resolver-tests-" + Guid.NewGuid().ToString("N"));
+    protected readonly string _project;
     protected readonly IContainer _container = FoundationContainer.Build();
     protected readonly ILifetimeScope _scope;
 
     /// <param name="sample">The folder copied into the project; null leaves the project's files to the test.</param>
-    protected ResolverTestBase(string sample)
+    /// <param name="register">What the host registers beside the part's module.</param>
+    protected ResolverTestBase(string sample, Action<ContainerBuilder> register = null)
     {
-        _scope = _container.BeginLifetimeScope(builder => builder.RegisterModule<TRegistrarModule>());
+        _project = Path.Combine(_root, "project");
+        _scope = _container.BeginLifetimeScope(builder =>
+        {
+            builder.RegisterModule<TRegistrarModule>();
+            register?.Invoke(builder);
+        });
         if (sample != null)
         {
             TestFolders.Copy(sample, _project);
@@ -75,7 +85,10 @@ public abstract class ResolverTestBase<TRegistrarModule> : IDisposable
     {
         _scope.Dispose();
         _container.Dispose();
-        Directory.Delete(_project, true);
+        if (Directory.Exists(_root))
+        {
+            Directory.Delete(_root, true);
+        }
     }
 }
 

@@ -109,7 +109,7 @@ public sealed class SwiftPmResolverTests : ResolverTestBase<SwiftPmRegistrarModu
         Assert.False(manifestOptions.ShouldBeIgnored);
         Assert.True(lockOptions.ShouldBeIgnored);
 
-        var result = await _scope.ResolveNamed<IDependencyResolver>(lockOptions.DependencyResolver)
+        var result = await ResolverFor(lockOptions)
             .ResolveDependencies(_project, "App/Package.resolved", lockOptions, new ScanMetadataCollectionScope());
 
         Assert.Equal(DependencyResolverStatus.NotSupported, result.DependencyResolverStatus);
