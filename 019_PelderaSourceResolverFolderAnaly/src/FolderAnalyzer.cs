@@ -49,9 +49,10 @@ namespace Peldera.SourceResolver.FolderAnalysis
             string projectPath = _context.ProjectPath;
             Ensure.DirectoryExists(projectPath);
 
-            return Task.FromResult(Directory.GetFiles(projectPath, "*.*", SearchOption.AllDirectories)
+            return Task.FromResult<IEnumerable<string>>(Directory.GetFiles(projectPath, "*.*", SearchOption.AllDirectories)
                                             .Where(s => ShouldAnalyzeFile(s, parameters))
-                                            .Select(s => Path.GetRelativePath(projectPath, s)));
+                                            .Select(s => Path.GetRelativePath(projectPath, s))
+                                            .ToList());
         }
 
         private async Task<ICollection<FileMetadata>> AnalyzeFolderAsync(
