@@ -34,20 +34,18 @@ namespace Peldera.SourceResolver.GoModules.CommandExecutor
         public Task<CommandResult> GenerateGraph(string workdir) =>
             _commandExecutor.ExecuteCommand(new CommandRequest(workdir, GraphCommand, GetProxies()));
 
+        /// <summary>
+        /// The module path and version come from the scanned go.mod, so they reach the shell as one
+        /// quoted word.
+        /// </summary>
         public Task<CommandResult> InstallDependency(string workdir, string name, string version) =>
             _commandExecutor.ExecuteCommand(new CommandRequest(workdir,
-                string.Format(InstallCommandFormat, Quote($"{name}@{version}")), GetProxies()));
+                string.Format(InstallCommandFormat, PathUtil.SanitizeFilePath($"{name}@{version}")), GetProxies()));
 
         private IDictionary<string, string> GetProxies()
         {
             var proxies = _scanArgumentsProvider.GetScanArguments()?.Proxies;
             return proxies.IsNullOrEmpty() ? null : _proxyBuilder.GetProxy(proxies);
         }
-
-        /// <summary>
-        /// The module path and version come from the scanned go.mod, so they reach the shell as one
-        /// single-quoted word.
-        /// </summary>
-        private static string Quote(string value) => "'" + value.Replace("'", "'\\''") + "'";
     }
 }
