@@ -1,7 +1,8 @@
 namespace Peldera.Logging.Apm;
 
 /// <summary>
-/// The serialized trace of a caller, handed on so that a transaction continues its trace.
+/// A serialized trace: GetTracingData gives the current one to hand to another process, and a
+/// transaction given the caller's continues its trace.
 /// </summary>
 public class TraceContext
 {

@@ -77,10 +77,10 @@ public static class ApmExtensions
     /// <summary>
     /// The current trace, serialized, or null outside a traced transaction.
     /// </summary>
-    public static TracingData GetTracingData(this IExtendedLogger logger)
+    public static TraceContext GetTracingData(this IExtendedLogger logger)
     {
         var data = CurrentSegment()?.OutgoingDistributedTracingData?.SerializeToString();
-        return data == null ? null : new TracingData(data);
+        return data == null ? null : new TraceContext(data);
     }
 
     private static IExecutionSegment CurrentSegment() =>
