@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
@@ -197,18 +198,17 @@ namespace Peldera.SourceResolver.Npm
         private async Task<Dictionary<string, PackageLockDependency>> ReadLernaRootTree(string baseDirectory, string workingDirectory)
         {
             var lernaRoot = NpmFiles.FindLernaRoot(_fileSystem, workingDirectory, baseDirectory);
-            var rootLockFilePath = lernaRoot == null ? null : Path.Combine(lernaRoot, NpmFiles.LockFileName);
-            if (rootLockFilePath != null && !_fileSystem.FileExists(rootLockFilePath))
-            {
-                rootLockFilePath = Path.Combine(lernaRoot, NpmFiles.HiddenLockFileName);
-            }
-
-            if (rootLockFilePath == null || !_fileSystem.FileExists(rootLockFilePath))
+            if (lernaRoot == null)
             {
                 return null;
             }
 
-            return PackageLockReader.Read(await _fileSystem.ReadFileAsync(rootLockFilePath)).Dependencies;
+            var rootLockFilePath = new[] { NpmFiles.LockFileName, NpmFiles.HiddenLockFileName }
+                .Select(fileName => Path.Combine(lernaRoot, fileName))
+                .FirstOrDefault(_fileSystem.FileExists);
+            return rootLockFilePath == null
+                ? null
+                : PackageLockReader.Read(await _fileSystem.ReadFileAsync(rootLockFilePath)).Dependencies;
         }
     }
 }
