@@ -6,7 +6,6 @@ using Peldera.SourceResolver.PackageManagersDomain.Exceptions;
 using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
 using Peldera.SourceResolver.PackageManagersDomain.TextTreeParser;
 using Peldera.SourceResolver.Poetry.Models;
-using DependencyResolutionException = Autofac.Core.DependencyResolutionException;
 
 namespace Peldera.SourceResolver.Poetry.Services;
 
