@@ -13,10 +13,6 @@ public class SystemTextJsonSerializer : IRestSerializer
 {
     private readonly JsonSerializerOptions _options;
 
-    public SystemTextJsonSerializer() : this(new JsonSerializerOptions(JsonSerializerDefaults.Web))
-    {
-    }
-
     public SystemTextJsonSerializer(JsonSerializerOptions options)
     {
         _options = options;
