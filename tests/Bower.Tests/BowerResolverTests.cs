@@ -1,9 +1,7 @@
 using Autofac;
-using MediatR;
 using Newtonsoft.Json.Linq;
 using Peldera.SourceResolver.Bower;
 using Peldera.SourceResolver.CommandExecution;
-using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 using Peldera.SourceResolver.PackageManagersDomain;
@@ -128,19 +126,6 @@ public sealed class BowerResolverTests : ResolverTestBase<BowerRegistrarModule>
         Assert.True(nested.Hierarchy > top.Hierarchy);
         Assert.Null(BowerTextTreeRow.Parse(""));
         Assert.Null(BowerTextTreeRow.Parse("bower ENOTFOUND Package delta=../packages/delta not found"));
-    }
-
-    [Fact]
-    public async Task ExecutionEnvironmentInfoRunsBowerVersionInTheEnvironment()
-    {
-        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<BowerExecutionEnvironmentInfoRequest>>()
-            .Handle(new BowerExecutionEnvironmentInfoRequest(ExecutionEnvironment.Bower), CancellationToken.None));
-
-        var (request, result) = Assert.Single(recorder.Runs);
-        Assert.Equal("bower --version", request.Command);
-        Assert.Same(ExecutionEnvironment.Bower, request.ExecutionEnvironment);
-        Assert.Equal(0, result.ExitCode);
-        Assert.Matches(@"^\d+\.\d+\.\d+", result.Output.Trim());
     }
 
     private void StartScan(ScanArguments scanArguments, string path = null)

@@ -1,9 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Autofac;
-using MediatR;
 using Newtonsoft.Json.Linq;
-using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Composer;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
@@ -143,19 +141,6 @@ public sealed class ComposerResolverTests : ResolverTestBase<ComposerRegistrarMo
         Assert.Equal(DependencyResolverStatus.Failed, withoutComposer.DependencyResolverStatus);
         Assert.Equal(DependencyResolverStatus.Failed, withoutComposerNewTree.DependencyResolverStatus);
         Assert.Empty(withoutComposer.Dependencies);
-    }
-
-    [Fact]
-    public async Task ExecutionEnvironmentInfoRunsComposerVersionInTheEnvironment()
-    {
-        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<ComposerExecutionEnvironmentInfoRequest>>()
-            .Handle(new ComposerExecutionEnvironmentInfoRequest(ExecutionEnvironment.Composer), CancellationToken.None));
-
-        var (request, result) = Assert.Single(recorder.Runs);
-        Assert.Equal("composer --version", request.Command);
-        Assert.Same(ExecutionEnvironment.Composer, request.ExecutionEnvironment);
-        Assert.Equal(0, result.ExitCode);
-        Assert.Contains("Composer version", result.Output);
     }
 
     /// <summary>

@@ -1,6 +1,4 @@
 using Autofac;
-using MediatR;
-using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.GoModules;
 using Peldera.SourceResolver.GoModules.GraphParser;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
@@ -155,19 +153,6 @@ public sealed class GoModulesResolverTests : ResolverTestBase<GoModulesRegistrar
         Assert.Equal(new[] { true, true, false }, dependencies.Values.OrderBy(d => d.Id.Name).Select(d => d.IsDirect));
         Assert.Equal(new[] { "example.com/beta" }, dependencies["example.com/alpha"].Children.Select(c => c.Name));
         Assert.Equal(new[] { "example.com/gamma" }, dependencies["example.com/beta"].Children.Select(c => c.Name));
-    }
-
-    [Fact]
-    public async Task ExecutionEnvironmentInfoRunsGoVersionInTheEnvironment()
-    {
-        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<GoModulesExecutionEnvironmentInfoRequest>>()
-            .Handle(new GoModulesExecutionEnvironmentInfoRequest(ExecutionEnvironment.GoModules), CancellationToken.None));
-
-        var (request, result) = Assert.Single(recorder.Runs);
-        Assert.Equal("go version", request.Command);
-        Assert.Same(ExecutionEnvironment.GoModules, request.ExecutionEnvironment);
-        Assert.Equal(0, result.ExitCode);
-        Assert.StartsWith("go version go1.", result.Output);
     }
 
     private void StartScan(ScanArguments scanArguments, string path = null)

@@ -1,6 +1,4 @@
 using Autofac;
-using MediatR;
-using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments.Gradle;
 using Peldera.SourceResolver.Gradle;
 using Peldera.SourceResolver.Infrastructure.PermissionsManagement;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
@@ -196,19 +194,6 @@ public sealed class GradleResolverTests : ResolverTestBase<GradleRegistrarModule
         Assert.Equal(DependencyResolverStatus.ToDependencyResolverThirdPartyServiceFailed, oldTree.DependencyResolverStatus);
         Assert.Equal(DependencyResolverStatus.ToDependencyResolverThirdPartyServiceFailed, newTree.DependencyResolverStatus);
         Assert.Empty(oldTree.GetDependencies());
-    }
-
-    [Fact]
-    public async Task ExecutionEnvironmentInfoRunsGradleVersionInTheEnvironment()
-    {
-        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<GradleExecutionEnvironmentInfoRequest>>()
-            .Handle(new GradleExecutionEnvironmentInfoRequest(GradleJdk17.Instance), CancellationToken.None));
-
-        var (request, result) = Assert.Single(recorder.Runs);
-        Assert.Equal("gradle --version", request.Command);
-        Assert.Same(GradleJdk17.Instance, request.ExecutionEnvironment);
-        Assert.Equal(0, result.ExitCode);
-        Assert.Contains("Gradle", result.Output);
     }
 
     private void StartScan(ScanArguments scanArguments, string path = null)

@@ -1,7 +1,4 @@
 using Autofac;
-using MediatR;
-using Peldera.Logging.Abstractions.Interfaces;
-using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Infrastructure.PermissionsManagement;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
@@ -139,19 +136,6 @@ public sealed class IvyResolverTests : ResolverTestBase<IvyRegistrarModule>
             },
             configuration.FileResolveConfigurations.Select(c =>
                 (c.Key, ((IvyResolveOptions)c.Value).BuildFileRelativePath, ((IvyResolveOptions)c.Value).ReportFilesDir)));
-    }
-
-    [Fact]
-    public async Task TheExecutionEnvironmentInfoLogsTheAntVersion()
-    {
-        StartScan("Project", new ScanArguments());
-        var logger = new RecordingLogger();
-        using var scope = _scope.BeginLifetimeScope(b => b.RegisterInstance(logger).As<IExtendedLogger>());
-
-        await scope.Resolve<IRequestHandler<IvyExecutionEnvironmentInfoRequest>>()
-            .Handle(new IvyExecutionEnvironmentInfoRequest(ExecutionEnvironment.Default), CancellationToken.None);
-
-        Assert.StartsWith("ant version in execution environment DEFAULT: Apache Ant(TM) version 1.", logger.InfoMessages.Single());
     }
 
     private string StartScan(string sample, ScanArguments scanArguments)

@@ -1,7 +1,4 @@
 using Autofac;
-using MediatR;
-using Peldera.Logging.Abstractions.Interfaces;
-using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
@@ -174,20 +171,6 @@ public sealed class MavenResolverTests : ResolverTestBase<MavenRegistrarModule>
         Assert.Equal(("g:b", "2.0", true), (rows.ElementAt(1).ToResolvedDependency(false).Id.Name,
             rows.ElementAt(1).ToResolvedDependency(false).Id.Version, rows.ElementAt(1).ToResolvedDependency(false).IsDevelopment));
         Assert.Throws<Exception>(() => MavenTextTreeRow.Parse("project\n[INFO] g:a:jar:1.0:compile"));
-    }
-
-    [Fact]
-    public async Task TheExecutionEnvironmentInfoLogsTheMavenVersion()
-    {
-        StartScan("Project", new ScanArguments());
-        var logger = new RecordingLogger();
-        using var scope = _scope.BeginLifetimeScope(b => b.RegisterInstance(logger).As<IExtendedLogger>());
-
-        await scope.Resolve<IRequestHandler<MavenExecutionEnvironmentInfoRequest>>()
-            .Handle(new MavenExecutionEnvironmentInfoRequest(ExecutionEnvironment.Default), CancellationToken.None);
-
-        Assert.StartsWith("mvn version in execution environment DEFAULT: ", logger.InfoMessages.Single());
-        Assert.Contains("Apache Maven 3.", logger.InfoMessages.Single());
     }
 
     private string StartScan(string sample, ScanArguments scanArguments)

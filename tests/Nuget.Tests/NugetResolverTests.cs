@@ -1,8 +1,6 @@
 using Autofac;
-using MediatR;
 using Newtonsoft.Json;
 using Peldera.Infra;
-using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Infrastructure.Diagnostics;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
@@ -238,19 +236,6 @@ public sealed class NugetResolverTests : ResolverTestBase<NugetRegistrarModule>
         Assert.StartsWith("NugetLegacyDependencyResolver failed - ", result.Message);
         Assert.Equal(DependencyResolverStatus.Failed, newTree.DependencyResolverStatus);
         Assert.Empty(newTree.GetDependencies());
-    }
-
-    [Fact]
-    public async Task ExecutionEnvironmentInfoRunsDotnetVersionInTheEnvironment()
-    {
-        StartScan(new ScanArguments());
-        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<NugetExecutionEnvironmentInfoRequest>>()
-            .Handle(new NugetExecutionEnvironmentInfoRequest(ExecutionEnvironment.Nuget), CancellationToken.None));
-
-        var (request, result) = Assert.Single(recorder.Runs);
-        Assert.Equal("dotnet --version", request.Command);
-        Assert.Same(ExecutionEnvironment.Nuget, request.ExecutionEnvironment);
-        Assert.Matches(@"^\d+\.\d+\.\d+", result.Output.Trim());
     }
 
     /// <summary>

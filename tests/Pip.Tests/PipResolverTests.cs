@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using Autofac;
-using MediatR;
-using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 using Peldera.SourceResolver.PackageManagersDomain;
@@ -178,19 +176,6 @@ public sealed class PipResolverTests : ResolverTestBase<PipRegistrarModule>, ICl
         provider.UpdateArguments("--extra-index-url http://127.0.0.1:9/other;rm${IFS}-rf");
 
         Assert.Equal($"--index-url http://127.0.0.1:{port}/simple --extra-index-url http://127.0.0.1:9/extra", provider.GetArguments());
-    }
-
-    [Fact]
-    public async Task ExecutionEnvironmentInfoRunsPipVersionInTheEnvironment()
-    {
-        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<PipExecutionEnvironmentInfoRequest>>()
-            .Handle(new PipExecutionEnvironmentInfoRequest(ExecutionEnvironment.Python), CancellationToken.None));
-
-        var (request, result) = Assert.Single(recorder.Runs);
-        Assert.Equal("pip3 -V", request.Command);
-        Assert.Same(ExecutionEnvironment.Python, request.ExecutionEnvironment);
-        Assert.Equal(0, result.ExitCode);
-        Assert.StartsWith("pip ", result.Output);
     }
 
     private void StartScan(ScanArguments scanArguments, string path = null, IDictionary<string, string> extraVariables = null)

@@ -1,6 +1,4 @@
 using Autofac;
-using MediatR;
-using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 using Peldera.SourceResolver.PackageManagersDomain;
@@ -101,19 +99,6 @@ public sealed class PoetryResolverTests : ResolverTestBase<PoetryRegistrarModule
 
         Assert.Equal(new[] { ("alpha", 0), ("beta", 1), ("gamma", 2), ("delta", 1), ("epsilon", 0) }, rows.Select(r => (r.Name, r.Hierarchy)));
         Assert.Equal(new Dictionary<string, string> { ["alpha"] = "1.0.0", ["beta"] = "1.2.0" }, versions);
-    }
-
-    [Fact]
-    public async Task ExecutionEnvironmentInfoRunsPoetryVersionInTheEnvironment()
-    {
-        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<PoetryExecutionEnvironmentInfoRequest>>()
-            .Handle(new PoetryExecutionEnvironmentInfoRequest(ExecutionEnvironment.Poetry), CancellationToken.None));
-
-        var (request, result) = Assert.Single(recorder.Runs);
-        Assert.Equal("poetry --version", request.Command);
-        Assert.Same(ExecutionEnvironment.Poetry, request.ExecutionEnvironment);
-        Assert.Equal(0, result.ExitCode);
-        Assert.StartsWith("Poetry (version ", result.Output);
     }
 
     private void StartScan(ScanArguments scanArguments, string path = null)

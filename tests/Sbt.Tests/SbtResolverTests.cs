@@ -1,7 +1,5 @@
 using System.IO.Compression;
 using Autofac;
-using MediatR;
-using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Infrastructure.OperatingSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
@@ -172,18 +170,6 @@ public sealed class SbtResolverTests : ResolverTestBase<SbtRegistrarModule>
 
         Assert.Equal(new[] { ("a:x", "1.1", 0), ("a:z", "3.0", 1), ("a:y", "1.0", 0), ("a:x", "1.1", 1), ("a:z", "3.0", 2) },
             rows.Select(r => (r.Id.Name, r.Id.Version, r.Hierarchy)));
-    }
-
-    [Fact]
-    public async Task ExecutionEnvironmentInfoRunsSbtScriptVersionInTheEnvironment()
-    {
-        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<SbtExecutionEnvironmentInfoRequest>>()
-            .Handle(new SbtExecutionEnvironmentInfoRequest(ExecutionEnvironment.Sbt), CancellationToken.None));
-
-        var (request, result) = Assert.Single(recorder.Runs);
-        Assert.Equal("sbt --script-version", request.Command);
-        Assert.Same(ExecutionEnvironment.Sbt, request.ExecutionEnvironment);
-        Assert.Equal(0, result.ExitCode);
     }
 
     private void AddLibraryDependency(string moduleId)

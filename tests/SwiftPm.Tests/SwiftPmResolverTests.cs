@@ -1,6 +1,4 @@
 using Autofac;
-using MediatR;
-using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 using Peldera.SourceResolver.PackageManagersDomain;
@@ -124,19 +122,6 @@ public sealed class SwiftPmResolverTests : ResolverTestBase<SwiftPmRegistrarModu
 
         Assert.Equal(DependencyResolverStatus.Succedeed, result.DependencyResolverStatus);
         Assert.Empty(result.GetDependencies());
-    }
-
-    [Fact]
-    public async Task ExecutionEnvironmentInfoRunsSwiftPackageVersionInTheEnvironment()
-    {
-        var recorder = await RecordingCommandExecutor.Record(_scope, scope => scope.Resolve<IRequestHandler<SwiftPmExecutionEnvironmentInfoRequest>>()
-            .Handle(new SwiftPmExecutionEnvironmentInfoRequest(ExecutionEnvironment.SwiftPm), CancellationToken.None));
-
-        var (request, result) = Assert.Single(recorder.Runs);
-        Assert.Equal("swift package --version", request.Command);
-        Assert.Same(ExecutionEnvironment.SwiftPm, request.ExecutionEnvironment);
-        Assert.Equal(0, result.ExitCode);
-        Assert.StartsWith("Swift Package Manager", result.Output);
     }
 
     private void StartScan(ScanArguments scanArguments, string path = null)

@@ -3,7 +3,7 @@ using System.ServiceModel;
 namespace ResultsServiceReference
 {
     // The data contracts of CxAuditWebServiceSoap (only the client class was shipped). Each type carries the
-    // members that the client, the code of this library and the server replacement use; the others are empty.
+    // members that the client and the code of this library use; the others are empty.
 
     public class Credentials
     {
