@@ -100,9 +100,16 @@ namespace Peldera.SourceResolver.Infrastructure.ScanMetadata
         public IScanMetadataCollectionScope StartNewScope(string name)
         {
             Ensure.NotNullOrWhitespace(nameof(name), name);
-            var child = new ScanMetadataCollectionScope(name, null, null);
+            var childName = name;
+            var child = new ScanMetadataCollectionScope(childName, null, null);
 
-            AttachChild(child);
+            while (!_childScopes.TryAdd(childName, child))
+            {
+                childName = $"{childName}_{DateTime.Now.Millisecond}";
+                child = new ScanMetadataCollectionScope(childName, null, null);
+            }
+
+            child._parent = this;
 
             return child;
         }
@@ -149,15 +156,15 @@ namespace Peldera.SourceResolver.Infrastructure.ScanMetadata
         }
 
         /// <summary>
-        /// Each call adds the elapsed time since start to scopeMilliseconds. Calling it twice, for
-        /// example at 100 and then 150 ms, stores 250, so repeated reads inflate the total.
+        /// Each call stores the elapsed time since start as scopeMilliseconds. Calling it twice, for
+        /// example at 100 and then 150 ms, stores 150.
         /// </summary>
         public Dictionary<string, object> GetCollectedMetadata()
         {
             long scopeTime = _timer.ElapsedMilliseconds;
             _scanMetadataCollection.AddOrUpdate("scopeMilliseconds",
                                                 scopeTime,
-                                                (_, existingValue) => (long)existingValue + scopeTime);
+                                                (_, _) => scopeTime);
 
             return _scanMetadataCollection.ToDictionary(x => x.Key, x => x.Value);
         }
