@@ -49,9 +49,8 @@ namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
             }
             else
             {
-                // A fixed path built from Username, so off Windows it is always /home/root, not
-                // the account's real home.
-                return "/home/" + Username;
+                // Off Windows the profile folder resolves to the account's real home.
+                return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             }
         }
 
