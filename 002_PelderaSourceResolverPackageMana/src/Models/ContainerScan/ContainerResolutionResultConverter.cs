@@ -47,7 +47,7 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan
             }
 
             // A missing key keeps the empty default collection set by the constructor.
-            if (layers != null)
+            if (layers != null && layers.Type == JTokenType.Object)
             {
                 containerResolutionResult.Layers = layers.ToObject<IDictionary<string, ContainerLayer>>();
             }

@@ -33,7 +33,7 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan
                 resultData.ImagePaths = tokenImagePath.ToObject<List<ResolvedDockerImage>>();
             }
 
-            if (tokenLayers != null)
+            if (tokenLayers != null && tokenLayers.Type == JTokenType.Object)
             {
                 resultData.Layers = tokenLayers.ToObject<IDictionary<string, ContainerLayer>>();
             }
