@@ -115,7 +115,10 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
         _internalGuids.TryAdd(internalGuid, cloneDependency.Id.NodeId);
         // TryAdd keeps the first mapping, so if one caller NodeId is reused for different
         // packages, the later ones map to the first.
-        _convertedGuids.TryAdd(dependency.Id.NodeId, internalGuid);
+        if (dependency.Id.NodeId != Guid.Empty)
+        {
+            _convertedGuids.TryAdd(dependency.Id.NodeId, internalGuid);
+        }
 
         if (!_dependenciesInfos.ContainsKey(cloneDependency.Id.NodeId))
         {
@@ -344,9 +347,9 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
 
         foreach (var (parentGuid, value) in GetRootDependencies(dependencies, devDependencies))
         {
-            // Dictionary.Add throws if GetRootDependencies yields the same Guid twice, for example
-            // a package listed in both dependencies and devDependencies.
-            tree.Add(parentGuid, BuildDependencyPath(value.Children));
+            // If GetRootDependencies yields the same Guid twice, for example a package listed in
+            // both dependencies and devDependencies, the first path is kept.
+            tree.TryAdd(parentGuid, BuildDependencyPath(value.Children));
         }
 
         return tree;
