@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -31,6 +32,7 @@ namespace Peldera.SourceResolver.Gradle.Fallback.Parser
             using var reader = new StringReader(fileContent);
             var rootNode = new GradleNode("RootNode");
             var currentNode = rootNode;
+            var parents = new Stack<GradleNode>();
             var sb = new StringBuilder();
 
             // Peek returns -1 at end of input; a NUL character would also stop the loop early.
@@ -56,6 +58,7 @@ namespace Peldera.SourceResolver.Gradle.Fallback.Parser
                             // Text before '{' names the block; with no text, as in "{" on its own
                             // line, children attach to the current node.
                             var child = FormatString(sb);
+                            parents.Push(currentNode);
                             if (!string.IsNullOrEmpty(child))
                             {
                                 var node = new GradleNode(child, currentNode);
@@ -76,7 +79,7 @@ namespace Peldera.SourceResolver.Gradle.Fallback.Parser
 
                             // The fallback to the root keeps an unmatched '}' from leaving the
                             // current node null.
-                            currentNode = currentNode.GetParent() ?? rootNode;
+                            currentNode = parents.Count > 0 ? parents.Pop() : rootNode;
                             sb = new StringBuilder();
                             continue;
                         }
