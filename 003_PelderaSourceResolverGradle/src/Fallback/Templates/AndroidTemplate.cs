@@ -98,8 +98,9 @@ namespace Peldera.SourceResolver.Gradle.Fallback.Templates
 
             var newFileContent = ReadAndroidFallbackTemplate();
 
-            // A top-level child whose name contains "ext" is taken as variables before the "def"
-            // check runs, so a name containing both goes to the ext list.
+            // A top-level child whose name contains "ext", other than an apply plugin line, is
+            // taken as variables before the "def" check runs, so a name containing both goes to
+            // the ext list.
             foreach (var child in gradleRootNode.Children)
             {
                 switch (child.Name)
@@ -113,7 +114,7 @@ namespace Peldera.SourceResolver.Gradle.Fallback.Templates
                         ExtractDependencies(child, dependencies);
                         continue;
                     default:
-                        if (child.Name.Contains("ext"))
+                        if (child.Name.Contains("ext") && !child.Name.Contains("apply plugin:"))
                         {
                             ExtractExtVariables(child, extVars);
                             continue;
@@ -136,8 +137,7 @@ namespace Peldera.SourceResolver.Gradle.Fallback.Templates
                 }
             }
 
-            // Keys come from both lists; a duplicate key makes Dictionary.Add throw and aborts
-            // this file.
+            // Keys come from both lists; for a duplicate key the later value is kept.
             var innerVariables = GenerateVariablesPairs(extVars, defVars);
             var innerDependencies = _dependenciesCleaner.RemoveDependenciesWithUndefinedVariables(dependencies, innerVariables);
             // Placeholder order matters: "@dependencies" is replaced here, and
@@ -265,7 +265,7 @@ namespace Peldera.SourceResolver.Gradle.Fallback.Templates
                 // reference and its dependency is dropped.
                 if (keyValuePair.Length == 2)
                 {
-                    keyValueVariables.Add(keyValuePair[0].Trim(), keyValuePair[1].Trim());
+                    keyValueVariables[keyValuePair[0].Trim()] = keyValuePair[1].Trim();
                 }
             }
 

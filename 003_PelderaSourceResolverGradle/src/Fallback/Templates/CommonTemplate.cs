@@ -126,7 +126,7 @@ namespace Peldera.SourceResolver.Gradle.Fallback.Templates
                 }
             }
 
-            // A duplicate variable name across ext and def makes Dictionary.Add throw.
+            // For a duplicate variable name across ext and def the later value is kept.
             var innerVariables = GenerateVariablesPairs(extVars, defVars);
             var innerDependencies = _dependenciesCleaner.RemoveDependenciesWithUndefinedVariables(dependencies, innerVariables);
             // The template's "@applyPlugin" and "@corePlugins" tokens receive the apply lines and
@@ -231,8 +231,8 @@ namespace Peldera.SourceResolver.Gradle.Fallback.Templates
         }
 
         /// <summary>
-        /// Pairs are made only from lines with exactly one '='; duplicates throw from
-        /// Dictionary.Add.
+        /// Pairs are made only from lines with exactly one '='; for a duplicate key the later
+        /// value is kept.
         /// </summary>
         private IDictionary<string, string> GenerateVariablesPairs(IEnumerable<string> extVars, IEnumerable<string> defVars)
         {
@@ -255,7 +255,7 @@ namespace Peldera.SourceResolver.Gradle.Fallback.Templates
                         keyValuePair[0] = keyValuePair[0].Replace("def ", string.Empty);
                     }
 
-                    keyValueVariables.Add(keyValuePair[0].Trim(), keyValuePair[1].Trim());
+                    keyValueVariables[keyValuePair[0].Trim()] = keyValuePair[1].Trim();
                 }
             }
 
