@@ -214,6 +214,8 @@ namespace Peldera.SourceResolver.Gradle
             if (dependencyResolutionResult is not DependencyResolutionResultV2 result || result.DependencyResolverStatus == DependencyResolverStatus.ToDependencyResolverThirdPartyServiceFailed)
             {
                 _logger.Error("Gradle package manager is not installed", null);
+                foreach (var (fileName, content) in originalContentOfFiles)
+                    await File.WriteAllTextAsync(fileName, content);
                 return dependencyResolutionResult;
             }
 
@@ -239,6 +241,11 @@ namespace Peldera.SourceResolver.Gradle
                 _logger.Error("GradleDependencyResolver failed.", e);
                 _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.ErrorWhileResolving);
                 _dependencyResolutionService.SetMessage($"GradleDependencyResolver failed - {e.Message}");
+            }
+            finally
+            {
+                foreach (var (fileName, content) in originalContentOfFiles)
+                    await File.WriteAllTextAsync(fileName, content);
             }
 
             return _dependencyResolutionService.EndDependencyResolution();

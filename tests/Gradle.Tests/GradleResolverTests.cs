@@ -81,6 +81,8 @@ public sealed class GradleResolverTests : ResolverTestBase<GradleRegistrarModule
         Assert.All(guava, path => Assert.Equal(new[] { "com.google.code.findbugs:jsr305", "com.google.guava:failureaccess" },
             path.Children.Keys.Select(Name).OrderBy(n => n)));
         Assert.Contains("info.picocli:picocli", result.DependenciesPath.Keys.Select(Name));
+        // The deprecated task was rewritten for the run and the build file written back.
+        Assert.Equal(File.ReadAllText(Path.Combine(Samples, "project", "build.gradle")), File.ReadAllText(Path.Combine(_project, "build.gradle")));
     }
 
     [Fact]
@@ -105,9 +107,9 @@ public sealed class GradleResolverTests : ResolverTestBase<GradleRegistrarModule
         Assert.Equal(new[] { "cli" }, ((GradleResolveOptions)including.FileResolveConfigurations["build.gradle"]).Modules);
 
         var separateBuilds = await analyzer.GenerateResolveOptions(
-            new[] { "tools/build.gradle", "tools/sub/build.gradle", "web/build.gradle.kts", "web/readme.md" }, _project, new ScanArguments());
+            new[] { "tools/build.gradle", "tools/sub/build.gradle", "tools2/build.gradle", "web/build.gradle.kts", "web/readme.md" }, _project, new ScanArguments());
 
-        Assert.Equal(new[] { "tools/build.gradle", "web/build.gradle.kts" }, separateBuilds.FileResolveConfigurations.Keys.OrderBy(k => k));
+        Assert.Equal(new[] { "tools/build.gradle", "tools2/build.gradle", "web/build.gradle.kts" }, separateBuilds.FileResolveConfigurations.Keys.OrderBy(k => k));
         Assert.Equal(new[] { "tools/sub/build.gradle" }, separateBuilds.IgnoreFiles);
     }
 
