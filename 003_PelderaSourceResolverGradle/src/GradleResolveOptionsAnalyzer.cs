@@ -58,12 +58,18 @@ namespace Peldera.SourceResolver.Gradle
                 try
                 {
                     _logger.Debug($"Found main gradle: {mainBuildGradle}");
-                    // Builds whose directory starts with the main build's directory are its sub
-                    // projects and are skipped. This is a plain prefix test, so a sibling such as
-                    // "app2" counts under "app". A main build at the root has an empty directory
-                    // and so claims every remaining build.
+                    // Builds whose directory is the main build's directory or lies beneath it are
+                    // its sub projects and are skipped. A sibling such as "app2" does not count
+                    // under "app". A main build at the root has an empty directory and so claims
+                    // every remaining build.
+                    var mainDir = Path.GetDirectoryName(mainBuildGradle) ?? string.Empty;
                     var subProjects = gradleBuilds.Where(c => c != mainBuildGradle)
-                        .Where(c => (Path.GetDirectoryName(c) ?? string.Empty).StartsWith(Path.GetDirectoryName(mainBuildGradle) ?? string.Empty)).ToList();
+                        .Where(c =>
+                        {
+                            var dir = Path.GetDirectoryName(c) ?? string.Empty;
+                            return dir.StartsWith(mainDir) && (mainDir.Length == 0 || dir.Length == mainDir.Length
+                                || dir[mainDir.Length] == Path.DirectorySeparatorChar || dir[mainDir.Length] == Path.AltDirectorySeparatorChar);
+                        }).ToList();
 
                     if (subProjects.Any())
                         _logger.Debug($"Found sub projects: {string.Join(", ", subProjects)}");
@@ -158,11 +164,11 @@ namespace Peldera.SourceResolver.Gradle
                                 for (int i = 0; i < names.Count; i++)
                                 {
                                     var name = names[i];
-                                    // A findProject line that mentions the name (plain substring
-                                    // test) may rename the module. Example:
+                                    // A findProject line whose project path is exactly the name
+                                    // may rename the module. Example:
                                     // "findProject(':core:api').name = 'api2'" makes it
                                     // "core:api2".
-                                    var findProject = findProjectLines.FirstOrDefault(line => line.Contains(name));
+                                    var findProject = findProjectLines.FirstOrDefault(line => line.Contains("(':" + name + "')") || line.Contains("('" + name + "')"));
                                     if (!string.IsNullOrEmpty(findProject))
                                     {
                                         var renameMatch = Regex.Match(findProject, RegexModuleAliasExtractor);
