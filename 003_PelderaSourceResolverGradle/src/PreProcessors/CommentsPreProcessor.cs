@@ -8,12 +8,12 @@ namespace Peldera.SourceResolver.Gradle.PreProcessors
         /// Lazy matching stops at the first closing marker, so separate blocks are removed
         /// individually.
         /// </summary>
-        private const string CommentBlockRegex = @"\/\*[\s\S]*?\*\/";
+        private const string CommentBlockRegex = @"(""(?:\\.|[^""\\\n])*""|'(?:\\.|[^'\\\n])*')|\/\*[\s\S]*?\*\/";
         private const string SingleLineCommentRegex = @"(?<!:)\/\/.*";
 
         public string PreProcess(string fileContent)
         {
-            fileContent = Regex.Replace(fileContent, CommentBlockRegex, string.Empty, RegexOptions.Multiline | RegexOptions.IgnoreCase);
+            fileContent = Regex.Replace(fileContent, CommentBlockRegex, m => m.Groups[1].Success ? m.Value : string.Empty, RegexOptions.Multiline | RegexOptions.IgnoreCase);
             return Regex.Replace(fileContent, SingleLineCommentRegex, string.Empty, RegexOptions.Multiline | RegexOptions.IgnoreCase);
         }
     }
