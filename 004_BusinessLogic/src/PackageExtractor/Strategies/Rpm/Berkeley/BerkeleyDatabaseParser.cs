@@ -23,7 +23,7 @@ public class BerkeleyDatabaseParser : IBerkeleyDatabaseParser
         try
         {
             ValidateBerkeleyDbMetadata(dbData);
-            // Page size and page count are read from fixed little-endian offsets in the metadata
+            // Page size and last page number are read from fixed little-endian offsets in the metadata
             // page, which is validated first.
             var pageSizeBytes = dbData.ReadUInt32Le(20);
             ValidatePageSize(pageSizeBytes);
@@ -32,7 +32,7 @@ public class BerkeleyDatabaseParser : IBerkeleyDatabaseParser
             var buffer = new List<byte[]>();
 
             // Page 0 is the metadata page, so the walk starts at 1.
-            for (var i = 1; i < numberOfPages; i++)
+            for (var i = 1; i <= numberOfPages; i++)
             {
                 // Page i starts at i * pageSize; with 4096-byte pages, page 3 starts at 12288.
                 var pageStart = i * pageSizeBytes;
