@@ -117,9 +117,9 @@ public class RpmPackageParser
     }
 
     /// <summary>
-    /// An entry's length is taken as the distance to the next kept entry's offset, and the last
-    /// entry runs to the data length. This assumes offsets rise in index order; removing private
-    /// tags first changes these lengths.
+    /// An entry's length is taken as the distance to the next higher kept offset, and the entry
+    /// with the highest offset runs to the data length. Removing private tags first changes these
+    /// lengths.
     /// </summary>
     private static IndexEntry[] RegionSwab(byte[] data, List<EntryInfo> entryInfos, int dataStart, int dataLength)
     {
@@ -128,9 +128,11 @@ public class RpmPackageParser
         for (var i = 0; i < entryInfos.Count; i++)
         {
             var entryInfo = entryInfos[i];
-            var length = i < entryInfos.Count - 1
-                ? entryInfos[i + 1].Offset - entryInfo.Offset
-                : dataLength - entryInfo.Offset;
+            var nextOffset = entryInfos.Where(e => e.Offset > entryInfo.Offset)
+                .Select(e => e.Offset)
+                .DefaultIfEmpty(dataLength)
+                .Min();
+            var length = nextOffset - entryInfo.Offset;
 
             var start = dataStart + entryInfo.Offset;
             var end = start + length;
@@ -150,14 +152,15 @@ public class RpmPackageParser
     }
 
     /// <summary>
-    /// Drops the final byte, the string terminator. A one-byte or empty input gives an empty
+    /// Reads up to the first null byte, the string terminator. A one-byte or empty input gives an empty
     /// string.
     /// </summary>
     private static string ExtractString(byte[] data)
     {
         // The number at the end is a null terminator,               
         // which we don't want 
-        var to = data.Length - 1;
+        var to = Array.IndexOf(data, (byte)0);
+        if (to < 0) to = data.Length - 1;
         return Encoding.UTF8.GetString(data.GetData(0, to));
     }
 
