@@ -144,7 +144,7 @@ public sealed class GoModulesResolverTests : ResolverTestBase<GoModulesRegistrar
             "example.com/alpha@v1.0.0 example.com/beta@v2.0.0+incompatible",
             "example.com/alpha@v1.0.0 example.com/beta@v2.0.0",
             "a-line-without-a-child",
-            "example.com/beta@v2.0.0 example.com/gamma@v0.3.0",
+            "example.com/beta@v2.0.0+incompatible example.com/gamma@v0.3.0",
             "example.com/app example.com/beta@v2.0.0"));
         var dependencies = ((DependencyResolutionResultV1)service.EndDependencyResolutionOldTree()).Dependencies.ToDictionary(d => d.Id.Name);
 

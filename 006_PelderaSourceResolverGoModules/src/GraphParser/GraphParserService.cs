@@ -62,7 +62,7 @@ namespace Peldera.SourceResolver.GoModules.GraphParser
                 // A parent without "@" carries no version, so that line's child counts as direct.
                 // A child that was direct once stays direct.
                 bool isDirect = !splitLine[0].Contains("@");
-                var dependencyKey = GetElementAtOrDefault(splitLine, 0);
+                var dependencyKey = CleanChildKey(GetElementAtOrDefault(splitLine, 0));
                 var childDependencyKey = GetElementAtOrDefault(splitLine, 1);
                 childDependencyKey = CleanChildKey(childDependencyKey);
                 resolvedDependencies.TryGetValue(dependencyKey, out var dependency);
