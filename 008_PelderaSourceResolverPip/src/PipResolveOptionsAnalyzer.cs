@@ -160,12 +160,17 @@ namespace Peldera.SourceResolver.Pip
                 {
                     // The file path will be relative to the root python requirements txt directory
                     var directoryName = GetParentDirectoryNameInConfig(relativeFilePath);
-                    // A top-level file yields a "./"-prefixed path, so such paths do not compare
-                    // equal to the scanned relative paths.
-                    var filePath = directoryName + ProjectPathConfigSeparator + referenceFile[1];
+                    // "." and ".." segments are folded, so the path compares equal to the scanned
+                    // relative paths and a file reached again through another route is known.
+                    var filePath = Path.GetRelativePath(baseDirectory, Path.GetFullPath(Path.Combine(baseDirectory, directoryName, referenceFile[1])))
+                        .Replace(Path.DirectorySeparatorChar, ProjectPathConfigSeparator);
+                    if (referencedFileCollection.Contains(filePath))
+                    {
+                        continue;
+                    }
                     referencedFileCollection.Add(filePath);
-                    // Recursion has no visited set, so two files that reference each other recurse
-                    // without end.
+                    // Files already collected are skipped above, so files that reference each other
+                    // are visited once.
                     referencedFileCollection = CheckForReferencedFiles(filePath, baseDirectory, referencedFileCollection);
                 }
             }

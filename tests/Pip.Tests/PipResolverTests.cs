@@ -140,6 +140,21 @@ public sealed class PipResolverTests : ResolverTestBase<PipRegistrarModule>, ICl
     }
 
     [Fact]
+    public async Task FilesThatReferenceEachOtherAreConfiguredOnceEach()
+    {
+        File.WriteAllText(Path.Combine(_project, "requirements.txt"), "-r requirements-dev.txt\nalpha==1.0.0\n");
+        File.WriteAllText(Path.Combine(_project, "requirements-dev.txt"), "-r ./requirements.txt\ngamma==0.3.0\n");
+        File.WriteAllText(Path.Combine(_project, "app", "requirements-dev.txt"), "-r ../broken/requirements-dev.txt\n");
+        File.WriteAllText(Path.Combine(_project, "broken", "requirements-dev.txt"), "-r ../app/requirements-dev.txt\n");
+
+        var configuration = await Analyzer<PipResolveOptionsAnalyzer>().GenerateResolveOptions(
+            new[] { "requirements.txt", "requirements-dev.txt", "app/requirements-dev.txt", "broken/requirements-dev.txt" }, _project, new ScanArguments());
+
+        Assert.Equal(new[] { "app/requirements-dev.txt", "broken/requirements-dev.txt", "requirements-dev.txt", "requirements.txt" },
+            configuration.FileResolveConfigurations.Keys.OrderBy(k => k, StringComparer.Ordinal));
+    }
+
+    [Fact]
     public void PipdeptreeLinesGiveRowsByTheirDepthAndOtherLinesNone()
     {
         var rows = PipTextTreeRow.Parse(
