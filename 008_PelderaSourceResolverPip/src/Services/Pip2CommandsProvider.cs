@@ -15,21 +15,21 @@ namespace Peldera.SourceResolver.Pip.Services
 
         private string CombineCommandWithActivation(string envName, string command)
         {
-            // Linux uses "source env/bin/activate"; other systems use the env\Scripts\activate
+            // Unix-like systems use "source env/bin/activate"; Windows uses the env\Scripts\activate
             // script.
-            return OperatingSystem.IsLinux() ? "source " + envName + "/bin/activate && " + command : envName + "\\Scripts\\activate && " + command;
+            return !OperatingSystem.IsWindows() ? "source " + envName + "/bin/activate && " + command : envName + "\\Scripts\\activate && " + command;
         }
 
         private static string QuoteArgument(string value)
         {
-            if (OperatingSystem.IsLinux())
+            if (!OperatingSystem.IsWindows())
             {
-                // On Linux, single-quotes the value and turns each embedded quote into '\'' so the
+                // On Unix-like systems, single-quotes the value and turns each embedded quote into '\'' so the
                 // shell sees it literally.
                 return "'" + value.Replace("'", "'\\''") + "'";
             }
 
-            // On other systems, backslashes before a quote are doubled and the quote is escaped,
+            // On Windows, backslashes before a quote are doubled and the quote is escaped,
             // trailing backslashes are doubled before the closing quote, then cmd metacharacters
             // get a caret.
             var escaped = Regex.Replace(value, "(\\\\*)\"", "$1$1\\\"");
