@@ -29,6 +29,8 @@ public class ImageExtractorTests : IDisposable
     [InlineData("FROM 123456789012.dkr.ecr.us-east-1.amazonaws.com/app/api:1.0", "",
         "123456789012.dkr.ecr.us-east-1.amazonaws.com app/api:1.0")]
     [InlineData("FROM mcr.microsoft.com/dotnet/sdk:8.0 AS sdk", "", "mcr.microsoft.com dotnet/sdk:8.0 sdk")]
+    [InlineData("ARG REG=mcr.microsoft.com\nFROM ${REG}/dotnet/sdk:8.0", "", "mcr.microsoft.com dotnet/sdk:8.0")]
+    [InlineData("FROM --platform=linux/amd64 localhost:5000/app:1.0 AS build\nFROM build", "", "registry.hub.docker.com localhost:5000/app:1.0 build")]
     public void ParsesTheStagesOfTheFromLines(string dockerFile, string settings, string expectedStages)
     {
         File.WriteAllText(Path.Combine(_folder, "Dockerfile"), dockerFile);

@@ -17,11 +17,12 @@ public sealed class ImageExtractor : IImageExtractor
     private const string AliasKey = "alias";
 
     /// <summary>
-    /// Captures the image before an optional ':tag' and an optional 'AS alias'. "#{0}" matches
-    /// nothing, so with Multiline the pattern is anchored at the start of each line.
+    /// Skips leading options and captures the image (with a registry port, if any) before an
+    /// optional ':tag' and an optional 'AS alias'. "#{0}" matches nothing, so with Multiline the
+    /// pattern is anchored at the start of each line.
     /// </summary>
     private static readonly Regex ImageCommandRegex =
-        new(@"^#{0}FROM\s+(?<image>[^\s:]+)(:(?<version>[^\s]+))?(\s+AS\s+(?<alias>(.*)))?",
+        new(@"^#{0}FROM\s+(--\S+\s+)*(?<image>[^\s:]+(:\d+/[^\s:]+)?)(:(?<version>[^\s]+))?(\s+AS\s+(?<alias>(.*)))?",
             RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
 
     private readonly IFileSystem _fileSystem;
@@ -56,6 +57,7 @@ public sealed class ImageExtractor : IImageExtractor
             var version = match.Groups[VersionKey].Success ? match.Groups[VersionKey].Value.Trim() : "latest";
             var alias = match.Groups[AliasKey].Success ? match.Groups[AliasKey].Value.Trim() : string.Empty;
 
+            imageName = _buildArgumentReplacementService.ReplaceImageName(imageName, dockerFile);
             ContainerRegistryInfoDto? registry = null;
             foreach (var extractor in _repositoryExtractors)
             {
@@ -73,8 +75,8 @@ public sealed class ImageExtractor : IImageExtractor
                 throw new NotSupportedException("Could not match a supported docker container registry");
             }
 
-            // Build-argument substitution runs after registry detection, so the registry is chosen
-            // from the raw name, which may still hold an unexpanded placeholder.
+            // Build-argument substitution runs before registry detection on the name, and again here
+            // on the registry's image name and on the version.
             imageName = _buildArgumentReplacementService.ReplaceImageName(registry.Image, dockerFile);
             version = _buildArgumentReplacementService.ReplaceImageName(version, dockerFile);
 
@@ -90,7 +92,7 @@ public sealed class ImageExtractor : IImageExtractor
     {
         // this will remove duplicates and filter stages with 'FROM base_image as base_image' commands
         return stages.Distinct()
-            .Where(r => string.IsNullOrEmpty(r.Name) || stages.All(x => r.ImageName != x.Name))
+            .Where(r => stages.All(x => r.ImageName != x.Name))
             .Select(x => new ContainerStage(x.ContainerRegistry, x.ContainerRegistryHost, x.ImageName, x.ImageTag, x.Name));
     }
 }
