@@ -79,6 +79,8 @@ namespace Peldera.SourceResolver.Pip
             else
             {
                 Logger.Error("No Pip package manager is installed");
+                dependencyResolutionResult.DependencyResolverStatus = DependencyResolverStatus.Failed;
+                dependencyResolutionResult.Message = "No Pip package manager is installed";
             }
 
             // Runs after both catch blocks, so the service is disposed even when resolving threw.
