@@ -26,11 +26,6 @@ namespace Peldera.SourceResolver.Pip
     /// </summary>
     public sealed class PipDependencyResolver : IDependencyResolver
     {
-        /// <summary>
-        /// Pip Package name delimiter.
-        /// </summary>
-        private const string PackageNameDelimiter = "==";
-
         private readonly IExtendedLogger _logger;
         private readonly IScanArguments _scanArguments;
         private readonly IIndex<PythonVersion, IPipServiceFactory> _pipServiceFactories;
@@ -179,15 +174,12 @@ namespace Peldera.SourceResolver.Pip
         }
 
         /// <summary>
-        /// Takes everything before the first "==" on each non-blank line, so "requests==2.0" gives
-        /// "requests". Lines using other specifiers such as "&gt;=" keep their whole text and will
-        /// not match a dependency name.
+        /// The names of the file's requirement lines; comments, option lines and version
+        /// specifiers are left out.
         /// </summary>
         private static IEnumerable<string> GetPackageNames(string requirementsFilePath)
         {
-            return File.ReadAllLines(requirementsFilePath)
-                .Where(line => !string.IsNullOrWhiteSpace(line))
-                .Select(line => line.Split(PackageNameDelimiter)[0].Trim()).ToList();
+            return RequirementsParser.GetPackageNames(requirementsFilePath);
         }
     }
 }

@@ -5,7 +5,7 @@ using System.Linq;
 namespace Peldera.SourceResolver.Pip
 {
     /// <summary>
-    /// Reads package names from a requirements file, one per non-blank line.
+    /// Reads package names from a requirements file, one per requirement line.
     /// </summary>
     public static class RequirementsParser
     {
@@ -13,7 +13,9 @@ namespace Peldera.SourceResolver.Pip
         {
             var lines = File.ReadAllLines(requirementsFilePath)
                 .Where(line => !string.IsNullOrWhiteSpace(line))
-                .Select(line => line.Split("==")[0].Trim());
+                .Select(line => line.Split('#')[0].Trim())
+                .Where(line => line.Length > 0 && !line.StartsWith("-"))
+                .Select(line => line.Split(new[] { '=', '<', '>', '!', '~', ';', '[', '@', ' ', '\t' })[0].Trim());
 
             return lines.ToList().AsReadOnly();
         }
