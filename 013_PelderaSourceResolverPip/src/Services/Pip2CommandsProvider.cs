@@ -8,20 +8,20 @@ namespace Peldera.SourceResolver.Pip.Services
         private const string InstallFileCommand = "python -m pip install -r {0}";
 
         /// <summary>
-        /// Linux runs the venv activate script through "source"; every other OS, macOS included,
-        /// gets the Windows Scripts path.
+        /// Unix systems, macOS included, run the venv activate script through "source"; Windows
+        /// gets the Scripts path.
         /// </summary>
         private string CombineCommandWithActivation(string envName, string command) =>
-            OperatingSystem.IsLinux()
+            !OperatingSystem.IsWindows()
                 ? "source " + envName + "/bin/activate && " + command
                 : envName + @"\Scripts\activate && " + command;
 
         /// <summary>
-        /// On Linux an embedded quote becomes '\'' so the value stays one single-quoted shell word;
-        /// elsewhere quotes are doubled.
+        /// Off Windows an embedded quote becomes '\'' so the value stays one single-quoted shell word;
+        /// on Windows quotes are doubled.
         /// </summary>
         private static string QuoteArgument(string value) =>
-            OperatingSystem.IsLinux()
+            !OperatingSystem.IsWindows()
                 ? "'" + value.Replace("'", "'\\''") + "'"
                 : "\"" + value.Replace("\"", "\"\"") + "\"";
 
