@@ -18,10 +18,10 @@ namespace Peldera.SourceResolver.Pip.Services
         }
 
         /// <summary>
-        /// Same as the Pip2 provider: Linux uses "source", every other OS the Windows Scripts path.
+        /// Windows uses the Scripts path, every other OS "source" with the bin path.
         /// </summary>
         private static string CombineCommandWithActivation(string envName, string command) =>
-            OperatingSystem.IsLinux()
+            !OperatingSystem.IsWindows()
                 ? "source " + envName + "/bin/activate && " + command
                 : envName + @"\Scripts\activate && " + command;
 
@@ -29,7 +29,7 @@ namespace Peldera.SourceResolver.Pip.Services
         /// Wraps the value so spaces or shell symbols inside it cannot split or extend the command.
         /// </summary>
         private static string QuoteArgument(string value) =>
-            OperatingSystem.IsLinux()
+            !OperatingSystem.IsWindows()
                 ? "'" + value.Replace("'", "'\\''") + "'"
                 : "\"" + value.Replace("\"", "\"\"") + "\"";
 
