@@ -7,6 +7,7 @@ namespace Peldera.SourceResolver.Nuget.Models
     {
         Transitive,
         Direct,
-        Project
+        Project,
+        CentralTransitive
     }
 }
