@@ -182,7 +182,11 @@ public sealed class NugetDependencyResolver : IDependencyResolver
                         // Runs once after all frameworks are read, since child links may point to
                         // entries added by a later framework.
                         CreateRelationshipBetweenResolvedDependenciesV2(allDependencies);
-                        _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.EngineCompleted);
+                        // A partial resolution carried by the lock file replaces completed.
+                        _dependencyResolutionService.SetDependencyResolverStatus(
+                            lockFile.DependencyResolverStatus == DependencyResolverStatus.Ok
+                                ? DependencyResolverStatus.EngineCompleted
+                                : lockFile.DependencyResolverStatus);
                     }
                     else
                     {
