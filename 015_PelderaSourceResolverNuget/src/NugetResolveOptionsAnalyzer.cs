@@ -44,7 +44,7 @@ namespace Peldera.SourceResolver.Nuget
                 // matches every manifest.
                 var nugetFileDirectory = Path.GetDirectoryName(nugetFilePath) ?? "";
                 var applicableManifests = GetManifests(relativeFilePaths)
-                    .Where(s => s.StartsWith(nugetFileDirectory));
+                    .Where(s => s.StartsWith(nugetFileDirectory) && IsDirectoryBoundary(s, nugetFileDirectory.Length));
                 var fullNugetFilePath = Path.Combine(baseDirectory, nugetFilePath);
 
                 foreach (var manifest in applicableManifests)
@@ -67,6 +67,13 @@ namespace Peldera.SourceResolver.Nuget
             }
 
             return config.ToTask();
+        }
+
+        private static bool IsDirectoryBoundary(string path, int prefixLength)
+        {
+            return prefixLength == 0
+                || (path.Length > prefixLength
+                    && (path[prefixLength] == Path.DirectorySeparatorChar || path[prefixLength] == Path.AltDirectorySeparatorChar));
         }
 
         private static IEnumerable<string> GetManifests(IEnumerable<string> relativeFilePaths)
