@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
 
@@ -26,7 +27,7 @@ namespace Peldera.SourceResolver.Pip.Proxy
 
                 pipProxy[key] = value.User == null || value.Password == null
                     ? $"http://{value.Host}:{value.Port}"
-                    : $"http://{value.User}:{value.Password}@{value.Host}:{value.Port}";
+                    : $"http://{Uri.EscapeDataString(value.User)}:{Uri.EscapeDataString(value.Password)}@{value.Host}:{value.Port}";
             }
 
             return pipProxy;

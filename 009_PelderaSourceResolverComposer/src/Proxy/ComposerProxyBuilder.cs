@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
 
@@ -30,7 +31,7 @@ namespace Peldera.SourceResolver.Composer.Proxy
 				ProxyType.Https => "https",
 				_ => string.Empty
 			};
-			var proxyValue = value.User == null || value.Password == null ? $"http://{value.Host}:{value.Port}" : $"http://{value.User}:{value.Password}@{value.Host}:{value.Port}";
+			var proxyValue = value.User == null || value.Password == null ? $"http://{value.Host}:{value.Port}" : $"http://{Uri.EscapeDataString(value.User)}:{Uri.EscapeDataString(value.Password)}@{value.Host}:{value.Port}";
 			return ($"{key}_proxy", proxyValue.Trim());
 		}
 	}

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Peldera.Infra;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
@@ -45,7 +46,7 @@ namespace Peldera.SourceResolver.Nuget.Proxy
             }
             else
             {
-                proxyArgument.Add($"{protocol}_proxy", $"http://{value.User}:{value.Password}@{value.Host}:{value.Port}");
+                proxyArgument.Add($"{protocol}_proxy", $"http://{Uri.EscapeDataString(value.User)}:{Uri.EscapeDataString(value.Password)}@{value.Host}:{value.Port}");
             }
 
             return proxyArgument;
