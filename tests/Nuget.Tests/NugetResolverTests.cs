@@ -78,7 +78,7 @@ public sealed class NugetResolverTests : ResolverTestBase<NugetRegistrarModule>
     }
 
     [Fact]
-    public async Task WhenDotnetFailsTheNugetCliRetriesWithoutTheConfiguration()
+    public async Task WhenDotnetFailsTheNugetCliRetriesWithTheConfiguration()
     {
         WriteRegistriesConfigurationWithAMissingFeed();
         StartScan(new ScanArguments(), Path.Combine(RepositoryRoot, "stubs", "nuget") + ":" + SystemPath);
@@ -86,8 +86,31 @@ public sealed class NugetResolverTests : ResolverTestBase<NugetRegistrarModule>
 
         var result = (DependencyResolutionResultV1)await resolver.ResolveDependencies(_project, App, options, new ScanMetadataCollectionScope());
 
-        Assert.Equal(DependencyResolverStatus.Ok, result.DependencyResolverStatus);
+        // The CLI fails on the same missing feed, so the restore runs again with the configuration
+        // moved aside and the result is partial.
+        Assert.Equal(DependencyResolverStatus.Partial, result.DependencyResolverStatus);
         Assert.Equal(new[] { "Serilog", "Serilog.Sinks.Console" }, result.Dependencies.Select(d => d.Id.Name).OrderBy(n => n));
+    }
+
+    [Fact]
+    public async Task TheNewTreeKeepsThePartialStatusOfARestoreWithTheConfigurationMovedAside()
+    {
+        WriteRegistriesConfigurationWithAMissingFeed();
+        StartScan(new ScanArguments());
+        var (resolver, options) = await ResolverAndOptions(App);
+
+        var result = await resolver.ResolveDependenciesNewTree(new ScanMetadataCollectionScope(), options, _project, App);
+
+        Assert.Equal(DependencyResolverStatus.Partial, result.DependencyResolverStatus);
+    }
+
+    [Fact]
+    public void ALockFileWithCentrallyPinnedPackagesIsRead()
+    {
+        var lockFile = JsonConvert.DeserializeObject<ProjectLockFile>(
+            """{ "version": 1, "dependencies": { "net10.0": { "Serilog": { "type": "CentralTransitive", "resolved": "4.0.0" } } } }""");
+
+        Assert.Equal(NugetDependencyType.CentralTransitive, lockFile.TargetFrameWorks["net10.0"]["Serilog"].Type);
     }
 
     [Fact]

@@ -80,9 +80,9 @@ namespace Peldera.SourceResolver.Nuget.Services
                 if (await ShouldResolveNuget(workingDirectory, commandOutput))
                 {
                     _logger.Info("Resolving with dotnet didn't succeed, trying through Nuget CLI");
-                    // The CLI retry never passes the config path, so it restores with the default
+                    // The CLI retry passes the same config path, so it restores with the same
                     // feed configuration.
-                    installCommand = GetNugetInstallCommand(fullFilePath, lockFilePath, null);
+                    installCommand = GetNugetInstallCommand(fullFilePath, lockFilePath, nugetConfigPath);
                     commandOutput = await ExecuteResolveCommand(workingDirectory, installCommand, environmentVariables);
                 }
 
