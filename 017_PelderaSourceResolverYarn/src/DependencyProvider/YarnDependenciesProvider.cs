@@ -110,6 +110,10 @@ namespace Peldera.SourceResolver.Yarn.DependencyProvider
                     // them.
                     MarkProdPackages(package.AllDependencies, dependencies, false);
                 }
+                else if (string.IsNullOrWhiteSpace(key) == false && isDirect)
+                {
+                    dependencies[key].IsDirect = true;
+                }
             }
         }
 
@@ -125,6 +129,10 @@ namespace Peldera.SourceResolver.Yarn.DependencyProvider
                     dependencies[key].IsDirect = isDirect;
                     dependencies[key].IsDevelopment = true;
                     MarkDevPackages(package.AllDependencies, dependencies, false);
+                }
+                else if (string.IsNullOrWhiteSpace(key) == false && isDirect && package.IsProd == false)
+                {
+                    dependencies[key].IsDirect = true;
                 }
             }
         }
