@@ -65,8 +65,8 @@ namespace Peldera.SourceResolver.FolderAnalysis.FileExtract
                 return extractedFolders;
             }
 
-            // The listing is lazy and is re-enumerated once per extension in ArchivesToExtract.
-            IEnumerable<string> filesInPath = _fileSystem.EnumerateFiles(path, "*", SearchOption.AllDirectories);
+            // The listing is taken once, before any extraction, and reused for every extension in ArchivesToExtract.
+            IEnumerable<string> filesInPath = _fileSystem.EnumerateFiles(path, "*", SearchOption.AllDirectories).ToList();
 
             foreach (string archive in ArchivesToExtract(archivesExtensions, filesInPath))
             {
