@@ -10,7 +10,7 @@ public class SbtResolutionConfiguration : IResolutionConfiguration
 
     public ScanFilePattern SupportedFilePatterns => new ScanFilePattern(ManifestFileName);
 
-    public DependencyType DependencyType => DependencyType.sbt;
+    public DependencyType DependencyType => DependencyType.Sbt;
 
     /// <summary>
     /// Must equal the name used in SbtRegistrarModule for the resolver to be found.
