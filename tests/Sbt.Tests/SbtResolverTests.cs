@@ -152,6 +152,27 @@ public sealed class SbtResolverTests : ResolverTestBase<SbtRegistrarModule>
     }
 
     [Fact]
+    public void TheFallbackStubIsRemovedWithoutTheModulesAlreadyPublishedUnderItsOrganisation()
+    {
+        var fallback = _scope.Resolve<ISbtFallbackService>();
+        var organisation = Path.Combine(_userHome, ".ivy2", "local", "com.example.published");
+        var published = Path.Combine(organisation, "core_2.13", "1.0", "ivys", "ivy.xml");
+        Directory.CreateDirectory(Path.GetDirectoryName(published));
+        File.WriteAllText(published, "<ivy-module/>");
+        try
+        {
+            fallback.RemoveFallbackFiles(fallback.GenerateFallbackFiles("[error]   Error downloading com.example.published:codegen_2.13:0.3.1\n").ToList());
+
+            Assert.True(File.Exists(published));
+            Assert.False(Directory.Exists(Path.Combine(organisation, "codegen_2.13")));
+        }
+        finally
+        {
+            Directory.Delete(organisation, true);
+        }
+    }
+
+    [Fact]
     public void AnEvictedNodeIsLeftOutAndItsWinnerTakesItsPlace()
     {
         const string graph = """

@@ -38,7 +38,7 @@ public sealed class SbtFallbackService : ISbtFallbackService
     }
 
     /// <summary>
-    /// Returns the organization folders created, which the caller passes to RemoveFallbackFiles;
+    /// Returns the outermost folders created, which the caller passes to RemoveFallbackFiles;
     /// skipped modules are not included.
     /// </summary>
     public IEnumerable<string> GenerateFallbackFiles(string commandOutput)
@@ -75,7 +75,8 @@ public sealed class SbtFallbackService : ISbtFallbackService
 
     /// <summary>
     /// Writes a stub ivy.xml and jar under the local ivy folder at organization/module/revision and
-    /// returns the organization folder, or null if the path would leave that folder.
+    /// returns the outermost folder it created, or null if the path would leave the organization
+    /// folder or the revision folder already exists.
     /// </summary>
     private string CreateDependencyFolder(string failedModule, string ivyTemplate)
     {
@@ -109,10 +110,24 @@ public sealed class SbtFallbackService : ISbtFallbackService
             return null;
         }
 
+        // Only folders that did not exist before are handed back for removal, so existing local
+        // artifacts are kept.
+        var createdFolder = GetFirstNewFolder(depFolder, Path.Combine(depFolder, module), fileDir);
+        if (createdFolder == null)
+        {
+            _logger.Info($"Skipping fallback files for module {failedModule}, its folder already exists");
+            return null;
+        }
+
         WriteDependencyXmlFile(fileDir, fileContent);
         WriteDependencyJarFile(fileDir, module);
 
-        return depFolder;
+        return createdFolder;
+    }
+
+    private static string GetFirstNewFolder(params string[] folders)
+    {
+        return folders.FirstOrDefault(folder => !Directory.Exists(folder));
     }
 
     private string CreateDependencyFolder(string organization)
