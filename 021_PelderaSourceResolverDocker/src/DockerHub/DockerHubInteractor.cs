@@ -169,7 +169,7 @@ namespace Peldera.SourceResolver.Docker.DockerHub
                 await Task.Delay(1000);
 
                 layerResponse =
-                    await GetLayer(imageName, layerDigest, token, uri, targetLayerSize, retries);
+                    await _httpClient.ExecuteAsync(new RestRequest(uri).AuthorizeRequestBearer(token.AccessToken));
             }
 
             // After retries only the status is checked, so an OK body of the wrong length is
