@@ -11,12 +11,13 @@ namespace Peldera.SourceResolver.Docker.ImageExtractor
     public sealed class ImageExtractor : IImageExtractor
     {
         /// <summary>
-        /// Matches FROM lines at line starts in any case; the image stops at whitespace or a colon,
+        /// Matches FROM lines at line starts in any case; leading options are skipped, the image stops at
+        /// whitespace or at a colon that does not start a registry port,
         /// the tag runs to the next whitespace, and the alias is the rest of the line.
         /// </summary>
         private static readonly Regex ImageCommandRegex =
             new Regex(
-                @"^[#]{0}FROM\s+(?<image>[^\s:]+)(:(?<version>[^\s]+))?(\s+AS\s+(?<alias>(.*)))?",
+                @"^[#]{0}FROM\s+(--\S+\s+)*(?<image>[^\s:]+(:\d+/[^\s:]+)?)(:(?<version>[^\s]+))?(\s+AS\s+(?<alias>(.*)))?",
                 RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
 
         private readonly IFileSystem _fileSystem;
@@ -61,7 +62,7 @@ namespace Peldera.SourceResolver.Docker.ImageExtractor
         private static IEnumerable<ContainerStage> FilterResults(IEnumerable<ContainerStage> stages)
         {
             return stages.Distinct()
-                .Where(r => string.IsNullOrEmpty(r.Name) || stages.All(x => r.ImageName != x.Name))
+                .Where(r => stages.All(x => r.ImageName != x.Name))
                 .Select(x => new ContainerStage(x.ImageName, x.ImageTag, x.Name));
         }
     }
