@@ -10,8 +10,8 @@ namespace Peldera.SourceResolver.Docker.PackageExtractor.Strategies
     /// </summary>
     public sealed class DpkgResolver : AbstractResolver
     {
-        protected override Regex PackageRegex => new("Package:\\s(.+)", RegexOptions.Compiled);
-        protected override Regex VersionRegex => new("Version:\\s(.+)", RegexOptions.Compiled);
+        protected override Regex PackageRegex => new("^Package:\\s(.+)", RegexOptions.Compiled | RegexOptions.Multiline);
+        protected override Regex VersionRegex => new("^Version:\\s(.+)", RegexOptions.Compiled | RegexOptions.Multiline);
         protected override string StatusFile => "var/lib/dpkg/status";
 
         public DpkgResolver(IFileSystem fileSystem, IExtendedLogger logger) : base(fileSystem, logger)
