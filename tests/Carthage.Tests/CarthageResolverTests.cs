@@ -186,6 +186,12 @@ public sealed class CarthageResolverTests : ResolverTestBase<CarthageRegistrarMo
     }
 
     [Fact]
+    public void APreReleaseOrdersBeforeItsRelease()
+    {
+        Assert.Equal("2.0.0", new[] { "2.0.0", "2.0.0-beta.1", "1.9.0" }.Select(CarthageVersion.Parse).Max()!.ToString());
+    }
+
+    [Fact]
     public void TheBalancerHandsOutTheClientUsedLeastRecently()
     {
         Environment.SetEnvironmentVariable("GithubTokens", "token-a, token-b");

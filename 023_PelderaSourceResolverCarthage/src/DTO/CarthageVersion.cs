@@ -87,7 +87,11 @@ namespace Peldera.SourceResolver.Carthage.DTO
                 return comparison;
             }
 
-            // compare pre release tags
+            // compare pre release tags; a plain release orders after its pre-releases
+            if (String.IsNullOrEmpty(PreReleaseTag) != String.IsNullOrEmpty(other.PreReleaseTag))
+            {
+                return String.IsNullOrEmpty(PreReleaseTag) ? 1 : -1;
+            }
             comparison = String.Compare(PreReleaseTag, other.PreReleaseTag, StringComparison.InvariantCulture);
             if (comparison != 0)
             {
