@@ -167,7 +167,8 @@ namespace Peldera.SourceResolver.Carthage.Services
             //Global dependency caching. This way if there's a dependency nested deeper
             //down the tree, it will pick the top level dependency definition instead of its own
             //cartfile
-            if (TryGetEquivalentDependency(package, out var equivalent))
+            var alreadyWalked = TryGetEquivalentDependency(package, out var equivalent);
+            if (alreadyWalked)
             {
                 //Swithch reference to destination tree depedency
                 depPackage = equivalent;
@@ -185,6 +186,12 @@ namespace Peldera.SourceResolver.Carthage.Services
             if (!isTopLevelDependency)
             {
                 _dependencyResolutionService.AddChildDependency(parent, depPackage);
+            }
+
+            // A cached package has already had its own dependencies walked.
+            if (alreadyWalked)
+            {
+                return;
             }
 
             switch (package.RepositoryType)
