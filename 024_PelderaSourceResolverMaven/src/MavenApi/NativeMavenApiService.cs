@@ -97,6 +97,9 @@ namespace Peldera.SourceResolver.Maven.MavenApi
                         File.Delete(outputFilePath);
                 }, _logger);
 
+            MavenDependencyServiceResolutionResult mavenDependencyServiceResolutionResult;
+            try
+            {
             string resolveDependenciesCommand =
                 _mavenCommandGenerator.BuildNativeApiArgs(manifestFileRelativePath, localRepositoryFolder.ToString(),
                     outputFilePath);
@@ -116,15 +119,18 @@ namespace Peldera.SourceResolver.Maven.MavenApi
             }
 
             MavenDependenciesTree mavenDependenciesTree = ReadResolvedDependencies(outputFilePath);
-            MavenDependencyServiceResolutionResult mavenDependencyServiceResolutionResult =
+            mavenDependencyServiceResolutionResult =
                 ConvertResolvedDependencies(mavenScope, mavenDependenciesTree, manifestFileRelativePath);
             _logger.Debug(
                 $"Resolved {mavenDependencyServiceResolutionResult.GetDependencyCount()} dependencies, is partial result: {mavenDependencyServiceResolutionResult.IsPartialResult}");
             
-            // Cleanup runs only on the success path; if an exception is thrown above, neither
-            // folder nor file is disposed here.
-            localRepositoryFolder.Dispose();
-            disposableOutputFilePath.Dispose();
+            }
+            finally
+            {
+                // Cleanup runs on both the success and the failure paths.
+                localRepositoryFolder.Dispose();
+                disposableOutputFilePath.Dispose();
+            }
 
             return MavenResolver.ConvertMavenResultsToDependencyResolutionResult(mavenDependencyServiceResolutionResult, resolutionResult);
         }
