@@ -51,8 +51,8 @@ namespace Peldera.SourceResolver.Maven.Models
         }
 
         /// <summary>
-        /// Expects group:artifact:type:version:scope after the prefix; the type token is skipped,
-        /// and fewer than five tokens throws IndexOutOfRangeException.
+        /// Expects group:artifact:type[:classifier]:version:scope after the prefix; the type and
+        /// classifier tokens are skipped, and fewer than five tokens throws IndexOutOfRangeException.
         /// </summary>
         private static MavenTextTreeRow ParseLine(string outputLine)
         {
@@ -63,8 +63,8 @@ namespace Peldera.SourceResolver.Maven.Models
             {
                 GroupId = tokens[0],
                 ArtifactId = tokens[1],
-                Version = tokens[3],
-                Scope = tokens[4],
+                Version = tokens.Length > 5 ? tokens[4] : tokens[3],
+                Scope = tokens.Length > 5 ? tokens[5] : tokens[4],
                 Hierarchy = hierarchyLevel
             };
 
