@@ -73,6 +73,10 @@ public sealed class MavenResolverTests : ResolverTestBase<MavenRegistrarModule>
         };
         var project = StartScan("Project", scanArguments);
         var settings = Path.Combine(project, ".belvelio/sca/configurations/maven/settings.xml");
+        File.WriteAllText(settings, File.ReadAllText(settings).Replace("</settings>",
+            "<servers><server><id>a</id></server><server><id>b</id></server></servers>" +
+            "<mirrors><mirror><id>m1</id><mirrorOf>x</mirrorOf><url>http://127.0.0.1:1/x</url></mirror>" +
+            "<mirror><id>m2</id><mirrorOf>y</mirrorOf><url>http://127.0.0.1:1/y</url></mirror></mirrors></settings>"));
         var originalSettings = File.ReadAllText(settings);
         // Copies the settings file as mvn sees it.
         scanArguments.AdditionalScanArguments[DependencyType.BuildTime] = $"&& cp {settings} settings-in-run.xml";
@@ -86,6 +90,8 @@ public sealed class MavenResolverTests : ResolverTestBase<MavenRegistrarModule>
         Assert.Equal("/usr/share/maven-repo", settingsInRun!.LocalRepository);
         var proxy = settingsInRun.Proxies.Proxy.Single();
         Assert.Equal(("https", "127.0.0.1", "3128", "true"), (proxy.Protocol, proxy.Host, proxy.Port, proxy.Active));
+        // Every server and mirror of the file reaches the run.
+        Assert.Equal(new[] { "a", "b", "m1", "m2" }, settingsInRun.Servers.Server.Select(s => s.Id).Concat(settingsInRun.Mirrors.Mirror.Select(m => m.Id)));
         Assert.Equal(originalSettings, File.ReadAllText(settings));
     }
 
@@ -171,6 +177,9 @@ public sealed class MavenResolverTests : ResolverTestBase<MavenRegistrarModule>
         Assert.Equal(("g:b", "2.0", true), (rows.ElementAt(1).ToResolvedDependency(false).Id.Name,
             rows.ElementAt(1).ToResolvedDependency(false).Id.Version, rows.ElementAt(1).ToResolvedDependency(false).IsDevelopment));
         Assert.Throws<Exception>(() => MavenTextTreeRow.Parse("project\n[INFO] g:a:jar:1.0:compile"));
+        // A classifier stands between the type and the version.
+        var classified = MavenTextTreeRow.Parse("com.example:sample:jar:1.0\n\\- g:d:jar:no_aop:4.0:test\n").Single().ToResolvedDependency(false);
+        Assert.Equal(("g:d", "4.0", true), (classified.Id.Name, classified.Id.Version, classified.IsDevelopment));
     }
 
     private string StartScan(string sample, ScanArguments scanArguments)

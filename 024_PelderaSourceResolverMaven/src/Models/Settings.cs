@@ -31,7 +31,7 @@ namespace Peldera.SourceResolver.Maven.Models
     
     public sealed class PluginGroups
     {
-        [XmlElement("pluginGroup")] public string PluginGroup { get; set; }
+        [XmlElement("pluginGroup")] public List<string> PluginGroup { get; set; }
     }
     
     /// <summary>
@@ -71,12 +71,11 @@ namespace Peldera.SourceResolver.Maven.Models
         [XmlElement("password")] public string Password { get; set; }
     }
     /// <summary>
-    /// Only one server element is mapped, so a round trip through this model keeps only one of
-    /// several servers.
+    /// Every server element is mapped, so a round trip through this model keeps them all.
     /// </summary>
     public sealed class Servers
     {
-        [XmlElement("server")] public Server Server { get; set; }
+        [XmlElement("server")] public List<Server> Server { get; set; }
     }
     
     public sealed class Mirror
@@ -91,12 +90,11 @@ namespace Peldera.SourceResolver.Maven.Models
     }  
     
     /// <summary>
-    /// Only one mirror element is mapped, so a round trip through this model keeps only one of
-    /// several mirrors.
+    /// Every mirror element is mapped, so a round trip through this model keeps them all.
     /// </summary>
     public sealed class Mirrors
     {
-        [XmlElement("mirror")] public Mirror Mirror { get; set; }
+        [XmlElement("mirror")] public List<Mirror> Mirror { get; set; }
     }
 
     public sealed class Activation
