@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
 using Peldera.SourceResolver.PackageManagersDomain.Services;
@@ -60,7 +61,7 @@ namespace Peldera.SourceResolver.SwiftPm.Proxy
                 return string.Format(ProxyNoAuth, proxyData.Host, proxyData.Port);
             }
 
-            return string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host, proxyData.Port);
+            return string.Format(ProxyWithAuth, Uri.EscapeDataString(proxyData.User), Uri.EscapeDataString(proxyData.Password), proxyData.Host, proxyData.Port);
         }
     }
 }
