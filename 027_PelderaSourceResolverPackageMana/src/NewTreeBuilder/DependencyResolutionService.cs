@@ -111,9 +111,9 @@ namespace Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder
                 _convertedGuids.TryAdd(childDependency.Id.NodeId, hashChildDependency);
             }
 
-            // Children is added to once per call, so repeated calls can record the same child more
-            // than once.
-            _dependenciesInfos[parentDependencyNodeId].Children.Add(childDependencyNodeId);
+            // Children records each child once, however many times the pair is reported.
+            if (!_dependenciesInfos[parentDependencyNodeId].Children.Contains(childDependencyNodeId))
+                _dependenciesInfos[parentDependencyNodeId].Children.Add(childDependencyNodeId);
             if (!_dependenciesInfos.ContainsKey(childDependencyNodeId))
                 _dependenciesInfos.Add(childDependencyNodeId, new DependenciesInformation());
         }
