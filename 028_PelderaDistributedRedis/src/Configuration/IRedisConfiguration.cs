@@ -34,7 +34,7 @@ public interface IRedisConfiguration
     [ConfigurationOptions(AllowDefault = true, DefaultValue = false)]
     bool RedisDebugSslIssues { get; }
 
-    [ConfigurationOptions(AllowDefault = true, DefaultValue = true)]
+    [ConfigurationOptions(AllowDefault = true, DefaultValue = false)]
     bool RedisSslSkipValidation { get; }
 
     [ConfigurationOptions(AllowDefault = true)]
