@@ -46,7 +46,9 @@ internal static class RedisStreamMessageExtensions
     public static Entry[] ToNameValueEntries(this RedisStreamMessage redisStreamMessage)
     {
         var expValue = redisStreamMessage.Expiration.HasValue
-            ? new DateTimeOffset(redisStreamMessage.Expiration.Value).ToUnixTimeSeconds()
+            ? new DateTimeOffset(redisStreamMessage.Expiration.Value.Kind == DateTimeKind.Unspecified
+                ? DateTime.SpecifyKind(redisStreamMessage.Expiration.Value, DateTimeKind.Utc)
+                : redisStreamMessage.Expiration.Value).ToUnixTimeSeconds()
             : StackExchange.Redis.RedisValue.Null;
 
         var redisRequestContext = JsonSerializer.Serialize(redisStreamMessage.RedisRequestContext,
