@@ -12,6 +12,8 @@ namespace Peldera.Logging
     {
         private LoggerConfiguration _configuration;
 
+        private ILogger _logger;
+
         public DefaultLoggerFactory(
             LoggerConfiguration configuration,
             ILogEventEnricher[] enrichers = null)
@@ -29,15 +31,15 @@ namespace Peldera.Logging
         /// </summary>
         public ILogger AddEnricher(ILogEventEnricher enricher)
         {
-            // Serilog allows CreateLogger only once per configuration, so a second call here or to
-            // Create throws.
-            _configuration.Enrich.With(enricher);
-            return Create();
+            // Serilog allows CreateLogger only once per configuration, so the logger is created once
+            // and each later enricher is layered onto it.
+            _logger = Create().ForContext(enricher);
+            return _logger;
         }
 
         public ILogger Create()
         {
-            return _configuration.CreateLogger();
+            return _logger ?? (_logger = _configuration.CreateLogger());
         }
     }
 }
