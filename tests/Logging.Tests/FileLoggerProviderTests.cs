@@ -37,6 +37,27 @@ public class FileLoggerProviderTests
         Assert.Equal("Debug", lines[2].GetProperty("Level").GetString());
     }
 
+    [Fact]
+    public void RollingWithAFormattedNameMovesOnToTheNextFile()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "file-logger-" + Guid.NewGuid());
+        var formatter = new DormeViaJsonConsoleFormatter(Options.Create(new DormeViaFormatterOptions()));
+        var provider = new FileLoggerProvider(new StaticOptionsMonitor(new FileLoggerOptions
+        {
+            Path = Path.Combine(folder, "app.log"), FileSizeLimitBytes = 100, FormatLogFileName = path => path,
+        }), formatter);
+        var logger = provider.CreateLogger("Scans");
+
+        logger.LogWarning("first");
+        logger.LogWarning("second");
+        logger.LogWarning("third");
+        provider.Dispose();
+
+        Assert.DoesNotContain("second", File.ReadAllText(Path.Combine(folder, "app.log")));
+        Assert.Contains("second", File.ReadAllText(Path.Combine(folder, "app1.log")));
+        Assert.Contains("third", File.ReadAllText(Path.Combine(folder, "app2.log")));
+    }
+
     private sealed class StaticOptionsMonitor(FileLoggerOptions options) : IOptionsMonitor<FileLoggerOptions>
     {
         public FileLoggerOptions CurrentValue => options;

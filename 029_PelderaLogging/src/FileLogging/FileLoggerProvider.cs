@@ -39,6 +39,7 @@ public sealed class FileLoggerProvider : ILoggerProvider, ISupportExternalScope
     private readonly object _fileLock = new();
     private StreamWriter? _streamWriter;
     private string? _currentLogFileName;
+    private string? _formattedBaseFileName;
     private long _currentFileSize;
     private int _currentRollingFileIndex;
 
@@ -71,6 +72,7 @@ public sealed class FileLoggerProvider : ILoggerProvider, ISupportExternalScope
         try
         {
             _currentLogFileName = GetFormattedFileName(_options.Path);
+            _formattedBaseFileName = _currentLogFileName;
             OpenFile(_currentLogFileName);
         }
         catch (Exception e)
@@ -231,12 +233,13 @@ public sealed class FileLoggerProvider : ILoggerProvider, ISupportExternalScope
         }
 
         var newFileName = GetFormattedFileName(_options.Path);
-        if (string.Equals(newFileName, _currentLogFileName, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(newFileName, _formattedBaseFileName, StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
 
         _streamWriter?.Dispose();
+        _formattedBaseFileName = newFileName;
         _currentLogFileName = newFileName;
         _currentRollingFileIndex = 0;
         OpenFile(_currentLogFileName!);
@@ -245,9 +248,6 @@ public sealed class FileLoggerProvider : ILoggerProvider, ISupportExternalScope
     public void Dispose()
     {
         _messageQueue.Writer.Complete();
-        // Cancelling straight after completing can stop the reader before the queued entries are
-        // written.
-        _cancellationTokenSource.Cancel();
 
         try
         {
@@ -258,6 +258,9 @@ public sealed class FileLoggerProvider : ILoggerProvider, ISupportExternalScope
         {
             // Ignore
         }
+
+        // Cancelling only after the wait lets the reader write the queued entries first.
+        _cancellationTokenSource.Cancel();
 
         lock (_fileLock)
         {
