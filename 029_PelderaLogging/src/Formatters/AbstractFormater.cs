@@ -100,17 +100,33 @@ public abstract class AbstractFormater : ConsoleFormatter
                             }
                             break;
                         }
-                    // Reflection on an object[] finds only the array's own properties, so this
-                    // branch records those rather than the elements.
+                    // Each element of an object[] contributes its own named values: a key/value
+                    // pair by its key, any other object by its public properties.
                     case "AdditionalInfo" when keyValuePair.Value?.GetType() == typeof(object[]):
                         {
                             // Handle structured logging with named parameters
                             var additionalInfo = new Dictionary<string, object>();
-                            var properties = keyValuePair.Value.GetType().GetProperties();
-                            foreach (var property in properties)
+                            foreach (var element in (object[])keyValuePair.Value)
                             {
-                                var value = property.GetValue(keyValuePair.Value);
-                                additionalInfo[property.Name] = NormalizeValue(value);
+                                if (element is KeyValuePair<string, object> pair)
+                                {
+                                    additionalInfo[pair.Key] = NormalizeValue(pair.Value);
+                                    continue;
+                                }
+                                if (element == null)
+                                {
+                                    continue;
+                                }
+                                var properties = element.GetType().GetProperties();
+                                foreach (var property in properties)
+                                {
+                                    if (property.GetIndexParameters().Length > 0)
+                                    {
+                                        continue;
+                                    }
+                                    var value = property.GetValue(element);
+                                    additionalInfo[property.Name] = NormalizeValue(value);
+                                }
                             }
                             if (additionalInfo.Count > 0)
                             {
