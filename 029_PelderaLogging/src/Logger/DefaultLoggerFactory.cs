@@ -4,12 +4,13 @@ using Serilog.Core;
 namespace Peldera.Logging.Logger;
 
 /// <summary>
-/// Enrichers are added to the one shared configuration, so they apply to every logger created from
-/// it afterwards.
+/// Enrichers are added to the one shared configuration, or to the one shared logger once it exists,
+/// so they apply to every logger returned afterwards.
 /// </summary>
 public class DefaultLoggerFactory
 {
     private LoggerConfiguration _configuration;
+    private ILogger _logger;
 
     /// <summary>
     /// Null enrichers means none are added.
@@ -26,9 +27,15 @@ public class DefaultLoggerFactory
 
     public ILogger AddEnricher(ILogEventEnricher enricher)
     {
-        _configuration.Enrich.With(enricher);
-        return Create();
+        if (_logger == null)
+        {
+            _configuration.Enrich.With(enricher);
+            return Create();
+        }
+
+        _logger = _logger.ForContext(enricher);
+        return _logger;
     }
 
-    public ILogger Create() => _configuration.CreateLogger();
+    public ILogger Create() => _logger ??= _configuration.CreateLogger();
 }
