@@ -144,6 +144,9 @@ public sealed class ExtendedLogger : IExtendedLogger, Microsoft.Extensions.Loggi
             case LogLevel.Warning:
                 Warning(message, exception);
                 break;
+            case LogLevel.Critical:
+                Fatal(message, exception);
+                break;
             default:
                 Debug(message);
                 break;
