@@ -6,6 +6,7 @@ using Peldera.Logging.Enrichers;
 using Peldera.Logging.Extensions;
 using Peldera.Logging.Logger;
 using Peldera.Logging.Metrics.Extensions;
+using Serilog;
 using Xunit;
 
 namespace Logging.Tests;
@@ -89,6 +90,20 @@ public class ExtendedLoggerTests : IDisposable
 
         Assert.Equal("Warning", WaitForStdoutLines("from the host 7").Single().GetProperty("Level").GetString());
         Assert.Empty(WaitForStdoutLines("filtered below warning", TimeSpan.FromMilliseconds(300)));
+    }
+
+    [Fact]
+    public void EnricherAddedToAReadyConfigurationKeepsItsSinks()
+    {
+        var path = Path.Combine(_logFolder, "ready.log");
+        var factory = new ExtendedLoggerFactory(new LoggerConfiguration()
+            .WriteTo.Async(a => a.File(path, outputTemplate: "{Message:l} {Tenant}{NewLine}")));
+
+        factory.AddEnricher(new Serilog.Core.Enrichers.PropertyEnricher("Tenant", "t-1"));
+        factory.Create(typeof(ExtendedLoggerTests)).Info("after enricher");
+        factory.Dispose();
+
+        Assert.Contains("after enricher t-1", File.ReadAllText(path));
     }
 
     private List<JsonElement> WaitForStdoutLines(string text, TimeSpan? wait = null)

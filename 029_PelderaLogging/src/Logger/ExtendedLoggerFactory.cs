@@ -17,8 +17,12 @@ public sealed class ExtendedLoggerFactory : ILoggerFactory, IDisposable
 {
     private const string SeqDefaultUrl = "http://localhost:5341";
     private ILogger _logger;
+    // The logger the configuration built; Dispose closes its sinks, the enriched ones wrap it.
+    private ILogger _rootLogger;
     private readonly ICustomLoggerConfiguration _loggerConfiguration;
     private List<ILogEventEnricher> _eventEnrichers;
+    private readonly bool _usesReadyConfiguration;
+    private static TextWriter _innerLogWriter;
     /// <summary>
     /// Files get every event property as JSON through {Properties:j}, unlike the pretty console
     /// template.
@@ -44,6 +48,7 @@ public sealed class ExtendedLoggerFactory : ILoggerFactory, IDisposable
     {
         _eventEnrichers = eventEnrichers ?? [];
         _loggerConfiguration = new CustomLoggerConfiguration();
+        _usesReadyConfiguration = true;
         InitInstance(configuration);
     }
 
@@ -124,7 +129,7 @@ public sealed class ExtendedLoggerFactory : ILoggerFactory, IDisposable
     {
         // Collected enrichers are added on top of the configured ones.
         var loggerFactory = new DefaultLoggerFactory(serilogConfiguration, _eventEnrichers.ToArray());
-        _logger = loggerFactory.Create();
+        _logger = _rootLogger = loggerFactory.Create();
     }
 
     public IExtendedLogger Create(Type type, Guid sessionId = default)
@@ -148,11 +153,17 @@ public sealed class ExtendedLoggerFactory : ILoggerFactory, IDisposable
     /// <summary>
     /// Flushes and closes the sinks, which write in the background; a program calls it before it ends.
     /// </summary>
-    public void Dispose() => (_logger as IDisposable)?.Dispose();
+    public void Dispose() => (_rootLogger as IDisposable)?.Dispose();
 
     public void AddEnricher(ILogEventEnricher enricher)
     {
         _eventEnrichers.Add(enricher);
+        // A ready configuration cannot be rebuilt, so the enricher is layered on the current logger.
+        if (_usesReadyConfiguration)
+        {
+            _logger = _logger.ForContext(enricher);
+            return;
+        }
         // Rebuilds the whole pipeline with every enricher collected so far. Loggers handed out
         // earlier keep the previous pipeline.
         InitializeLogger();
@@ -170,8 +181,11 @@ public sealed class ExtendedLoggerFactory : ILoggerFactory, IDisposable
         DirectoryUtils.CreateIfNotExists(fullPath);
 
         // CreateText overwrites any earlier inner log.
+        SelfLog.Disable();
+        _innerLogWriter?.Dispose();
         var file = File.CreateText(Path.Combine(fullPath, "serilog_inner_log.log"));
-        SelfLog.Enable(TextWriter.Synchronized(file));
+        _innerLogWriter = TextWriter.Synchronized(file);
+        SelfLog.Enable(_innerLogWriter);
     }
 
     /// <summary>
