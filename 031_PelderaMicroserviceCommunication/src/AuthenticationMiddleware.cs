@@ -70,7 +70,7 @@ public partial class AuthenticationMiddleware : IMiddleware
         return HealthcheckEndpointPattern().IsMatch(context.Request.Path);
     }
 
-    [GeneratedRegex("^(?:/api)?/health")]
+    [GeneratedRegex(@"^(?:/api)?/health(?:/|$)")]
     private static partial Regex HealthcheckEndpointPattern();
 
     private void VerifyUserAuthentication()

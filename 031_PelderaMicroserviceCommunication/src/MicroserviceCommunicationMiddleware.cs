@@ -68,7 +68,7 @@
 
             private bool IsHealthEndpoint(HttpContext context)
             {
-                return Regex.IsMatch(context.Request.Path, @"^(?:/api)?/health");
+                return Regex.IsMatch(context.Request.Path, @"^(?:/api)?/health(?:/|$)");
             }
 
             private void VerifyUserAuthentication(HttpContext context)

@@ -141,6 +141,29 @@ public class MvcPipelineTests : IClassFixture<ServiceFixture>
         Assert.Equal(requestId, body.GetProperty("requestId").GetString());
     }
 
+    [Fact]
+    public async Task RouteThatOnlyStartsWithHealthStillNeedsCredentials()
+    {
+        using var response = await _fixture.Http.SendAsync(Request("/api/health-records"));
+
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task ForwarderPassesAChunkedJsonBodyWithItsContentType()
+    {
+        var request = Request("/api/reports", ("Cx-Authentication-Type", "service"));
+        request.Method = HttpMethod.Post;
+        request.Content = new StreamContent(new MemoryStream("{\"id\":\"7\"}"u8.ToArray()));
+        request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+        request.Headers.TransferEncodingChunked = true;
+
+        using var response = await _fixture.Http.SendAsync(request);
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("7", JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetString());
+    }
+
     private async Task<(HttpStatusCode, JsonElement)> Send(string path, params (string Name, string Value)[] headers)
     {
         using var response = await _fixture.Http.SendAsync(Request(path, headers));

@@ -22,8 +22,12 @@ public sealed class ServiceFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Environment.SetEnvironmentVariable("SERVICENAME", ServiceName);
-        Reports = await StartLocalServer(app => app.MapGet("/api/reports/{id}", (string id, HttpRequest request) =>
-            new { id, requestId = request.Headers["Cx-Request-Id"].ToString() }));
+        Reports = await StartLocalServer(app =>
+        {
+            app.MapGet("/api/reports/{id}", (string id, HttpRequest request) =>
+                new { id, requestId = request.Headers["Cx-Request-Id"].ToString() });
+            app.MapPost("/api/reports", (Report report) => report);
+        });
         Service = ExampleService.Create("http://127.0.0.1:0", Reports.Urls.First());
         await Service.StartAsync();
         Url = Service.Urls.First();
@@ -47,3 +51,5 @@ public sealed class ServiceFixture : IAsyncLifetime
         return app;
     }
 }
+
+public record Report(string Id);

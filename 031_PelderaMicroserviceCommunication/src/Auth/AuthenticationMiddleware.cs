@@ -79,6 +79,6 @@ public partial class AuthenticationMiddleware : IMiddleware
         }
     }
 
-    [GeneratedRegex(@"^(?:/api)?/health")]
+    [GeneratedRegex(@"^(?:/api)?/health(?:/|$)")]
     private static partial Regex HealthcheckEndpointPattern();
 }
