@@ -115,8 +115,9 @@ public class AuthorizationTokenAccessor : IAuthorizationTokenAccessor
         }
 
         string authorization = authorizationHeader[0];
+        // A value naming another scheme ("Basic ...") holds no JWT; a bare value is read as one.
         return authorization?.StartsWith(BearerPrefix, StringComparison.OrdinalIgnoreCase) != true
-            ? authorization
+            ? (authorization?.Contains(' ') == true ? null : authorization)
             : authorization[BearerPrefix.Length..]; //remove 'bearer ' from the value
     }
 }
