@@ -51,8 +51,8 @@
                 if (httpContext != null)
                 {
                     headers = httpContext.Request.Headers
-                        .Where(x => headerNamesToCopy.Contains(x.Key) && !string.IsNullOrEmpty(x.Value))
-                        .ToDictionary(x => x.Key, x => (string)x.Value);
+                        .Where(x => headerNamesToCopy.Contains(x.Key, StringComparer.OrdinalIgnoreCase) && !string.IsNullOrEmpty(x.Value))
+                        .ToDictionary(x => x.Key, x => (string)x.Value, StringComparer.OrdinalIgnoreCase);
                 }
 
                 if (!headers.ContainsKey(MicroserviceCommunicationHeaders.RequestId))
