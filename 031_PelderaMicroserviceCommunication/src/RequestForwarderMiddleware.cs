@@ -54,14 +54,17 @@ public class RequestForwarderMiddleware : IMiddleware
             RequestUri = new Uri(url + request.Path + request.QueryString.ToString()),
         };
 
-        foreach (var header in request.Headers)
-        {
-            requestMessage.Headers.TryAddWithoutValidation(header.Key, header.Value.ToArray());
-        }
-
-        if (request.ContentLength > 0)
+        if (request.ContentLength > 0 || (request.ContentLength == null && request.Headers.ContainsKey("Transfer-Encoding")))
         {
             requestMessage.Content = new StreamContent(request.Body);
+        }
+
+        foreach (var header in request.Headers)
+        {
+            if (!requestMessage.Headers.TryAddWithoutValidation(header.Key, header.Value.ToArray()))
+            {
+                requestMessage.Content?.Headers.TryAddWithoutValidation(header.Key, header.Value.ToArray());
+            }
         }
 
         return requestMessage;
