@@ -426,6 +426,7 @@ namespace Peldera.SourceResolver.DependenciesResolution.SbomGeneration
                 AddModulesDirectDependencies(mavenModuleGraph, dependencies);
             }
 
+            if (!_scanArguments.SbomBinariesOnly)
             foreach (var result in dependencyResolutionResults)
             {
                 var useModuleScopedRefs = isMavenMode && mavenModuleGraph.IsModule(result.PackageManagerFile);
@@ -433,10 +434,10 @@ namespace Peldera.SourceResolver.DependenciesResolution.SbomGeneration
             }
 
             // Binary-only packages are attached straight to the root with no children. A purl
-            // already seen from manifests is not added again.
+            // already seen from manifests, module-scoped or not, is not added again.
             foreach (var component in binaryComponents)
             {
-                if (seenDepRefs.Add(component.Purl))
+                if (!seenDepRefs.Any(r => r.StartsWith(component.Purl + "#")) && seenDepRefs.Add(component.Purl))
                 {
                     directDepRefs.Add(component.Purl);
                     dependencies.Add(new SbomDependency
