@@ -6,17 +6,16 @@ namespace Peldera.SourceResolver.Pipeline.Common
     public static class PipelineConsts
     {
         /// <summary>
-        /// Comma-separated globs; only the .git entry uses the platform separator, the others
-        /// always use a forward slash.
+        /// Comma-separated globs; all directory entries use the platform separator.
         /// </summary>
         public static readonly ScanFilePattern AdditionalScanExcludePattern =
             new ScanFilePattern(
-                "*/node_modules/*," +
-                $"*/bower_components/*," +
+                $"*{Path.DirectorySeparatorChar}node_modules{Path.DirectorySeparatorChar}*," +
+                $"*{Path.DirectorySeparatorChar}bower_components{Path.DirectorySeparatorChar}*," +
                 $"*.cxsca.configurations*," +
                 $"*{Path.DirectorySeparatorChar}.git{Path.DirectorySeparatorChar}*," +
-                $"*/vendor/*," +
-                $"*/Carthage/*"
+                $"*{Path.DirectorySeparatorChar}vendor{Path.DirectorySeparatorChar}*," +
+                $"*{Path.DirectorySeparatorChar}Carthage{Path.DirectorySeparatorChar}*"
             );
 
         public static readonly string AnalyzedFilesKey = "FileMetadata_ANALYZED";
