@@ -97,8 +97,8 @@ namespace Peldera.SourceResolver.Pipeline.Common.Steps
         }
 
         /// <summary>
-        /// Keeps input order and yields one entry per input until the first "no manifest files"
-        /// failure.
+        /// Keeps input order and yields one entry per non-empty input (empty optionals are
+        /// skipped) until the first "no manifest files" failure.
         /// </summary>
         private IReadOnlyCollection<DependencyResolutionResult> AggregateResults(
             ICollection<OptionalValue<DependencyResolutionResult>> results)
@@ -139,6 +139,12 @@ namespace Peldera.SourceResolver.Pipeline.Common.Steps
                         DependencyResolverStatus = DependencyResolverStatus.ResolveFailed,
                         PackageManagerFile = manifestFileResolveParams.ManifestFileRelativePath
                     };
+                }
+
+                // An empty optional carries no result to aggregate.
+                if (dependencyResult is null)
+                {
+                    continue;
                 }
 
                 // An empty dependency list is logged as an error only for successful or partially
