@@ -81,6 +81,11 @@ public sealed class RegistriesConfigurationHelper
                 // itself, and does nothing if it already exists.
                 _fileSystem.Directory.CreateDirectory(packageManagerPath);
                 string configurationFilePath = CombineConfigurationFilePath(packageManagerPath, packageManager);
+                if (configurationFilePath == packageManagerPath)
+                {
+                    _logger.Debug($"No configuration file name known for package manager {packageManager}");
+                    continue;
+                }
                 // Overwrites any existing file at this path with the downloaded content.
                 await _fileSystem.File.WriteAllTextAsync(configurationFilePath, configuration.Content);
             }
