@@ -127,9 +127,9 @@ namespace Peldera.SourceResolver
                 () => DependencyResolutionFolderAnalyzerStep(scanArguments), "FolderAnalyzer");
 
             // This mutates the shared exclude pattern list in the scan arguments, so any later
-            // reader sees the defaults appended. It would throw if ExcludePatterns were null,
-            // which the folder analyzer step tolerates.
-            scanArguments.ExcludePatterns.Patterns.AddRange(
+            // reader sees the defaults appended. It is skipped when ExcludePatterns is null,
+            // which the folder analyzer step also tolerates.
+            scanArguments.ExcludePatterns?.Patterns.AddRange(
                 DefaultExcludePatterns.GetAdditionalScanExcludePattern(scanArguments).Patterns);
 
             await ApplyConfigurations(executionEnvironments, projectPath);

@@ -109,6 +109,22 @@ public sealed class ScanTests : IDisposable
         }
 
         Assert.Null(notAResult);
+
+        // A result stored before the layers were keyed holds them as an array; it is still read.
+        File.WriteAllText(Path.Combine(_project, ".cxsca-results.json"),
+            """{"DependencyResolutionResults":[],"ContainerResolutionResults":{"ImagePaths":[],"Layers":[{"ParentLayerId":"","Packages":[]}]}}""");
+        var oldFormat = await sourceResolver.CheckIfScaResolverResult(new ScanArguments(), _project);
+        Assert.Empty(oldFormat.ContainerResolutionResults.Layers);
+    }
+
+    [Fact]
+    public async Task AScanWithoutUserExcludePatternsStillResolves()
+    {
+        File.WriteAllText(Path.Combine(_project, "go.mod"), "module example.com/plain\n\ngo 1.19\n");
+
+        var result = await Scan(new ScanArguments { ExcludePatterns = null, EnvironmentVariables = new Dictionary<string, string> { ["GOPROXY"] = "off" } });
+
+        Assert.Equal("go.mod", Assert.Single(result.DependencyResolutionResults).PackageManagerFile);
     }
 
     [Fact]
