@@ -93,10 +93,7 @@ namespace Peldera.SourceResolver.Docker.DockerHub
             string layerDigest,
             BearerTokenDto token)
         {
-            var queryBuilder = new StringBuilder();
-            queryBuilder.Append($"{_dockerhubConfig.DockerhubRegistryUrl}/v2/{imageName}/blobs/{layerDigest}");
-
-            var uri = new Uri(queryBuilder.ToString());
+            var uri = new Uri($"{_dockerhubConfig.DockerhubRegistryUrl}/v2/{imageName}/blobs/{layerDigest}");
             _logger.Info($"Downloading layer {layerDigest} for {imageName}");
             // The HEAD request gives the expected size, which GetLayer compares against the body
             // length to catch truncated downloads.
@@ -208,16 +205,16 @@ namespace Peldera.SourceResolver.Docker.DockerHub
 
         private async Task<long> GetTargetLayerSize(BearerTokenDto token, Uri uri)
         {
-            var graf = new RestRequest(uri, Method.HEAD).AuthorizeRequestBearer(token.AccessToken);
-            var layerSize = await _httpClient.ExecuteAsync(graf);
+            var headRequest = new RestRequest(uri, Method.HEAD).AuthorizeRequestBearer(token.AccessToken);
+            var headResponse = await _httpClient.ExecuteAsync(headRequest);
 
             // A failed size lookup throws right away, with no retry and no token refresh.
-            if (layerSize.StatusCode != HttpStatusCode.OK)
+            if (headResponse.StatusCode != HttpStatusCode.OK)
             {
-                throw new WebException($"Error while finding layer size: {layerSize.Content}");
+                throw new WebException($"Error while finding layer size: {headResponse.Content}");
             }
 
-            return layerSize.ContentLength;
+            return headResponse.ContentLength;
         }
     }
 }
