@@ -36,30 +36,29 @@ namespace BusinessLogic.LayersPackageExtractor
             IDictionary<string, DockerCacheDto> dataFromCache,
             IList<ResolvedDockerImage> resolvedDockerImages)
         {
-            var downloadedImagesWithoutCache = dataFromCache.Keys;
-            var packagesByDockerImage = _packageExtractorStep.ExtractPackages(downloadedLayers, downloadedImagesWithoutCache);
-            var distributionsByDockerImage = _distributionExtractorStep.ExtractDistributions(downloadedLayers, downloadedImagesWithoutCache);
+            var layersFromCache = dataFromCache.Keys;
+            var packagesByLayerId = _packageExtractorStep.ExtractPackages(downloadedLayers, layersFromCache);
+            var distributionsByLayerId = _distributionExtractorStep.ExtractDistributions(downloadedLayers, layersFromCache);
 
             // process data from the cache
-            var packagesByDockerImageFromCache = new Dictionary<string, IEnumerable<SystemPackageDto>>();
-            var distributionsByDockerImageFromCache = new Dictionary<string, string>();
+            var packagesFromCache = new Dictionary<string, IEnumerable<SystemPackageDto>>();
+            var distributionsFromCache = new Dictionary<string, string>();
 
-            foreach (var (copiedDockerImage, cache) in dataFromCache)
+            foreach (var (layerId, dockerCacheDto) in dataFromCache)
             {
                 // TryAdd keeps the first value seen, so duplicate keys do not throw.
-                packagesByDockerImageFromCache.TryAdd(copiedDockerImage, cache.Packages);
-                distributionsByDockerImageFromCache.TryAdd(copiedDockerImage, cache.Distribution);
+                packagesFromCache.TryAdd(layerId, dockerCacheDto.Packages);
+                distributionsFromCache.TryAdd(layerId, dockerCacheDto.Distribution);
             }
 
-            var allPackages = MergeDataFirstWins(packagesByDockerImage, packagesByDockerImageFromCache);
-            var allDistribution = MergeDataFirstWins(distributionsByDockerImage, distributionsByDockerImageFromCache);
+            var allPackages = MergeDataFirstWins(packagesByLayerId, packagesFromCache);
+            var allDistribution = MergeDataFirstWins(distributionsByLayerId, distributionsFromCache);
 
             var distributionsByImage = _distributionExtractorStep.ExtractDistributionByImage(downloadedLayers, allDistribution);
 
-            await _dockerCacheHandler.PutData(packagesByDockerImage, distributionsByDockerImage);
+            await _dockerCacheHandler.PutData(packagesByLayerId, distributionsByLayerId);
 
-            var result = _resultBuilderStep.BuildResult(resolvedDockerImages, downloadedLayers, allPackages, distributionsByImage);
-            return result;
+            return _resultBuilderStep.BuildResult(resolvedDockerImages, downloadedLayers, allPackages, distributionsByImage);
         }
 
         /// <summary>
@@ -71,10 +70,9 @@ namespace BusinessLogic.LayersPackageExtractor
             first ??= new Dictionary<TKey, TValue>();
             second ??= new Dictionary<TKey, TValue>();
 
-            var dict = first.Concat(second)
-                .ToLookup(x => x.Key, x => x.Value);
-            var result = dict.ToDictionary(x => x.Key, g => g.First());
-            return result;
+            return first.Concat(second)
+                .ToLookup(x => x.Key, x => x.Value)
+                .ToDictionary(x => x.Key, g => g.First());
         }
     }
 }
