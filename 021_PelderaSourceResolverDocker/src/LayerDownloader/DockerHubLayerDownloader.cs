@@ -102,15 +102,15 @@ namespace Peldera.SourceResolver.Docker.LayerDownloader
         /// The parameter is the bare hash returned by GetLayerHash, not the full "algo:hash"
         /// digest.
         /// </summary>
-        private static string GetLayerFilePath(string layerBlobSum,
+        private static string GetLayerFilePath(string layerHash,
             DisposableFolder imagePath)
         {
-            var fileName = layerBlobSum + ".tar";
+            var fileName = layerHash + ".tar";
             // A digest holding path separators would change the file name and could point outside
             // the image folder, so it is rejected.
             if (!string.Equals(Path.GetFileName(fileName), fileName, StringComparison.Ordinal))
             {
-                throw new InvalidDataException($"Invalid layer digest in manifest: {layerBlobSum}");
+                throw new InvalidDataException($"Invalid layer digest in manifest: {layerHash}");
             }
 
             return Path.Combine(imagePath.Path, fileName);

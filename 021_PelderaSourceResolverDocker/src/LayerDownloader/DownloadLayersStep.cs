@@ -81,13 +81,13 @@ namespace Peldera.SourceResolver.Docker.LayerDownloader
         {
             IDictionary<string, IEnumerable<LayerNode>> downloadedLayers =
                 new Dictionary<string, IEnumerable<LayerNode>>();
-            foreach (var resolvedDockerImageKey in resolvedDockerImages)
+            foreach (var resolvedDockerImage in resolvedDockerImages)
             {
-                var path = Path.GetDirectoryName(resolvedDockerImageKey.Path) ?? string.Empty;
+                var path = Path.GetDirectoryName(resolvedDockerImage.Path) ?? string.Empty;
                 var imagesPath = new DisposableFolder(Path.Combine(baseDirectory, path, ImagesFolder), _logger)
                     .Create();
 
-                await DownloadLayersPerStage(layersFromCache, resolvedDockerImageKey, imagesPath, downloadedLayers);
+                await DownloadLayersPerStage(layersFromCache, resolvedDockerImage, imagesPath, downloadedLayers);
             }
 
             return downloadedLayers;

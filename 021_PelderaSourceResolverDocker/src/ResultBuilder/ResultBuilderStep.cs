@@ -67,9 +67,9 @@ namespace Peldera.SourceResolver.Docker.ResultBuilder
         /// A stage with no known distribution gets an empty string, not null.
         /// </summary>
         private static string GetDistribution(ContainerStage containerStage,
-            IDictionary<string, string> layersPerStage)
+            IDictionary<string, string> distributionsPerStage)
         {
-            if (layersPerStage.TryGetValue(containerStage.GetKey(), out var distribution))
+            if (distributionsPerStage.TryGetValue(containerStage.GetKey(), out var distribution))
             {
                 return distribution;
             }
