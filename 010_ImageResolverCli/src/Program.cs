@@ -49,9 +49,8 @@ catch (ArgumentException e)
 Peldera.Logging.Abstractions.Interfaces.IExtendedLogger? logger = null;
 try
 {
-    var initLogger = LoggerInitializer.InitLogger();
-    logger = initLogger;
-    var container = ContainerInitializer.BuildContainer(initLogger);
+    logger = LoggerInitializer.InitLogger();
+    var container = ContainerInitializer.BuildContainer(logger);
    // configure enrichers
     new ExtendedLoggerContextEnricher().Enrich(new Dictionary<string, object> { [nameof(imageResolverConfiguration.ScanId)] = imageResolverConfiguration.ScanId });
     var imageResolver = container.Resolve<IImageResolver>();
@@ -146,13 +145,11 @@ static ParserResult<object> ParseCommandLineArgs(string[] args)
         return arg;
     });
 
-    var result = new Parser(settings =>
+    return new Parser(settings =>
             {
                 settings.AutoHelp = true;
                 // Turning off AutoVersion means "--version" is not handled by the parser itself.
                 settings.AutoVersion = false;
             })
         .ParseArguments<DockerFilesConfiguration, ImagesConfiguration>(normalizedArgs);
-
-    return result;
 }

@@ -128,13 +128,12 @@ public class BerkeleyDatabaseParser : IBerkeleyDatabaseParser
                 ? overflowPage.GetData(26, 26 + lengthOfData)
                 : overflowPage.GetData(26, overflowPage.Length);
 
-            var offset = packageInfoBufferPosition;
             // Guards against chains that deliver more bytes than the declared total, which would
             // otherwise overrun the buffer.
-            if (offset + data.Length > packageInfoBuffer.Length)
+            if (packageInfoBufferPosition + data.Length > packageInfoBuffer.Length)
                 throw new RpmParserException($"Overflow data exceeds the declared value length: {totalLength}");
 
-            data.CopyTo(packageInfoBuffer, offset);
+            data.CopyTo(packageInfoBuffer, packageInfoBufferPosition);
             packageInfoBufferPosition += data.Length;
         }
 
