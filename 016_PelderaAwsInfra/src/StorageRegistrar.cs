@@ -12,7 +12,7 @@ public class StorageRegistrar : Module
         // below.
         var presignGen = builder.RegisterConfiguration<IPresignedUrlGenerator>();
         var s3Config = builder.RegisterConfiguration<IS3ClientConfiguration>();
-        var presignGerConfig = builder.RegisterConfiguration<IPresignedUrlGeneratorConfiguration>();
+        var presignGenConfig = builder.RegisterConfiguration<IPresignedUrlGeneratorConfiguration>();
         var cloudFrontClientConfig = builder.RegisterConfiguration<ICloudFrontClientConfiguration>();
         // Registered instances are built now, while the container is being configured, and one
         // object serves every resolve.
@@ -22,7 +22,7 @@ public class StorageRegistrar : Module
         builder.RegisterInstance(new S3PreSignedUrlGenerator(s3Config))
                .AsImplementedInterfaces();
            
-        builder.RegisterInstance(new CloudFrontPreSignedUrlGenerator(presignGerConfig))
+        builder.RegisterInstance(new CloudFrontPreSignedUrlGenerator(presignGenConfig))
                .AsImplementedInterfaces();
 
         // The lambda runs on each resolve, so every consumer gets its own client and the logger is

@@ -28,8 +28,7 @@ public static class StsClient {
             RoleArn = roleArn,
             RoleSessionName = sessionName
         });
-        var credentials = assumeRoleResponse.Credentials;
-        return credentials;
+        return assumeRoleResponse.Credentials;
     }
 
     public static async Task<string> GetCurrentCallerIdentityArnAsync() {
