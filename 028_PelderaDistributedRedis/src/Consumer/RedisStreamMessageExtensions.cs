@@ -28,7 +28,7 @@ internal static class RedisStreamMessageExtensions
 
         var traceContext = dict.GetValueOrDefault(TraceContextKey, "{}");
         
-        var result = new RedisStreamMessage
+        return new RedisStreamMessage
         {
             Id = entry.Id,
             Publisher = dict.GetValueOrDefault(PublisherKey),
@@ -39,8 +39,6 @@ internal static class RedisStreamMessageExtensions
             TraceContext = Parse<Dictionary<string, string>>(traceContext),
             Expiration = dict.GetValueOrDefault(ExpirationDateTime).GetDateTimeFromUnixTimeSeconds()
         };
-
-        return result;
     }
 
     public static Entry[] ToNameValueEntries(this RedisStreamMessage redisStreamMessage)

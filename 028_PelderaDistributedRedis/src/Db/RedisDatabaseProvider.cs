@@ -41,9 +41,9 @@ public class RedisDatabaseProvider : IRedisDatabaseProvider, IDisposable
 
         // A keyed "RedisStreams" multiplexer from DI takes precedence; configuration, handlers and
         // certificates are then ignored, and no null checks run.
-        if (serviceProvider?.GetKeyedService<IConnectionMultiplexer>("RedisStreams") is IConnectionMultiplexer redisDatabaseProvider)
+        if (serviceProvider?.GetKeyedService<IConnectionMultiplexer>("RedisStreams") is IConnectionMultiplexer connectionMultiplexer)
         {
-            _connectionMultiplexerHolder = new Lazy<IConnectionMultiplexer>(redisDatabaseProvider);
+            _connectionMultiplexerHolder = new Lazy<IConnectionMultiplexer>(connectionMultiplexer);
             return;
         }
 

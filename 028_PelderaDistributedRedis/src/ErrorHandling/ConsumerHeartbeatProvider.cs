@@ -27,9 +27,9 @@ public class ConsumerHeartbeatProvider : IConsumerHeartbeatProvider
     /// </summary>
     public Timer ProduceHeartbeat(RedisConsumptionContext context)
     {
-        TimerCallback tm = _ => SendHeartbeat(context);
+        TimerCallback callback = _ => SendHeartbeat(context);
         var interval = TimeSpan.FromMilliseconds(_redisStreamsConfiguration.HeartbeatInterval);
-        return new Timer(tm, null, TimeSpan.Zero, interval);
+        return new Timer(callback, null, TimeSpan.Zero, interval);
     }
 
     /// <summary>

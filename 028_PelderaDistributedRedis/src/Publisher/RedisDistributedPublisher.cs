@@ -138,11 +138,11 @@ internal class RedisDistributedPublisher : IDistributedPublisher
         {
             activity?.SetStatus(ActivityStatusCode.Error);
             var loggingInfo = new { StreamName = streamName, GroupPriority = settings.Priority };
-            var message_ = $"Error sending message to stream";
-            _logger.Error(message_, ex, loggingInfo);
+            var errorMessage = $"Error sending message to stream";
+            _logger.Error(errorMessage, ex, loggingInfo);
             // Every other failure, including serialization and storage errors, is wrapped with the
             // stream and priority.
-            throw new DistributedPublisherException(streamName, settings.IsGlobal, settings.Priority, message_, ex);
+            throw new DistributedPublisherException(streamName, settings.IsGlobal, settings.Priority, errorMessage, ex);
         }
     }
 
