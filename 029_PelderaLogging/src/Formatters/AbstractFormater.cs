@@ -185,7 +185,7 @@ public abstract class AbstractFormater : ConsoleFormatter
         // the scope value.
         if (baggage.Count > 0)
         {
-            var additionalInfo = new Dictionary<string, object>();
+            var contextInfo = new Dictionary<string, object>();
             foreach (var item in baggage)
             {
                 // Add authentication and context fields to top level
@@ -196,12 +196,12 @@ public abstract class AbstractFormater : ConsoleFormatter
                 else
                 {
                     // Other fields go in ContextInfo
-                    additionalInfo[item.Key] = item.Value;
+                    contextInfo[item.Key] = item.Value;
                 }
             }
-            if (additionalInfo.Count > 0)
+            if (contextInfo.Count > 0)
             {
-                logObject["ContextInfo"] = additionalInfo;
+                logObject["ContextInfo"] = contextInfo;
             }
         }
 

@@ -24,7 +24,7 @@ public class LogEventSizeLimitEnricher : ILogEventEnricher
                 // Replaces the value with one string: a note plus the first 14,999 characters, so
                 // it is no longer structured.
                 logEvent.AddOrUpdateProperty(new LogEventProperty(AdditionalInfoKey, new ScalarValue($"AdditionalInfo field size exceeded {nameof(FieldSizeMaxLimit)}: {FieldSizeMaxLimit}; " +
-                                                                                                     $"AdditionalInfo truncated object: {stringValue.Substring(0, 15_000 - 1)}")));
+                                                                                                     $"AdditionalInfo truncated object: {stringValue.Substring(0, FieldSizeMaxLimit - 1)}")));
             }
         }
     }
