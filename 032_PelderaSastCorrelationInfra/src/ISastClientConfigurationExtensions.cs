@@ -12,12 +12,11 @@ namespace Peldera.SastCorrelationInfra
             // match enum member names exactly, so "PHP;Java" gives two values and "php" or an
             // empty segment is dropped.
             if (string.IsNullOrEmpty(conf.SastUnSupportedLanguagesString)) return new SastSupportedLanguages[0];
-            var langs = conf.SastUnSupportedLanguagesString.Split(";")
+            return conf.SastUnSupportedLanguagesString.Split(";")
                 // filter out invalid values
                 .Where(l => Enum.IsDefined(typeof(SastSupportedLanguages), l))
                 .Select(x => (SastSupportedLanguages)Enum.Parse(typeof(SastSupportedLanguages), x))
                 .ToArray();
-            return langs;
         }
     }
 }

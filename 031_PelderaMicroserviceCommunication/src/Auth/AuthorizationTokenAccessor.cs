@@ -98,7 +98,7 @@ public class AuthorizationTokenAccessor : IAuthorizationTokenAccessor
 
         var value = headerValues[0];
 
-        var token = value switch
+        return value switch
         {
             var x when x.StartsWith(BearerPrefix, StringComparison.OrdinalIgnoreCase) => (Token)new JwtToken(
                 x[BearerPrefix.Length..]),
@@ -106,7 +106,5 @@ public class AuthorizationTokenAccessor : IAuthorizationTokenAccessor
                 x[BasicPrefix.Length..]),
             _ => new JwtToken(value)
         };
-
-        return token;
     }
 }

@@ -14,7 +14,7 @@ public class CurrentTenantDimensionsProvider : ICurrentTenantDimensionsProvider
 
     public IDictionary<string, string> GetDimensions()
     {
-        Dictionary<string, string> prometheusTags = new()
+        return new Dictionary<string, string>
         {
             {"TenantId", contextAccessor.RequestContext.TenantId ?? DefaultValue},
             {"UserId", contextAccessor.RequestContext.UserId ?? DefaultValue},
@@ -23,7 +23,5 @@ public class CurrentTenantDimensionsProvider : ICurrentTenantDimensionsProvider
             {"Platform", contextAccessor.RequestContext.Platform ?? DefaultValue},
             {"AstDomain", contextAccessor.RequestContext.AstDomain ?? DefaultValue }
         };
-
-        return prometheusTags;
     }
 }

@@ -28,11 +28,11 @@ namespace Peldera.SastCorrelationInfra.Model
         {
             // One pair of surrounding double quotes is removed, so "\"abc\"" becomes "abc". Null
             // input throws here.
-            var temp = this.SastRawResults.Trim();
-            if(temp.Length >= 2 && temp.StartsWith("\"") && temp.EndsWith("\""))
+            var trimmedResults = this.SastRawResults.Trim();
+            if(trimmedResults.Length >= 2 && trimmedResults.StartsWith("\"") && trimmedResults.EndsWith("\""))
             {
-                temp = temp.Substring(1,temp.Length-2).Trim();
-                this.SastRawResults = temp;
+                trimmedResults = trimmedResults.Substring(1,trimmedResults.Length-2).Trim();
+                this.SastRawResults = trimmedResults;
             }
             
             // Input that already parses as base64 is kept as is, so plain text that happens to be
@@ -43,8 +43,8 @@ namespace Peldera.SastCorrelationInfra.Model
                 return;
             }
             
-            var tempBytes = StringCompressor.CompressString(temp);
-            this.SastRawResults = Convert.ToBase64String(tempBytes);
+            var compressedBytes = StringCompressor.CompressString(trimmedResults);
+            this.SastRawResults = Convert.ToBase64String(compressedBytes);
         }
 
         private bool IsBase64String(string base64)
