@@ -326,7 +326,7 @@ namespace Peldera.SourceResolver.Gradle
                 // Module names use ':' as a separator, and each segment becomes a directory level.
                 // For example, with "/p" and module "a:b", the path becomes /p/a/b/build.gradle.
                 fullModuleFile.AddRange(module.Split(':'));
-                fullModuleFile.Add("build.gradle");
+                fullModuleFile.Add(Constants.ManifestFileName);
 
                 var moduleFile = Path.Combine(fullModuleFile.ToArray());
 
@@ -335,7 +335,7 @@ namespace Peldera.SourceResolver.Gradle
                 // rebuilt with that name.
                 if (!File.Exists(moduleFile))
                 {
-                    var settingsGradleFile = Path.Combine(workingDirectory, "settings.gradle");
+                    var settingsGradleFile = Path.Combine(workingDirectory, Constants.SettingsFileName);
                     var content = _settingsFileReader.ReadSettingsFileContent(settingsGradleFile);
                     var moduleBuildFileName = _settingsFileReader.GetModuleBuildFileName(content, module);
 

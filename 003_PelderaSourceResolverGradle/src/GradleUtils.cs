@@ -30,16 +30,16 @@ namespace Peldera.SourceResolver.Gradle
             var versionMatch = result.Error.Split(Environment.NewLine)
                 .Select(line => LazyJavaVersionRegex.Value.Match(line)).FirstOrDefault(item => item.Success);
 
-            if (versionMatch?.Success != true || !versionMatch.Groups["Version"].Success || !versionMatch.Groups["SecondaryVersion"].Success)
+            if (versionMatch?.Success != true || !versionMatch.Groups[Constants.VersionGroupKey].Success || !versionMatch.Groups[Constants.SecondaryVersionGroupKey].Success)
                 throw new PrerequisiteException($"Could not evaluate the Java version from output: {result.Error}",
                     ResolvingModuleType.Gradle);
 
-            var version = int.Parse(versionMatch.Groups["Version"].Value);
+            var version = int.Parse(versionMatch.Groups[Constants.VersionGroupKey].Value);
             // Old-style versions such as "1.8.0_292" have the real major in the second part, so
             // this gives 8. Newer ones like "17.0.1" give 17.
             if (version == 1)
             {
-                version = int.Parse(versionMatch.Groups["SecondaryVersion"].Value);
+                version = int.Parse(versionMatch.Groups[Constants.SecondaryVersionGroupKey].Value);
             }
 
             return version;

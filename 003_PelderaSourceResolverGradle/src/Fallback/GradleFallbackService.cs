@@ -21,7 +21,7 @@ namespace Peldera.SourceResolver.Gradle.Fallback
         public void GenerateFallbackProject(string workingDirectory, IEnumerable<string> modules)
         {
             // Requires build.gradle in the working directory; reading throws if it is absent.
-            var fileContent = File.ReadAllLines(Path.Combine(workingDirectory, "build.gradle"));
+            var fileContent = File.ReadAllLines(Path.Combine(workingDirectory, Constants.ManifestFileName));
             var fileContentString = string.Join('\n', fileContent);
 
             if (IsAndroidProject(fileContent))

@@ -31,8 +31,7 @@ namespace Peldera.SourceResolver.Gradle.PreProcessors
             }
 
             // Example: task a << { println 1 } becomes task a { doLast{ println 1 }}.
-            fileContent = _preprocessorRegexTask.Replace(fileContent, "{ doLast{${inner}}}");
-            return fileContent;
+            return _preprocessorRegexTask.Replace(fileContent, "{ doLast{${inner}}}");
         }
     }
 }

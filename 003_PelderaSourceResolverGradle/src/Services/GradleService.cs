@@ -129,7 +129,7 @@ namespace Peldera.SourceResolver.Gradle.Services
             {
                 // Passing the proxy host properties without values is meant to override any proxy
                 // configured in the project.
-                return gradleArguments + $" -Dhttp.proxyHost -Dhttps.proxyHost";
+                return gradleArguments + " " + Constants.GradleIgnoreProxyFlags;
             }
 
             // We disable gradle daemon since we are running a single execution and this avoids staying alive forever to consume memory
@@ -167,7 +167,7 @@ namespace Peldera.SourceResolver.Gradle.Services
             // The wrapper version is read first because only wrappers older than 5 need a Java 8
             // override.
             int gradleVersion = GradleWrapperUtil.EvaluateGradleVersionInUse(baseDirectory);
-            string currentJavaHome = Environment.GetEnvironmentVariable("JAVA_HOME");
+            string currentJavaHome = Environment.GetEnvironmentVariable(Constants.JavaHomeVarName);
             string gradleWrapperCommandToEvaluateJavaVersion = GenerateJavaVersionCommand(currentJavaHome);
 
             int currentJavaVersion = await _gradleCommandExecutor.EvaluateJavaVersionInUse(
@@ -175,7 +175,7 @@ namespace Peldera.SourceResolver.Gradle.Services
 
             // Since we need java 8 explicitly for gradle wrappers lower than v5,
             // the JAVA_HOME_8 env variable will be used.
-            if (gradleVersion >= 5 || currentJavaVersion <= 8)
+            if (gradleVersion >= Constants.MinGradleVersionForJavaAbove8 || currentJavaVersion <= Constants.Java8Version)
             {
                 return envVars;
             }
@@ -207,7 +207,7 @@ namespace Peldera.SourceResolver.Gradle.Services
         {
             // Fails rather than continuing with an incompatible Java, since the old wrapper would
             // not run.
-            string java8Home = Environment.GetEnvironmentVariable("JAVA_HOME_8");
+            string java8Home = Environment.GetEnvironmentVariable(Constants.Java8HomeVarName);
 
             // JAVA_HOME_8 wasn't set or the directory that it refers to was not found.
             if (string.IsNullOrWhiteSpace(java8Home) || !Directory.Exists(java8Home))
@@ -217,7 +217,7 @@ namespace Peldera.SourceResolver.Gradle.Services
                     ResolvingModuleType.Gradle);
             }
 
-            envVars["JAVA_HOME"] = java8Home;
+            envVars[Constants.JavaHomeVarName] = java8Home;
         }
 
         private async Task EnsureGradleWrapperIsInstalled(string workingDirectory, bool useWrapper, IDictionary<string, string> environmentVariables)

@@ -180,9 +180,7 @@ namespace Peldera.SourceResolver.Gradle.Fallback.Templates
 
             var innerVariables = GenerateVariablesPairs(innerExtVars, innerDefVars);
             var innerDependenciesCleaned = _dependenciesCleaner.RemoveDependenciesWithUndefinedVariables(innerDependencies, innerVariables);
-            newFileContent = ReplaceInnerPlaceholders(innerDependenciesCleaned, innerDefVars, innerExtVars, newFileContent);
-
-            return newFileContent;
+            return ReplaceInnerPlaceholders(innerDependenciesCleaned, innerDefVars, innerExtVars, newFileContent);
         }
 
         /// <summary>

@@ -165,9 +165,7 @@ namespace Peldera.SourceResolver.Gradle.Fallback.Templates
 
             var innerVariables = GenerateVariablesPairs(innerExtVars, innerDefVars);
             var innerDependenciesCleaned = _dependenciesCleaner.RemoveDependenciesWithUndefinedVariables(innerDependencies, innerVariables);
-            newFileContent = ReplaceInnerPlaceholders(innerDependenciesCleaned, innerDefVars, innerExtVars, newFileContent);
-
-            return newFileContent;
+            return ReplaceInnerPlaceholders(innerDependenciesCleaned, innerDefVars, innerExtVars, newFileContent);
         }
 
         /// <summary>
@@ -276,9 +274,7 @@ namespace Peldera.SourceResolver.Gradle.Fallback.Templates
             newFileContent = Replace(newFileContent, "@corePlugins", corePlugins);
             newFileContent = Replace(newFileContent, "@dependencies", dependencies);
             newFileContent = Replace(newFileContent, "@definitions", defVars);
-            newFileContent = Replace(newFileContent, "@variables", extVars);
-
-            return newFileContent;
+            return Replace(newFileContent, "@variables", extVars);
         }
 
         private string ReplaceInnerPlaceholders(IEnumerable<string> innerDependencies, IEnumerable<string> innerDefVars, IEnumerable<string> innerExtVars, string newFileContent)

@@ -52,8 +52,7 @@ namespace Peldera.SourceResolver.Gradle.Fallback.Templates
         /// </summary>
         public string CleanBrackets(string fileContent)
         {
-            fileContent = Regex.Replace(fileContent, DependencyVariableWithBracketsPattern, m => RemoveBrackets(m.Value));
-            return fileContent;
+            return Regex.Replace(fileContent, DependencyVariableWithBracketsPattern, m => RemoveBrackets(m.Value));
         }
 
         private string RemoveBrackets(string text)
