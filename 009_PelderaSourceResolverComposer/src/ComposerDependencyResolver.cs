@@ -274,7 +274,7 @@ namespace Peldera.SourceResolver.Composer
         {
             var dependencies = new Dictionary<ResolvedDependencyId, ResolvedDependencyV1>();
 
-            var composerFile = Path.Combine(projectDirectory, "composer.json");
+            var composerFile = Path.Combine(projectDirectory, Constants.ManifestFileName);
             // Strips a byte order mark from composer.json before composer reads it.
             service.RemoveBomEncode(composerFile);
 
@@ -336,7 +336,7 @@ namespace Peldera.SourceResolver.Composer
         /// </summary>
         private static bool ShouldResolveFile(string fullFilePath)
         {
-            var supported = Path.GetFileName(fullFilePath).EqualsIgnoreCase("composer.json");
+            var supported = Path.GetFileName(fullFilePath).EqualsIgnoreCase(Constants.ManifestFileName);
             if (!supported)
             {
                 Logger.Debug($"ComposerService skipped {fullFilePath}");

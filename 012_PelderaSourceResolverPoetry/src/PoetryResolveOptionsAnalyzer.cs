@@ -40,7 +40,7 @@ public sealed class PoetryResolveOptionsAnalyzer : IResolveOptionsAnalyzer
                 var manifestFilePath = Path.Combine(baseDirectory, manifestFile);
                 // A lock file has no poetry section, so it is kept by its name; a pyproject.toml
                 // without one is not a Poetry project and is skipped.
-                if (await IsNotPoetry(manifestFilePath) && !manifestFilePath.EndsWith("poetry.lock"))
+                if (await IsNotPoetry(manifestFilePath) && !manifestFilePath.EndsWith(Constants.LockFileName))
                 {
                     continue;
                 }

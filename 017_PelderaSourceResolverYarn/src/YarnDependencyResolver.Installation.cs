@@ -41,7 +41,7 @@ namespace Peldera.SourceResolver.Yarn
             {
                 exception.Log(Logger);
                 Logger.Info($"{nameof(YarnDependencyResolver)} could not resolve {workingDirectory} in standard way, writing {lockFilePath} with fallback logic");
-                await _yarnFallbackService.ApplyFallbackSystem(Path.Combine(workingDirectory, "package.json"), ignoreDevDependencies: false);
+                await _yarnFallbackService.ApplyFallbackSystem(Path.Combine(workingDirectory, Constants.ManifestFileName), ignoreDevDependencies: false);
                 dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.PartialResults);
             }
 

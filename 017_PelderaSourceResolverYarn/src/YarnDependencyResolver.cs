@@ -102,7 +102,7 @@ namespace Peldera.SourceResolver.Yarn
                     // stays empty, so restoring it leaves an empty file rather than deleting it.
                     if (yarnrcFile.IsNullOrEmpty())
                     {
-                        yarnrcFile = Path.Combine(fileDirectory, ".yarnrc");
+                        yarnrcFile = Path.Combine(fileDirectory, Constants.ConfigurationFileName);
                     }
                     else
                     {
@@ -186,7 +186,7 @@ namespace Peldera.SourceResolver.Yarn
                 {
                     if (yarnrcFile.IsNullOrEmpty())
                     {
-                        yarnrcFile = Path.Combine(fileDirectory, ".yarnrc");
+                        yarnrcFile = Path.Combine(fileDirectory, Constants.ConfigurationFileName);
                     }
                     else
                     {
@@ -232,7 +232,7 @@ namespace Peldera.SourceResolver.Yarn
         /// </summary>
         private async Task<(DependencyResolverStatus, IEnumerable<ResolvedDependencyV1>)> ResolveDependencies(string workingDirectory)
         {
-            var lockFilePath = Path.Combine(workingDirectory, "yarn.lock");
+            var lockFilePath = Path.Combine(workingDirectory, Constants.LockFileName);
 
             if (File.Exists(lockFilePath) && !_scanArguments.ShouldResolvePartialResults)
             {
@@ -258,14 +258,14 @@ namespace Peldera.SourceResolver.Yarn
         private async Task<IEnumerable<ResolvedDependencyV1>> UseFallbackSystem(string workingDirectory)
         {
             Logger.Info($"{nameof(YarnDependencyResolver)} could not resolve {workingDirectory} in standard way, working with fallback logic");
-            await _yarnFallbackService.ApplyFallbackSystem(Path.Combine(workingDirectory, "package.json"), ignoreDevDependencies: false);
+            await _yarnFallbackService.ApplyFallbackSystem(Path.Combine(workingDirectory, Constants.ManifestFileName), ignoreDevDependencies: false);
             return _yarnDependenciesProvider.ParseYarnLockFile(workingDirectory).ToList();
         }
 
         /// <param name="dependencyResolutionService">Зависимости записать сюда</param>
         private async Task ResolveDependencies(IDependencyResolutionService dependencyResolutionService, string workingDirectory)
         {
-            var lockFilePath = Path.Combine(workingDirectory, "yarn.lock");
+            var lockFilePath = Path.Combine(workingDirectory, Constants.LockFileName);
 
             if (File.Exists(lockFilePath) && !_scanArguments.ShouldResolvePartialResults)
             {
@@ -328,13 +328,13 @@ namespace Peldera.SourceResolver.Yarn
         /// </summary>
         private string GetYarnrcFile(string baseDirectory, string manifestFileLocation)
         {
-            var appYarnrcFile = Path.Combine(baseDirectory, ".yarnrc");
+            var appYarnrcFile = Path.Combine(baseDirectory, Constants.ConfigurationFileName);
             if (_fileSystem.FileExists(appYarnrcFile))
             {
                 return appYarnrcFile;
             }
 
-            var projectYarnrcFile = Path.Combine(manifestFileLocation, ".yarnrc");
+            var projectYarnrcFile = Path.Combine(manifestFileLocation, Constants.ConfigurationFileName);
             if (_fileSystem.FileExists(projectYarnrcFile))
             {
                 return projectYarnrcFile;

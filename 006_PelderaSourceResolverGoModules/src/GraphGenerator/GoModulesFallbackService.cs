@@ -103,9 +103,9 @@ namespace Peldera.SourceResolver.GoModules.GraphGenerator
                 }
                 
                 var groupOfDependencies = group.Value;
-                foreach (Match m1 in Regex.Matches(groupOfDependencies, @"[^\n]*"))
+                foreach (Match lineMatch in Regex.Matches(groupOfDependencies, @"[^\n]*"))
                 {
-                    var dependency = m1.Value.Trim();
+                    var dependency = lineMatch.Value.Trim();
                     if (string.IsNullOrEmpty(dependency))
                     {
                         continue;

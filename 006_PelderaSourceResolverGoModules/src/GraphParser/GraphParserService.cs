@@ -132,15 +132,13 @@ namespace Peldera.SourceResolver.GoModules.GraphParser
             var dependencyName = GetElementAtOrDefault(splitDependencyKey, 0);
             var dependencyVersion = GetElementAtOrDefault(splitDependencyKey, 1);
 
-            var resolvedDependency = new ResolvedDependencyV2(
+            return new ResolvedDependencyV2(
                 Guid.NewGuid(),
                 dependencyName,
                 dependencyVersion, 
                 isDirect,
                 false,
                 ResolvingModuleType.GoModules);
-
-            return resolvedDependency;
         }
 
         /// <summary>

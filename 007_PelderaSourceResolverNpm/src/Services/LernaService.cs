@@ -24,8 +24,7 @@ namespace Peldera.SourceResolver.Npm.Services
         public Task<bool> IsInstalled()
         {
             // Success of "lerna -v" is taken as proof that the tool is on the path.
-            var result = _commandExecutor.IsCommandSuccessfullyExecuted(new CommandRequest($"{LernaPath} -v"));
-            return result;
+            return _commandExecutor.IsCommandSuccessfullyExecuted(new CommandRequest($"{LernaPath} -v"));
         }
 
         public async Task RunBootstrapCommand(string workingDirectory, bool useHoistFlag)
