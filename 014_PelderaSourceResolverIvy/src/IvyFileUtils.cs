@@ -139,9 +139,9 @@ namespace Peldera.SourceResolver.Ivy
             {
                 // The file is read again here, so the XML edited is the current disk content, not
                 // the passed-in copy.
-                var buildFileOriginalContent1 = _fileSystem.ReadFile(buildFileFullPath);
+                var buildFileContent = _fileSystem.ReadFile(buildFileFullPath);
                 var document = new XmlDocument();
-                document.LoadXml(buildFileOriginalContent1);
+                document.LoadXml(buildFileContent);
                 var xRoot = document.DocumentElement;
                 if (xRoot != null)
                 {
@@ -212,8 +212,8 @@ namespace Peldera.SourceResolver.Ivy
             description.Value = "Generate Ivy report files";
             target.Attributes.Append(name);
             target.Attributes.Append(description);
-            var iv = doc.CreateElement("ivy", "resolve", "antlib:org.apache.ivy.ant");
-            target.AppendChild(iv);
+            var ivyResolve = doc.CreateElement("ivy", "resolve", "antlib:org.apache.ivy.ant");
+            target.AppendChild(ivyResolve);
             target.AppendChild(ivyReport);
             return target;
         }

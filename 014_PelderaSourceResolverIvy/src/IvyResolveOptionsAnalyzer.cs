@@ -91,7 +91,7 @@ namespace Peldera.SourceResolver.Ivy
         /// The first build file in input order wins: same folder first, otherwise a basedir or
         /// ivy:resolve file match in that build file.
         /// </summary>
-        private (string pattern, string buildFileRelativeFilePath) RelateBuildFileToIvyFile(string baseDirectory,
+        private (string reportFilesDir, string buildFileRelativeFilePath) RelateBuildFileToIvyFile(string baseDirectory,
             string ivyFileRelativePath,
             ICollection<string> buildFilesRelativePaths)
         {
@@ -104,10 +104,10 @@ namespace Peldera.SourceResolver.Ivy
                     return (buildFileDir, buildFileRelativePath);
                 }
 
-                var (dir, pattern) = ParseBuildFileToFindIvyFile(baseDirectory, ivyFileRelativePath, buildFileRelativePath);
-                if (dir != null && pattern != null)
+                var (dir, matchedBuildFile) = ParseBuildFileToFindIvyFile(baseDirectory, ivyFileRelativePath, buildFileRelativePath);
+                if (dir != null && matchedBuildFile != null)
                 {
-                    return (dir, pattern);
+                    return (dir, matchedBuildFile);
                 }
             }
 

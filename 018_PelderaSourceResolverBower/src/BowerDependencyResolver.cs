@@ -81,14 +81,14 @@ namespace Peldera.SourceResolver.Bower
 
             var fullFilePath = Path.Combine(baseDirectory, relativeFilePath);
 
-            var dependencies = await CheckPreRequisites(baseDirectory, relativeFilePath, false);
+            var preRequisitesResult = await CheckPreRequisites(baseDirectory, relativeFilePath, false);
             var dependencyResolutionService = new DependencyResolutionService();
 
             dependencyResolutionService.ResetDependencyResolution();
             dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
             dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.JavaScript);
             dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Failure);
-            if (dependencies == null || dependencies.DependencyResolverStatus == DependencyResolverStatus.FailureNoPackageFile)
+            if (preRequisitesResult == null || preRequisitesResult.DependencyResolverStatus == DependencyResolverStatus.FailureNoPackageFile)
             {
                 dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.FailureNoPackageFile);
                 return dependencyResolutionService.EndDependencyResolution();

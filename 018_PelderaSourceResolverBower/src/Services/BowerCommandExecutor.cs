@@ -34,7 +34,7 @@ namespace Peldera.SourceResolver.Bower.Services
 
         public async Task<CommandResult> GetDependencyTree(string workingDirectory, string bowerAdditionalParameters)
         {
-            var command = "bower-dependency-tree -l error " + bowerAdditionalParameters;
+            var command = BowerDependencyTreeRunCommand + " " + bowerAdditionalParameters;
             var processOutput = await _commandExecutor.ExecuteCommand(new CommandRequest(workingDirectory, command));
             if (processOutput.ExitCode != 0)
             {

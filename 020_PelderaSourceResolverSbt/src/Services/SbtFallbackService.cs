@@ -96,7 +96,7 @@ public sealed class SbtFallbackService : ISbtFallbackService
         fileContent = fileContent.Replace("@revision", revision);
         fileContent = fileContent.Replace("@organization", organization);
 
-        var depFolder = CreateDependencyFolder(organization);
+        var depFolder = GetDependencyFolder(organization);
 
         var fileDir = Path.Combine(depFolder, module, revision);
 
@@ -130,7 +130,7 @@ public sealed class SbtFallbackService : ISbtFallbackService
         return folders.FirstOrDefault(folder => !Directory.Exists(folder));
     }
 
-    private string CreateDependencyFolder(string organization)
+    private string GetDependencyFolder(string organization)
     {
         return Path.Combine(GetIvyLocalFolder(), organization);
     }
