@@ -98,7 +98,7 @@ namespace Peldera.SourceResolver.FolderAnalysis
             _logger.Info($"Found a total of {files.Count} files to analyze");
             // SendAsync waits while the block holds 1000 items, so enumeration cannot outrun the
             // eight workers without limit.
-            await files.ForEachAsync(async _ => await fileAnalyzingBlock.SendAsync(_));
+            await files.ForEachAsync(async file => await fileAnalyzingBlock.SendAsync(file));
 
             // Completes the block and waits for every queued file; results are read only after
             // this, so the bag is no longer being written.

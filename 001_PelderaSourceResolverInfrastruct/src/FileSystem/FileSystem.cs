@@ -33,8 +33,7 @@ namespace Peldera.SourceResolver.Infrastructure.FileSystem
                 return string.Empty;
             }
 
-            var reader = new StreamReader(filePath);
-            using var _ = reader;
+            using var reader = new StreamReader(filePath);
             return reader.ReadToEnd();
         }
 
@@ -49,8 +48,7 @@ namespace Peldera.SourceResolver.Infrastructure.FileSystem
                 return string.Empty;
             }
 
-            var reader = new StreamReader(filePath);
-            using var _ = reader;
+            using var reader = new StreamReader(filePath);
             return await reader.ReadToEndAsync();
         }
 
@@ -238,19 +236,19 @@ namespace Peldera.SourceResolver.Infrastructure.FileSystem
             // name "a/b.txt".
             relativeFilePath = relativeFilePath.TrimStart('.', '/', '\\');
 
-            using var folders = TarArchive.Open(tarPath);
+            using var archive = TarArchive.Open(tarPath);
 
             // The match is on the entry's ToString text, exact and case-sensitive, and directory
             // entries are ignored.
-            var folder = folders.Entries.FirstOrDefault(
+            var entry = archive.Entries.FirstOrDefault(
                 x =>
                     !x.IsDirectory && x.ToString().Equals(relativeFilePath));
 
             // A link entry is resolved by searching the same archive again for its target; a link
             // cycle would recurse without end.
-            if (folder != null) return
-                string.IsNullOrEmpty(folder.LinkTarget) ? ReadFile(folder.OpenEntryStream()) :
-                    this.GetFileFromTar(tarPath, folder.LinkTarget);
+            if (entry != null) return
+                string.IsNullOrEmpty(entry.LinkTarget) ? ReadFile(entry.OpenEntryStream()) :
+                    this.GetFileFromTar(tarPath, entry.LinkTarget);
 
             this._logger.Debug($"{relativeFilePath} was not found in {tarPath}.");
 

@@ -59,11 +59,10 @@ namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
         /// </summary>
         private static IDictionary<string, string> GetDefaultEnvironmentVariables()
         {
-            var dictionary = Environment.GetEnvironmentVariables()
-                                        .Cast<System.Collections.DictionaryEntry>()
-                                        .ToDictionary(entry => (string) entry.Key,
-                                                      entry => (string) entry.Value);
-            return dictionary;
+            return Environment.GetEnvironmentVariables()
+                              .Cast<System.Collections.DictionaryEntry>()
+                              .ToDictionary(entry => (string) entry.Key,
+                                            entry => (string) entry.Value);
         }
 
         /// <summary>

@@ -19,9 +19,7 @@ namespace Peldera.SourceResolver.FolderAnalysis.FingerprintCollectors
         {
             // The whole file is read into memory before hashing.
             string sha1 = Sha1Utils.CalculateSha1IgnoreWhitespace(RemoveJavascriptComments(await fileStream.ToBytesAsync()));
-            var fingerprint = new Fingerprint { Value = sha1, Type = this.FingerprintType };
-
-            return fingerprint;
+            return new Fingerprint { Value = sha1, Type = this.FingerprintType };
         }
 
         private IReadOnlyCollection<byte> RemoveJavascriptComments(IReadOnlyCollection<byte> fileBytes)
