@@ -78,8 +78,8 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
             _dependenciesInfos[resolvedDependency.Id.NodeId].SetAsDirect();
             // The hash is registered here too, so a package that was only known as a child before
             // still resolves to this node.
-            int internalGuid = _dependenciesComparer.GetHashCode(resolvedDependency);
-            _internalGuids.TryAdd(internalGuid, resolvedDependency.Id.NodeId);
+            int dependencyHash = _dependenciesComparer.GetHashCode(resolvedDependency);
+            _internalGuids.TryAdd(dependencyHash, resolvedDependency.Id.NodeId);
         }
     }
 
@@ -94,11 +94,11 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
     /// </summary>
     public Guid AddDependency(ResolvedDependencyV2 dependency)
     {
-        int internalGuid = _dependenciesComparer.GetHashCode(dependency);
+        int dependencyHash = _dependenciesComparer.GetHashCode(dependency);
 
         // If the package is unknown by identity, fall back to its caller NodeId if seen before,
         // otherwise mint a new Guid.
-        if (!_internalGuids.TryGetValue(internalGuid, out var guid))
+        if (!_internalGuids.TryGetValue(dependencyHash, out var guid))
         {
             guid = GetInternalGuid(dependency);
         }
@@ -112,12 +112,12 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
             return guid;
         }
 
-        _internalGuids.TryAdd(internalGuid, cloneDependency.Id.NodeId);
+        _internalGuids.TryAdd(dependencyHash, cloneDependency.Id.NodeId);
         // TryAdd keeps the first mapping, so if one caller NodeId is reused for different
         // packages, the later ones map to the first.
         if (dependency.Id.NodeId != Guid.Empty)
         {
-            _convertedGuids.TryAdd(dependency.Id.NodeId, internalGuid);
+            _convertedGuids.TryAdd(dependency.Id.NodeId, dependencyHash);
         }
 
         if (!_dependenciesInfos.ContainsKey(cloneDependency.Id.NodeId))
@@ -182,12 +182,12 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
 
     public void AddChildDependency(ResolvedDependencyV2 parentDependency, ResolvedDependencyV2 childDependency)
     {
-        int internalGuid = _dependenciesComparer.GetHashCode(parentDependency);
-        int childGuid = _dependenciesComparer.GetHashCode(childDependency);
+        int parentHash = _dependenciesComparer.GetHashCode(parentDependency);
+        int childHash = _dependenciesComparer.GetHashCode(childDependency);
 
         // A parent that was never added through AddDependency is ignored silently, and the child
         // is not registered either.
-        if (!_internalGuids.TryGetValue(internalGuid, out var guid))
+        if (!_internalGuids.TryGetValue(parentHash, out var guid))
         {
             return;
         }
@@ -195,13 +195,13 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
         // A child seen only here gets an id and info entry but is not put into
         // _resolvedDependencies, so it appears in paths but not in the flat list until it is added
         // itself.
-        if (!_internalGuids.TryGetValue(childGuid, out var childInternalGuid))
+        if (!_internalGuids.TryGetValue(childHash, out var childInternalGuid))
         {
             childInternalGuid = GetInternalGuid(childDependency);
             ResolvedDependencyV2 cloneDependency = CloneDependency(childInternalGuid, childDependency);
 
-            _internalGuids.Add(childGuid, cloneDependency.Id.NodeId);
-            _convertedGuids.TryAdd(childDependency.Id.NodeId, childGuid);
+            _internalGuids.Add(childHash, cloneDependency.Id.NodeId);
+            _convertedGuids.TryAdd(childDependency.Id.NodeId, childHash);
         }
 
         // Children is appended without a duplicate check. Cycles are allowed here and are cut
@@ -216,8 +216,8 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
 
     public bool ContainEquivalentOfDependency(ResolvedDependencyV2 dependency)
     {
-        int dependencyGuid = _dependenciesComparer.GetHashCode(dependency);
-        return _internalGuids.ContainsKey(dependencyGuid);
+        int dependencyHash = _dependenciesComparer.GetHashCode(dependency);
+        return _internalGuids.ContainsKey(dependencyHash);
     }
 
     public DependencyResolverStatus GetDependencyResolverStatus()
@@ -308,12 +308,12 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
     /// </summary>
     private Guid GetInternalGuid(ResolvedDependency dependency)
     {
-        if (!_convertedGuids.TryGetValue(dependency.Id.NodeId, out int internalGuid))
+        if (!_convertedGuids.TryGetValue(dependency.Id.NodeId, out int dependencyHash))
         {
             return Guid.NewGuid();
         }
 
-        return _internalGuids[internalGuid];
+        return _internalGuids[dependencyHash];
     }
 
     private IEnumerable<KeyValuePair<Guid, DependenciesInformation>> GetRootDependencies(
@@ -480,7 +480,7 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
     }
 
     private IEnumerable<ResolvedDependencyV2> GetFilteredDependencies(
-        IEnumerable<ResolvedDependencyV2> resolvedDependencyId, 
+        IEnumerable<ResolvedDependencyV2> resolvedDependencies, 
         IEnumerable<ResolvedDependencyId>? dependencies,
         IEnumerable<ResolvedDependencyId>? devDependencies)
     {
@@ -489,7 +489,7 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
         {
             // The Where is lazy and sets IsDevelopment on the clone each time it is enumerated.
             // The flag is only set when the result is iterated.
-            clonedDependencies = clonedDependencies.Concat(resolvedDependencyId.Where(d =>
+            clonedDependencies = clonedDependencies.Concat(resolvedDependencies.Where(d =>
             {
                 if (devDependencies.FirstOrDefault(dd =>
                         d.Id.Name == dd.Name && d.Id.Version == dd.Version) is null)
@@ -504,7 +504,7 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
 
         if (dependencies is not null)
         {
-            clonedDependencies = clonedDependencies.Concat(resolvedDependencyId.Where(d =>
+            clonedDependencies = clonedDependencies.Concat(resolvedDependencies.Where(d =>
                 dependencies.Any(dd => d.Id.Name == dd.Name && d.Id.Version == dd.Version)));
         }
 

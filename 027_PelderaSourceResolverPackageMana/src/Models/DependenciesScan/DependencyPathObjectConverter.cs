@@ -53,10 +53,10 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
             var children = ((DependencyPath) value).Children;
 
             // An empty node is written as "{}", which reads back as a node with no children.
-            foreach (var (key, value1) in children)
+            foreach (var (key, childPath) in children)
             {
                 writer.WritePropertyName(key.ToString());
-                serializer.Serialize(writer, value1);
+                serializer.Serialize(writer, childPath);
             }
 
             writer.WriteEndObject();
