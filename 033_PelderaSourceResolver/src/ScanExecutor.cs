@@ -248,14 +248,14 @@ namespace Peldera.SourceResolver
             IGrouping<DependencyType, ManifestResolvingConfiguration> configurations)
         {
             var packageManagersResults = new List<PackageManagerResolutionResults>();
-            var packageManagerFile = configurations.ToArray();
+            var manifestConfigurations = configurations.ToArray();
 
             if (configurations.Key == DependencyType.Npm)
             {
-                packageManagerFile = OrderNpmConfigurations(configurations);
+                manifestConfigurations = OrderNpmConfigurations(configurations);
             }
 
-            foreach (var manifestConfiguration in packageManagerFile)
+            foreach (var manifestConfiguration in manifestConfigurations)
             {
                 // Timing is recorded per manifest file, tagged with its relative path and
                 // resolving module type.

@@ -115,13 +115,13 @@ public sealed class DeltaScanAnalyzer : IDeltaScanAnalyzer
         var referenceScanDetails = await _cacheProvider.GetValue<ReferenceScan>(scanCacheKey);
         var potentialDeltaScanForScanId = false;
         var deltaScanForScanId = false;
-        var referenceScanIdScanId = Guid.Empty;
+        var referenceScanIdForScanId = Guid.Empty;
         var elapsedTime = 0D;
 
         if (referenceScanDetails != null)
         {
             potentialDeltaScanForScanId = true;
-            referenceScanIdScanId = referenceScanDetails.ScanId;
+            referenceScanIdForScanId = referenceScanDetails.ScanId;
             elapsedTime = (DateTime.Now - referenceScanDetails.CreationDateTime).TotalMilliseconds;
 
             // A cache hit is recorded as potential even with the feature disabled, so hits can be
@@ -141,7 +141,7 @@ public sealed class DeltaScanAnalyzer : IDeltaScanAnalyzer
             CacheKey = scanCacheKey,
             PotentialDeltaScan = potentialDeltaScanForScanId,
             DeltaScan = deltaScanForScanId,
-            ReferenceScanId = referenceScanIdScanId,
+            ReferenceScanId = referenceScanIdForScanId,
             FixedPackagesVersions = scanFixedPackagesVersions,
             ReferenceScanElapsedTime = elapsedTime
         };
@@ -151,7 +151,7 @@ public sealed class DeltaScanAnalyzer : IDeltaScanAnalyzer
         // missing results.
         if (deltaScanForScanId && _sourceResolverConfiguration.IsCxOne)
         {
-            var foundReferenceScan = await _resultsManager.CheckDependencyResolutionResults(referenceScanIdScanId);
+            var foundReferenceScan = await _resultsManager.CheckDependencyResolutionResults(referenceScanIdForScanId);
             if (!foundReferenceScan)
             {
                 _logger.Info($"Unable to find delta scan reference results file in storage");

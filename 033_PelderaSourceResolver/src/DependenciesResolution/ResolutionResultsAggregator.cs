@@ -61,7 +61,7 @@ public sealed class ResolutionResultsAggregator : IResolutionResultsAggregator
                 StartTime = startTime,
                 EndTime = DateTime.UtcNow,
                 ScanPath = scanPath,
-                ScanArguments = (Infrastructure.ScanArgumentsConfiguration.ScanArguments)scanArguments,
+                ScanArguments = scanArguments,
                 PackageName = _privateDependencyInfo.PrivateDependencyName,
                 PackageVersion = _privateDependencyInfo.PrivateDependencyVersion,
                 PackageType = _privateDependencyInfo.PrivateDependencyType,

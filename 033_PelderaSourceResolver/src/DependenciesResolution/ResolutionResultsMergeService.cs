@@ -32,7 +32,7 @@ public sealed class ResolutionResultsMergeService : IResolutionResultsMergeServi
             }
             else
             {
-                var currentResultNodeId = ((ResolvedDependency)resolvedDependencyV1).Id.NodeId;
+                var currentResultNodeId = resolvedDependencyV1.Id.NodeId;
                 var previousResultDepId = duplicatedDep.Id;
 
                 UnifyDuplicatedIds(previousResult.Dependencies, previousResultDepId, currentResultNodeId);

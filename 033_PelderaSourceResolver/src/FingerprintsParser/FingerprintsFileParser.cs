@@ -59,11 +59,11 @@ namespace Peldera.SourceResolver.FingerprintsParser
 
             try
             {
-                var fgSigList = await _customConverter.DeserializeFromJsonFile<FingerprintSignatureFile>(sigFilePath);
-                if (fgSigList?.Fingerprints != null)
+                var signatureFile = await _customConverter.DeserializeFromJsonFile<FingerprintSignatureFile>(sigFilePath);
+                if (signatureFile?.Fingerprints != null)
                 {
-                    var fingerprints = ExtractToFileMetadataList(fgSigList).ToList();
-                    _logger.Info($"Found {fingerprints.Count} signatures. Fingerprint signature file version: {fgSigList.Version}, time: {fgSigList.Time}");
+                    var fingerprints = ExtractToFileMetadataList(signatureFile).ToList();
+                    _logger.Info($"Found {fingerprints.Count} signatures. Fingerprint signature file version: {signatureFile.Version}, time: {signatureFile.Time}");
                     fingerprints.AddRange(analyzedFiles);
                     return fingerprints;
                 }
@@ -78,17 +78,17 @@ namespace Peldera.SourceResolver.FingerprintsParser
             }
         }
 
-        private IEnumerable<FileMetadata> ExtractToFileMetadataList(FingerprintSignatureFile fgSigList)
+        private IEnumerable<FileMetadata> ExtractToFileMetadataList(FingerprintSignatureFile signatureFile)
         {
-            Ensure.NotNull(nameof(fgSigList), fgSigList);
-            Ensure.NotNull(nameof(fgSigList.Fingerprints), fgSigList.Fingerprints);
+            Ensure.NotNull(nameof(signatureFile), signatureFile);
+            Ensure.NotNull(nameof(signatureFile.Fingerprints), signatureFile.Fingerprints);
 
             var fileMetadataList = new List<FileMetadata>();
             var fpNullFound = false;
 
             // Null entries are skipped and reported once, after the loop, rather than once per
             // entry.
-            foreach (var fp in fgSigList.Fingerprints)
+            foreach (var fp in signatureFile.Fingerprints)
             {
                 if (fp == null)
                 {

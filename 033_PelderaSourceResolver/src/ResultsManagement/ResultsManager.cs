@@ -8,6 +8,7 @@ using Peldera.SourceResolver.Infrastructure.Json;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 using Peldera.SourceResolver.ResultsManagement.Redis;
+using Peldera.SourceResolver.ScaResolverResults;
 
 namespace Peldera.SourceResolver.ResultsManagement;
 
@@ -68,15 +69,13 @@ public sealed class ResultsManager : IResultsManager
         var directoryPathBucket = _fileSystem.Path.Combine(scanId.ToString(), "results.zip");
 
         _logger.Info($"Check if exist scan results from: {directoryPathBucket}");
-        bool isFileExists;
 
         var attempt = 0;
         do
         {
             try
             {
-                isFileExists = await _storageClient.ExistsAsync(directoryPathBucket);
-                return isFileExists;
+                return await _storageClient.ExistsAsync(directoryPathBucket);
             }
             catch (Exception exception)
             {
@@ -121,7 +120,7 @@ public sealed class ResultsManager : IResultsManager
                     // Matching by suffix and ignoring case also accepts the entry inside a folder
                     // of the archive.
                     var cxScaResultsEntry = zipArchive.Entries.FirstOrDefault(e =>
-                        e.FullName.EndsWith(".cxsca-results.json", StringComparison.OrdinalIgnoreCase));
+                        e.FullName.EndsWith(ScaResolverChecker.ResultsFileName, StringComparison.OrdinalIgnoreCase));
                     if (cxScaResultsEntry is null)
                     {
                         return null;
@@ -172,7 +171,7 @@ public sealed class ResultsManager : IResultsManager
         // caller uploads the file.
         await using var fileStream = _fileSystem.File.OpenWrite(resultZipPath);
         using var archive = new ZipArchive(fileStream, ZipArchiveMode.Create);
-        var entry = archive.CreateEntry(".cxsca-results.json", CompressionLevel.Optimal);
+        var entry = archive.CreateEntry(ScaResolverChecker.ResultsFileName, CompressionLevel.Optimal);
 
         var entryStream = entry.Open();
         await _customConverter.SerializeToStream(scanResult, entryStream);

@@ -111,14 +111,14 @@ public class SandboxCreator : ISandboxCreator
         }
     }
 
-    private async Task SetOwnershipOnScanFolders(string mainContainerName)
+    private async Task SetOwnershipOnScanFolders(string containerName)
     {
         // Runs as root (-u 0) to hand the scan folder for this execution and /tmp/signal to uid
         // and gid 65532.
         var setPermissionsCommand = "chown -R 65532:65532 /tmp/scans/" + _scanArguments.InternalExecutionId + " /tmp/signal";
         // The container ID is looked up by name filter, so a name that matches several running
         // containers yields several IDs.
-        var execCommand = $"docker exec -u 0 $(docker ps -q -f name={mainContainerName}) bash -c '{setPermissionsCommand}'";
+        var execCommand = $"docker exec -u 0 $(docker ps -q -f name={containerName}) bash -c '{setPermissionsCommand}'";
 
         await _commandExecutor.ExecuteCommand(new CommandRequest(string.Empty, execCommand, ExecutionEnvironment.Default));
     }

@@ -324,11 +324,11 @@ public abstract class KubernetesTemplateManagerBase : ITemplateManager
         }
 
         // SERVICENAME is always added last, after the configured properties.
-        string podName = "- name: SERVICENAME";
-        builder.AppendIndentString(podName, 12);
+        string serviceNameString = "- name: SERVICENAME";
+        builder.AppendIndentString(serviceNameString, 12);
 
-        string podValue = "value: \"SourceResolverSandbox\"";
-        builder.AppendIndentString(podValue, 14);
+        string serviceValueString = "value: \"SourceResolverSandbox\"";
+        builder.AppendIndentString(serviceValueString, 14);
 
         // The trailing newline is trimmed so the placeholder's own line ending is not doubled.
         return builder.ToString().TrimEnd();
