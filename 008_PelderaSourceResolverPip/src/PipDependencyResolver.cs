@@ -74,9 +74,7 @@ namespace Peldera.SourceResolver.Pip
             _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.PackageManager);
             _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Unknown);
 
-            var result = await GetPipConfigs(internalScope, resolveOptions);
-
-            var (pipService, usedVersion) = result;
+            var (pipService, usedVersion) = await GetPipConfigs(internalScope, resolveOptions);
             // GetPipConfigs returns a null service only when no version in the priority list has
             // an installed tool.
             if (pipService == null)
@@ -92,9 +90,7 @@ namespace Peldera.SourceResolver.Pip
             {
                 // The full path is passed so the tool reads the file from disk regardless of the
                 // current working directory.
-                var packageManagerResult = await pipService.ResolveDependencies(requirementPath, scope);
-
-                var (packages, isPartialResult) = packageManagerResult;
+                var (packages, isPartialResult) = await pipService.ResolveDependencies(requirementPath, scope);
 
                 TextTreeDependencyResolverV2<PipTextTreeRow>.ResolveTreeDependencies(packages, _dependencyResolutionService);
 

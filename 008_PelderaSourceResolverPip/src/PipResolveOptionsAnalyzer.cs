@@ -75,7 +75,7 @@ namespace Peldera.SourceResolver.Pip
 
             while (configProjectPath != RootConfigProjectPath)
             {
-                if (projectRelativePathsToPythonVersionsMapping.TryGetValue(configProjectPath + '/' + ProjectPathConfigWildCard, out var value))
+                if (projectRelativePathsToPythonVersionsMapping.TryGetValue(configProjectPath + ProjectPathConfigSeparator + ProjectPathConfigWildCard, out var value))
                 {
                     configuredValue = value;
                     return true;
@@ -149,11 +149,11 @@ namespace Peldera.SourceResolver.Pip
             referencedFileCollection = referencedFileCollection ?? new List<string>();
             var path = Path.Combine(baseDirectory, relativeFilePath);
             var fileContent = _fileSystem.ReadFile(path);
-            var data = fileContent.Split(new[] { "\r\n", "\n", Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            var lines = fileContent.Split(new[] { "\r\n", "\n", Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
-            foreach (var d in data)
+            foreach (var line in lines)
             {
-                var referenceFile = d.Split(new[] { " " }, StringSplitOptions.RemoveEmptyEntries);
+                var referenceFile = line.Split(new[] { " " }, StringSplitOptions.RemoveEmptyEntries);
                 // Only lines of the form "-r <path>" with a space are followed; forms like
                 // "-rfile" or "--requirement" are not.
                 if (referenceFile.Length > 1 && PipRecursiveFileOption.Equals(referenceFile[0]))
