@@ -229,7 +229,7 @@ public sealed class NugetDependencyResolver : IDependencyResolver
             var (name, _) = s;
             // Names in the lock file are matched without regard to case; a child absent from this
             // framework's list is skipped rather than reported.
-            var dependency = projectLockFileDependencies.FirstOrDefault(__ => __.Key.EqualsIgnoreCase(name)).Value;
+            var dependency = projectLockFileDependencies.FirstOrDefault(entry => entry.Key.EqualsIgnoreCase(name)).Value;
 
             if (dependency is null)
             {
@@ -289,7 +289,7 @@ public sealed class NugetDependencyResolver : IDependencyResolver
         lockFileDependency.Dependencies.EmptyIfNull().ForEach(s =>
         {
             var (name, _) = s;
-            var dependency = projectLockFileDependencies.FirstOrDefault(__ => __.Key.EqualsIgnoreCase(name)).Value;
+            var dependency = projectLockFileDependencies.FirstOrDefault(entry => entry.Key.EqualsIgnoreCase(name)).Value;
 
             if (dependency is null)
             {

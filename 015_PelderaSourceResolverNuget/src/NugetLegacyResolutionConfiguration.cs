@@ -9,7 +9,7 @@ namespace Peldera.SourceResolver.Nuget
     /// </summary>
     public class NugetLegacyResolutionConfiguration : IResolutionConfiguration
     {
-        public ScanFilePattern SupportedFilePatterns => new ScanFilePattern("packages.config");
+        public ScanFilePattern SupportedFilePatterns => new ScanFilePattern(Constants.LegacyManifestFileName);
         
         public DependencyType DependencyType => DependencyType.Manifest;
         /// <summary>

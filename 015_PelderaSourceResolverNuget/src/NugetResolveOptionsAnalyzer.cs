@@ -30,12 +30,12 @@ namespace Peldera.SourceResolver.Nuget
             IScanArguments scanArguments)
         {
             var config = new DependencyResolutionConfiguration();
-            var nugetConfigPath = _configurationFileProvider.GetConfigurationFilePath(baseDirectory, "nuget.config");
+            var nugetConfigPath = _configurationFileProvider.GetConfigurationFilePath(baseDirectory, Constants.ConfigurationFileName);
 
             // Longest paths first, so the deepest configuration file claims its manifests before
             // any parent folder does; TryAdd then keeps that first choice.
             var nugetFilesInScan = relativeFilePaths
-                .Where(s => Path.GetFileName(s).Equals("nuget.config", global::System.StringComparison.InvariantCultureIgnoreCase))
+                .Where(s => Path.GetFileName(s).Equals(Constants.ConfigurationFileName, global::System.StringComparison.InvariantCultureIgnoreCase))
                 .OrderByDescending(s => s.Length);
 
             foreach (var nugetFilePath in nugetFilesInScan)

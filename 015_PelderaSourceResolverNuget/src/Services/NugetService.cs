@@ -204,8 +204,7 @@ namespace Peldera.SourceResolver.Nuget.Services
             // Failed sources are ignored so one unreachable feed does not abort the whole restore;
             // the lock file is written to the temp path, not beside the project.
             restoreDependenciesCommandBuilder += $"--ignore-failed-sources --no-dependencies --force-evaluate --use-lock-file --lock-file-path {PathUtil.SanitizeFilePath(lockFilePath)} {PathUtil.SanitizeFilePath(fullFilePath)}";
-            var restoreDependenciesCommand = $"dotnet restore {restoreDependenciesCommandBuilder}";
-            return restoreDependenciesCommand;
+            return $"dotnet restore {restoreDependenciesCommandBuilder}";
         }
 
         private async Task<CommandResult> RunFallbackCommand(string workingDirectory, string nugetConfigPath,
@@ -279,7 +278,7 @@ namespace Peldera.SourceResolver.Nuget.Services
         
         public Task<bool> IsInstalled() => _commandExecutor.IsCommandSuccessfullyExecuted(new CommandRequest("dotnet --version"));
 
-        private Task<bool> IsNugetInstalled() => _commandExecutor.IsCommandSuccessfullyExecuted(new CommandRequest($"{NugetCheckCommand}"));
+        private Task<bool> IsNugetInstalled() => _commandExecutor.IsCommandSuccessfullyExecuted(new CommandRequest(NugetCheckCommand));
 
         /// <summary>
         /// True only when neither the dotnet CLI nor the NuGet CLI runs successfully.
