@@ -10,7 +10,7 @@ namespace Peldera.SourceResolver.Carthage
         /// Only files named exactly "Cartfile" are matched here; the private and resolved files are
         /// found next to it by the analyzer.
         /// </summary>
-        public ScanFilePattern SupportedFilePatterns => new ScanFilePattern("Cartfile");
+        public ScanFilePattern SupportedFilePatterns => new ScanFilePattern(Constants.ManifestFileName);
         public DependencyType DependencyType => DependencyType.CARTHAGE;
         public string DependencyResolver => nameof(CarthageDependencyResolver);
     }

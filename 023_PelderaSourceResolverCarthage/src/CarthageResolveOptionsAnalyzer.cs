@@ -57,7 +57,7 @@ namespace Peldera.SourceResolver.Carthage
         {
             // The name comparison ignores case, so "cartfile" is also accepted.
             return relativeFilePaths.Where(filePath =>
-                Path.GetFileName(filePath).EqualsIgnoreCase("Cartfile"));
+                Path.GetFileName(filePath).EqualsIgnoreCase(Constants.ManifestFileName));
         }
 
         private string GetPrivateManifestFile(string manifestFileFullPath)
@@ -72,13 +72,13 @@ namespace Peldera.SourceResolver.Carthage
                 return string.Empty;
             }
 
-            var privateManifestFilePath = Path.Combine(manifestDirectory, "Cartfile.private");
+            var privateManifestFilePath = Path.Combine(manifestDirectory, Constants.PrivateManifestFileName);
 
             // Check if the file exists
             return !_fileSystem.FileExists(privateManifestFilePath)
                 ? string.Empty
                 : // Return empty if file doesn't exist
-                LogAndReturnFilePath("Cartfile.private", privateManifestFilePath);
+                LogAndReturnFilePath(Constants.PrivateManifestFileName, privateManifestFilePath);
             // Return file path if it exists
         }
 
@@ -94,13 +94,13 @@ namespace Peldera.SourceResolver.Carthage
                 return string.Empty;
             }
 
-            var privateManifestFilePath = Path.Combine(manifestDirectory, "Cartfile.resolved");
+            var resolvedManifestFilePath = Path.Combine(manifestDirectory, Constants.ResolvedManifestFileName);
 
             // Check if the file exists
-            return !_fileSystem.FileExists(privateManifestFilePath)
+            return !_fileSystem.FileExists(resolvedManifestFilePath)
                 ? string.Empty
                 : // Return empty if file doesn't exist
-                LogAndReturnFilePath("Cartfile.resolved", privateManifestFilePath);
+                LogAndReturnFilePath(Constants.ResolvedManifestFileName, resolvedManifestFilePath);
             // Return file path if it exists
         }
 

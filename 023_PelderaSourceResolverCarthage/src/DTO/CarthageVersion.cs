@@ -154,9 +154,9 @@ namespace Peldera.SourceResolver.Carthage.DTO
 
         public override string ToString()
         {
-            var preStuff = PreReleaseMinor == null ? $"{PreReleaseMajor}" : $"{PreReleaseMajor}.{PreReleaseMinor}";
+            var preReleaseNumber = PreReleaseMinor == null ? $"{PreReleaseMajor}" : $"{PreReleaseMajor}.{PreReleaseMinor}";
 
-            return $"{MainVersion}{PreReleaseModifier}{PreReleaseTag}{PreReleaseNumberSeparator}{preStuff}";
+            return $"{MainVersion}{PreReleaseModifier}{PreReleaseTag}{PreReleaseNumberSeparator}{preReleaseNumber}";
         }
 
         public static CarthageVersion Parse(string input)

@@ -42,8 +42,7 @@ namespace Peldera.SourceResolver.Carthage.Extensions
         /// </summary>
         public static string ToResolvedUrl(this CarthagePackage package, IRestClient httpClient)
         {
-            var (_, versionConstraint) = package.VersionConstraint;
-            var version = versionConstraint;
+            var (_, version) = package.VersionConstraint;
 
             return package.RepositoryType switch
             {
@@ -58,11 +57,10 @@ namespace Peldera.SourceResolver.Carthage.Extensions
 
         static string ResolvedVersionTag(this CarthagePackage package)
         {
-            var (pkg, versionConstraint) = package.VersionConstraint;
-            var version = versionConstraint;
+            var (constraint, version) = package.VersionConstraint;
 
             // Any-version packages are reported with the tag "latest".
-            return (pkg) switch
+            return constraint switch
             {
                 PackageVersionConstraint.Any => "latest",
                 _ => version
@@ -86,8 +84,7 @@ namespace Peldera.SourceResolver.Carthage.Extensions
             bool isDevelopment)
         {
             // Deconstruction gives the constraint kind and its version text.
-            var (pkg, s) = package.VersionConstraint;
-            var version = s;
+            var (_, version) = package.VersionConstraint;
             if (package.VersionConstraint is AnyVersion)
                 version = package.ResolvedVersionTag();
             

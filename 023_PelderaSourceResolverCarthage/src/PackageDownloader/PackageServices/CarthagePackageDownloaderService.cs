@@ -37,8 +37,8 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices
                     {
                         // Only the origin and the constraint are kept; the type and URL are
                         // replaced.
-                        var (pkg, _, _, constraint) = package;
-                        package = new CarthagePackage(pkg, PackageRepositoryType.Github, newGithubPath, constraint);
+                        var (origin, _, _, constraint) = package;
+                        package = new CarthagePackage(origin, PackageRepositoryType.Github, newGithubPath, constraint);
                         return _githubService.CollectGithubRepositoryInformationFromPackageReference(package, localBasePath);
                     }
 

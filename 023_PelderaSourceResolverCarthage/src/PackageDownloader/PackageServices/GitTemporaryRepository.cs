@@ -44,9 +44,9 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices
             }
 
             // A fresh GUID name keeps concurrent clones from sharing a folder.
-            var branchname = Guid.NewGuid().ToString();
+            var randomName = Guid.NewGuid().ToString();
             var tempFolder = Path.GetTempPath();
-            var temporaryRepositoryPath = Path.Combine(tempFolder, branchname + ".git");
+            var temporaryRepositoryPath = Path.Combine(tempFolder, randomName + ".git");
             var command = string.Format(GitCloneArgs, RemoteUrl, temporaryRepositoryPath);
 
             if (Directory.Exists(temporaryRepositoryPath))
