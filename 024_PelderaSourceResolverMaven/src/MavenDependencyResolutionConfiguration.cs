@@ -10,7 +10,7 @@ namespace Peldera.SourceResolver.Maven;
 /// </summary>
 public sealed class MavenDependencyResolutionConfiguration : IResolutionConfiguration
 {
-    public ScanFilePattern SupportedFilePatterns => new("pom.xml");
+    public ScanFilePattern SupportedFilePatterns => new(Constants.ManifestFileName);
     public DependencyType DependencyType => DependencyType.Maven;
     /// <summary>
     /// Must match the name the resolver is registered under in MavenRegistrarModule.

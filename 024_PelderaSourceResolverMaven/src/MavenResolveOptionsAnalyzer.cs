@@ -27,7 +27,7 @@ public sealed class MavenResolveOptionsAnalyzer : IResolveOptionsAnalyzer
         DependencyResolutionConfiguration dependencyResolutionConfiguration = new();
 
         // The settings file is looked up once per scan and shared by every manifest found.
-        string configFilePath = _configurationFileProvider.GetConfigurationFilePath(baseDirectory, "settings.xml");
+        string configFilePath = _configurationFileProvider.GetConfigurationFilePath(baseDirectory, Constants.ConfigurationFileName);
 
         foreach (var filePath in GetManifests(relativeFilePaths))
         {
@@ -42,6 +42,6 @@ public sealed class MavenResolveOptionsAnalyzer : IResolveOptionsAnalyzer
     private static IEnumerable<string> GetManifests(IEnumerable<string> relativeFilePaths)
     {
         // The name match ignores case, so POM.XML is accepted too; directory names are ignored.
-        return relativeFilePaths.Where(filePath => Path.GetFileName(filePath).EqualsIgnoreCase("pom.xml"));
+        return relativeFilePaths.Where(filePath => Path.GetFileName(filePath).EqualsIgnoreCase(Constants.ManifestFileName));
     }
 }

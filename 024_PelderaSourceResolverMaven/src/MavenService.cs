@@ -105,7 +105,7 @@ namespace Peldera.SourceResolver.Maven
                 // file or a settings.xml in the working directory, and the command is then built
                 // with this path.
                 pathSettingsFile = options.ConfigFileFullPath.IsNullOrEmpty()
-                    ? Path.Combine(workingDirectory, "settings.xml")
+                    ? Path.Combine(workingDirectory, Constants.ConfigurationFileName)
                     : options.ConfigFileFullPath;
 
                 if (_fileSystem.FileExists(pathSettingsFile))

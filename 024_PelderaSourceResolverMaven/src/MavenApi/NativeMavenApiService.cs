@@ -24,7 +24,6 @@ namespace Peldera.SourceResolver.Maven.MavenApi
 
     using DependenciesScanResolvedDependency = Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan.ResolvedDependency;
 
-    using MavenResolver = Maven.MavenResolution;
     using Disposable = Infrastructure.Utils.Disposable;
     using DisposableFolder = Infrastructure.Utils.DisposableFolder;
     using IScanMetadataCollectionScope = Peldera.SourceResolver.Infrastructure.Diagnostics.IScanMetadataCollectionScope;
@@ -85,7 +84,7 @@ namespace Peldera.SourceResolver.Maven.MavenApi
             }
 
             // Gives the resolver its own local repository folder, disposed once results are read.
-            DisposableFolder localRepositoryFolder = MavenResolver.GetLocalRepository(baseDirectory, _logger);
+            DisposableFolder localRepositoryFolder = MavenResolution.GetLocalRepository(baseDirectory, _logger);
 
             string outputFilePath = _userContext.GetTempFilePath();
 
@@ -132,7 +131,7 @@ namespace Peldera.SourceResolver.Maven.MavenApi
                 disposableOutputFilePath.Dispose();
             }
 
-            return MavenResolver.ConvertMavenResultsToDependencyResolutionResult(mavenDependencyServiceResolutionResult, resolutionResult);
+            return MavenResolution.ConvertMavenResultsToDependencyResolutionResult(mavenDependencyServiceResolutionResult, resolutionResult);
         }
         
         /// <summary>
@@ -204,7 +203,7 @@ namespace Peldera.SourceResolver.Maven.MavenApi
                 if (_scanArguments.ShouldUseNewTreeStructure)
                 {
                     var resolvedDependencyV2 = ResolvedDependencyCreatorV2.CreateMaven(Guid.NewGuid(), node.GroupId, node.ArtifactId, node.Version, isDirect,
-                        MavenResolver.IsDevelopmentScope(node.Scope));
+                        MavenResolution.IsDevelopmentScope(node.Scope));
                     resolvedDependency = resolvedDependencyV2;
                     dependencyResolutionService.AddDependency(resolvedDependencyV2);
                     // Only children are linked; top-level nodes have no parent.
@@ -216,7 +215,7 @@ namespace Peldera.SourceResolver.Maven.MavenApi
                 else
                 {
                     resolvedDependency = ResolvedDependencyCreatorV1.CreateMaven(node.GroupId, node.ArtifactId, node.Version, isDirect,
-                        MavenResolver.IsDevelopmentScope(node.Scope));
+                        MavenResolution.IsDevelopmentScope(node.Scope));
                     dependencies.Add(resolvedDependency);
                     if (parent is ResolvedDependencyV1 resolvedDependencyV1)
                     {

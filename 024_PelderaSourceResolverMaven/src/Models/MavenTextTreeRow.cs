@@ -59,7 +59,7 @@ namespace Peldera.SourceResolver.Maven.Models
             int hierarchyLevel = GetHierarchyLevel(outputLine);
             var tokens = outputLine.Substring(hierarchyLevel).Split(":");
 
-            var row = new MavenTextTreeRow
+            return new MavenTextTreeRow
             {
                 GroupId = tokens[0],
                 ArtifactId = tokens[1],
@@ -67,8 +67,6 @@ namespace Peldera.SourceResolver.Maven.Models
                 Scope = tokens.Length > 5 ? tokens[5] : tokens[4],
                 Hierarchy = hierarchyLevel
             };
-
-            return row;
         }
 
         /// <summary>
