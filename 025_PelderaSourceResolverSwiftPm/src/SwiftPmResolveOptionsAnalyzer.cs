@@ -54,8 +54,8 @@ namespace Peldera.SourceResolver.SwiftPm
 
         private static IEnumerable<string> GetManifests(IEnumerable<string> relativeFilePaths) =>
             relativeFilePaths.Where(filePath =>
-                Path.GetFileName(filePath).EqualsIgnoreCase("Package.swift") ||
-                Path.GetFileName(filePath).EqualsIgnoreCase("Package.resolved"));
+                Path.GetFileName(filePath).EqualsIgnoreCase(Constants.ManifestFileName) ||
+                Path.GetFileName(filePath).EqualsIgnoreCase(Constants.ResolvedManifestFileName));
 
         private string GetLockFilePath(string manifestFilePath)
         {
@@ -68,7 +68,7 @@ namespace Peldera.SourceResolver.SwiftPm
                 return null;
             }
 
-            var lockFilePath = Path.Combine(directoryName, "Package.resolved");
+            var lockFilePath = Path.Combine(directoryName, Constants.ResolvedManifestFileName);
             // Returns null, not the path, when the file is missing, so LockFile is null whenever
             // no lock file is present.
             return !_fileSystem.FileExists(lockFilePath) ? null : lockFilePath;

@@ -82,7 +82,7 @@ namespace Peldera.SourceResolver.SwiftPm.DependencyResolution
             // Swift needs the folder of every declared target to exist, so missing Sources and
             // Tests folders are created before this call.
             var commandResult = await _commandExecutor.ExecuteCommand(new CommandRequest(manifestFilePath,
-                $"{SwiftPmDependencyTreeCommandFormat}", swiftProxies));
+                SwiftPmDependencyTreeCommandFormat, swiftProxies));
 
             if (commandResult.ExitCode != 0)
             {

@@ -16,7 +16,7 @@ namespace Peldera.SourceResolver.SwiftPm.Parser
     public sealed class SwiftPmReportParser : ISwiftPmReportParser
     {
         private readonly IExtendedLogger _logger;
-        private readonly Regex _rgx = new Regex("(?<=https://github.com/)(.*?)(?=\\.git|$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private readonly Regex _regexGithubPath = new Regex("(?<=https://github.com/)(.*?)(?=\\.git|$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         /// <summary>
         /// Captures the contents of the pins array up to the first ']'. Pins containing a ']' would
         /// be cut short there.
@@ -157,7 +157,7 @@ namespace Peldera.SourceResolver.SwiftPm.Parser
             return sourceNode;
         }
 
-        private string BuildName(string reportFileUrl) => _rgx.Match(reportFileUrl).Value.Replace("/", ":");
+        private string BuildName(string reportFileUrl) => _regexGithubPath.Match(reportFileUrl).Value.Replace("/", ":");
 
         private string CleanContentCommand(string content) =>
             _regexCleanCommandResult.Replace(content, string.Empty).Trim();
