@@ -102,7 +102,7 @@ namespace Peldera.SourceResolver.Pip
 
                 // Direct dependencies are those whose name appears in the file itself, so packages
                 // pulled in by "-r" references count as direct only in their own file's result.
-                var requirementsPackagesNames = GetPackageNames(requirementPath).ToHashSet();
+                var requirementsPackagesNames = RequirementsParser.GetPackageNames(requirementPath).ToHashSet();
 
                 _dependencyResolutionService.MarkDependenciesAsDirect(dependency =>
                     requirementsPackagesNames.Contains(dependency.Id.Name));
@@ -167,15 +167,6 @@ namespace Peldera.SourceResolver.Pip
             // The version is meaningless when the service is null; callers must check the service
             // first.
             return (null, PythonVersion.Version3);
-        }
-
-        /// <summary>
-        /// The names of the file's requirement lines; comments, option lines and version
-        /// specifiers are left out.
-        /// </summary>
-        private static IEnumerable<string> GetPackageNames(string requirementsFilePath)
-        {
-            return RequirementsParser.GetPackageNames(requirementsFilePath);
         }
     }
 }
