@@ -35,7 +35,14 @@ public sealed class ComposerResolverTests : ResolverTestBase<ComposerRegistrarMo
     [Fact]
     public async Task ResolvesDirectAndTransitivePackagesWithTheirDevFlags()
     {
+        // A manifest saved with a byte-order mark (and no surrounding whitespace) loses the mark
+        // before composer reads it.
+        var manifest = Path.Combine(_project, Manifest);
+        File.WriteAllText(manifest, File.ReadAllText(manifest).Trim(), new System.Text.UTF8Encoding(true));
+
         var result = await Resolve();
+
+        Assert.Equal((byte)'{', File.ReadAllBytes(manifest)[0]);
 
         Assert.Equal(DependencyResolverStatus.Success, result.DependencyResolverStatus);
         Assert.Equal(ResolvingModuleType.PackageManager, result.ResolvingModuleType);

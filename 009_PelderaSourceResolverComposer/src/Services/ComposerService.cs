@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Peldera.Infra;
@@ -126,10 +127,10 @@ namespace Peldera.SourceResolver.Composer.Services
 
         public void RemoveBomEncode(string composerJsonPath)
         {
-            var content = File.ReadAllText(composerJsonPath);
-            // Trim strips surrounding whitespace, including a leading U+FEFF byte-order mark. The
-            // file is rewritten only when that changes the content.
-            var result = content.Trim();
+            // Decoded without BOM detection, so a leading byte-order mark stays in the text as
+            // U+FEFF, which Trim does not strip. The file is rewritten only when the content changes.
+            var content = Encoding.UTF8.GetString(File.ReadAllBytes(composerJsonPath));
+            var result = content.TrimStart('\uFEFF').Trim();
             if (content != result)
             {
                 File.WriteAllText(composerJsonPath, result);
