@@ -60,10 +60,17 @@ public class RedisStreamsTests
         };
         await using var host = new RedisTestHost(consumer);
         var stream = $"{host.ServiceName}:OrderPlaced";
+        // At first the failure stream's key holds a string, so the copy fails: the message stays
+        // pending until the key is free.
+        await host.Database.StringSetAsync(stream + ":Failed", "not a stream");
 
         await host.Publisher.Publish(new OrderPlacedMessage("o-1", "always fails"));
         host.StartWorker();
 
+        await RedisTestHost.WaitUntil(() => Task.FromResult(consumer.Deliveries.Count == 2));
+        await Task.Delay(300);
+        Assert.Equal(1, (await host.Database.StreamPendingAsync(stream, host.ServiceName)).PendingMessageCount);
+        await host.Database.KeyDeleteAsync(stream + ":Failed");
         await RedisTestHost.WaitUntil(async () => await host.Database.StreamLengthAsync(stream + ":Failed") == 1);
         Assert.Equal(new[] { 1, 2 }, consumer.Deliveries.Select(d => d.Attempt));
         var failed = Assert.Single(await host.Database.StreamRangeAsync(stream + ":Failed"));

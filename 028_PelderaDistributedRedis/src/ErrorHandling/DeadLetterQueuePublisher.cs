@@ -34,8 +34,8 @@ internal class DeadLetterQueuePublisher : IDeadLetterQueuePublisher
     }
 
     /// <summary>
-    /// Acknowledges the original entry before copying it to the "&lt;stream&gt;:Failed" stream, so
-    /// a failed append leaves it acknowledged but not copied; errors are logged, never rethrown.
+    /// Copies the original entry to the "&lt;stream&gt;:Failed" stream before acknowledging it, so
+    /// a failed append leaves it pending for another attempt; errors are logged, never rethrown.
     /// </summary>
     public async Task SendMessageToDeadLettersQueue(RedisConsumerContext consumerContext, RedisStreamMessage redisStreamMessage)
     {
@@ -65,12 +65,6 @@ internal class DeadLetterQueuePublisher : IDeadLetterQueuePublisher
 
         try
         {
-            await _acknowledger.AcknowledgeConsumedMessage(
-                redisStreamMessage.Id,
-                consumerContext.Stream,
-                consumerContext.Group
-            );
-
             var streamMessage = newRedisStreamMessage.ToNameValueEntries();
             // maxLength caps the failure stream at the configured size, trimming the oldest
             // entries on each append.
@@ -78,6 +72,12 @@ internal class DeadLetterQueuePublisher : IDeadLetterQueuePublisher
                 queueName,
                 streamMessage,
                 maxLength: _configuration.DefaultMaxStreamSize
+            );
+
+            await _acknowledger.AcknowledgeConsumedMessage(
+                redisStreamMessage.Id,
+                consumerContext.Stream,
+                consumerContext.Group
             );
         }
         catch (Exception ex)
