@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using Autofac;
+using CxSca.Storage.Abstractions;
 using Newtonsoft.Json.Linq;
 using Peldera.Distributed.Redis.Db;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
@@ -38,7 +39,10 @@ public sealed class ResultsTests : IDisposable
                 }
             }
         };
-        var resultsManager = _host.Scope.Resolve<IResultsManager>();
+        // The first download URL fails after the upload; the retry still has the zip.
+        var generator = new FirstCallFails(_host.Scope.Resolve<IPreSignedUrlGenerator>());
+        var resultsManager = _host.Scope.BeginLifetimeScope(builder => builder.RegisterInstance<IPreSignedUrlGenerator>(generator))
+            .Resolve<IResultsManager>();
 
         Assert.False(await resultsManager.CheckDependencyResolutionResults(scanId));
         await resultsManager.SaveResults(result, scanId);
@@ -63,5 +67,13 @@ public sealed class ResultsTests : IDisposable
             .Single(value => value.Contains(scanId.ToString()));
         Assert.Contains("COMPLETED", published);
         Assert.Contains(referenceScanId.ToString(), published);
+    }
+
+    private sealed class FirstCallFails(IPreSignedUrlGenerator generator) : IPreSignedUrlGenerator
+    {
+        private int _calls;
+
+        public Task<Uri> GenerateDownloadUrlAsync(string path, TimeSpan validity) =>
+            _calls++ == 0 ? throw new TimeoutException("transient") : generator.GenerateDownloadUrlAsync(path, validity);
     }
 }

@@ -195,11 +195,10 @@ public sealed class ResultsManager : IResultsManager
             {
                 await _storageClient.UploadFileAsync(resultFilePath, directoryPathBucket);
 
-                // The temporary file is removed as soon as the upload succeeds, before the URL is
-                // generated.
-                _fileSystem.File.Delete(resultFilePath);
-
                 var url = await _preSignedUrlGenerator.GenerateDownloadUrlAsync(directoryPathBucket, TimeSpan.FromMinutes(_storageConfig.UrlValidityPeriodInMinutes));
+
+                // The temporary file is removed once the URL is generated, so a retry still has it.
+                _fileSystem.File.Delete(resultFilePath);
 
                 return url.AbsoluteUri;
             }
