@@ -34,10 +34,8 @@ namespace Peldera.SourceResolver.Pipeline.Common.Modules
             builder.RegisterType<DpkgResolver>().As<ILayerPackageResolver>().InstancePerDependency();
             builder.RegisterType<AlpineResolver>().As<ILayerPackageResolver>().InstancePerDependency();
             builder.RegisterType<DistributionExtractor>().As<IDistributionExtractor>().InstancePerDependency();
-            // OsReleaseParser is registered twice under the same interface, so resolving a
-            // collection of IDistributionFileParser yields two instances of it.
             builder.RegisterType<OsReleaseParser>().As<IDistributionFileParser>().InstancePerDependency();
-            builder.RegisterType<OsReleaseParser>().As<IDistributionFileParser>().InstancePerDependency();
+            builder.RegisterType<LsbReleaseParser>().As<IDistributionFileParser>().InstancePerDependency();
             builder.RegisterPipelineStep<DockerAnalyzer<TContext>, ManifestResolvingConfiguration, TContext>();
         }
 
