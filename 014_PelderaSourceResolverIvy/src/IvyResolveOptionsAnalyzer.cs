@@ -195,8 +195,8 @@ namespace Peldera.SourceResolver.Ivy
         private static string ResolveDirFromBuildFile(string buildFileParentDir, string dirAtt)
         {
             var path = buildFileParentDir.Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries).ToList();
-            // Splits on the platform separator, so '/' in the attribute is not split on Windows.
-            foreach(var att in dirAtt.Split(Path.DirectorySeparatorChar).ToList())
+            // Splits on '/' as well as the platform separator, since Ant attributes may use '/' on any platform.
+            foreach(var att in dirAtt.Split('/', Path.DirectorySeparatorChar).ToList())
             {
                 if (att.Equals(".."))
                 {
