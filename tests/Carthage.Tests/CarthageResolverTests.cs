@@ -180,6 +180,9 @@ public sealed class CarthageResolverTests : ResolverTestBase<CarthageRegistrarMo
         Assert.Equal("0123456789abcdef0123456789abcdef01234567", Tag("github \"acme/Network\" \"0123456789abcdef0123456789abcdef01234567\""));
         Assert.Equal("v2.1.0", Tag("github \"acme/Network\" \"unknown\""));
         Assert.Equal("1.1.0", Tag("github \"acme/Json\" \"unknown\""));
+        // A bare major is read as major.0; a branch of a repository with tags but no releases is kept.
+        Assert.Equal("v2.0.0", Tag("github \"acme/Network\" ~> 2"));
+        Assert.Equal("main", Tag("github \"acme/Json\" \"main\""));
         Assert.Equal("main", Tag("github \"acme/Testing\""));
         Assert.True(CarthagePackageDownloaderService.IsGithubUrl(PackageFactory.LoadPackage(PackageOrigin.Regular, $"git \"{Logger}\""), out var path));
         Assert.Equal("acme/Logger", path);

@@ -150,9 +150,9 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices
             {
                 var version = match.Groups["version"].Value;
 
-                // A bare major such as "3" has no minor part and makes the Version constructor
-                // throw.
-                var versionNumber = new Version(version);
+                // A bare major such as "3" has no minor part, which the Version constructor needs,
+                // so it is read as "3.0".
+                var versionNumber = new Version(match.Groups["minor"].Success ? version : version + ".0");
 
                 var nextTag = allReleasesDescendingOrdered.TakeWhile(
                         tag => Version.TryParse(tag.TagName.TrimStart('v'), out var tagVersion) &&
@@ -278,7 +278,7 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices
                     return releaseTag!; // found the tag from here
                 }
 
-                if (allReleases.IsEmpty && allTags.IsEmpty)
+                if (allReleases.IsEmpty)
                 {
                     return branch.Name;
                 }
