@@ -62,7 +62,8 @@ public sealed class YarnResolverTests
 
     /// <summary>
     /// The install fails on a local package that does not exist; the fallback adds the others one
-    /// by one and gives the manifest back as it was.
+    /// by one, those of the workspace @acme/utils (folder packages/utils) through its name, and
+    /// gives the manifest back as it was.
     /// </summary>
     [Theory]
     [InlineData(false)]
@@ -77,6 +78,7 @@ public sealed class YarnResolverTests
         Assert.Equal(DependencyResolverStatus.PartialResults, result.DependencyResolverStatus);
         Assert.Equal(new[]
         {
+            "is-buffer@1.1.6 direct prod",
             "is-number@6.0.0 transitive prod",
             "is-odd@3.0.1 direct prod -> is-number@6.0.0",
             "ms@2.1.3 direct dev",

@@ -122,7 +122,7 @@ namespace Peldera.SourceResolver.Yarn.Services
             foreach (var (filePath, fileContent) in workspacesFiles)
             {
                 var jsonManifest = ParsePackageJsonFile(fileContent);
-                var workspace = Path.GetFileName(Path.GetDirectoryName(filePath));
+                var workspace = jsonManifest.Name;
                 await InstallWorkspaceDependencies(workingDirectory, workspace, jsonManifest.Dependencies, useDefaultRegistry);
                 if (!ignoreDevDependencies)
                 {
